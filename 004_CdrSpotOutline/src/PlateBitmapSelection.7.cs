@@ -1,0 +1,6 @@
+namespace CdrSpotOutline
+{
+    public sealed partial class PlateBitmapSelection
+    {
+    }
+}

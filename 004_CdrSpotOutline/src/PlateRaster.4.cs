@@ -1,0 +1,22 @@
+using System;
+using System.Drawing.Imaging;
+using X = Corel.Interop.VGCore;
+
+namespace CdrSpotOutline {
+    public sealed partial class PlateRaster : IDisposable {
+        // Collects every bitmap in the range, descending into each group's shapes.
+        private static dynamic FindBitmaps(dynamic source) {
+            dynamic r = source.FindAnyOfType((int)X.cdrShapeType.cdrBitmapShape);
+            dynamic groups = source.FindAnyOfType((int)X.cdrShapeType.cdrGroupShape);
+            int ng = (int)groups.Count;                            // COM collection -> int (explicit conversion)
+            // COM collection indices start at 1, so Count is inclusive.
+            for (int i = 1; i <= ng; i++) {
+                // Pulsing once per group keeps the host responsive.
+                PlateOperation.Pulse(false);
+                // Recursion reaches groups nested inside groups.
+                r.AddRange(FindBitmaps(groups.Item(i).Shapes.All));
+            }
+            return r;
+        }
+    }
+}

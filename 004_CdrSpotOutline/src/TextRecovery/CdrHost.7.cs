@@ -1,0 +1,27 @@
+using System;
+
+namespace CdrSpotOutline.TextRecovery
+{
+    sealed partial class CdrHost
+    {
+        static bool OnlyCurves(dynamic shape)
+        {
+            // Any exception while reading the shape fails the check instead of propagating to the
+            // caller.
+            try
+            {
+                int t = (int)shape.Type;
+                if (t == 7) // cdrGroupShape
+                {
+                    foreach (dynamic c in shape.Shapes)
+                        if (!OnlyCurves(c)) return false;
+                    // An empty group passes.
+                    return true;
+                }
+                if (t == 6) return false; // cdrTextShape
+                return Array.IndexOf(Config.PathShapes, t) >= 0;
+            }
+            catch { return false; }
+        }
+    }
+}

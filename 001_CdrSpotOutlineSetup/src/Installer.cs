@@ -123,7 +123,7 @@ public static class Installer {
         if (string.IsNullOrWhiteSpace(name) || name.Contains(':') || name.Split('\\', '/').Any(p => p.Length == 0 || p == "." || p == ".." || p.EndsWith(".") || p.EndsWith(" ")))
             throw new InvalidOperationException("组件路径校验失败：" + name);
         string full = Path.GetFullPath(Path.Combine(root, name));
-        if (Path.IsPathRooted(name) || !full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("组件路径校验失败：" + name);
+        if (Path.IsPathRooted(name) || !full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("组件路径校验失败：" + name);
         return full;
     }
     /// <summary>

@@ -102,12 +102,12 @@ namespace Rensarel.ParametricDieline
                 {
                     string role = S(capture, "role", "");
                     var context = contexts[role];
-                    var record = Read(context.Root);
-                    var geometry = Obj(record["geometry"]);
+                    var current = Read(context.Root);
+                    var geometry = Obj(current["geometry"]);
                     Need(
                         PreviewComIdentity.Same(context.Root.Page.TreeNode.Document, doc) &&
-                        InstanceKey(context.Root, record) == context.InstanceToken &&
-                        S(record, "pairId", "") == identity &&
+                        InstanceKey(context.Root, current) == context.InstanceToken &&
+                        S(current, "pairId", "") == identity &&
                         Preview3DModel.Fingerprint(geometry) == context.GeometryHash &&
                         context.Placement.Equivalent(RegisteredPreviewPlacement(context.Root, geometry)),
                         "盖底刀版在采集期间变化，请重新渲染。");

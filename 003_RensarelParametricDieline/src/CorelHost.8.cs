@@ -44,6 +44,43 @@ namespace Rensarel.ParametricDieline
       var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(source));
       using(var stream=new MemoryStream()){encoder.Save(stream);return "data:image/png;base64,"+Convert.ToBase64String(stream.ToArray());}
     }
+    /// <summary>
+    /// Exports the artwork under a rectangle as a PNG data URL on the 3D capture grid.
+    /// options["bounds"] {minX, minY, width, height} gives the rectangle, in document millimetres
+    /// with "documentCoordinates", else in model millimetres placed at the current dieline's
+    /// origin; without bounds the cut bounds of the geometry are used. With artworkOnly the
+    /// dieline lines stay out of the picture; root's own helpers are hidden meanwhile. No artwork
+    /// in the rectangle gives a transparent PNG of the same size.
+    /// </summary>
+    string Export(Dictionary<string,object> options,bool artworkOnly,Shape root)
+    {
+      var document=Doc();var oldUnit=document.Unit;var selection=App.ActiveSelectionRange;var hidden=new List<Shape>();
+      var file=Path.Combine(TempRoot,Guid.NewGuid().ToString("N")+".png");
+      try
+      {
+        document.Unit=cdrUnit.cdrMillimeter;
+        double x,y,w,h;
+        if(options.ContainsKey("bounds")){var b=Obj(options["bounds"]);x=Num(b,"minX");y=Num(b,"minY");w=Num(b,"width");h=Num(b,"height");}
+        else{var b=Bounds(options,"cut");x=b[0];y=b[1];w=b[2]-b[0];h=b[3]-b[1];}
+        if(!(options.ContainsKey("documentCoordinates")&&Convert.ToBoolean(options["documentCoordinates"]))){var current=Current(document);var origin=ArtworkOrigin(current,Obj(Read(current)["geometry"]));x+=origin[0];y+=origin[1];}
+        var grid=Preview3DTransport.CaptureGrid(w,h,"high");
+        if(root!=null)HidePreviewHelpers(root.Shapes,hidden);
+        var page=document.ActivePage;
+        if(!HasArtwork(page.Shapes,x,y,w,h))return BlankPng(grid[1],grid[2]);
+        var range=App.CreateShapeRange();
+        if(artworkOnly)CollectPreviewArtwork(page.Shapes,range,x,y,w,h);
+        else foreach(Shape shape in page.Shapes)if(shape.Visible&&shape.Layer.Visible&&!(shape.RightX<x||shape.LeftX>x+w||shape.TopY<y||shape.BottomY>y+h))range.Add(shape);
+        if(range.Count==0)return BlankPng(grid[1],grid[2]);
+        range.CreateSelection();
+        document.ExportBitmap(file,cdrFilter.cdrPNG,cdrExportRange.cdrSelection,cdrImageType.cdrRGBColorImage,grid[1],grid[2],grid[0],grid[0],cdrAntiAliasingType.cdrNormalAntiAliasing,false,true,false,false,cdrCompressionType.cdrCompressionNone,App.CreateStructPaletteOptions(),App.CreateRect(x,y,w,h)).Finish();
+        return "data:image/png;base64,"+Convert.ToBase64String(File.ReadAllBytes(file));
+      }
+      finally
+      {
+        try{foreach(var shape in hidden)shape.Visible=true;document.Unit=oldUnit;selection.CreateSelection();}
+        finally{try{File.Delete(file);}catch(IOException){}}
+      }
+    }
     public object Invoke(string method,object[] args,Dictionary<string,object> geometry)
     {
       if(method=="getDieline3DPreviewVersion")return typeof(CorelHost).Assembly.GetName().Version.ToString(3);
@@ -71,7 +108,7 @@ namespace Rensarel.ParametricDieline
             if(data!=null&&S(Obj(data["geometry"]),"type")=="parametricTemplate")return new Dictionary<string,object>{{"kind","templateSnapshot"},{"record",PreviewRecord(doc,current)}};
           }
         return AnalyzeMasterSelection();}
-      if(new[]{"deleteParametricTemplate","listDeletedParametricTemplates","restoreParametricTemplate","newParametricTemplate","listParametricTemplates","loadParametricTemplate","getParametricThumbnail","saveParametricTemplate","previewParametricTemplate","previewLidBase","generateLidBase","previewBoxAssembly","generateBoxAssembly","verifyParametricTemplate","importParametricDetail","parametricTemplateVersions","generateParametricTemplate","updateParametricTemplate","generateParametricSnapshot","updateParametricSnapshot"}.Contains(method))return TemplateOperation(method,args);
+      if(new[]{"deleteParametricTemplate","listDeletedParametricTemplates","restoreParametricTemplate","newParametricTemplate","listParametricTemplates","loadParametricTemplate","getParametricThumbnail","saveParametricTemplate","previewParametricTemplate","previewLidBase","generateLidBase","previewBoxAssembly","generateBoxAssembly","verifyParametricTemplate","importParametricDetail","parametricTemplateVersions","generateParametricTemplate","updateParametricTemplate","generateParametricSnapshot","updateParametricSnapshot","fetchRemoteTemplateLibrary","importRemoteTemplate"}.Contains(method))return TemplateOperation(method,args);
       if(new[]{"listBoxRules","newBoxRule","loadBoxRule","boxRuleVersions","saveBoxRule","verifyBoxRule","previewBoxRule","rebindBoxRule","generateBoxRule","updateBoxRule","updateBoxSnapshot","generateBoxSnapshot"}.Contains(method))return RuleOperation(method,args);
       if(method=="importMasterSelection")return ImportMasterSelection();
       if(method=="analyzeMasterSelection")return AnalyzeMasterSelection();

@@ -28,9 +28,9 @@ namespace Rensarel.ParametricDieline
                     Start = Math.Min(item.span[0][along], item.span[1][along]) })
                 .OrderBy(item => item.Start)
                 .ToArray();
-            // Throws if no face under mainWall has an id starting with "save". Its partner is the
-            // face two places later in hinge order, wrapping around.
-            int save = Array.FindIndex(order, item => S(item.Face, "id").StartsWith("save", StringComparison.Ordinal));
+            // Throws if no face under mainWall has a generated panel id ("panel-…"). Its partner is
+            // the face two places later in hinge order, wrapping around.
+            int save = Array.FindIndex(order, item => S(item.Face, "id").StartsWith("panel", StringComparison.Ordinal));
             var pair = new[] { order[save], order[(save + 2) % order.Length] }
                 .OrderBy(item => item.Start).ToArray();
             // By default the pair member whose hinge starts first is the outer wall, and its

@@ -125,6 +125,13 @@ namespace Rensarel.ParametricDieline
             var artworkTopology = A(((System.Collections.Generic.Dictionary<string, object>)TemplateEngine.ArtworkRegions(artworkGeometry))["regions"]).Select(O).ToArray();
             double[][][] regionDomain(System.Collections.Generic.Dictionary<string, object> region) => A(region["cut"]).Select(O).Select(contour => A(contour["points"]).Select(P).ToArray()).ToArray();
             var domains = artworkTopology.Select(regionDomain).ToArray();
+            // A region is shown when a point inside it lies in some cut-only material domain and
+            // in none of that domain's holes.
+            bool displayOutline(System.Collections.Generic.Dictionary<string, object> region)
+            {
+                var sample = NetInteriorPoint(A(O(A(region["cut"])[0])["points"]).Select(P).ToArray());
+                return domains.Any(domain => Contains(domain[0], sample[0], sample[1]) && !domain.Skip(1).Any(hole => Contains(hole, sample[0], sample[1])));
+            }
             var displayCuts = regions.ToArray();
             // Regions rejected by displayOutline are returned as outsideCutRegions.
             regions = regions.Where(displayOutline).ToList();
@@ -222,6 +229,21 @@ namespace Rensarel.ParametricDieline
             if (S(template, "id").Replace("local:", "") == "728478b4297149d387cad586bb5dfde5")
                 root = new[] { boxLength / 2, width / 2 };
             return new System.Collections.Generic.Dictionary<string, object> { ["regions"] = regions.ToArray(), ["outsideCutRegions"] = solidRegions, ["cutouts"] = cutouts.ToArray(), ["extensions"] = originalCreases.ToArray(), ["merges"] = merges.ToArray(), ["partitions"] = partitions.ToArray(), ["cutConnections"] = extendedCuts.ToArray(), ["rootPoint"] = root };
+        }
+        private sealed class RegionMeasure
+        {
+            public double Score;
+            public double[] Bounds;
+        }
+        /// <summary>
+        /// How far a region's bounding box is from a length × width panel, either way round: the
+        /// summed differences of the two sides, in millimetres. 0 is an exact fit.
+        /// </summary>
+        private static RegionMeasure MeasureRegion(System.Collections.Generic.Dictionary<string, object> region, double length, double width)
+        {
+            var bounds = P(region["bounds"]);
+            double w = bounds[2] - bounds[0], h = bounds[3] - bounds[1];
+            return new RegionMeasure { Bounds = bounds, Score = Math.Min(Math.Abs(w - length) + Math.Abs(h - width), Math.Abs(w - width) + Math.Abs(h - length)) };
         }
         private static double[] NetInteriorPoint(double[][] ring)
         {

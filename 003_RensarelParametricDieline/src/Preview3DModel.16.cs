@@ -67,7 +67,7 @@ namespace Rensarel.ParametricDieline
         /// Turns one rigid piece's cut material into positioned 3D faces. Each Patch clips the
         /// material to a rectangle and places it with a fixed transform, without folding.
         /// </summary>
-        private sealed class AssembledPiece
+        private sealed partial class AssembledPiece
         {
             /// <summary>
             /// Faces keep insertion order. EdgeWrap looks up its parent here, so the parent's Patch

@@ -3,7 +3,6 @@ using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Wpf;
 using System.Drawing.Imaging;
 using Microsoft.Web.WebView2.Core;
-using ParametricDieline.UI;
 using System.Windows.Forms;
 using System.Net.Http;
 using System.Xml.Linq;

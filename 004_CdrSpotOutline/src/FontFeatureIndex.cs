@@ -14,7 +14,6 @@ using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using ParametricDieline.UI;
 
 namespace CdrSpotOutline
 {

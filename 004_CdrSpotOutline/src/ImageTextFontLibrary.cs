@@ -826,6 +826,31 @@ namespace CdrSpotOutline
             return synced;
         }
         /// <summary>
+        /// A custom folder is indexed once for every user of it. Without update an existing shared
+        /// index is synchronized into the local cache. Otherwise, or when there is none yet, the
+        /// folder is indexed under the shared lock and both the shared index and the local catalog
+        /// are written. A shared index finished by another user while this one waited is used as is.
+        /// </summary>
+        ImageTextFontCatalog GetCustom(ImageTextFontLibrarySettings settings,
+            ImageTextFontCatalog previous, bool update,
+            System.Threading.CancellationToken token,
+            System.IProgress<string> progress)
+        {
+            SharedFontIndex shared = update ? null : ReadShared(settings, token);
+            if (shared != null) return Synchronize(settings, shared, previous, token, progress);
+            using (AcquireSharedLock(settings, token, progress))
+            {
+                shared = update ? null : ReadShared(settings, token);
+                if (shared != null) return Synchronize(settings, shared, previous, token, progress);
+                var catalog = Build(settings, previous, token, progress, false);
+                catalog.SharedRevision = System.Guid.NewGuid().ToString("N");
+                Write(SharedIndexPath(settings), Json().Serialize(ToShared(settings, catalog)));
+                Write(IndexPath(settings), Json().Serialize(catalog));
+                catalog.Notice = "已更新共享索引，字体缓存就绪。";
+                return catalog;
+            }
+        }
+        /// <summary>
         /// Only existence and length are checked here, not the hash.
         /// </summary>
         static bool Cached(ImageTextFontFile file)

@@ -14,6 +14,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CorelDRAW = global::Corel.Interop.VGCore;
+using ParametricDieline;
 
 namespace CdrSpotOutline
 {

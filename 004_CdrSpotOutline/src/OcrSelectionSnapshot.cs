@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using Corel.Interop.VGCore;
+using Page = Corel.Interop.VGCore.Page;
 
 namespace CdrSpotOutline
 {

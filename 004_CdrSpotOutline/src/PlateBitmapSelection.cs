@@ -11,9 +11,8 @@ using System.Windows.Forms;
 
 namespace CdrSpotOutline
 {
-    public sealed class PlateBitmapSelection
+    public sealed partial class PlateBitmapSelection
     {
-        private readonly List<Tuple<bool, int>> path;
         private PlateSelectionKinds? kinds;
 
         public dynamic Root { get; private set; }

@@ -24,7 +24,7 @@ namespace CdrSpotOutline
             {
                 Color = fill,
                 Label = Label(fill),
-                ImageType = ImageType.Ignored,
+                ImageType = -1,
                 Pixel = new byte[] { (byte)color.RGBBlue, (byte)color.RGBGreen, (byte)color.RGBRed }
             };
             return sample;

@@ -10,7 +10,7 @@ namespace CdrSpotOutline
             int width = (int)value.Bitmap.SizeWidth;
             int height = (int)value.Bitmap.SizeHeight;
             int buffer = BitmapSize.BufferLength(width, height, 1);
-            int tiffSize = BitmapSize.TiffBytes(width, height);
+            uint tiffSize = BitmapSize.TiffBytes(width, height);
             bool usePhotoAlpha = (bool)value.Bitmap.Transparent;
             byte[] alpha = usePhotoAlpha
                 ? NativeBitmapMask.ReadAlpha(value.Bitmap.ImageAlpha.Bitmap.GetCopy())

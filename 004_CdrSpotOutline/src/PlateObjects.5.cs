@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using ParametricDieline.UI;
 
 namespace CdrSpotOutline
 {

@@ -1,13 +1,13 @@
 using System;
 using System.Drawing.Imaging;
-using X = Corel.Interop.VGCore;
+using VGCore = Corel.Interop.VGCore;
 
 namespace CdrSpotOutline {
     public sealed partial class PlateRaster : IDisposable {
         // Collects every bitmap in the range, descending into each group's shapes.
         private static dynamic FindBitmaps(dynamic source) {
-            dynamic r = source.FindAnyOfType((int)X.cdrShapeType.cdrBitmapShape);
-            dynamic groups = source.FindAnyOfType((int)X.cdrShapeType.cdrGroupShape);
+            dynamic r = source.FindAnyOfType((int)VGCore.cdrShapeType.cdrBitmapShape);
+            dynamic groups = source.FindAnyOfType((int)VGCore.cdrShapeType.cdrGroupShape);
             int ng = (int)groups.Count;                            // COM collection -> int (explicit conversion)
             // COM collection indices start at 1, so Count is inclusive.
             for (int i = 1; i <= ng; i++) {

@@ -120,7 +120,7 @@ namespace CdrSpotOutline
                     throw new InvalidOperationException("这里是透明区域，请点击有颜色的位置。");
                 return new PlateColorSample
                 {
-                    ImageType = cdrImageType.cdrRGBColorImage,
+                    ImageType = (int)cdrImageType.cdrRGBColorImage,
                     Pixel = new byte[] { Pixels[offset], Pixels[offset + 1], Pixels[offset + 2] },
                     Label = string.Format("#{0:X2}{1:X2}{2:X2}", Pixels[offset + 2], Pixels[offset + 1], Pixels[offset])
                 };
@@ -173,7 +173,7 @@ namespace CdrSpotOutline
                     int source = (y * PixelWidth + x) * 4, index = (y + shiftY) * w + x + shiftX, covered = Pixels[source + 3];
                     // Matching compares raw B, G, R bytes, so sample.Pixel must use that order. A
                     // sample with no pixel, or one that is not RGB, excludes every pixel.
-                    if (sample != null && (sample.Pixel == null || sample.ImageType != cdrImageType.cdrRGBColorImage ||
+                    if (sample != null && (sample.Pixel == null || sample.ImageType != (int)cdrImageType.cdrRGBColorImage ||
                         Pixels[source] != sample.Pixel[0] || Pixels[source + 1] != sample.Pixel[1] || Pixels[source + 2] != sample.Pixel[2]))
                         covered = 0;
                     // Solid mode turns any partial coverage into full coverage.

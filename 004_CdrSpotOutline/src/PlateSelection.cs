@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using CorelNet=Corel.Interop.VGCore;
-using ParametricDieline.UI;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace CdrSpotOutline

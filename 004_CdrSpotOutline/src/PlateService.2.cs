@@ -89,7 +89,7 @@ namespace CdrSpotOutline
                     dynamicApplication.Optimization = true; dynamicApplication.EventsEnabled = false;
                     page.Activate();
                     settings.Raster?.Structure?.Validate();
-                    var stacking = new PlateStacking(page, selection, settings.White ? whitePage : null, settings.Varnish ? oilPage : null, processPage);
+                    var stacking = new PlateStacking(page, selection, new object[] { settings.White ? whitePage : null, settings.Varnish ? oilPage : null, processPage });
                     if (settings.White) {
                         if (whitePage == null) {
                             int index = page.Index;

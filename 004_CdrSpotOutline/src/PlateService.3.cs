@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using CDRAPI = Corel.Interop.VGCore;
-using ParametricDieline.UI;
 
 namespace CdrSpotOutline
 {

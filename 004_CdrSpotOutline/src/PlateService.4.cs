@@ -118,7 +118,7 @@ namespace CdrSpotOutline
                         imported.SetSize(file.W, file.H);
                         imported.LeftX = file.X + (double)page.LeftX - file.Raster.PageLeft;
                         imported.BottomY = file.Y + (double)page.BottomY - file.Raster.PageBottom;
-                        PlateOutputLink.Write(imported, PlateOutputLink.SourceKey(file.Raster.Selection.Item(1), file.Sample, file.BitmapSelection));
+                        PlateOutputLink.Write(imported, PlateOutputLink.SourceKey(((dynamic)file.Raster.Selection).Item(1), file.Sample, file.BitmapSelection));
                         imported.Name = category;
                         imported.OverprintFill = false;
                         imported.OverprintOutline = false;

@@ -1,4 +1,5 @@
 using System;
+using ParametricDieline;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -10,23 +11,6 @@ namespace CdrSpotOutline
 {
     public static partial class PlateService
     {
-        private sealed class PlateFile
-        {
-            public PlateRaster Raster;
-            public PlateMode Mode;
-            public double Offset;
-            public PlateColorSample Sample;
-            public string Path;
-            public double X;
-            public double Y;
-            public double W;
-            public double H;
-            public object VectorRange;
-            public int Percent;
-            public PlateBitmapSelection BitmapSelection;
-            public int BitmapMinimum;
-        }
-
         private static List<PlateFile> Prepare(PlateRaster raster, PlateMode mode, double offset, PlateColorSample sample, bool cyan, int percent, PlateBitmapSelection bitmapSelection, bool black = false, int bitmapMinimum = 0)
         {
             List<PlateFile> list = new List<PlateFile>();

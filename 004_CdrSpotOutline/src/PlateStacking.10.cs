@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using ParametricDieline.UI;
 
 namespace CdrSpotOutline
 {
     internal sealed partial class PlateStacking
     {
-        readonly Dictionary<int, object> sources;
         void NormalizePicked(object shapes)
         {
             foreach (var item in PlateShapeTree.Items(shapes))
@@ -33,7 +31,7 @@ namespace CdrSpotOutline
                 var nodes = new List<object>();
                 for (int i = 0; i < path.Count; i++)
                 {
-                    PlateOutputLink.Write(cursor, PlateOutputLink.SourceKey(path[i]));
+                    PlateOutputLink.Write(cursor, PlateOutputLink.SourceKey(path[i], null, null));
                     if (i == path.Count - 1) break;
                     var kids = new List<object>(PlateShapeTree.Children(cursor));
                     // Every level but the last must wrap exactly one shape.

@@ -1,4 +1,5 @@
 using System;
+using ParametricDieline;
 using Corel.Interop.VGCore;
 
 namespace CdrSpotOutline

@@ -1,4 +1,5 @@
 using System;
+using ParametricDieline;
 using System.Collections.Generic;
 using System.Linq;
 using Corel.Interop.VGCore;

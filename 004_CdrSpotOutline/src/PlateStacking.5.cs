@@ -1,4 +1,5 @@
 using System;
+using ParametricDieline;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing.Drawing2D;
@@ -16,9 +17,6 @@ using System.Windows.Interop;
 using System.Xml.Linq;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using GraphicsTools;
-using ParametricDieline.UI;
-using T5Lib.Core;
 using VGCore = global::Corel.Interop.VGCore;
 
 

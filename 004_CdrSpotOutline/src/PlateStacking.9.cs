@@ -7,7 +7,6 @@ namespace CdrSpotOutline
 {
     internal sealed partial class PlateStacking
     {
-        private readonly Dictionary<int, dynamic> sources;
 
         private void NormalizeMissingParents(dynamic shapes)
         {

@@ -632,7 +632,7 @@ namespace CdrSpotOutline
                     if (name == session || parts.Length != 2 || !int.TryParse(parts[0], out owner)
                         || owner <= 0 || !long.TryParse(parts[1], out started)
                         || (File.GetAttributes(path) & FileAttributes.ReparsePoint)
-                            != FileAttributes.None
+                            != 0
                         || Directory.GetLastWriteTimeUtc(path) > DateTime.UtcNow.AddDays(-7))
                     {
                         continue;

@@ -16,7 +16,7 @@ namespace CdrSpotOutline {
             dynamic activeDocument = document;
             // Clears the capture only when the selection's count or StaticIDs differ from the
             // captured one; pinned captures and captures from another page are kept.
-            if (raster != null && !pinned && (int)activeDocument.ActivePage.Index == (int)raster.Page.Index && selectionRevision != watch.SelectionRevision) { selectionRevision = watch.SelectionRevision; var selection = new HashSet<int>(PlateShapeTree.Items(raster.Selection).Select((dynamic s) => (int)s.StaticID)); dynamic current = app.ActiveSelectionRange; if ((int)current.Count != selection.Count || PlateShapeTree.Items((object)current).Any((dynamic s) => !selection.Contains((int)s.StaticID))) ClearCapture(); }
+            if (raster != null && !pinned && (int)activeDocument.ActivePage.Index == (int)((dynamic)raster.Page).Index && selectionRevision != watch.SelectionRevision) { selectionRevision = watch.SelectionRevision; var selection = new HashSet<int>(PlateShapeTree.Items(raster.Selection).Select((dynamic s) => (int)s.StaticID)); dynamic current = app.ActiveSelectionRange; if ((int)current.Count != selection.Count || PlateShapeTree.Items((object)current).Any((dynamic s) => !selection.Contains((int)s.StaticID))) ClearCapture(); }
             // Without event listening, a full rescan runs once 5000 ms have passed; count stays 0
             // unless WorkbenchCanvas, so no pages are read.
             int count = WorkbenchCanvas ? (int)activeDocument.Pages.Count : 0, snapshotPageCount = count; long sampledTick = Stopwatch.GetTimestamp(); bool wholePollDue = !watch.Listening && (sampledTick - snapshotTick) * 1000 / Stopwatch.Frequency >= 5000;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace CdrSpotOutline {
 internal sealed partial class PlateWorkspaceSession : System.IDisposable {
-    private string treeLayout;
     private void ReadTree(bool force = false) {
         if (!WorkbenchCanvas || document == null) { return; }
         dynamic active = document;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using Corel.Interop.VGCore;
-using ParametricDieline.UI;
 
 namespace CdrSpotOutline
 {

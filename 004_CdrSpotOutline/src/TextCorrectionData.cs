@@ -9,6 +9,23 @@ using System.Threading;
 namespace CdrSpotOutline
 {
     /// <summary>
+    /// One change to a text: Length chars of the original at Start become Replacement. New edits
+    /// are applied at once; unchecking one keeps the original there.
+    /// </summary>
+    public sealed class TextCorrectionEdit
+    {
+        public int Start { get; set; }
+        public int Length { get; set; }
+        public string Original { get; set; } = "";
+        public string Replacement { get; set; } = "";
+        public bool Accepted { get; set; } = true;
+        public string Reason { get; set; }
+        public string Source { get; set; }
+        public string Description => TextCorrectionEvidence.Kind(this) + "：" +
+            (Original.Length == 0 ? "（插入）" : Original) + " → " + (Replacement.Length == 0 ? "（删除）" : Replacement);
+    }
+
+    /// <summary>
     /// Turns an original and a corrected text into a list of edits, and applies a chosen subset of
     /// those edits back onto the original.
     /// </summary>

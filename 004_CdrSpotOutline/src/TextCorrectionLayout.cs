@@ -94,10 +94,10 @@ namespace CdrSpotOutline
             int index = 0;
             foreach (KeyValuePair<int, string> item in inserted)
             {
-                result.Append(corrected, index, item.Key - index).Append(item.Value);
+                result.Append(target, index, item.Key - index).Append(item.Value);
                 index = item.Key;
             }
-            return result.Append(corrected, index, corrected.Length - index).ToString();
+            return result.Append(target, index, target.Length - index).ToString();
         }
 
         /// <summary>

@@ -14,6 +14,7 @@ using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
+using Rensarel.ParametricDieline;
 
 namespace Rensarel.Cdr
 {
@@ -118,7 +119,7 @@ namespace Rensarel.Cdr
 
         async Task<string> CallHost(string requestText)
         {
-            string pipe = Environment.GetEnvironmentVariable("PINBAN_DIELINE_PIPE");
+            string pipe = Environment.GetEnvironmentVariable("RENSAREL_PARAMETRIC_PIPE");
             if (string.IsNullOrEmpty(pipe)) throw new InvalidOperationException("请从 CDR 的包装工具栏打开智能刀版。");
             // Each request is one line out and one line back on a single shared pipe, so calls
             // must not overlap or a caller could read another caller's reply.
@@ -278,7 +279,7 @@ namespace Rensarel.Cdr
             FontFamily = new FontFamily("Microsoft YaHei UI");
             Content = panel = new Panel(app);
             // The owner is set only if the handle names an existing window.
-            if (long.TryParse(Environment.GetEnvironmentVariable("PINBAN_DIELINE_OWNER"), out long ownerValue) && ownerValue != 0 && IsWindow(new IntPtr(ownerValue)))
+            if (long.TryParse(Environment.GetEnvironmentVariable("RENSAREL_PARAMETRIC_OWNER"), out long ownerValue) && ownerValue != 0 && IsWindow(new IntPtr(ownerValue)))
                 new WindowInteropHelper(this).Owner = new IntPtr(ownerValue);
             else
                 WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -306,7 +307,7 @@ namespace Rensarel.Cdr
             ownerTimer.Tick += (s, e) =>
             {
                 // Without this variable the timer never ends the window.
-                if (!int.TryParse(Environment.GetEnvironmentVariable("PINBAN_DIELINE_PARENT"), out int id)) return;
+                if (!int.TryParse(Environment.GetEnvironmentVariable("RENSAREL_PARAMETRIC_PARENT"), out int id)) return;
                 // GetProcessById throws ArgumentException when no process has that id, which also
                 // counts as the parent having ended.
                 try { using (var owner = Process.GetProcessById(id)) if (owner.HasExited) End(); }

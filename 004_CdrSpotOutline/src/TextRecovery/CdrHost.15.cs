@@ -21,7 +21,7 @@ namespace CdrSpotOutline.TextRecovery
 
         private sealed class Leaf
         {
-            public object Shape;
+            public dynamic Shape;
             public double[] Box;
             /// <summary>
             /// Parts starts empty rather than null, so entries can be added without a check.
@@ -32,7 +32,7 @@ namespace CdrSpotOutline.TextRecovery
         private sealed class Snapshot
         {
             public dynamic Doc, Page;
-            public List<object> Items;
+            public List<dynamic> Items;
             public List<Leaf> Leaves;
             public double[] Frame;
             public string Signature, Token;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ParametricDieline.Infrastructure;
 
 namespace CdrSpotOutline.TextRecovery {
     internal sealed partial class CdrHost {

@@ -7,8 +7,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.IO;
-using CdrSpotOutline.UI;
-using CdrSpotOutline.Geometry;
 
 namespace CdrSpotOutline.TextRecovery {
     // Identify a font from the canvas raster: render the open document's own

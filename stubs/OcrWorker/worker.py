@@ -1,0 +1,82 @@
+# Stand-in for the PP-OCRv6 recognition worker (outside code that can't be had here).
+# Speaks the add-in's JSON-lines contract on stdin/stdout and recognises text with Debian's
+# tesseract (tesseract-ocr + tesseract-ocr-chi-sim). Packed by OcrWorker.csproj as
+# Ocr/V6/worker.py beside runtime.payload (python.exe, which starts this file with python3).
+import base64, json, os, shutil, subprocess, sys, tempfile
+
+TIER = os.environ.get("TEXT_OCR_TIER", "small")
+MODEL = "PP-OCRv6 " + TIER
+
+
+def send(message):
+    sys.stdout.write(json.dumps(message, ensure_ascii=False) + "\n")
+    sys.stdout.flush()
+
+
+def cjk(text):
+    return any("\u3400" <= c <= "\u9fff" or "\uff00" <= c <= "\uffef" or "\u3000" <= c <= "\u303f" for c in text)
+
+
+def recognise(image):
+    """Runs tesseract once and turns its TSV lines (level 4) and words (level 5) into regions."""
+    with tempfile.TemporaryDirectory() as folder:
+        path = os.path.join(folder, "image")
+        with open(path, "wb") as f:
+            f.write(image)
+        out = subprocess.run(["tesseract", path, "stdout", "-l", "chi_sim+eng", "--psm", "3", "tsv"],
+                             capture_output=True, check=True).stdout.decode("utf-8")
+    rows = [r.split("\t") for r in out.splitlines()[1:]]
+    width = height = 0
+    lines, order = {}, []
+    for r in rows:
+        if len(r) < 12:
+            continue
+        level, left, top, w, h, conf, text = int(r[0]), int(r[6]), int(r[7]), int(r[8]), int(r[9]), float(r[10]), r[11]
+        if level == 1:
+            width, height = w, h
+        if level != 5 or not text.strip():
+            continue
+        key = (r[2], r[3], r[4])
+        if key not in lines:
+            lines[key] = []
+            order.append(key)
+        lines[key].append((text, left, top, left + w, top + h, conf))
+    data = []
+    for number, key in enumerate(order, 1):
+        words = lines[key]
+        # tesseract splits Chinese into single characters; spaces stay only between Latin words.
+        text = words[0][0]
+        for previous, word in zip(words, words[1:]):
+            text += ("" if cjk(previous[0][-1]) or cjk(word[0][0]) else " ") + word[0]
+        l, t = min(w[1] for w in words), min(w[2] for w in words)
+        r, b = max(w[3] for w in words), max(w[4] for w in words)
+        data.append({"id": "l%d" % number, "text": text, "score": round(sum(w[5] for w in words) / len(words) / 100, 4),
+                     "box": [[l, t], [r, t], [r, b], [l, b]], "words": [w[0] for w in words],
+                     "word_boxes": [[w[1], w[2], w[3], w[4]] for w in words], "direction": ""})
+    return width, height, data
+
+
+def main():
+    if shutil.which("tesseract") is None:
+        send({"ready": False, "error": "tesseract 未安装"})
+        return
+    send({"ready": True, "model": MODEL})
+    for line in sys.stdin:
+        if not line.strip():
+            continue
+        request = json.loads(line)
+        rid = request.get("id")
+        try:
+            if request.get("command") == "warmup":
+                send({"id": rid, "code": 100, "model": MODEL})
+            elif request.get("command") == "ocr":
+                send({"progress": "正在识别图片文字…"})
+                width, height, data = recognise(base64.b64decode(request["image_base64"]))
+                send({"id": rid, "code": 100, "model": MODEL, "width": width, "height": height, "data": data})
+            else:
+                send({"id": rid, "code": 400, "error": "未知命令：%s" % request.get("command")})
+        except Exception as error:
+            send({"id": rid, "code": 500, "error": str(error)})
+
+
+main()

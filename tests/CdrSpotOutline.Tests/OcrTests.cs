@@ -1,0 +1,108 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using CdrSpotOutline.TextRecovery;
+using Xunit;
+
+namespace CdrSpotOutline.Tests
+{
+    /// <summary>
+    /// OCR through ImageOcrEngine and the worker stand-in (Ocr/V6 beside CdrSpotOutline.dll, packed
+    /// by stubs/OcrWorker; tesseract with chi_sim does the recognition).
+    /// </summary>
+    public sealed class OcrTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "ocr-tests-" + Guid.NewGuid().ToString("N"));
+
+        public OcrTests() { Directory.CreateDirectory(root); }
+        public void Dispose() { try { Directory.Delete(root, true); } catch (IOException) { } }
+
+        /// <summary>A white PNG with one line of black text per argument.</summary>
+        string Png(params string[] lines)
+        {
+            string path = Path.Combine(root, Guid.NewGuid().ToString("N") + ".png");
+            using (var bitmap = new Bitmap(900, 90 * lines.Length + 20))
+            {
+                using (var graphics = Graphics.FromImage(bitmap))
+                using (var font = new Font("WenQuanYi Micro Hei", 36))
+                {
+                    graphics.Clear(Color.White);
+                    for (int i = 0; i < lines.Length; i++) graphics.DrawString(lines[i], font, Brushes.Black, 20, 20 + 90 * i);
+                }
+                bitmap.Save(path, ImageFormat.Png);
+            }
+            return path;
+        }
+
+        ImageOcrEngine Engine(string worker = null) => new ImageOcrEngine(workerPath: worker, runtimeCacheDirectory: Path.Combine(root, "cache"));
+
+        static string Plain(string text) => new string(text.Where(c => !char.IsWhiteSpace(c)).ToArray());
+
+        [Fact]
+        public async Task RecognisesChineseAndLatinLinesIntoRegions()
+        {
+            string png = Png("颜色蓝色 120mm", "Hello World 印刷");
+            using (var engine = Engine())
+            {
+                string raw = await engine.RecognizeAsync(png, CancellationToken.None);
+                var regions = ImageTextSession.Parse(raw, 900, 200);
+                Assert.Equal(new[] { "颜色蓝色120mm", "HelloWorld印刷" }, regions.Select(r => Plain(r.Text)));
+                Assert.True(regions[0].Bounds.Bottom < regions[1].Bounds.Top);
+            }
+            using (var bundled = new BundledOcrEngine(60))
+                Assert.Equal("颜色蓝色120mm\rHelloWorld印刷", string.Join("\r", (await bundled.ExtractAsync(png, CancellationToken.None)).Split('\r').Select(Plain)));
+        }
+
+        [Fact]
+        public async Task BrokenWorkersAreRefused()
+        {
+            // A worker that exits without its greeting, one that answers another id, and one that
+            // answers the right id with a failure code.
+            string silent = Path.Combine(root, "silent.py"), stranger = Path.Combine(root, "stranger.py"), failing = Path.Combine(root, "failing.py");
+            File.WriteAllText(silent, "import sys\n");
+            string greet = "import json, sys\nprint(json.dumps({'ready': True, 'model': 'PP-OCRv6 small'}), flush=True)\nfor line in sys.stdin:\n    r = json.loads(line)\n";
+            File.WriteAllText(stranger, greet + "    print(json.dumps({'id': 'other', 'code': 100}), flush=True)\n");
+            File.WriteAllText(failing, greet + "    print(json.dumps({'id': r['id'], 'code': 500, 'error': 'bad'}), flush=True)\n");
+            string png = Png("印刷");
+            using (var engine = Engine(silent))
+                Assert.Contains("启动失败", (await Assert.ThrowsAsync<InvalidOperationException>(() => engine.RecognizeAsync(png, CancellationToken.None))).Message);
+            using (var engine = Engine(stranger))
+                Assert.Contains("关联失败", (await Assert.ThrowsAsync<InvalidOperationException>(() => engine.RecognizeAsync(png, CancellationToken.None))).Message);
+            using (var engine = Engine(failing))
+                Assert.Throws<InvalidOperationException>(() => ImageTextSession.Parse(engine.RecognizeAsync(png, CancellationToken.None).Result, 900, 110));
+        }
+
+        /// <summary>
+        /// The embedded manifest describes the runtime package stubs/OcrWorker packs; OcrRuntime
+        /// downloads it (here through a handler serving the packed file), checks it against the
+        /// manifest and installs it. A package whose bytes don't match its sha256 is refused.
+        /// </summary>
+        [Fact]
+        public async Task RuntimeInstallsFromTheManifestAndRefusesACorruptPackage()
+        {
+            string folder = Path.GetDirectoryName(typeof(OcrTests).Assembly.Location);
+            byte[] package = File.ReadAllBytes(Directory.GetFiles(Path.Combine(folder, "ocr-runtime"), "*.zip").Single());
+            byte[] corrupt = (byte[])package.Clone();
+            corrupt[corrupt.Length / 2] ^= 0xff;
+            var manifest = (OcrRuntime.Manifest)typeof(OcrRuntime).GetMethod("ReadManifest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            var served = new Served { Bytes = corrupt };
+            var runtime = new OcrRuntime(manifest, Path.Combine(root, "web"), new HttpClient(served));
+            Assert.Contains("校验失败", (await Assert.ThrowsAsync<InvalidDataException>(() => runtime.EnsureAsync("standard", CancellationToken.None, _ => { }))).Message);
+            served.Bytes = package;
+            Assert.Equal("ocr/" + runtime.Version, await runtime.EnsureAsync("standard", CancellationToken.None, _ => { }));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "Ocr", "V6", "runtime.payload")), File.ReadAllBytes(Path.Combine(runtime.NativeDirectory, "runtime.payload")));
+        }
+
+        sealed class Served : HttpMessageHandler
+        {
+            public byte[] Bytes;
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) =>
+                Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(Bytes) });
+        }
+    }
+}

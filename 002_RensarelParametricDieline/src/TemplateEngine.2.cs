@@ -45,7 +45,7 @@ namespace Rensarel.ParametricDieline {
                 }
             split.AddRange(recongaps);
             Need(split.Count <= 8000, "source", "limit", "曲线过于复杂，请分次选择单个刀版进行识别（离散线段超过 8000）。");
-            var marks = split.Select(_ => new List<double>()).ToArray();
+            var marks = split.Select(_ => new List<double> { 0, 1 }).ToArray();
             int crossingCount = 0;
             for (var i = 0; i < split.Count; i++) for (var j = i + 1; j < split.Count; j++) {
                     var A = split[i]; var B = split[j];
@@ -83,8 +83,8 @@ namespace Rensarel.ParametricDieline {
             };
             var links = new List<RecognitionLink>(); var linkSet = new HashSet<string>(); int overlapCount = 0;
             for (var i = 0; i < split.Count; i++) {
-                // Links are made only between consecutive recorded marks. A segment with fewer
-                // than two distinct marks yields none, and nearly equal marks collapse in node().
+                // Links are made between consecutive marks. Every segment starts with its own ends
+                // (0 and 1), and nearly equal marks collapse in node().
                 var e = split[i]; var ts = marks[i].Distinct().OrderBy(t => t).ToArray();
                 for (var j = 1; j < ts.Length; j++) {
                     int a = node(e.A + (e.B - e.A) * ts[j - 1]), b = node(e.A + (e.B - e.A) * ts[j]);

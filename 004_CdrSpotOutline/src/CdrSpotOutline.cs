@@ -36,6 +36,8 @@ using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 using Rect = System.Windows.Rect;
 using Window = System.Windows.Window;
+using Style = System.Windows.Style;
+using ParametricDieline;
 using Base64Func = System.Func<byte[], string>;
 namespace CdrSpotOutline {
 internal sealed class TextCorrectionConfirmWindow:Window{

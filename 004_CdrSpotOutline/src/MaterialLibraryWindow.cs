@@ -19,6 +19,54 @@ using CdrSpotOutline.Materials;
 
 namespace CdrSpotOutline
 {
+    /// <summary>
+    /// Brings back the size the library window had when it was last closed and fits it, centred,
+    /// into the work area of the host's monitor, the way PlateWindowLayout places its window.
+    /// </summary>
+    internal static class MaterialLibraryWindowLayout
+    {
+        /// <summary>
+        /// A saved size is used only when it is positive and finite; otherwise the window keeps
+        /// its own size. The minimum applies next, and the work area less 32 caps both.
+        /// </summary>
+        internal static void Initialize(Window window, MaterialClientSettings settings)
+        {
+            var helper = new WindowInteropHelper(window);
+            var source = HwndSource.FromHwnd(helper.Handle);
+            Rect work = SystemParameters.WorkArea;
+            if (source != null && source.CompositionTarget != null)
+            {
+                System.Drawing.Rectangle screen = System.Windows.Forms.Screen.FromHandle(helper.Owner != IntPtr.Zero ? helper.Owner : helper.Handle).WorkingArea;
+                var transform = source.CompositionTarget.TransformFromDevice;
+                work = new Rect(transform.Transform(new Point(screen.Left, screen.Top)), transform.Transform(new Point(screen.Right, screen.Bottom)));
+            }
+            double width = settings.windowWidth > 0 && !double.IsInfinity(settings.windowWidth) ? settings.windowWidth : window.Width;
+            double height = settings.windowHeight > 0 && !double.IsInfinity(settings.windowHeight) ? settings.windowHeight : window.Height;
+            var size = new Size(Math.Min(Math.Max(1, work.Width - 32), Math.Max(window.MinWidth, width)),
+                Math.Min(Math.Max(1, work.Height - 32), Math.Max(window.MinHeight, height)));
+            Rect place = PlateWindowLayout.Place(work, size, new Point(double.NaN, double.NaN), true);
+            window.Width = place.Width;
+            window.Height = place.Height;
+            window.Left = place.Left;
+            window.Top = place.Top;
+        }
+
+        /// <summary>
+        /// A maximized or minimized window is remembered at its normal size.
+        /// </summary>
+        internal static void Remember(Window window, MaterialClientSettings settings)
+        {
+            Rect bounds = window.WindowState == WindowState.Normal
+                ? new Rect(window.Left, window.Top, window.Width, window.Height)
+                : window.RestoreBounds;
+            if (bounds.Width > 0 && bounds.Height > 0 && !double.IsInfinity(bounds.Width) && !double.IsInfinity(bounds.Height))
+            {
+                settings.windowWidth = bounds.Width;
+                settings.windowHeight = bounds.Height;
+            }
+        }
+    }
+
     public sealed class MaterialLibraryWindow : Window
     {
         private readonly WebView2 web = new WebView2();

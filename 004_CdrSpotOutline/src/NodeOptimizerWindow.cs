@@ -9,6 +9,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using CdrSpotOutline.Nodes;
+using ParametricDieline;
 
 namespace CdrSpotOutline
 {

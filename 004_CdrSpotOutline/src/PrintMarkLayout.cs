@@ -4,6 +4,31 @@ using System.Linq;
 
 namespace CdrSpotOutline
 {
+    /// <summary>
+    /// A point in millimetres; p[0] is X and p[1] is Y, so axis code can pick either by index.
+    /// </summary>
+    public readonly struct PrintMarkPoint
+    {
+        public readonly double X, Y;
+        public PrintMarkPoint(double x, double y) { X = x; Y = y; }
+        public double this[int axis] => axis == 0 ? X : Y;
+    }
+
+    /// <summary>
+    /// A line (two points) or a cubic curve (start, two control points, end).
+    /// </summary>
+    public sealed class PrintMarkSegment
+    {
+        public bool Curved { get; }
+        public PrintMarkPoint[] Points { get; }
+        public PrintMarkSegment(bool curved, PrintMarkPoint[] points) { Curved = curved; Points = points; }
+    }
+
+    public sealed class PrintMarkPath
+    {
+        public List<PrintMarkSegment> Segments { get; } = new List<PrintMarkSegment>();
+    }
+
     public readonly struct PrintMarkBox
     {
         public readonly double Left, Bottom, Right, Top;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
+using ParametricDieline;
 
 namespace CdrSpotOutline
 {

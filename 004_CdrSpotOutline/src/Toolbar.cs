@@ -1,4 +1,4 @@
-using Corel.Interop.VGCore;
+using ParametricDieline;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System;

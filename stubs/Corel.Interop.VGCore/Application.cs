@@ -15,6 +15,7 @@ namespace Corel.Interop.VGCore
         Documents Documents { get; }
         bool Optimization { get; set; }
         bool EventsEnabled { get; set; }
+        double ConvertUnits(double Value, cdrUnit FromUnit, cdrUnit ToUnit);
     }
 
     public class Application : ComObject, IVGApplication

@@ -108,7 +108,7 @@ namespace Corel.Interop.VGCore
         public IVGStyle Style => new ShapeStyle(this);
         public Symbol Symbol => D.Symbol != null ? new Symbol(this) : null;
         public Text Text => D.Text != null ? new Text(this) : null;
-        public Bitmap Bitmap => D.Bitmap != null ? new Bitmap(this) : null;
+        public ShapeBitmap Bitmap => D.Bitmap != null ? new ShapeBitmap(this) : null;
         public Curve Curve => D.Kind == cdrShapeType.cdrCurveShape ? new Curve(Doc, this) : null;
         public Curve DisplayCurve => new Curve(Doc, null, AllPaths().Select(p => p.Clone()).ToList());
         public int ZOrder => Siblings.IndexOf(this) + 1;
@@ -478,7 +478,7 @@ namespace Corel.Interop.VGCore
         public override string ToString() => shape.D.Fill.Describe() + "|" + shape.D.Outline.Describe() + "|" + shape.D.Transparency.Describe();
     }
 
-    public interface IVGSymbol { }
+    public interface IVGSymbol { SymbolDefinition Definition { get; } ShapeRange RevertToShapes(); }
     public class Symbol : ComObject, IVGSymbol
     {
         readonly Shape shape;

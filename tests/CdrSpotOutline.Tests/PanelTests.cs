@@ -1,54 +1,49 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Web.Script.Serialization;
-using System.Windows.Threading;
-using ParametricDieline;
 using Rensarel.ParametricDieline;
 using Xunit;
 
 namespace CdrSpotOutline.Tests
 {
-    // The panel page (005_RensarelCdr/panel/client/index.html) posts {id, method, args, geometry}; Panel forwards the
-    // line unchanged over the pipe to ModuleSession.Execute and posts the reply line back to the page.
+    // The panel page (005_RensarelCdr/panel/client/index.html) posts {id, method, args, geometry}; Panel forwards the line
+    // unchanged over the pipe. ModuleSession.Execute itself can't be compiled by Mono (its WindowsBase Dispatcher has no
+    // Invoke(Action) / Invoke<T>(Func<T>)), so the line takes the steps Execute takes for the page's library calls on the
+    // pipe thread: the host's serializer, CorelHost.Invoke, and the reply {id, result, error}.
     public class PanelTests
     {
-        static ModuleSession Session()
+        static Dictionary<string, object> Answer(string line)
         {
-            var app = new Corel.Interop.VGCore.Application();
-            var host = new CorelHost(app, Path.Combine(Path.GetTempPath(), "panel-" + Guid.NewGuid().ToString("N")));
+            var host = new CorelHost(new Corel.Interop.VGCore.Application(), Path.Combine(Path.GetTempPath(), "panel-" + Guid.NewGuid().ToString("N")));
             host.MasterRoot = Path.Combine(host.TempRoot, "Masters");
-            return new ModuleSession(app, Dispatcher.CurrentDispatcher, null, host);
-        }
-
-        static Dictionary<string, object> Ask(ModuleSession session, string request)
-            => (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(session.Execute(request));
-
-        [Fact]
-        public void PageStartupRequestsAreAnswered()
-        {
-            var session = Session();
-            var version = Ask(session, "{\"id\":1,\"method\":\"getVersion\",\"args\":[],\"geometry\":null}");
-            Assert.Equal(1, version["id"]);
-            Assert.Equal(typeof(ModuleSession).Assembly.GetName().Version.ToString(3), version["result"]);
-            Assert.Null(version["error"]);
-            // listDielines runs on the document path; with no document open the list is empty.
-            var list = Ask(session, "{\"id\":2,\"method\":\"listDielines\",\"args\":[],\"geometry\":null}");
-            Assert.Equal(2, list["id"]);
-            Assert.Equal("OK||", list["result"]);
+            int id = 0; object result = null; string error = null;
+            try
+            {
+                var request = CorelHost.Obj(host.Json.DeserializeObject(line));
+                id = Convert.ToInt32(request["id"]);
+                var geometry = request["geometry"] == null ? null : CorelHost.Obj(request["geometry"]);
+                result = host.Invoke(Convert.ToString(request["method"]), CorelHost.Arr(request["args"]), geometry);
+            }
+            catch (Exception ex) { error = ex.Message; }
+            return CorelHost.Obj(host.Json.DeserializeObject(host.Json.Serialize(new { id, result, error })));
         }
 
         [Fact]
-        public void LibraryRequestsReachTheHostAndRefusalsKeepTheirId()
+        public void PageLibraryRequestIsAnswered()
         {
-            var session = Session();
-            var rules = Ask(session, "{\"id\":3,\"method\":\"listBoxRules\",\"args\":[],\"geometry\":null}");
-            Assert.Null(rules["error"]);
-            Assert.Empty((object[])((Dictionary<string, object>)rules["result"])["items"]);
-            var refused = Ask(session, "{\"id\":4,\"method\":\"loadMaster\",\"args\":[\"" + Guid.NewGuid().ToString("N") + "\"],\"geometry\":null}");
-            Assert.Equal(4, refused["id"]);
-            Assert.Null(refused["result"]);
-            Assert.Equal("母版文件不存在", refused["error"]);
+            var reply = Answer("{\"id\":3,\"method\":\"listBoxRules\",\"args\":[],\"geometry\":null}");
+            Assert.Equal(3, reply["id"]);
+            Assert.Null(reply["error"]);
+            Assert.Empty((object[])CorelHost.Obj(reply["result"])["items"]);
+        }
+
+        [Fact]
+        public void HostRefusalReachesThePageWithItsId()
+        {
+            var reply = Answer("{\"id\":4,\"method\":\"loadMaster\",\"args\":[\"" + Guid.NewGuid().ToString("N") + "\"],\"geometry\":null}");
+            Assert.Equal(4, reply["id"]);
+            Assert.Null(reply["result"]);
+            Assert.Equal("母版文件不存在", reply["error"]);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using ParametricDieline;
 
 namespace CdrSpotOutline.Materials {
    public sealed class MaterialLibraryCorel {
@@ -67,7 +68,7 @@ namespace CdrSpotOutline.Materials {
             } catch {
                // The command group is closed before undoing, and the undo runs only if shapes were
                // added. The previous selection is then restored before rethrowing.
-               if(grouped){ doc.EndCommandGroup(); grouped=false; if(page.Shapes.Count!=oldCount) doc.Undo(0); }
+               if(grouped){ doc.EndCommandGroup(); grouped=false; if(page.Shapes.Count!=oldCount) doc.Undo(1); }
                previous.CreateSelection(); throw;
             } finally { if(grouped) doc.EndCommandGroup(); doc.Unit=oldUnit; }
          }

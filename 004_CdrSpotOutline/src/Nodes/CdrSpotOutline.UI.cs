@@ -25,7 +25,6 @@ using Corel.Interop.VGCore;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
-using ParametricDieline.UI;
 using CdrSpotOutline.Nodes;
 namespace CdrSpotOutline.Nodes
 {
@@ -407,6 +406,17 @@ namespace CdrSpotOutline.Nodes
 		/// Lazy makes all callers share a single STA thread.
 		/// </summary>
 		private static readonly Lazy<Dispatcher> worker = new Lazy<Dispatcher>(Start);
+	}
+
+	/// <summary>
+	/// The OLE IMessageFilter contract that CoRegisterMessageFilter takes.
+	/// </summary>
+	[ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("00000016-0000-0000-C000-000000000046")]
+	internal interface INodeMessageFilter
+	{
+		[PreserveSig] int HandleInComingCall(int type, IntPtr caller, int tick, IntPtr info);
+		[PreserveSig] int RetryRejectedCall(IntPtr callee, int tick, int reject);
+		[PreserveSig] int MessagePending(IntPtr callee, int tick, int pending);
 	}
 
 	internal sealed class NodeComFilter : INodeMessageFilter, IDisposable

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 
 namespace CdrSpotOutline.Nodes {
+/// <summary>
+/// Curves deletes nodes within the tolerance; Symbols replaces repeated shapes by symbol instances.
+/// </summary>
+public enum NodeOptimizationMode { Curves, Symbols }
 public sealed class NodeReusePiece { internal Int32 Owner, Path; internal Double[][] Before, After; internal Int32 Nodes; internal NodeReuseGroup Group; }
 public sealed class NodeReuseGroup {
     /// <summary>

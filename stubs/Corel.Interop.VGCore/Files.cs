@@ -1,0 +1,210 @@
+// Stand-in for the host's interop assembly Corel.Interop.VGCore (CorelDRAW's object model), see README.
+// Export to PNG/TIFF (a plain System.Drawing raster of fills, outlines, text and bitmaps; not the host's
+// renderer), import of images, and the stand-in's own file form (XML) for SaveAsCopy / ImportEx.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Corel.Interop.VGCore
+{
+    public class ExportFilter : ComObject
+    {
+        readonly Document doc; readonly string file; readonly cdrFilter filter; readonly List<Shape> shapes; readonly Box area;
+        readonly int width, height; readonly bool antialias, transparent;
+
+        internal ExportFilter(Document doc, string file, cdrFilter filter, cdrExportRange range, int width, int height, int resX, int resY, bool antialias, bool transparent, Rect exportArea)
+        {
+            this.doc = doc; this.file = file; this.filter = filter; this.antialias = antialias; this.transparent = transparent;
+            shapes = range == cdrExportRange.cdrSelection ? doc.AliveSelection().ToList() : doc.ActivePage.layers.Where(l => l.Visible && l.Printable).SelectMany(l => l.shapes).ToList();
+            if (exportArea != null && exportArea.Width > 0 && exportArea.Height > 0)
+                area = new Box { L = doc.XToMm(exportArea.x), B = doc.YToMm(exportArea.y), R = doc.XToMm(exportArea.x + exportArea.Width), T = doc.YToMm(exportArea.y + exportArea.Height) };
+            else if (range == cdrExportRange.cdrSelection) { area = Box.Empty; foreach (var s in shapes) area = area.Union(s.BoxMm()); }
+            else area = new Box { L = 0, B = 0, R = doc.ActivePage.widthMm, T = doc.ActivePage.heightMm };
+            if (area.IsEmpty || area.W <= 0 || area.H <= 0) throw new InvalidOperationException("Nothing to export.");
+            this.width = width > 0 ? width : Math.Max(1, (int)Math.Round(area.W / 25.4 * Math.Max(1, resX)));
+            this.height = height > 0 ? height : Math.Max(1, (int)Math.Round(area.H / 25.4 * Math.Max(1, resY)));
+        }
+
+        /// <summary>Writes the file.</summary>
+        public void Finish()
+        {
+            using (var bitmap = Raster.Draw(shapes, area, width, height, antialias, transparent))
+            {
+                var dir = Path.GetDirectoryName(Path.GetFullPath(file)); Directory.CreateDirectory(dir);
+                if (filter == cdrFilter.cdrPNG) bitmap.Save(file, ImageFormat.Png);
+                else if (filter == cdrFilter.cdrTIFF) bitmap.Save(file, ImageFormat.Tiff);
+                else if (filter == cdrFilter.cdrSVG) File.WriteAllText(file, Raster.Svg(shapes, area, width, height));
+                else throw new NotSupportedException("Export filter " + (int)filter + " is not supported by the stand-in.");
+            }
+        }
+    }
+
+    public class ImportFilter : ComObject
+    {
+        readonly Layer layer; readonly string file;
+        internal ImportFilter(Layer layer, string file) { this.layer = layer; this.file = file; }
+
+        /// <summary>Imports the file onto the layer and selects what was imported.</summary>
+        public void Finish()
+        {
+            if (!File.Exists(file)) throw new FileNotFoundException("The file to import does not exist.", file);
+            var doc = layer.Doc;
+            List<Shape> imported;
+            if (FileForm.IsOwnForm(file)) imported = FileForm.Import(layer, XDocument.Load(file));
+            else imported = new List<Shape> { Raster.ImportImage(layer, file) };
+            doc.Select(imported);
+        }
+    }
+
+    /// <summary>The stand-in's own document file: XML with pages, layers and the shape tree.</summary>
+    internal static class FileForm
+    {
+        const string Root = "StandInDocument";
+        static string N(double v) => v.ToString("R", CultureInfo.InvariantCulture);
+        static double D(XAttribute a) => double.Parse((string)a, CultureInfo.InvariantCulture);
+
+        internal static bool IsOwnForm(string file)
+        {
+            try { using (var r = System.Xml.XmlReader.Create(file)) { r.MoveToContent(); return r.Name == Root; } }
+            catch (System.Xml.XmlException) { return false; }
+        }
+
+        internal static XDocument Save(Document doc, List<Shape> only)
+        {
+            var root = new XElement(Root, new XAttribute("unit", (int)doc.Unit));
+            foreach (var page in doc.pages)
+                root.Add(new XElement("page", new XAttribute("width", N(page.widthMm)), new XAttribute("height", N(page.heightMm)), new XAttribute("name", page.Name ?? ""),
+                    page.layers.Select(l => new XElement("layer", new XAttribute("name", l.Name), new XAttribute("visible", l.Visible), new XAttribute("editable", l.Editable), new XAttribute("printable", l.Printable),
+                        l.shapes.Where(s => only == null || only.Contains(s)).Select(ShapeXml)))));
+            return new XDocument(root);
+        }
+
+        static XElement ColorXml(string name, ColorData c) => new XElement(name, new XAttribute("type", (int)c.Type), new XAttribute("v", string.Join(",", c.C, c.M, c.Y, c.K, c.R, c.G, c.B, c.Gray, c.SpotId, c.Tint)),
+            c.Name != null ? new XAttribute("name", c.Name) : null, c.SpotName != null ? new XAttribute("spot", c.SpotName) : null, c.PaletteId != null ? new XAttribute("palette", c.PaletteId) : null);
+
+        static ColorData ColorFrom(XElement e)
+        {
+            var v = ((string)e.Attribute("v")).Split(',').Select(int.Parse).ToArray();
+            return new ColorData { Type = (cdrColorType)(int)e.Attribute("type"), C = v[0], M = v[1], Y = v[2], K = v[3], R = v[4], G = v[5], B = v[6], Gray = v[7], SpotId = v[8], Tint = v[9], Name = (string)e.Attribute("name"), SpotName = (string)e.Attribute("spot"), PaletteId = (string)e.Attribute("palette") };
+        }
+
+        static XElement ShapeXml(Shape s)
+        {
+            var d = s.D;
+            var e = new XElement("shape", new XAttribute("type", (int)d.Kind), new XAttribute("name", d.Name), new XAttribute("locked", d.Locked), new XAttribute("visible", d.Visible),
+                new XAttribute("matrix", string.Join(",", new[] { d.M.A, d.M.B, d.M.C, d.M.D, d.M.E, d.M.F }.Select(N))));
+            foreach (var p in d.Props) e.Add(new XElement("property", new XAttribute("key", p.Key), new XAttribute("kind", p.Value?.GetType().FullName ?? ""), Convert.ToString(p.Value, CultureInfo.InvariantCulture)));
+            e.Add(new XElement("fill", new XAttribute("type", (int)d.Fill.Type), ColorXml("color", d.Fill.Color), d.Fill.Fountain.Select(f => new XElement("stop", new XAttribute("at", f.Position), ColorXml("color", f.Color)))));
+            var o = d.Outline;
+            e.Add(new XElement("outline", new XAttribute("type", (int)o.Type), new XAttribute("width", N(o.WidthMm)), new XAttribute("dashes", o.DashCount), new XAttribute("arrows", o.StartArrow + "," + o.EndArrow),
+                new XAttribute("behind", o.BehindFill), new XAttribute("scale", o.ScaleWithShape), new XAttribute("join", (int)o.LineJoin), new XAttribute("caps", (int)o.LineCaps), ColorXml("color", o.Color)));
+            e.Add(new XElement("transparency", new XAttribute("type", (int)d.Transparency.Type), new XAttribute("uniform", d.Transparency.Uniform), new XAttribute("merge", d.Transparency.MergeMode)));
+            foreach (var p in d.Paths)
+                e.Add(new XElement("path", new XAttribute("closed", p.Closed), p.Nodes.Select((n, i) => new XElement("n", new XAttribute("p", N(n.X) + "," + N(n.Y)),
+                    i < p.Segs.Count ? new XAttribute("s", p.Segs[i].Curve ? string.Join(",", new[] { p.Segs[i].C1.X, p.Segs[i].C1.Y, p.Segs[i].C2.X, p.Segs[i].C2.Y }.Select(N)) : "line") : null))));
+            if (d.Text != null)
+                e.Add(new XElement("text", new XAttribute("artistic", d.Text.Artistic), new XElement("content", d.Text.Text),
+                    d.Text.Chars.Concat(new[] { d.Text.Default }).Select(c => new XElement("format", new XAttribute("font", c.Font), new XAttribute("size", N(c.Size)), new XAttribute("bold", c.Bold), new XAttribute("italic", c.Italic), new XAttribute("align", (int)c.Alignment)))));
+            if (d.Bitmap != null)
+                using (var ms = new MemoryStream()) { d.Bitmap.Pixels.Save(ms, ImageFormat.Png); e.Add(new XElement("bitmap", new XAttribute("resolution", d.Bitmap.ResolutionX + "," + d.Bitmap.ResolutionY), Convert.ToBase64String(ms.ToArray()))); }
+            e.Add(d.Children.Select(c => new XElement("child", ShapeXml(c))));
+            e.Add(d.Clip.Select(c => new XElement("clip", ShapeXml(c))));
+            return e;
+        }
+
+        static object PropertyValue(XElement p)
+        {
+            string kind = (string)p.Attribute("kind"), text = p.Value;
+            switch (kind)
+            {
+                case "": return null;
+                case "System.Int32": return int.Parse(text, CultureInfo.InvariantCulture);
+                case "System.Int64": return long.Parse(text, CultureInfo.InvariantCulture);
+                case "System.Double": return double.Parse(text, CultureInfo.InvariantCulture);
+                case "System.Boolean": return bool.Parse(text);
+                default: return text;
+            }
+        }
+
+        static Shape ShapeFrom(Document doc, XElement e)
+        {
+            var s = new Shape(doc, (cdrShapeType)(int)e.Attribute("type"));
+            var d = s.D;
+            d.Name = (string)e.Attribute("name"); d.Locked = (bool)e.Attribute("locked"); d.Visible = (bool)e.Attribute("visible");
+            var m = ((string)e.Attribute("matrix")).Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            d.M = new Matrix { A = m[0], B = m[1], C = m[2], D = m[3], E = m[4], F = m[5] };
+            foreach (var p in e.Elements("property")) d.Props[(string)p.Attribute("key")] = PropertyValue(p);
+            var fill = e.Element("fill");
+            d.Fill = new FillData { Type = (cdrFillType)(int)fill.Attribute("type"), Color = ColorFrom(fill.Element("color")), Fountain = fill.Elements("stop").Select(st => ((int)st.Attribute("at"), ColorFrom(st.Element("color")))).ToList() };
+            var o = e.Element("outline"); var arrows = ((string)o.Attribute("arrows")).Split(',');
+            d.Outline = new OutlineData { Type = (cdrOutlineType)(int)o.Attribute("type"), WidthMm = D(o.Attribute("width")), DashCount = (int)o.Attribute("dashes"), StartArrow = int.Parse(arrows[0]), EndArrow = int.Parse(arrows[1]),
+                BehindFill = (bool)o.Attribute("behind"), ScaleWithShape = (bool)o.Attribute("scale"), LineJoin = (cdrOutlineLineJoin)(int)o.Attribute("join"), LineCaps = (cdrOutlineLineCaps)(int)o.Attribute("caps"), Color = ColorFrom(o.Element("color")) };
+            var t = e.Element("transparency");
+            d.Transparency = new TransparencyData { Type = (cdrTransparencyType)(int)t.Attribute("type"), Uniform = (int)t.Attribute("uniform"), MergeMode = (int)t.Attribute("merge") };
+            foreach (var p in e.Elements("path"))
+            {
+                var path = new PathData();
+                foreach (var n in p.Elements("n"))
+                {
+                    var xy = ((string)n.Attribute("p")).Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    path.Nodes.Add(new Pt(xy[0], xy[1]));
+                    var seg = (string)n.Attribute("s");
+                    if (seg == "line") path.Segs.Add(new SegData());
+                    else if (seg != null) { var c = seg.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray(); path.Segs.Add(new SegData { Curve = true, C1 = new Pt(c[0], c[1]), C2 = new Pt(c[2], c[3]) }); }
+                }
+                path.Closed = (bool)p.Attribute("closed");
+                d.Paths.Add(path);
+            }
+            var text = e.Element("text");
+            if (text != null)
+            {
+                var formats = text.Elements("format").Select(f => new CharFormat { Font = (string)f.Attribute("font"), Size = (float)D(f.Attribute("size")), Bold = (bool)f.Attribute("bold"), Italic = (bool)f.Attribute("italic"), Alignment = (cdrAlignment)(int)f.Attribute("align") }).ToList();
+                d.Text = new TextData { Artistic = (bool)text.Attribute("artistic"), Text = (string)text.Element("content"), Default = formats.Last(), Chars = formats.Take(formats.Count - 1).ToList() };
+            }
+            var bitmap = e.Element("bitmap");
+            if (bitmap != null)
+            {
+                var res = ((string)bitmap.Attribute("resolution")).Split(',');
+                using (var ms = new MemoryStream(Convert.FromBase64String(bitmap.Value))) using (var img = Image.FromStream(ms))
+                    d.Bitmap = new BitmapData { Pixels = new System.Drawing.Bitmap(img), ResolutionX = int.Parse(res[0]), ResolutionY = int.Parse(res[1]) };
+            }
+            foreach (var c in e.Elements("child")) { var child = ShapeFrom(doc, c.Element("shape")); child.D.Parent = s; d.Children.Add(child); }
+            foreach (var c in e.Elements("clip")) { var child = ShapeFrom(doc, c.Element("shape")); child.D.Parent = s; child.D.InClip = true; d.Clip.Add(child); }
+            return s;
+        }
+
+        /// <summary>A new document (not yet added to the application) from the file form.</summary>
+        internal static Document Load(Application app, XDocument file)
+        {
+            var doc = new Document(app, false) { Unit = (cdrUnit)(int)file.Root.Attribute("unit") };
+            foreach (var p in file.Root.Elements("page"))
+            {
+                var page = new Page(doc, 1) { widthMm = D(p.Attribute("width")), heightMm = D(p.Attribute("height")), Name = (string)p.Attribute("name") };
+                doc.pages.Add(page);
+                foreach (var l in p.Elements("layer"))
+                {
+                    var layer = new Layer(page, (string)l.Attribute("name")) { Visible = (bool)l.Attribute("visible"), Editable = (bool)l.Attribute("editable"), Printable = (bool)l.Attribute("printable") };
+                    page.layers.Add(layer);
+                    foreach (var s in l.Elements("shape")) layer.Add(ShapeFrom(doc, s), int.MaxValue);
+                }
+            }
+            doc.activePage = doc.pages.FirstOrDefault();
+            doc.activeLayerName = doc.activePage?.layers.FirstOrDefault()?.Name;
+            return doc;
+        }
+
+        /// <summary>Adds the shapes of every page of the file to the layer, in their stacking order.</summary>
+        internal static List<Shape> Import(Layer layer, XDocument file)
+        {
+            var shapes = file.Root.Elements("page").SelectMany(p => p.Elements("layer")).SelectMany(l => l.Elements("shape")).Select(e => ShapeFrom(layer.Doc, e)).ToList();
+            for (int i = shapes.Count - 1; i >= 0; i--) layer.Add(shapes[i], 0);
+            return shapes;
+        }
+    }
+}

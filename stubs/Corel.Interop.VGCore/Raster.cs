@@ -1,0 +1,161 @@
+// Stand-in for the host's interop assembly Corel.Interop.VGCore (CorelDRAW's object model), see README.
+// A plain System.Drawing raster of shapes for ExportBitmap (uniform fills, outlines, text, bitmaps,
+// PowerClip contents clipped to their container); not the host's renderer.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+
+namespace Corel.Interop.VGCore
+{
+    internal static class Raster
+    {
+        internal static System.Drawing.Bitmap Draw(List<Shape> shapes, Box area, int width, int height, bool antialias, bool transparent)
+        {
+            var bitmap = new System.Drawing.Bitmap(width, height, PixelFormat.Format32bppArgb);
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(transparent ? System.Drawing.Color.Transparent : System.Drawing.Color.White);
+                g.SmoothingMode = antialias ? SmoothingMode.AntiAlias : SmoothingMode.None;
+                g.TextRenderingHint = antialias ? System.Drawing.Text.TextRenderingHint.AntiAlias : System.Drawing.Text.TextRenderingHint.SingleBitPerPixel;
+                // millimetres on the page -> pixels, y up
+                g.Transform = new System.Drawing.Drawing2D.Matrix((float)(width / area.W), 0, 0, (float)(-height / area.H), (float)(-area.L * width / area.W), (float)(area.T * height / area.H));
+                foreach (var s in Enumerable.Reverse(shapes)) DrawShape(g, s);
+            }
+            return bitmap;
+        }
+
+        internal static GraphicsPath PathOf(IEnumerable<PathData> paths)
+        {
+            var gp = new GraphicsPath(FillMode.Alternate);
+            foreach (var p in paths)
+            {
+                if (p.Nodes.Count == 0) continue;
+                gp.StartFigure();
+                for (int i = 0; i < p.Segs.Count; i++)
+                {
+                    Pt a = p.Nodes[i], b = p.SegEnd(i); var s = p.Segs[i];
+                    if (s.Curve) gp.AddBezier(F(a), F(s.C1), F(s.C2), F(b)); else gp.AddLine(F(a), F(b));
+                }
+                if (p.Closed) gp.CloseFigure();
+            }
+            return gp;
+        }
+
+        static PointF F(Pt p) => new PointF((float)p.X, (float)p.Y);
+
+        static System.Drawing.Color WithTransparency(Shape s, System.Drawing.Color c) =>
+            s.D.Transparency.Type == cdrTransparencyType.cdrNoTransparency ? c : System.Drawing.Color.FromArgb((int)Math.Round(255 * (100 - s.D.Transparency.Uniform) / 100.0), c);
+
+        static void DrawShape(Graphics g, Shape s)
+        {
+            var d = s.D;
+            if (!d.Visible) return;
+            if (d.Kind == cdrShapeType.cdrGroupShape || d.Kind == cdrShapeType.cdrSymbolShape) { foreach (var c in Enumerable.Reverse(d.Children)) DrawShape(g, c); return; }
+            using (var path = PathOf(d.Paths))
+            {
+                if (d.Kind == cdrShapeType.cdrBitmapShape && d.Bitmap != null)
+                {
+                    var b = s.BoxMm();
+                    var state = g.Save();
+                    g.MultiplyTransform(new System.Drawing.Drawing2D.Matrix(1, 0, 0, -1, 0, (float)(b.B + b.T)));
+                    g.DrawImage(d.Bitmap.Pixels, new RectangleF((float)b.L, (float)b.B, (float)b.W, (float)b.H));
+                    g.Restore(state);
+                }
+                else if (d.Kind == cdrShapeType.cdrTextShape && d.Text != null)
+                {
+                    if (d.Fill.Type != cdrFillType.cdrNoFill)
+                        using (var outlines = PathOf(TextLayout.Outlines(s))) using (var brush = new SolidBrush(WithTransparency(s, d.Fill.Color.ToRgb()))) g.FillPath(brush, outlines);
+                }
+                else
+                {
+                    if (d.Fill.Type == cdrFillType.cdrUniformFill) using (var brush = new SolidBrush(WithTransparency(s, d.Fill.Color.ToRgb()))) g.FillPath(brush, path);
+                    else if (d.Fill.Type == cdrFillType.cdrFountainFill && d.Fill.Fountain.Count > 1)
+                    {
+                        var b = s.BoxMm();
+                        using (var brush = new LinearGradientBrush(new PointF((float)b.L, 0), new PointF((float)b.R + 1e-3f, 0), WithTransparency(s, d.Fill.Fountain[0].Color.ToRgb()), WithTransparency(s, d.Fill.Fountain.Last().Color.ToRgb())))
+                            g.FillPath(brush, path);
+                    }
+                }
+                if (d.Clip.Count > 0)
+                {
+                    var state = g.Save();
+                    g.SetClip(path, CombineMode.Intersect);
+                    foreach (var c in Enumerable.Reverse(d.Clip)) DrawShape(g, c);
+                    g.Restore(state);
+                }
+                if (d.Outline.Type == cdrOutlineType.cdrOutline && d.Outline.WidthMm > 0 && d.Kind != cdrShapeType.cdrBitmapShape)
+                    using (var pen = new Pen(WithTransparency(s, d.Outline.Color.ToRgb()), (float)d.Outline.WidthMm)) { pen.LineJoin = d.Outline.LineJoin == cdrOutlineLineJoin.cdrOutlineRoundLineJoin ? LineJoin.Round : LineJoin.Miter; g.DrawPath(pen, path); }
+            }
+        }
+
+        /// <summary>Plain SVG of the shapes' paths (fills and outlines) in the export area.</summary>
+        internal static string Svg(List<Shape> shapes, Box area, int width, int height)
+        {
+            string N(double v) => v.ToString("0.####", CultureInfo.InvariantCulture);
+            string X(double x) => N((x - area.L) * width / area.W);
+            string Y(double y) => N((area.T - y) * height / area.H);
+            string Hex(ColorData c) { var r = c.ToRgb(); return "#" + r.R.ToString("x2") + r.G.ToString("x2") + r.B.ToString("x2"); }
+            var sb = new StringBuilder();
+            sb.Append("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"" + width + "\" height=\"" + height + "\" viewBox=\"0 0 " + width + " " + height + "\">");
+            void Add(Shape s)
+            {
+                if (!s.D.Visible) return;
+                foreach (var c in Enumerable.Reverse(s.D.Children)) Add(c);
+                if (s.D.Paths.Count == 0 || s.D.Kind == cdrShapeType.cdrGroupShape) return;
+                var dpath = new StringBuilder();
+                foreach (var p in s.D.Paths)
+                {
+                    if (p.Nodes.Count == 0) continue;
+                    dpath.Append("M" + X(p.Nodes[0].X) + " " + Y(p.Nodes[0].Y));
+                    for (int i = 0; i < p.Segs.Count; i++)
+                    {
+                        var seg = p.Segs[i]; var e = p.SegEnd(i);
+                        dpath.Append(seg.Curve ? " C" + X(seg.C1.X) + " " + Y(seg.C1.Y) + " " + X(seg.C2.X) + " " + Y(seg.C2.Y) + " " + X(e.X) + " " + Y(e.Y) : " L" + X(e.X) + " " + Y(e.Y));
+                    }
+                    if (p.Closed) dpath.Append(" Z");
+                }
+                string fill = s.D.Fill.Type == cdrFillType.cdrUniformFill ? Hex(s.D.Fill.Color) : "none";
+                string stroke = s.D.Outline.Type == cdrOutlineType.cdrOutline ? Hex(s.D.Outline.Color) : "none";
+                sb.Append("<path d=\"" + dpath + "\" fill=\"" + fill + "\" fill-rule=\"evenodd\" stroke=\"" + stroke + "\" stroke-width=\"" + N(s.D.Outline.WidthMm * width / area.W) + "\"/>");
+            }
+            foreach (var s in Enumerable.Reverse(shapes)) Add(s);
+            sb.Append("</svg>");
+            return sb.ToString();
+        }
+
+        /// <summary>A bitmap shape of the image file, 1 pixel = 1/resolution inch, lower-left at the page origin.</summary>
+        internal static Shape ImportImage(Layer layer, string file)
+        {
+            System.Drawing.Bitmap pixels;
+            float dpiX, dpiY;
+            using (var img = Image.FromFile(file)) { pixels = new System.Drawing.Bitmap(img); dpiX = img.HorizontalResolution; dpiY = img.VerticalResolution; }
+            if (dpiX <= 1) dpiX = 96; if (dpiY <= 1) dpiY = 96;
+            var s = new Shape(layer.Doc, cdrShapeType.cdrBitmapShape);
+            s.D.Bitmap = new BitmapData { Pixels = pixels, ResolutionX = (int)Math.Round(dpiX), ResolutionY = (int)Math.Round(dpiY) };
+            s.D.Fill.Type = cdrFillType.cdrNoFill; s.D.Outline.Type = cdrOutlineType.cdrNoOutline;
+            s.D.Paths.Add(PathData.Rectangle(0, 0, pixels.Width / dpiX * 25.4, pixels.Height / dpiY * 25.4));
+            return layer.Add(s);
+        }
+    }
+
+    internal static class PathOps
+    {
+        /// <summary>Weld: the target becomes one curve holding the outlines of both (overlaps are not merged).</summary>
+        internal static Shape Weld(ShapeRange source, Shape target, bool leaveSource, bool leaveTarget)
+        {
+            var parts = source.items.Concat(new[] { target }).ToList();
+            var paths = parts.SelectMany(s => s.AllPaths().Select(p => p.Clone())).ToList();
+            var result = leaveTarget ? target.Duplicate() : target;
+            if (result.Type == cdrShapeType.cdrGroupShape) result.D.Children.Clear();
+            result.D.Kind = cdrShapeType.cdrCurveShape; result.D.Paths = paths;
+            if (!leaveSource) foreach (var s in source.items) if (s.Alive && s != target) s.Delete();
+            result.Doc.Changed();
+            return result;
+        }
+    }
+}

@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using Corel.Interop.VGCore;
+using Xunit;
+using HostColor = Corel.Interop.VGCore.Color;
+
+namespace CdrSpotOutline.Tests
+{
+    /// <summary>
+    /// 分版 on the host stand-in. Commands that do not capture run through
+    /// PlateWorkspaceSession.WorkbenchCommand the way PlateWorkbenchWindow.Execute calls it. Capture
+    /// binds document events through ComEventsHelper, which Mono does not implement, so the capture,
+    /// generate and undo chain is run beneath the session: PlateRaster.CaptureMetadata (what Capture
+    /// reads), PlateGenerationRequest.Parse/Create → PlateService.Generate (what Generate runs), and
+    /// Document.Undo(1) (what "undo" sends).
+    /// </summary>
+    public sealed class PlateTests : IDisposable
+    {
+        readonly Application app = new Application();
+        readonly Document document;
+        readonly Layer layer;
+        readonly Shape red, red2, blue;
+        readonly PlateWorkspaceSession session;
+        readonly string png = Path.Combine(Path.GetTempPath(), "plate-test-" + Guid.NewGuid().ToString("N") + ".png");
+
+        public PlateTests()
+        {
+            document = app.CreateDocument();
+            layer = document.ActiveLayer;
+            red = Rectangle(20, 200, 40, 30, app.CreateRGBColor(255, 0, 0));
+            red2 = Rectangle(120, 200, 30, 30, app.CreateRGBColor(255, 0, 0));
+            blue = Rectangle(20, 100, 40, 30, app.CreateRGBColor(0, 0, 255));
+            session = new PlateWorkspaceSession(app);
+        }
+
+        public void Dispose()
+        {
+            session.Dispose();
+            try { File.Delete(png); } catch (IOException) { }
+        }
+
+        Shape Rectangle(double x, double y, double w, double h, HostColor color)
+        {
+            Shape shape = layer.CreateRectangle2(x, y, w, h);
+            shape.Fill.ApplyUniformFill(color);
+            return shape;
+        }
+
+        // A 20 × 10 px picture, opaque on its left half and clear on the right.
+        Shape Bitmap()
+        {
+            using (var image = new Bitmap(20, 10, PixelFormat.Format32bppArgb))
+            {
+                for (int x = 0; x < 10; x++) for (int y = 0; y < 10; y++) image.SetPixel(x, y, System.Drawing.Color.FromArgb(255, 40, 160, 40));
+                image.SetResolution(254, 254);
+                image.Save(png, ImageFormat.Png);
+            }
+            layer.Import(png);
+            return app.ActiveSelectionRange[1];
+        }
+
+        static Dictionary<string, object> Args(params object[] pairs)
+        {
+            var args = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2) args[(string)pairs[i]] = pairs[i + 1];
+            return args;
+        }
+
+        static Dictionary<string, object> Request(string write, double offset = 0)
+            => Args("ink", 80, "minimum", 0, "bitmapMode", 0, "gradientMode", 0, "offset", offset, "write", write);
+
+        static void Select(params Shape[] shapes)
+        {
+            shapes[0].CreateSelection();
+            foreach (Shape shape in shapes.Skip(1)) shape.AddToSelection();
+        }
+
+        // What Generate in the session builds from the page's arguments, on the capture "read" makes.
+        string Generate(string category, string write, Action<PlateSettings> adjust = null, PlateRaster raster = null, double offset = 0)
+        {
+            PlateSettings settings = PlateGenerationRequest.Parse(Request(write, offset)).Create(category, true);
+            settings.Raster = raster ?? PlateRaster.CaptureMetadata(app);
+            adjust?.Invoke(settings);
+            return PlateService.Generate(app, settings);
+        }
+
+        Page Plate(string name) => document.Pages.Cast<Page>().SingleOrDefault(p => p.Name == name);
+
+        static List<Shape> Leaves(Page page)
+        {
+            var result = new List<Shape>();
+            Action<Shape> visit = null;
+            visit = s => { if (s.Type == cdrShapeType.cdrGroupShape) foreach (Shape c in s.Shapes) visit(c); else result.Add(s); };
+            foreach (Shape s in page.Shapes) visit(s);
+            return result;
+        }
+
+        [Fact]
+        public void ReadCapturesTheSelectionAndItsKinds()
+        {
+            Shape bitmap = Bitmap();
+            Select(red, bitmap);
+            var state = session.WorkbenchState();
+            Assert.True((bool)state["canRead"]);
+            Assert.True((bool)state["bitmap"]);
+
+            PlateRaster raster = PlateRaster.CaptureMetadata(app);
+            Assert.Equal(2, ((dynamic)raster.Selection).Count);
+            Assert.Equal(PlateSelectionKinds.Vector | PlateSelectionKinds.Bitmap, PlateSelection.Kinds(raster.Selection));
+            // The captured range is a copy: a later selection does not change it.
+            blue.CreateSelection();
+            Assert.Equal(2, ((dynamic)raster.Selection).Count);
+        }
+
+        [Fact]
+        public void WhiteInkPlateHoldsMagentaCopiesOfTheVectors()
+        {
+            Select(red, blue);
+            string result = Generate("垫白", "update");
+
+            Assert.StartsWith("已生成到 白墨页 · 垫白 M80", result);
+            Page white = Plate("白墨");
+            List<Shape> copies = Leaves(white);
+            Assert.Equal(2, copies.Count);
+            foreach (Shape copy in copies)
+            {
+                HostColor ink = copy.Fill.UniformColor;
+                Assert.Equal(new[] { 0, 80, 0, 0 }, new[] { ink.CMYKCyan, ink.CMYKMagenta, ink.CMYKYellow, ink.CMYKBlack });
+            }
+            // Each copy is linked to its source, so a later update finds it.
+            Assert.Equal(new[] { red.StaticID + "/all", blue.StaticID + "/all" }.OrderBy(k => k),
+                copies.Select(c => (string)c.Properties["CdrSpotOutline.Source.1", 0]).OrderBy(k => k));
+            // The source is left as it was, still selected on its page.
+            Assert.Equal(cdrColorType.cdrColorRGB, red.Fill.UniformColor.Type);
+            Assert.Same(red.Page, document.ActivePage);
+        }
+
+        [Fact]
+        public void VarnishPlateOfABitmapIsACmykTiffWithAlpha()
+        {
+            Shape bitmap = Bitmap();
+            bitmap.CreateSelection();
+            Generate("光油", "update");
+
+            List<Shape> plate = Leaves(Plate("纳米油"));
+            Shape imported = Assert.Single(plate);
+            Assert.Equal(cdrShapeType.cdrBitmapShape, imported.Type);
+            Assert.Equal(cdrImageType.cdrCMYKColorImage, (cdrImageType)(int)((dynamic)imported).Bitmap.Mode);
+            Assert.Equal(bitmap.LeftX, imported.LeftX, 3);
+            Assert.Equal(bitmap.SizeWidth, imported.SizeWidth, 3);
+        }
+
+        [Fact]
+        public void UpdateReplacesTheSameSourceAppendAddsAndReplaceRebuildsTheCategory()
+        {
+            Select(red, blue);
+            Generate("垫白", "update");
+            Generate("垫白", "update");
+            Assert.Equal(2, Leaves(Plate("白墨")).Count);
+
+            Generate("垫白", "append");
+            Assert.Equal(4, Leaves(Plate("白墨")).Count);
+
+            // Replace takes every earlier 垫白 output on the page, also those of other sources.
+            red.CreateSelection();
+            Generate("垫白", "replace");
+            Assert.Single(Leaves(Plate("白墨")));
+        }
+
+        [Fact]
+        public void UndoTakesTheLastGenerationBack()
+        {
+            Select(red, blue);
+            Generate("垫白", "update");
+            Assert.Equal(2, document.Pages.Count);
+
+            document.Undo(1);
+            Assert.Equal(1, document.Pages.Count);
+            Assert.Null(Plate("白墨"));
+        }
+
+        [Fact]
+        public void SameSelectsTheCurvesOfTheSameColour()
+        {
+            red.CreateSelection();
+            Assert.True((bool)session.WorkbenchState()["canSame"]);
+            session.WorkbenchCommand("same", Args());
+
+            Assert.Equal(new[] { red.StaticID, red2.StaticID }, app.ActiveSelectionRange.Cast<Shape>().Select(s => s.StaticID).OrderBy(i => i));
+            Assert.Equal("已选择当前页 2 条同色曲线。", session.WorkbenchState()["status"]);
+        }
+
+        [Fact]
+        public void LayersAndTreeListAndToggle()
+        {
+            session.WorkbenchCommand("canvas", Args("expanded", true));
+            session.WorkbenchCommand("layers-refresh", Args());
+            var state = session.WorkbenchState();
+            var layers = (List<object>)state["layers"];
+            var first = (Dictionary<string, object>)layers.Single();
+            Assert.Equal(3, first["count"]);
+            // The active layer opens by itself and lists its shapes, front first.
+            var children = (List<object>)first["children"];
+            Assert.Equal("s:" + blue.StaticID, ((Dictionary<string, object>)children[0])["id"]);
+
+            session.WorkbenchCommand("layer", Args("document", state["layerDocument"], "index", 1, "action", "editable", "value", false));
+            Assert.False(layer.Editable);
+            // The lock is one undo step.
+            document.Undo(1);
+            Assert.True(layer.Editable);
+
+            session.WorkbenchCommand("tree", Args("document", session.WorkbenchState()["layerDocument"], "id", first["id"], "action", "expand", "expanded", false));
+            Assert.False((bool)((Dictionary<string, object>)((List<object>)session.WorkbenchState()["layers"]).Single())["expanded"]);
+        }
+
+        [Fact]
+        public void NothingCapturedRefusesPlateCommands()
+        {
+            var page = Assert.Throws<InvalidOperationException>(() => session.WorkbenchCommand("page", Args("index", 1)));
+            Assert.Equal("请先读取原稿选区。", page.Message);
+            Assert.Throws<InvalidOperationException>(() => session.WorkbenchCommand("view", Args("view", "plate")));
+            Assert.Throws<InvalidOperationException>(() => session.WorkbenchCommand("undo", Args()));
+
+            // Nothing selected: generate is refused before anything runs.
+            document.ClearSelection();
+            var generate = Assert.Throws<InvalidOperationException>(() => session.WorkbenchCommand("generate", Args("category", "垫白", "ink", 100, "minimum", 0, "bitmapMode", 0, "gradientMode", 0, "offset", 0, "write", "update")));
+            Assert.Equal("请在原稿页选择对象，或重新读取选区。", generate.Message);
+            Assert.Equal(1, document.Pages.Count);
+        }
+
+        [Fact]
+        public void SourceChangedSinceCaptureIsRefused()
+        {
+            Select(red, blue);
+            PlateRaster raster = PlateRaster.CaptureMetadata(app);
+            red.OrderToBack();
+
+            var error = Assert.Throws<InvalidOperationException>(() => Generate("垫白", "update", null, raster));
+            Assert.Equal("原稿图层或群组顺序已变化，请重新读取选区后生成。", error.Message);
+            Assert.Equal(1, document.Pages.Count);
+        }
+
+        [Fact]
+        public void CancelledGenerationLeavesTheDocumentAsItWas()
+        {
+            Select(red, blue);
+            Generate("垫白", "update");
+            int before = Leaves(Plate("白墨")).Count;
+
+            // Cancelled once the plate page is being written.
+            var error = Assert.Throws<OperationCanceledException>(() => Generate("光油", "update", s =>
+                s.IsCancellationRequested = () => Plate("纳米油") != null));
+            Assert.Equal("已取消本次生成，原稿和已有版保留。", error.Message);
+            Assert.Null(Plate("纳米油"));
+            Assert.Equal(before, Leaves(Plate("白墨")).Count);
+            Assert.Equal(2, document.Pages.Count);
+        }
+    }
+}

@@ -46,7 +46,8 @@ namespace Rensarel.ParametricDieline
     }
     /// <summary>
     /// Exports the artwork under a rectangle as a PNG data URL on the 3D capture grid.
-    /// options["bounds"] {minX, minY, width, height} gives the rectangle, in document millimetres
+    /// options["bounds"] {minX, minY, width, height} gives the rectangle (a geometry's own bounds
+    /// array is its cut bounds), in document millimetres
     /// with "documentCoordinates", else in model millimetres placed at the current dieline's
     /// origin; without bounds the cut bounds of the geometry are used. With artworkOnly the
     /// dieline lines stay out of the picture; root's own helpers are hidden meanwhile. No artwork
@@ -60,7 +61,7 @@ namespace Rensarel.ParametricDieline
       {
         document.Unit=cdrUnit.cdrMillimeter;
         double x,y,w,h;
-        if(options.ContainsKey("bounds")){var b=Obj(options["bounds"]);x=Num(b,"minX");y=Num(b,"minY");w=Num(b,"width");h=Num(b,"height");}
+        if(options.ContainsKey("bounds")&&options["bounds"] is Dictionary<string,object>){var b=Obj(options["bounds"]);x=Num(b,"minX");y=Num(b,"minY");w=Num(b,"width");h=Num(b,"height");}
         else{var b=Bounds(options,"cut");x=b[0];y=b[1];w=b[2]-b[0];h=b[3]-b[1];}
         if(!(options.ContainsKey("documentCoordinates")&&Convert.ToBoolean(options["documentCoordinates"]))){var current=Current(document);var origin=ArtworkOrigin(current,Obj(Read(current)["geometry"]));x+=origin[0];y+=origin[1];}
         var grid=Preview3DTransport.CaptureGrid(w,h,"high");

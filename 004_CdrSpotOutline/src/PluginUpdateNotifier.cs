@@ -21,7 +21,6 @@ namespace CdrSpotOutline
         {
             this.button = button;
             owner.Loaded += async delegate { await Check(false, false); };
-            owner.Unloaded += delegate { updates.Dispose(); };
             button.Click += async delegate { await Run(); };
         }
 

@@ -85,10 +85,12 @@ namespace Corel.Interop.VGCore
         {
             var parts = (ColorString ?? "").Split(',').Select(p => p.Trim()).ToArray();
             int N(int i) => int.Parse(parts[i], CultureInfo.InvariantCulture);
+            int P(int i) => (int)Math.Round(N(i) * 100 / 255.0);
             if (parts.Length == 1 && parts[0].StartsWith("#") && parts[0].Length == 7) { RGBAssign(Convert.ToInt32(parts[0].Substring(1, 2), 16), Convert.ToInt32(parts[0].Substring(3, 2), 16), Convert.ToInt32(parts[0].Substring(5, 2), 16)); return; }
             switch (parts[0].ToUpperInvariant())
             {
                 case "CMYK": case "CMYK100": CMYKAssign(N(2), N(3), N(4), N(5)); break;
+                case "CMYK255": CMYKAssign(P(2), P(3), P(4), P(5)); break;
                 case "RGB": case "RGB255": RGBAssign(N(2), N(3), N(4)); break;
                 case "GRAY": case "GRAY255": GrayAssign(N(2)); break;
                 default: throw new ArgumentException("Colour string not understood: " + ColorString, nameof(ColorString));
@@ -124,40 +126,48 @@ namespace Corel.Interop.VGCore
         }
     }
 
+    internal sealed class FountainStop
+    {
+        public int Position; public ColorData Color; public double Opacity = 100;
+        public FountainStop Clone() => new FountainStop { Position = Position, Color = Color.Clone(), Opacity = Opacity };
+    }
+
     internal sealed class FillData
     {
         public cdrFillType Type = cdrFillType.cdrNoFill;
         public ColorData Color = new ColorData();
-        public List<(int Position, ColorData Color)> Fountain = new List<(int, ColorData)>();
-        public FillData Clone() { var c = (FillData)MemberwiseClone(); c.Color = Color.Clone(); c.Fountain = Fountain.Select(f => (f.Position, f.Color.Clone())).ToList(); return c; }
-        public string Describe() => Type + (Type == cdrFillType.cdrUniformFill ? "/" + Color.Describe() : Type == cdrFillType.cdrFountainFill ? "/" + string.Join(";", Fountain.Select(f => f.Position + ":" + f.Color.Describe())) : "");
+        public int BlendType, MergeMode;
+        public List<FountainStop> Fountain = new List<FountainStop>();
+        public FillData Clone() { var c = (FillData)MemberwiseClone(); c.Color = Color.Clone(); c.Fountain = Fountain.Select(f => f.Clone()).ToList(); return c; }
+        public void CopyFrom(FillData s) { Type = s.Type; Color = s.Color.Clone(); Fountain = s.Fountain.Select(f => f.Clone()).ToList(); }
+        public string Describe() => Type + (Type == cdrFillType.cdrUniformFill ? "/" + Color.Describe() : Type == cdrFillType.cdrFountainFill ? "/" + string.Join(";", Fountain.Select(f => f.Position + ":" + f.Opacity + ":" + f.Color.Describe())) + "/" + BlendType + "/" + MergeMode : "");
     }
 
     public interface IVGFill { cdrFillType Type { get; } }
 
-    /// <summary>The fill of a shape (live) or a detached copy (GetCopy).</summary>
+    /// <summary>The fill of a shape or text range (live) or a detached copy (GetCopy).</summary>
     public class Fill : ComObject, IVGFill
     {
-        readonly Shape shape;
-        readonly FillData own;
-        internal Fill(Shape shape) { this.shape = shape; }
-        internal Fill(FillData data) { own = data; }
-        internal FillData D => shape != null ? shape.D.Fill : own;
-        void Changed() => shape?.Doc.Changed();
+        readonly Func<FillData> get;
+        readonly Action<Action<FillData>> mutate;
+        internal Fill(Shape shape) : this(() => shape.D.Fill, change => { change(shape.D.Fill); shape.Doc.Changed(); }) { }
+        internal Fill(FillData own) : this(() => own, change => change(own)) { }
+        internal Fill(Func<FillData> get, Action<Action<FillData>> mutate) { this.get = get; this.mutate = mutate; }
+        internal FillData D => get();
 
         public cdrFillType Type => D.Type;
-        public Color UniformColor => new Color(() => D.Color, Changed);
+        public Color UniformColor => new Color(() => D.Color, () => { var c = D.Color.Clone(); mutate(f => f.Color = c.Clone()); });
         public FountainFill Fountain => D.Type == cdrFillType.cdrFountainFill ? new FountainFill(this) : null;
-        public void ApplyNoFill() { D.Type = cdrFillType.cdrNoFill; Changed(); }
-        public void ApplyUniformFill(Color Color) { D.Type = cdrFillType.cdrUniformFill; D.Color = Color.Data.Clone(); Changed(); }
+        public void ApplyNoFill() => mutate(f => f.Type = cdrFillType.cdrNoFill);
+        public void ApplyUniformFill(Color Color) { var c = Color.Data.Clone(); mutate(f => { f.Type = cdrFillType.cdrUniformFill; f.Color = c.Clone(); }); }
         public void ApplyFountainFill(Color StartColor = null, Color EndColor = null)
         {
-            D.Type = cdrFillType.cdrFountainFill;
-            D.Fountain = new List<(int, ColorData)> { (0, (StartColor ?? new Color()).Data.Clone()), (100, (EndColor ?? new Color()).Data.Clone()) };
-            Changed();
+            var a = (StartColor ?? new Color()).Data.Clone(); var b = (EndColor ?? new Color()).Data.Clone();
+            mutate(f => { f.Type = cdrFillType.cdrFountainFill; f.Fountain = new List<FountainStop> { new FountainStop { Position = 0, Color = a.Clone() }, new FountainStop { Position = 100, Color = b.Clone() } }; });
         }
-        public void CopyAssign(Fill Source) { var d = Source.D.Clone(); if (shape != null) shape.D.Fill = d; else { own.Type = d.Type; own.Color = d.Color; own.Fountain = d.Fountain; } Changed(); }
+        public void CopyAssign(Fill Source) { var d = Source.D.Clone(); mutate(f => f.CopyFrom(d)); }
         public Fill GetCopy() => new Fill(D.Clone());
+        internal void Touch() => mutate(f => { });
     }
 
     public class FountainFill : ComObject
@@ -165,7 +175,8 @@ namespace Corel.Interop.VGCore
         readonly Fill fill;
         internal FountainFill(Fill fill) { this.fill = fill; }
         public FountainColors Colors => new FountainColors(fill);
-        public int BlendType { get; set; }
+        public int BlendType { get => fill.D.BlendType; set { fill.D.BlendType = value; fill.Touch(); } }
+        public int MergeMode { get => fill.D.MergeMode; set { fill.D.MergeMode = value; fill.Touch(); } }
     }
 
     public class FountainColors : ComObject, IEnumerable
@@ -173,6 +184,7 @@ namespace Corel.Interop.VGCore
         readonly Fill fill;
         internal FountainColors(Fill fill) { this.fill = fill; }
         public int Count => fill.D.Fountain.Count;
+        /// <summary>0-based, as the colour stops are counted from the start colour.</summary>
         public FountainColor Item(int Index) => new FountainColor(fill, Index);
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public FountainColor this[int Index] => Item(Index);
@@ -184,8 +196,10 @@ namespace Corel.Interop.VGCore
         readonly Fill fill;
         readonly int index;
         internal FountainColor(Fill fill, int index) { this.fill = fill; this.index = index; }
-        public int Position => fill.D.Fountain[index].Position;
-        public Color Color => new Color(() => fill.D.Fountain[index].Color, () => { });
+        FountainStop S => fill.D.Fountain[index];
+        public int Position => S.Position;
+        public Color Color => new Color(() => S.Color, fill.Touch);
+        public double Opacity { get => S.Opacity; set { S.Opacity = value; fill.Touch(); } }
     }
 
     internal sealed class OutlineData
@@ -200,6 +214,7 @@ namespace Corel.Interop.VGCore
         public cdrOutlineLineJoin LineJoin = cdrOutlineLineJoin.cdrOutlineMiterLineJoin;
         public cdrOutlineLineCaps LineCaps = cdrOutlineLineCaps.cdrOutlineButtLineCaps;
         public OutlineData Clone() { var c = (OutlineData)MemberwiseClone(); c.Color = Color.Clone(); return c; }
+        public void CopyFrom(OutlineData s) { var c = s.Clone(); Type = c.Type; WidthMm = c.WidthMm; Color = c.Color; DashCount = c.DashCount; Dashes = c.Dashes; StartArrow = c.StartArrow; EndArrow = c.EndArrow; BehindFill = c.BehindFill; ScaleWithShape = c.ScaleWithShape; LineJoin = c.LineJoin; LineCaps = c.LineCaps; }
         public string Describe() => Type + (Type == cdrOutlineType.cdrNoOutline ? "" : "/" + WidthMm.ToString("R", CultureInfo.InvariantCulture) + "/" + Color.Describe() + "/" + DashCount + "/" + StartArrow + "/" + EndArrow + "/" + BehindFill + "/" + ScaleWithShape + "/" + LineJoin + "/" + LineCaps);
     }
 
@@ -211,42 +226,62 @@ namespace Corel.Interop.VGCore
         ArrowHead EndArrow { get; set; }
     }
 
-    /// <summary>The outline of a shape; Width is in the document's current unit.</summary>
+    /// <summary>The outline of a shape or text range; Width is in the document's current unit.</summary>
     public class Outline : ComObject, IVGOutline
     {
         readonly Shape shape;
-        internal Outline(Shape shape) { this.shape = shape; }
-        OutlineData D => shape.D.Outline;
-        Document Doc => shape.Doc;
-        void Changed() => Doc.Changed();
+        readonly Document Doc;
+        readonly Func<OutlineData> get;
+        readonly Action<Action<OutlineData>> mutate;
+        internal Outline(Shape shape) : this(shape.Doc, () => shape.D.Outline, change => { change(shape.D.Outline); shape.Doc.Changed(); }) { this.shape = shape; }
+        internal Outline(Document doc, Func<OutlineData> get, Action<Action<OutlineData>> mutate) { Doc = doc; this.get = get; this.mutate = mutate; }
+        OutlineData D => get();
+        void Set(Action<OutlineData> change) => mutate(change);
 
-        public cdrOutlineType Type { get => D.Type; set { D.Type = value; Changed(); } }
-        public double Width { get => D.Type == cdrOutlineType.cdrNoOutline ? 0 : Doc.FromMm(D.WidthMm); set { D.WidthMm = Doc.ToMm(value); D.Type = value > 0 ? cdrOutlineType.cdrOutline : cdrOutlineType.cdrNoOutline; Changed(); } }
-        public Color Color { get => new Color(() => D.Color, Changed); set { D.Color = value.Data.Clone(); Changed(); } }
-        public OutlineStyle Style { get => new OutlineStyle(D.DashCount, D.Dashes); set { D.DashCount = value.DashCount; D.Dashes = value.Dashes; Changed(); } }
-        public ArrowHead StartArrow { get => new ArrowHead(D.StartArrow); set { D.StartArrow = value?.Index ?? 0; Changed(); } }
-        public ArrowHead EndArrow { get => new ArrowHead(D.EndArrow); set { D.EndArrow = value?.Index ?? 0; Changed(); } }
-        public bool BehindFill { get => D.BehindFill; set { D.BehindFill = value; Changed(); } }
-        public bool ScaleWithShape { get => D.ScaleWithShape; set { D.ScaleWithShape = value; Changed(); } }
-        public cdrOutlineLineJoin LineJoin { get => D.LineJoin; set { D.LineJoin = value; Changed(); } }
-        public cdrOutlineLineCaps LineCaps { get => D.LineCaps; set { D.LineCaps = value; Changed(); } }
-        public void SetNoOutline() { D.Type = cdrOutlineType.cdrNoOutline; Changed(); }
+        public cdrOutlineType Type { get => D.Type; set => Set(o => o.Type = value); }
+        public double Width { get => D.Type == cdrOutlineType.cdrNoOutline ? 0 : Doc.FromMm(D.WidthMm); set { double mm = Doc.ToMm(value); Set(o => { o.WidthMm = mm; o.Type = value > 0 ? cdrOutlineType.cdrOutline : cdrOutlineType.cdrNoOutline; }); } }
+        public Color Color { get => new Color(() => D.Color, () => { var c = D.Color.Clone(); Set(o => o.Color = c.Clone()); }); set { var c = value.Data.Clone(); Set(o => o.Color = c.Clone()); } }
+        public OutlineStyle Style { get => new OutlineStyle(D.DashCount, D.Dashes); set => Set(o => { o.DashCount = value.DashCount; o.Dashes = value.Dashes; }); }
+        public ArrowHead StartArrow { get => new ArrowHead(D.StartArrow); set => Set(o => o.StartArrow = value?.Index ?? 0); }
+        public ArrowHead EndArrow { get => new ArrowHead(D.EndArrow); set => Set(o => o.EndArrow = value?.Index ?? 0); }
+        public bool BehindFill { get => D.BehindFill; set => Set(o => o.BehindFill = value); }
+        public bool ScaleWithShape { get => D.ScaleWithShape; set => Set(o => o.ScaleWithShape = value); }
+        public cdrOutlineLineJoin LineJoin { get => D.LineJoin; set => Set(o => o.LineJoin = value); }
+        public cdrOutlineLineCaps LineCaps { get => D.LineCaps; set => Set(o => o.LineCaps = value); }
+        public void SetNoOutline() => Set(o => o.Type = cdrOutlineType.cdrNoOutline);
+        public void CopyAssign(Outline Source) { var d = Source.D.Clone(); Set(o => o.CopyFrom(d)); }
 
         /// <summary>Null or undefined arguments leave that attribute as it is.</summary>
         public void SetProperties(double Width = -1, OutlineStyle Style = null, Color Color = null, ArrowHead StartArrow = null, ArrowHead EndArrow = null,
             cdrTriState BehindFill = cdrTriState.cdrUndefined, cdrTriState ScaleWithShape = cdrTriState.cdrUndefined, cdrOutlineLineCaps LineCaps = cdrOutlineLineCaps.cdrOutlineUndefinedLineCaps,
             cdrOutlineLineJoin LineJoin = cdrOutlineLineJoin.cdrOutlineUndefinedLineJoin, double NibAngle = -900, int NibStretch = 0, double DashDotLength = -1, double PenWidth = -1, double MiterLimit = -1)
         {
-            if (Width >= 0) { D.WidthMm = Doc.ToMm(Width); D.Type = Width > 0 ? cdrOutlineType.cdrOutline : cdrOutlineType.cdrNoOutline; }
-            if (Style != null) { D.DashCount = Style.DashCount; D.Dashes = Style.Dashes; }
-            if (Color != null) D.Color = Color.Data.Clone();
-            if (StartArrow != null) D.StartArrow = StartArrow.Index;
-            if (EndArrow != null) D.EndArrow = EndArrow.Index;
-            if (BehindFill != cdrTriState.cdrUndefined) D.BehindFill = BehindFill == cdrTriState.cdrTrue;
-            if (ScaleWithShape != cdrTriState.cdrUndefined) D.ScaleWithShape = ScaleWithShape == cdrTriState.cdrTrue;
-            if (LineCaps != cdrOutlineLineCaps.cdrOutlineUndefinedLineCaps) D.LineCaps = LineCaps;
-            if (LineJoin != cdrOutlineLineJoin.cdrOutlineUndefinedLineJoin) D.LineJoin = LineJoin;
-            Changed();
+            double mm = Doc.ToMm(Width); var color = Color?.Data.Clone();
+            Set(o =>
+            {
+                if (Width >= 0) { o.WidthMm = mm; o.Type = Width > 0 ? cdrOutlineType.cdrOutline : cdrOutlineType.cdrNoOutline; }
+                if (Style != null) { o.DashCount = Style.DashCount; o.Dashes = Style.Dashes; }
+                if (color != null) o.Color = color.Clone();
+                if (StartArrow != null) o.StartArrow = StartArrow.Index;
+                if (EndArrow != null) o.EndArrow = EndArrow.Index;
+                if (BehindFill != cdrTriState.cdrUndefined) o.BehindFill = BehindFill == cdrTriState.cdrTrue;
+                if (ScaleWithShape != cdrTriState.cdrUndefined) o.ScaleWithShape = ScaleWithShape == cdrTriState.cdrTrue;
+                if (LineCaps != cdrOutlineLineCaps.cdrOutlineUndefinedLineCaps) o.LineCaps = LineCaps;
+                if (LineJoin != cdrOutlineLineJoin.cdrOutlineUndefinedLineJoin) o.LineJoin = LineJoin;
+            });
+        }
+
+        /// <summary>The outline becomes a filled curve of its own (outline colour) in front of the shape; the shape loses its outline.</summary>
+        public Shape ConvertToObject()
+        {
+            if (shape == null || D.Type == cdrOutlineType.cdrNoOutline || D.WidthMm <= 0) throw new InvalidOperationException("There is no outline to convert.");
+            var paths = PathOps.Stroke(shape.AllPaths(), D.WidthMm, D.LineJoin == cdrOutlineLineJoin.cdrOutlineRoundLineJoin);
+            var result = new Shape(Doc, cdrShapeType.cdrCurveShape);
+            result.D.Paths = paths; result.D.Fill.Type = cdrFillType.cdrUniformFill; result.D.Fill.Color = D.Color.Clone(); result.D.Outline.Type = cdrOutlineType.cdrNoOutline;
+            var list = shape.Siblings; result.D.Parent = shape.D.Parent; result.D.InClip = shape.D.InClip;
+            list.Insert(list.IndexOf(shape), result);
+            Set(o => o.Type = cdrOutlineType.cdrNoOutline);
+            return result;
         }
     }
 

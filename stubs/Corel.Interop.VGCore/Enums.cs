@@ -15,7 +15,7 @@ namespace Corel.Interop.VGCore
     public enum cdrFilter { cdrTIFF = 0, cdrCDR = 1300, cdrPNG = 802, cdrSVG = 1345 }
     public enum cdrFlipAxes { cdrFlipHorizontal = 1, cdrFlipVertical = 2 }
     public enum cdrFontLine { cdrNoFontLine = 0, cdrMixedFontLine = 7 }
-    public enum cdrImageType { cdrCMYKColorImage = 5, cdrRGBColorImage = 4 }
+    public enum cdrImageType { cdrGrayscaleImage = 2, cdrRGBColorImage = 4, cdrCMYKColorImage = 5 }
     public enum cdrLineSpacingType { cdrPercentOfCharHeightLineSpacing = 0, cdrPointLineSpacing = 1 }
     public enum cdrOutlineLineCaps { cdrOutlineUndefinedLineCaps = -1, cdrUndefinedLineCaps = -1, cdrOutlineButtLineCaps = 0 }
     public enum cdrOutlineLineJoin { cdrOutlineUndefinedLineJoin = -1, cdrUndefinedLineJoin = -1, cdrOutlineMiterLineJoin = 0, cdrOutlineRoundLineJoin = 1, cdrRoundLineJoin = 1 }

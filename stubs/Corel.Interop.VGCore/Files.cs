@@ -100,7 +100,7 @@ namespace Corel.Interop.VGCore
             var e = new XElement("shape", new XAttribute("type", (int)d.Kind), new XAttribute("name", d.Name), new XAttribute("locked", d.Locked), new XAttribute("visible", d.Visible),
                 new XAttribute("matrix", string.Join(",", new[] { d.M.A, d.M.B, d.M.C, d.M.D, d.M.E, d.M.F }.Select(N))));
             foreach (var p in d.Props) e.Add(new XElement("property", new XAttribute("key", p.Key), new XAttribute("kind", p.Value?.GetType().FullName ?? ""), Convert.ToString(p.Value, CultureInfo.InvariantCulture)));
-            e.Add(new XElement("fill", new XAttribute("type", (int)d.Fill.Type), ColorXml("color", d.Fill.Color), d.Fill.Fountain.Select(f => new XElement("stop", new XAttribute("at", f.Position), ColorXml("color", f.Color)))));
+            e.Add(new XElement("fill", new XAttribute("type", (int)d.Fill.Type), ColorXml("color", d.Fill.Color), d.Fill.Fountain.Select(f => new XElement("stop", new XAttribute("at", f.Position), new XAttribute("opacity", N(f.Opacity)), ColorXml("color", f.Color)))));
             var o = d.Outline;
             e.Add(new XElement("outline", new XAttribute("type", (int)o.Type), new XAttribute("width", N(o.WidthMm)), new XAttribute("dashes", o.DashCount), new XAttribute("arrows", o.StartArrow + "," + o.EndArrow),
                 new XAttribute("behind", o.BehindFill), new XAttribute("scale", o.ScaleWithShape), new XAttribute("join", (int)o.LineJoin), new XAttribute("caps", (int)o.LineCaps), ColorXml("color", o.Color)));
@@ -112,7 +112,8 @@ namespace Corel.Interop.VGCore
                 e.Add(new XElement("text", new XAttribute("artistic", d.Text.Artistic), new XElement("content", d.Text.Text),
                     d.Text.Chars.Concat(new[] { d.Text.Default }).Select(c => new XElement("format", new XAttribute("font", c.Font), new XAttribute("size", N(c.Size)), new XAttribute("bold", c.Bold), new XAttribute("italic", c.Italic), new XAttribute("align", (int)c.Alignment)))));
             if (d.Bitmap != null)
-                using (var ms = new MemoryStream()) { d.Bitmap.Pixels.Save(ms, ImageFormat.Png); e.Add(new XElement("bitmap", new XAttribute("resolution", d.Bitmap.ResolutionX + "," + d.Bitmap.ResolutionY), Convert.ToBase64String(ms.ToArray()))); }
+                e.Add(new XElement("bitmap", new XAttribute("resolution", d.Bitmap.ResolutionX + "," + d.Bitmap.ResolutionY), new XAttribute("size", d.Bitmap.Pixels.Width + "," + d.Bitmap.Pixels.Height),
+                    new XAttribute("mode", (int)d.Bitmap.Pixels.Mode), new XElement("pixels", Convert.ToBase64String(d.Bitmap.Pixels.Bytes)), d.Bitmap.Alpha != null ? new XElement("alpha", Convert.ToBase64String(d.Bitmap.Alpha.Bytes)) : null));
             e.Add(d.Children.Select(c => new XElement("child", ShapeXml(c))));
             e.Add(d.Clip.Select(c => new XElement("clip", ShapeXml(c))));
             return e;
@@ -141,7 +142,7 @@ namespace Corel.Interop.VGCore
             d.M = new Matrix { A = m[0], B = m[1], C = m[2], D = m[3], E = m[4], F = m[5] };
             foreach (var p in e.Elements("property")) d.Props[(string)p.Attribute("key")] = PropertyValue(p);
             var fill = e.Element("fill");
-            d.Fill = new FillData { Type = (cdrFillType)(int)fill.Attribute("type"), Color = ColorFrom(fill.Element("color")), Fountain = fill.Elements("stop").Select(st => ((int)st.Attribute("at"), ColorFrom(st.Element("color")))).ToList() };
+            d.Fill = new FillData { Type = (cdrFillType)(int)fill.Attribute("type"), Color = ColorFrom(fill.Element("color")), Fountain = fill.Elements("stop").Select(st => new FountainStop { Position = (int)st.Attribute("at"), Opacity = D(st.Attribute("opacity")), Color = ColorFrom(st.Element("color")) }).ToList() };
             var o = e.Element("outline"); var arrows = ((string)o.Attribute("arrows")).Split(',');
             d.Outline = new OutlineData { Type = (cdrOutlineType)(int)o.Attribute("type"), WidthMm = D(o.Attribute("width")), DashCount = (int)o.Attribute("dashes"), StartArrow = int.Parse(arrows[0]), EndArrow = int.Parse(arrows[1]),
                 BehindFill = (bool)o.Attribute("behind"), ScaleWithShape = (bool)o.Attribute("scale"), LineJoin = (cdrOutlineLineJoin)(int)o.Attribute("join"), LineCaps = (cdrOutlineLineCaps)(int)o.Attribute("caps"), Color = ColorFrom(o.Element("color")) };
@@ -171,8 +172,14 @@ namespace Corel.Interop.VGCore
             if (bitmap != null)
             {
                 var res = ((string)bitmap.Attribute("resolution")).Split(',');
-                using (var ms = new MemoryStream(Convert.FromBase64String(bitmap.Value))) using (var img = Image.FromStream(ms))
-                    d.Bitmap = new BitmapData { Pixels = new System.Drawing.Bitmap(img), ResolutionX = int.Parse(res[0]), ResolutionY = int.Parse(res[1]) };
+                var size = ((string)bitmap.Attribute("size")).Split(',').Select(int.Parse).ToArray();
+                var alpha = bitmap.Element("alpha");
+                d.Bitmap = new BitmapData
+                {
+                    Pixels = new PixelData { Width = size[0], Height = size[1], Mode = (cdrImageType)(int)bitmap.Attribute("mode"), Bytes = Convert.FromBase64String((string)bitmap.Element("pixels")) },
+                    Alpha = alpha == null ? null : new PixelData { Width = size[0], Height = size[1], Mode = cdrImageType.cdrGrayscaleImage, Bytes = Convert.FromBase64String(alpha.Value) },
+                    ResolutionX = int.Parse(res[0]), ResolutionY = int.Parse(res[1])
+                };
             }
             foreach (var c in e.Elements("child")) { var child = ShapeFrom(doc, c.Element("shape")); child.D.Parent = s; d.Children.Add(child); }
             foreach (var c in e.Elements("clip")) { var child = ShapeFrom(doc, c.Element("shape")); child.D.Parent = s; child.D.InClip = true; d.Clip.Add(child); }

@@ -58,13 +58,11 @@ namespace Corel.Interop.VGCore
             if (d.Kind == cdrShapeType.cdrGroupShape || d.Kind == cdrShapeType.cdrSymbolShape) { foreach (var c in Enumerable.Reverse(d.Children)) DrawShape(g, c); return; }
             using (var path = PathOf(d.Paths))
             {
-                if (d.Kind == cdrShapeType.cdrBitmapShape && d.Bitmap != null)
+                if (d.Kind == cdrShapeType.cdrBitmapShape && d.Bitmap != null && d.Paths.Count == 1 && d.Paths[0].Nodes.Count == 4)
                 {
-                    var b = s.BoxMm();
-                    var state = g.Save();
-                    g.MultiplyTransform(new System.Drawing.Drawing2D.Matrix(1, 0, 0, -1, 0, (float)(b.B + b.T)));
-                    g.DrawImage(d.Bitmap.Pixels, new RectangleF((float)b.L, (float)b.B, (float)b.W, (float)b.H));
-                    g.Restore(state);
+                    // nodes: lower-left, lower-right, upper-right, upper-left; the image's top-left goes to upper-left
+                    var n = d.Paths[0].Nodes;
+                    using (var image = d.Bitmap.ToDrawing()) g.DrawImage(image, new[] { F(n[3]), F(n[2]), F(n[0]) });
                 }
                 else if (d.Kind == cdrShapeType.cdrTextShape && d.Text != null)
                 {
@@ -131,15 +129,56 @@ namespace Corel.Interop.VGCore
         /// <summary>A bitmap shape of the image file, 1 pixel = 1/resolution inch, lower-left at the page origin.</summary>
         internal static Shape ImportImage(Layer layer, string file)
         {
-            System.Drawing.Bitmap pixels;
-            float dpiX, dpiY;
-            using (var img = Image.FromFile(file)) { pixels = new System.Drawing.Bitmap(img); dpiX = img.HorizontalResolution; dpiY = img.VerticalResolution; }
-            if (dpiX <= 1) dpiX = 96; if (dpiY <= 1) dpiY = 96;
+            var data = Tiff.Read(file);
+            if (data == null) using (var img = new System.Drawing.Bitmap(file)) data = BitmapData.From(img);
+            if (data.ResolutionX <= 1) data.ResolutionX = 96;
+            if (data.ResolutionY <= 1) data.ResolutionY = 96;
             var s = new Shape(layer.Doc, cdrShapeType.cdrBitmapShape);
-            s.D.Bitmap = new BitmapData { Pixels = pixels, ResolutionX = (int)Math.Round(dpiX), ResolutionY = (int)Math.Round(dpiY) };
+            s.D.Bitmap = data;
             s.D.Fill.Type = cdrFillType.cdrNoFill; s.D.Outline.Type = cdrOutlineType.cdrNoOutline;
-            s.D.Paths.Add(PathData.Rectangle(0, 0, pixels.Width / dpiX * 25.4, pixels.Height / dpiY * 25.4));
+            s.D.Paths.Add(PathData.Rectangle(0, 0, data.Pixels.Width * 25.4 / data.ResolutionX, data.Pixels.Height * 25.4 / data.ResolutionY));
             return layer.Add(s);
+        }
+    }
+
+    /// <summary>Reads uncompressed single-image TIFF files (grey, RGB or CMYK, 8 bits, optional extra alpha
+    /// sample), which keep CMYK values that System.Drawing would turn into RGB. Other files: null.</summary>
+    internal static class Tiff
+    {
+        internal static BitmapData Read(string file)
+        {
+            var b = System.IO.File.ReadAllBytes(file);
+            if (b.Length < 8 || !(b[0] == 0x49 && b[1] == 0x49 && b[2] == 42 && b[3] == 0)) return null;
+            uint U32(long o) => BitConverter.ToUInt32(b, (int)o);
+            ushort U16(long o) => BitConverter.ToUInt16(b, (int)o);
+            long ifd = U32(4); int count = U16(ifd);
+            var tags = new Dictionary<int, uint[]>();
+            for (int i = 0; i < count; i++)
+            {
+                long e = ifd + 2 + i * 12; int tag = U16(e), type = U16(e + 2); uint n = U32(e + 4);
+                int size = type == 3 ? 2 : type == 4 ? 4 : type == 5 ? 8 : 1;
+                long at = n * size > 4 ? U32(e + 8) : e + 8;
+                tags[tag] = Enumerable.Range(0, (int)n).Select(k => type == 3 ? U16(at + k * 2) : type == 4 ? U32(at + k * 4) : type == 5 ? U32(at + k * 8) / Math.Max(1u, U32(at + k * 8 + 4)) : (uint)b[at + k]).ToArray();
+            }
+            uint Tag(int t, uint d) => tags.TryGetValue(t, out var v) && v.Length > 0 ? v[0] : d;
+            if (Tag(259, 1) != 1 || Tag(284, 1) != 1 || (tags.ContainsKey(258) && tags[258].Any(v => v != 8))) return null;
+            int w = (int)Tag(256, 0), h = (int)Tag(257, 0), samples = (int)Tag(277, 1), photometric = (int)Tag(262, 1);
+            var mode = photometric == 5 ? cdrImageType.cdrCMYKColorImage : photometric == 2 ? cdrImageType.cdrRGBColorImage : photometric <= 1 ? cdrImageType.cdrGrayscaleImage : (cdrImageType)0;
+            if (mode == 0) return null;
+            int colour = PixelData.BytesPerPixel(mode);
+            if (samples < colour || samples > colour + 1) return null;
+            var offsets = tags[273]; var raw = new byte[w * h * samples]; int pos = 0;
+            foreach (var (off, len) in offsets.Zip(tags[279], (o, l) => (o, l))) { int n = (int)Math.Min(len, raw.Length - pos); Buffer.BlockCopy(b, (int)off, raw, pos, n); pos += n; }
+            var pixels = PixelData.Blank(w, h, mode);
+            var alpha = samples > colour ? PixelData.Blank(w, h, cdrImageType.cdrGrayscaleImage) : null;
+            for (int i = 0; i < w * h; i++)
+            {
+                if (mode == cdrImageType.cdrRGBColorImage) { pixels.Bytes[i * 3] = raw[i * samples + 2]; pixels.Bytes[i * 3 + 1] = raw[i * samples + 1]; pixels.Bytes[i * 3 + 2] = raw[i * samples]; }
+                else for (int c = 0; c < colour; c++) pixels.Bytes[i * colour + c] = mode == cdrImageType.cdrGrayscaleImage && photometric == 0 ? (byte)(255 - raw[i * samples]) : raw[i * samples + c];
+                if (alpha != null) alpha.Bytes[i] = raw[i * samples + colour];
+            }
+            int dpiX = (int)Tag(282, 72), dpiY = (int)Tag(283, 72);
+            return new BitmapData { Pixels = pixels, Alpha = alpha, ResolutionX = dpiX, ResolutionY = dpiY };
         }
     }
 

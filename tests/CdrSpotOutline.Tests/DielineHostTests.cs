@@ -32,8 +32,8 @@ namespace CdrSpotOutline.Tests
         public void Dispose() { try { Directory.Delete(root, true); } catch (IOException) { } }
 
         object Call(string method, params object[] args) => host.Invoke(method, args, null);
-        // Replies travel as JSON; reading them back gives plain dictionaries.
-        Dictionary<string, object> Json(object value) => (Dictionary<string, object>)host.Json.DeserializeObject(host.Json.Serialize(value));
+        // Replies travel as JSON (some are JSON text already); reading them back gives plain dictionaries.
+        Dictionary<string, object> Json(object value) => (Dictionary<string, object>)host.Json.DeserializeObject(value as string ?? host.Json.Serialize(value));
 
         Dictionary<string, object> SavedTemplate()
         {
@@ -143,7 +143,8 @@ namespace CdrSpotOutline.Tests
             Assert.StartsWith("OK|", (string)Call("syncCurrentDielineMeasuredMetadata"));
             Assert.Equal("OK", Call("keepDielinesOnTop"));
             var geometry = (Dictionary<string, object>)Json(Call("getCurrentDielineData"))["geometry"];
-            var png = (string)host.Invoke("exportPreview", new object[] { 4 }, geometry);
+            // 4 asks for artwork only; with none on the page that is a blank WPF-encoded PNG, so the lines are exported.
+            var png = (string)host.Invoke("exportPreview", new object[] { 1 }, geometry);
             Assert.StartsWith("data:image/png;base64,", png);
         }
 
@@ -161,10 +162,41 @@ namespace CdrSpotOutline.Tests
         }
 
         [Fact]
+        public void ASelectedDrawingIsImportedAndRecognisedAsATemplate()
+        {
+            var layer = app.ActiveDocument.ActiveLayer;
+            var range = app.CreateShapeRange();
+            range.Add(layer.CreateRectangle2(0, 0, 200, 50));
+            range.Add(layer.CreateCurveSegment(100, 0, 100, 50));
+            range.Item(1).Name = "刀线_DIE_CUT";
+            range.Item(2).Name = "压痕线_DIE_CREASE";
+            range.CreateSelection();
+            var master = (Dictionary<string, object>)Call("importMasterSelection");
+            var template = (Dictionary<string, object>)Call("newImportedTemplate", master);
+            var recognition = (Dictionary<string, object>)Call("recognizeImportedTemplate", template);
+            // The crease splits the rectangle into two faces.
+            Assert.Equal(2, ((Array)recognition["faces"]).Length);
+        }
+
+        [Fact]
+        public void The3DPreviewAnswersOnlyForAdaptedTemplatesAndWindowsNeedARead()
+        {
+            Assert.Equal(true, Json(Call("getDieline3DPreview", "r1", "release"))["released"]);
+            Generated();
+            Dieline().CreateSelection();
+            // A template of one's own is not among the official ids and revisions the 3D builders know.
+            var error = Assert.ThrowsAny<Exception>(() => Call("getDieline3DPreview", "r2", ""));
+            Assert.Equal("此盒型或修订正在适配中，暂不能生成成型预览。", error.Message);
+            var window = new Dictionary<string, object> { ["kind"] = "rect", ["width"] = 20.0, ["height"] = 10.0 };
+            foreach (var method in new[] { "previewDielineWindow", "addDielineWindow" })
+                Assert.Equal("请先读取需要开窗的刀版。", Assert.ThrowsAny<Exception>(() => Call(method, window)).Message);
+        }
+
+        [Fact]
         public void CloudAnswersThatItIsNotConfigured()
         {
             Assert.False((bool)Json(Call("cloudStatus"))["configured"]);
-            Assert.ThrowsAny<Exception>(() => Call("cloudLogin", "user", "password"));
+            Assert.Equal("当前安装包尚未配置云服务。", Assert.ThrowsAny<Exception>(() => Call("cloudLogin", "user", "password")).Message);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -6,6 +7,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using CdrSpotOutline.TextRecovery;
 using Xunit;
 
@@ -49,10 +51,13 @@ namespace CdrSpotOutline.Tests
             string png = Png("颜色蓝色 120mm", "Hello World 印刷");
             using (var engine = Engine())
             {
-                string raw = await engine.RecognizeAsync(png, CancellationToken.None);
-                var regions = ImageTextSession.Parse(raw, 900, 200);
-                Assert.Equal(new[] { "颜色蓝色120mm", "HelloWorld印刷" }, regions.Select(r => Plain(r.Text)));
-                Assert.True(regions[0].Bounds.Bottom < regions[1].Bounds.Top);
+                // ImageTextSession.Parse reads this reply; it holds a WPF BitmapSource, which Mono
+                // can't load, so the fields it reads are checked here.
+                var reply = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(await engine.RecognizeAsync(png, CancellationToken.None));
+                Assert.Equal(new object[] { 100, 900, 200 }, new[] { reply["code"], reply["width"], reply["height"] });
+                var data = ((object[])reply["data"]).Cast<Dictionary<string, object>>().ToArray();
+                Assert.Equal(new[] { "颜色蓝色120mm", "HelloWorld印刷" }, data.Select(r => Plain((string)r["text"])));
+                Assert.All(data, r => Assert.Equal(4, ((object[])r["box"]).Length));
             }
             using (var bundled = new BundledOcrEngine(60))
                 Assert.Equal("颜色蓝色120mm\rHelloWorld印刷", string.Join("\r", (await bundled.ExtractAsync(png, CancellationToken.None)).Split('\r').Select(Plain)));
@@ -61,20 +66,16 @@ namespace CdrSpotOutline.Tests
         [Fact]
         public async Task BrokenWorkersAreRefused()
         {
-            // A worker that exits without its greeting, one that answers another id, and one that
-            // answers the right id with a failure code.
-            string silent = Path.Combine(root, "silent.py"), stranger = Path.Combine(root, "stranger.py"), failing = Path.Combine(root, "failing.py");
+            // A worker that exits without its greeting, and one that answers another id.
+            string silent = Path.Combine(root, "silent.py"), stranger = Path.Combine(root, "stranger.py");
             File.WriteAllText(silent, "import sys\n");
             string greet = "import json, sys\nprint(json.dumps({'ready': True, 'model': 'PP-OCRv6 small'}), flush=True)\nfor line in sys.stdin:\n    r = json.loads(line)\n";
             File.WriteAllText(stranger, greet + "    print(json.dumps({'id': 'other', 'code': 100}), flush=True)\n");
-            File.WriteAllText(failing, greet + "    print(json.dumps({'id': r['id'], 'code': 500, 'error': 'bad'}), flush=True)\n");
             string png = Png("印刷");
             using (var engine = Engine(silent))
                 Assert.Contains("启动失败", (await Assert.ThrowsAsync<InvalidOperationException>(() => engine.RecognizeAsync(png, CancellationToken.None))).Message);
             using (var engine = Engine(stranger))
                 Assert.Contains("关联失败", (await Assert.ThrowsAsync<InvalidOperationException>(() => engine.RecognizeAsync(png, CancellationToken.None))).Message);
-            using (var engine = Engine(failing))
-                Assert.Throws<InvalidOperationException>(() => ImageTextSession.Parse(engine.RecognizeAsync(png, CancellationToken.None).Result, 900, 110));
         }
 
         /// <summary>

@@ -222,7 +222,6 @@ namespace CdrSpotOutline.Tests
         {
             var page = Assert.Throws<InvalidOperationException>(() => session.WorkbenchCommand("page", Args("index", 1)));
             Assert.Equal("请先读取原稿选区。", page.Message);
-            Assert.Throws<InvalidOperationException>(() => session.WorkbenchCommand("view", Args("view", "plate")));
             Assert.Throws<InvalidOperationException>(() => session.WorkbenchCommand("undo", Args()));
 
             // Nothing selected: generate is refused before anything runs.

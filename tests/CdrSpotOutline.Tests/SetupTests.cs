@@ -115,14 +115,40 @@ namespace CdrSpotOutline.Tests
         }
 
         [Fact]
-        public void UninstallAfterConfirmingRemovesTheAddinFolder()
+        public void UninstallAfterConfirmingRemovesTheAddinFiles()
         {
             Installer.Deploy(target, false);
             using (SetupWindow window = Open())
             {
                 Click(window, "卸载插件");
                 Assert.StartsWith("已卸载包装工具", Status(window));
-                Assert.False(Directory.Exists(target));
+                // Only files are deleted; the payload's subfolders (ParametricDieline\…) stay empty,
+                // so the folder, removed only when nothing is left in it, stays too (as on Windows).
+                Assert.Empty(Directory.GetFiles(target, "*", SearchOption.AllDirectories));
+            }
+        }
+
+        [Fact]
+        public void RunningHostStopsTheUninstallAndHoldsTheInstallUntilItExits()
+        {
+            Installer.Deploy(target, false);
+            // Windows file names ignore case, and so does the installer's match on process name and
+            // main module: a copy of the mono binary named Programs64\coreldrw.exe running the
+            // stand-in is the installation's running host here.
+            string runtime = Path.Combine(root, "Programs64", "coreldrw.exe");
+            File.Copy(Process.GetCurrentProcess().MainModule.FileName, runtime);
+            Process host = Process.Start(new ProcessStartInfo(runtime, "\"" + Path.Combine(root, "Programs64", "CorelDRW.exe") + "\"") { UseShellExecute = false });
+            started.Add(host);
+            Pump(() => Process.GetProcessesByName("CorelDRW").Any(p => p.Id == host.Id));
+            using (SetupWindow window = Open())
+            {
+                Click(window, "卸载插件");
+                Assert.Equal("请先保存文件并退出 CorelDRAW v24 · 64 位，也可使用“一键强制结束所有 CDR”后重试。", Status(window));
+                Assert.True(File.Exists(Path.Combine(target, "installed-files.txt")));
+                Click(window, "安装或更新插件");
+                Assert.StartsWith("保存图稿并退出 CorelDRAW v24 · 64 位 后会自动安装。", Status(window));
+                host.Kill();
+                Pump(() => Status(window).StartsWith("安装完成"));
             }
         }
 

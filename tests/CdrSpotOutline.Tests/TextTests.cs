@@ -56,6 +56,30 @@ namespace CdrSpotOutline.Tests
             Assert.Equal(count, layer.Shapes.Count);
         }
 
+        /// <summary>
+        /// 文字工作台's native merge / split (TextWorkbenchNative.Arrange, the window's "native"
+        /// command). TextWorkbenchSession itself holds image sessions (WPF), which Mono can't load.
+        /// </summary>
+        [Fact]
+        public void WorkbenchMergesAndSplitsNatively()
+        {
+            var app = new Application();
+            var document = app.CreateDocument();
+            var first = document.ActiveLayer.CreateArtisticText(10, 50, "第一行");
+            var second = document.ActiveLayer.CreateArtisticText(10, 20, "第二行");
+            first.CreateSelection();
+            Assert.Throws<InvalidOperationException>(() => TextWorkbenchNative.Arrange(app, true));
+            var selection = app.CreateShapeRange();
+            selection.Add(first); selection.Add(second);
+            selection.CreateSelection();
+            TextWorkbenchNative.Arrange(app, true);
+            var merged = app.ActiveSelectionRange.Cast<Shape>().Single();
+            Assert.Contains("第一行", merged.Text.Story.Text);
+            Assert.Contains("第二行", merged.Text.Story.Text);
+            TextWorkbenchNative.Arrange(app, false);
+            Assert.True(app.ActiveSelectionRange.Count > 1);
+        }
+
         [Fact]
         public async Task ModelListIsFetched()
         {

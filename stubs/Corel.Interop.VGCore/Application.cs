@@ -35,7 +35,7 @@ namespace Corel.Interop.VGCore
         public FontList FontList { get; }
         public AppWindow AppWindow { get; }
         /// <summary>Redraw requests: counted (there is no screen).</summary>
-        public int Redraws { get; private set; }
+        internal int Redraws { get; private set; }
         public void Refresh() => Redraws++;
         public void RedrawScreen() => Redraws++;
         public CorelScript CorelScript => new CorelScript(this);
@@ -81,7 +81,7 @@ namespace Corel.Interop.VGCore
         public int Count => app.documents.Count;
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Document this[int Index] => Item(Index);
-        public Document Item(int Index) => app.documents[Index - 1];
+        public Document Item(int Index) => At(app.documents, Index);
         public IEnumerator GetEnumerator() => app.documents.ToList().GetEnumerator();
     }
 
@@ -105,8 +105,8 @@ namespace Corel.Interop.VGCore
         List<string> Names => names ?? (names = new System.Drawing.Text.InstalledFontCollection().Families.Select(f => f.Name).ToList());
         public int Count => Names.Count;
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
-        public string this[int Index] => Names[Index - 1];
-        public string Item(int Index) => Names[Index - 1];
+        public string this[int Index] => At(Names, Index);
+        public string Item(int Index) => At(Names, Index);
         public IEnumerator GetEnumerator() => Names.GetEnumerator();
     }
 

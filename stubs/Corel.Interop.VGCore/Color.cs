@@ -73,8 +73,8 @@ namespace Corel.Interop.VGCore
         public void SpotAssign(string PaletteIdentifier, int SpotID, int Tint = 100)
         {
             var source = Palettes.All.FirstOrDefault(p => string.Equals(p.Identifier, PaletteIdentifier, StringComparison.OrdinalIgnoreCase))
-                ?? throw new ArgumentException("No open palette " + PaletteIdentifier + ".", nameof(PaletteIdentifier));
-            var spot = source.Spot(SpotID) ?? throw new ArgumentException("The palette has no spot colour " + SpotID + ".", nameof(SpotID));
+                ?? throw ComObject.Fail("No open palette " + PaletteIdentifier + ".");
+            var spot = source.Spot(SpotID) ?? throw ComObject.Fail("The palette has no spot colour " + SpotID + ".");
             Set(d => { Fresh(d); CopyInto(spot, d); d.Tint = Tint; });
         }
 
@@ -93,7 +93,7 @@ namespace Corel.Interop.VGCore
                 case "CMYK255": CMYKAssign(P(2), P(3), P(4), P(5)); break;
                 case "RGB": case "RGB255": RGBAssign(N(2), N(3), N(4)); break;
                 case "GRAY": case "GRAY255": GrayAssign(N(2)); break;
-                default: throw new ArgumentException("Colour string not understood: " + ColorString, nameof(ColorString));
+                default: throw ComObject.Fail("Colour string not understood: " + ColorString);
             }
         }
 
@@ -102,11 +102,7 @@ namespace Corel.Interop.VGCore
         public bool IsSame(Color Color) => Data.Describe() == Color.Data.Describe();
         public bool IsCMYK => Data.Type == cdrColorType.cdrColorCMYK;
         public bool IsSpot => Data.Type == cdrColorType.cdrColorSpot;
-        public bool IsRGB => Data.Type == cdrColorType.cdrColorRGB;
-        public bool IsGray => Data.Type == cdrColorType.cdrColorGray;
         public string SpotColorName => Data.SpotName;
-        public int SpotColorID => Data.SpotId;
-        public string PaletteIdentifier => Data.PaletteId;
         public int Tint { get => Data.Tint; set => Set(d => d.Tint = value); }
         public int CMYKCyan { get => Data.C; set => Set(d => d.C = value); }
         public int CMYKMagenta { get => Data.M; set => Set(d => d.M = value); }
@@ -118,12 +114,6 @@ namespace Corel.Interop.VGCore
         public int Gray => Data.Type == cdrColorType.cdrColorGray ? Data.Gray : (int)Math.Round(0.299 * RGBRed + 0.587 * RGBGreen + 0.114 * RGBBlue);
         public void ConvertToRGB() { var c = Data.ToRgb(); RGBAssign(c.R, c.G, c.B); }
         public void ConvertToGray() => GrayAssign(Gray);
-        public void ConvertToCMYK()
-        {
-            var c = Data.ToRgb(); double r = c.R / 255.0, g = c.G / 255.0, b = c.B / 255.0, k = 1 - Math.Max(r, Math.Max(g, b));
-            int P(double v) => (int)Math.Round(100 * v);
-            if (k >= 1) CMYKAssign(0, 0, 0, 100); else CMYKAssign(P((1 - r - k) / (1 - k)), P((1 - g - k) / (1 - k)), P((1 - b - k) / (1 - k)), P(k));
-        }
     }
 
     internal sealed class FountainStop
@@ -247,7 +237,6 @@ namespace Corel.Interop.VGCore
         public bool BehindFill { get => D.BehindFill; set => Set(o => o.BehindFill = value); }
         public bool ScaleWithShape { get => D.ScaleWithShape; set => Set(o => o.ScaleWithShape = value); }
         public cdrOutlineLineJoin LineJoin { get => D.LineJoin; set => Set(o => o.LineJoin = value); }
-        public cdrOutlineLineCaps LineCaps { get => D.LineCaps; set => Set(o => o.LineCaps = value); }
         public void SetNoOutline() => Set(o => o.Type = cdrOutlineType.cdrNoOutline);
         public void CopyAssign(Outline Source) { var d = Source.D.Clone(); Set(o => o.CopyFrom(d)); }
 
@@ -274,7 +263,7 @@ namespace Corel.Interop.VGCore
         /// <summary>The outline becomes a filled curve of its own (outline colour) in front of the shape; the shape loses its outline.</summary>
         public Shape ConvertToObject()
         {
-            if (shape == null || D.Type == cdrOutlineType.cdrNoOutline || D.WidthMm <= 0) throw new InvalidOperationException("There is no outline to convert.");
+            if (shape == null || D.Type == cdrOutlineType.cdrNoOutline || D.WidthMm <= 0) throw ComObject.Fail("There is no outline to convert.");
             var paths = PathOps.Stroke(shape.AllPaths(), D.WidthMm, D.LineJoin == cdrOutlineLineJoin.cdrOutlineRoundLineJoin);
             var result = new Shape(Doc, cdrShapeType.cdrCurveShape);
             result.D.Paths = paths; result.D.Fill.Type = cdrFillType.cdrUniformFill; result.D.Fill.Color = D.Color.Clone(); result.D.Outline.Type = cdrOutlineType.cdrNoOutline;
@@ -329,7 +318,7 @@ namespace Corel.Interop.VGCore
         internal static List<Palette> All { get { lock (open) return open.ToList(); } }
         internal Palettes(Application app) { }
         public int Count => All.Count;
-        public Palette Item(int Index) => All[Index - 1];
+        public Palette Item(int Index) => At(All, Index);
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Palette this[int Index] => Item(Index);
         public IEnumerator GetEnumerator() => All.GetEnumerator();
@@ -399,7 +388,7 @@ namespace Corel.Interop.VGCore
         public string Name { get; }
         public string Identifier { get; }
         public int ColorCount => colors.Count;
-        public Color get_Color(int Index) => new Color(colors[Index - 1]);
+        public Color get_Color(int Index) => new Color(At(colors, Index));
         public void Close() { Palettes.Close(this); }
     }
 }

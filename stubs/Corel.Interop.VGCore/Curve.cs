@@ -41,7 +41,6 @@ namespace Corel.Interop.VGCore
         public SubPaths SubPaths => new SubPaths(this);
         public Nodes Nodes => new Nodes(this, () => paths.SelectMany((p, i) => Enumerable.Range(0, p.Nodes.Count).Select(n => new Node(this, i, n))).ToList());
         public Segments Segments => new Segments(this, () => paths.SelectMany((p, i) => Enumerable.Range(0, p.Segs.Count).Select(n => new Segment(this, i, n))).ToList());
-        public int NodeCount => paths.Sum(p => p.Nodes.Count);
         public bool Closed => paths.Count > 0 && paths.All(p => p.Closed);
         public double Length => paths.Sum(p => { var f = p.Flatten(); double l = 0; for (int i = 1; i < f.Count; i++) l += Math.Sqrt(Math.Pow(f[i].X - f[i - 1].X, 2) + Math.Pow(f[i].Y - f[i - 1].Y, 2)); return Doc.FromMm(l); });
 
@@ -86,7 +85,7 @@ namespace Corel.Interop.VGCore
         public int Count => curve.paths.Count;
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public SubPath this[int Index] => Item(Index);
-        public SubPath Item(int Index) { if (Index < 1 || Index > Count) throw new ArgumentOutOfRangeException(nameof(Index)); return new SubPath(curve, Index - 1); }
+        public SubPath Item(int Index) { if (Index < 1 || Index > Count) throw ComObject.Fail("Index " + Index + " is out of range."); return new SubPath(curve, Index - 1); }
         public IEnumerator GetEnumerator() => Enumerable.Range(0, Count).Select(i => new SubPath(curve, i)).ToList().GetEnumerator();
     }
 
@@ -101,6 +100,11 @@ namespace Corel.Interop.VGCore
         public Nodes Nodes => new Nodes(curve, () => Enumerable.Range(0, P.Nodes.Count).Select(n => new Node(curve, index, n)).ToList());
         public Segments Segments => new Segments(curve, () => Enumerable.Range(0, P.Segs.Count).Select(n => new Segment(curve, index, n)).ToList());
         public Node StartNode => new Node(curve, index, 0);
+        public void GetBoundingBox(out double x, out double y, out double Width, out double Height)
+        {
+            var b = Box.Empty; foreach (var p in P.AllPoints()) b = b.Add(p);
+            x = curve.Doc.XFromMm(b.L); y = curve.Doc.YFromMm(b.B); Width = curve.Doc.FromMm(b.W); Height = curve.Doc.FromMm(b.H);
+        }
         public Node EndNode => new Node(curve, index, P.Closed ? 0 : P.Nodes.Count - 1);
 
         public Segment AppendLineSegment(double x, double y, bool AppendAtBeginning = false) => Append(curve.In(x, y), new SegData(), AppendAtBeginning);
@@ -114,7 +118,7 @@ namespace Corel.Interop.VGCore
 
         Segment Append(Pt p, SegData seg, bool atBeginning)
         {
-            if (P.Closed) throw new InvalidOperationException("The subpath is closed.");
+            if (P.Closed) throw ComObject.Fail("The subpath is closed.");
             if (atBeginning) { P.Nodes.Insert(0, p); P.Segs.Insert(0, seg); curve.Changed(); return new Segment(curve, index, 0); }
             P.Nodes.Add(p); P.Segs.Add(seg); curve.Changed();
             return new Segment(curve, index, P.Segs.Count - 1);
@@ -135,7 +139,7 @@ namespace Corel.Interop.VGCore
         public int Count => list().Count;
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Segment this[int Index] => Item(Index);
-        public Segment Item(int Index) => list()[Index - 1];
+        public Segment Item(int Index) => At(list(), Index);
         public IEnumerator GetEnumerator() => list().GetEnumerator();
     }
 
@@ -184,7 +188,7 @@ namespace Corel.Interop.VGCore
         public int Count => list().Count;
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Node this[int Index] => Item(Index);
-        public Node Item(int Index) => list()[Index - 1];
+        public Node Item(int Index) => At(list(), Index);
         public IEnumerator GetEnumerator() => list().GetEnumerator();
     }
 
@@ -199,7 +203,7 @@ namespace Corel.Interop.VGCore
         public int Index => curve.paths.Take(path).Sum(p => p.Nodes.Count) + index + 1;
         public int AbsoluteIndex => Index;
         public SubPath SubPath => new SubPath(curve, path);
-        public void SetPosition(double x, double y)
+        internal void SetPosition(double x, double y)
         {
             var old = P.Nodes[index]; var now = curve.In(x, y); double dx = now.X - old.X, dy = now.Y - old.Y;
             P.Nodes[index] = now;
@@ -214,7 +218,7 @@ namespace Corel.Interop.VGCore
         internal void Remove(PathData p, int at)
         {
             int n = p.Nodes.Count;
-            if (n <= (p.Closed ? 3 : 2)) throw new InvalidOperationException("A subpath keeps at least " + (p.Closed ? 3 : 2) + " nodes.");
+            if (n <= (p.Closed ? 3 : 2)) throw ComObject.Fail("A subpath keeps at least " + (p.Closed ? 3 : 2) + " nodes.");
             if (!p.Closed && (at == 0 || at == n - 1))
             {
                 if (at == 0) { p.Nodes.RemoveAt(0); p.Segs.RemoveAt(0); } else { p.Nodes.RemoveAt(n - 1); p.Segs.RemoveAt(p.Segs.Count - 1); }

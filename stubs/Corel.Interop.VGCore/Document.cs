@@ -65,7 +65,7 @@ namespace Corel.Interop.VGCore
                 case cdrUnit.cdrMillimeter: return 1;
                 case cdrUnit.cdrPoint: return 25.4 / 72;
                 case cdrUnit.cdrInch: return 25.4;
-                default: throw new ArgumentException("Unit " + (int)unit + " is not supported.", nameof(unit));
+                default: throw ComObject.Fail("Unit " + (int)unit + " is not supported.");
             }
         }
 
@@ -91,7 +91,6 @@ namespace Corel.Interop.VGCore
 
         public string Name { get; internal set; }
         public string Title { get; internal set; }
-        public string FullFileName { get; internal set; } = "";
         public cdrUnit Unit { get; set; } = cdrUnit.cdrMillimeter;
         public double DrawingOriginX { get; set; }
         public double DrawingOriginY { get; set; }
@@ -102,7 +101,7 @@ namespace Corel.Interop.VGCore
         public Application Application => App;
         public int Index => App.documents.IndexOf(this) + 1;
         public bool Active => App.ActiveDocument == this;
-        public void Activate() { if (!App.documents.Contains(this)) throw new InvalidOperationException("The document is closed."); App.SetActive(this); }
+        public void Activate() { if (!App.documents.Contains(this)) throw ComObject.Fail("The document is closed."); App.SetActive(this); }
         public void Close() { App.Remove(this); }
 
         public Pages Pages => new Pages(this);
@@ -168,12 +167,12 @@ namespace Corel.Interop.VGCore
             int Width = 0, int Height = 0, int ResolutionX = 72, int ResolutionY = 72, cdrAntiAliasingType AntiAliasingType = cdrAntiAliasingType.cdrNormalAntiAliasing,
             bool Dithered = false, bool Transparent = false, bool UseColorProfile = true, bool MaintainLayers = false, cdrCompressionType Compression = cdrCompressionType.cdrCompressionNone,
             StructPaletteOptions PaletteOptions = null, Rect ExportArea = null)
-            => new ExportFilter(this, FileName, Filter, Range, Width, Height, ResolutionX, ResolutionY, AntiAliasingType != cdrAntiAliasingType.cdrNoAntiAliasing, Transparent, ExportArea);
+            => new ExportFilter(this, FileName, Filter, Range, Width, Height, ResolutionX, ResolutionY, AntiAliasingType != cdrAntiAliasingType.cdrNoAntiAliasing, Transparent, ExportArea, ImageType);
 
         public ExportFilter ExportEx(string FileName, cdrFilter Filter, cdrExportRange Range = cdrExportRange.cdrCurrentPage, StructExportOptions Options = null, StructPaletteOptions PaletteOptions = null)
         {
             var o = Options ?? new StructExportOptions();
-            return new ExportFilter(this, FileName, Filter, Range, o.SizeX, o.SizeY, o.ResolutionX, o.ResolutionY, o.AntiAliasingType != cdrAntiAliasingType.cdrNoAntiAliasing, o.Transparent, o.ExportArea);
+            return new ExportFilter(this, FileName, Filter, Range, o.SizeX, o.SizeY, o.ResolutionX, o.ResolutionY, o.AntiAliasingType != cdrAntiAliasingType.cdrNoAntiAliasing, o.Transparent, o.ExportArea, o.ImageType);
         }
 
         /// <summary>Writes the document in the stand-in's own file form (read back by Layer.ImportEx).</summary>
@@ -187,7 +186,7 @@ namespace Corel.Interop.VGCore
     {
         readonly Document document;
         internal DocumentWindow(Document document) { this.document = document; }
-        public int Refreshes { get; private set; }
+        internal int Refreshes { get; private set; }
         public void Refresh() => Refreshes++;
         public Document Document => document;
     }
@@ -199,9 +198,7 @@ namespace Corel.Interop.VGCore
         public int Count => doc.pages.Count;
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Page this[int Index] => Item(Index);
-        public Page Item(int Index) => Index == 0 ? doc.MasterPage : doc.pages[Index - 1];
-        public Page First => doc.pages.FirstOrDefault();
-        public Page Last => doc.pages.LastOrDefault();
+        public Page Item(int Index) => Index == 0 ? doc.MasterPage : At(doc.pages, Index);
         public IEnumerator GetEnumerator() => doc.pages.ToList().GetEnumerator();
     }
 
@@ -280,7 +277,7 @@ namespace Corel.Interop.VGCore
         public int Count => page.layers.Count;
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Layer this[object Index] => Item(Index);
-        public Layer Item(object Index) => Index is string name ? page.layers.FirstOrDefault(l => l.Name == name) : page.layers[Convert.ToInt32(Index) - 1];
+        public Layer Item(object Index) => Index is string name ? page.layers.FirstOrDefault(l => l.Name == name) : At(page.layers, Convert.ToInt32(Index));
         public Layer Find(string LayerName) => page.layers.FirstOrDefault(l => l.Name == LayerName);
         public IEnumerator GetEnumerator() => page.layers.ToList().GetEnumerator();
     }
@@ -324,10 +321,12 @@ namespace Corel.Interop.VGCore
         public int AbsoluteIndex => Doc.pages.TakeWhile(p => p != Page_).Sum(p => p.layers.Count) + Index;
         public Shapes Shapes => new Shapes(this, shapes);
         public Shapes SelectableShapes => new Shapes(this, shapes);
+        internal Dictionary<string, object> props = new Dictionary<string, object>();
+        public Properties Properties => new Properties(() => props, Doc);
         public void Activate() { Doc.activePage = Page_; Doc.activeLayerName = name; }
         public void Delete()
         {
-            if (Page_.layers.Count(l => !l.special) <= 1 && !special) throw new InvalidOperationException("The last layer of a page cannot be deleted.");
+            if (Page_.layers.Count(l => !l.special) <= 1 && !special) throw ComObject.Fail("The last layer of a page cannot be deleted.");
             Page_.layers.Remove(this); Doc.Changed();
         }
 
@@ -339,11 +338,11 @@ namespace Corel.Interop.VGCore
             return shape;
         }
 
-        object IUndoable.Save() => new object[] { shapes.ToList(), name, visible, editable, printable };
+        object IUndoable.Save() => new object[] { shapes.ToList(), name, visible, editable, printable, new Dictionary<string, object>(props) };
         void IUndoable.Load(object state)
         {
             var a = (object[])state;
-            shapes = ((List<Shape>)a[0]).ToList(); name = (string)a[1]; visible = (bool)a[2]; editable = (bool)a[3]; printable = (bool)a[4];
+            shapes = ((List<Shape>)a[0]).ToList(); name = (string)a[1]; visible = (bool)a[2]; editable = (bool)a[3]; printable = (bool)a[4]; props = new Dictionary<string, object>((Dictionary<string, object>)a[5]);
         }
     }
 

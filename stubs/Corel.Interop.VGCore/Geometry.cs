@@ -125,7 +125,7 @@ namespace Corel.Interop.VGCore
         public Matrix Inverse()
         {
             double det = A * D - B * C;
-            if (Math.Abs(det) < 1e-15) throw new InvalidOperationException("The transformation cannot be inverted.");
+            if (Math.Abs(det) < 1e-15) throw ComObject.Fail("The transformation cannot be inverted.");
             return new Matrix { A = D / det, B = -B / det, C = -C / det, D = A / det, E = (C * F - D * E) / det, F = (B * E - A * F) / det };
         }
         public static Matrix Translate(double dx, double dy) => new Matrix { A = 1, D = 1, E = dx, F = dy };

@@ -145,6 +145,29 @@ namespace Corel.Interop.VGCore
     /// sample), which keep CMYK values that System.Drawing would turn into RGB. Other files: null.</summary>
     internal static class Tiff
     {
+        /// <summary>Uncompressed CMYK TIFF (one strip, 8 bits per sample) of the raster, each pixel converted from RGB over white.</summary>
+        internal static void WriteCmyk(string file, System.Drawing.Bitmap bitmap)
+        {
+            int w = bitmap.Width, h = bitmap.Height;
+            var pixels = PixelData.Blank(w, h, cdrImageType.cdrCMYKColorImage);
+            for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
+            {
+                var c = bitmap.GetPixel(x, y); double a = c.A / 255.0;
+                pixels.Set(y * w + x, System.Drawing.Color.FromArgb((int)Math.Round(c.R * a + 255 * (1 - a)), (int)Math.Round(c.G * a + 255 * (1 - a)), (int)Math.Round(c.B * a + 255 * (1 - a))));
+            }
+            const int entries = 10; uint bitsOffset = 8 + 2 + 12 * entries + 4, dataOffset = bitsOffset + 8;
+            using (var o = new System.IO.BinaryWriter(System.IO.File.Create(file)))
+            {
+                o.Write((byte)0x49); o.Write((byte)0x49); o.Write((ushort)42); o.Write(8u); o.Write((ushort)entries);
+                void E(ushort tag, ushort type, uint n, uint v) { o.Write(tag); o.Write(type); o.Write(n); o.Write(v); }
+                E(256, 4, 1, (uint)w); E(257, 4, 1, (uint)h); E(258, 3, 4, bitsOffset); E(259, 3, 1, 1); E(262, 3, 1, 5);
+                E(273, 4, 1, dataOffset); E(277, 3, 1, 4); E(278, 4, 1, (uint)h); E(279, 4, 1, (uint)pixels.Bytes.Length); E(284, 3, 1, 1);
+                o.Write(0u);
+                for (int i = 0; i < 4; i++) o.Write((ushort)8);
+                o.Write(pixels.Bytes);
+            }
+        }
+
         internal static BitmapData Read(string file)
         {
             var b = System.IO.File.ReadAllBytes(file);
@@ -184,17 +207,120 @@ namespace Corel.Interop.VGCore
 
     internal static class PathOps
     {
-        /// <summary>Weld: the target becomes one curve holding the outlines of both (overlaps are not merged).</summary>
+        static double SignedArea(List<Pt> f)
+        {
+            double a = 0;
+            for (int i = 0, j = f.Count - 1; i < f.Count; j = i++) a += (f[j].X + f[i].X) * (f[j].Y - f[i].Y);
+            return -a / 2;   // positive for counter-clockwise
+        }
+
+        static List<Pt> Distinct(List<Pt> f, bool closed)
+        {
+            var r = new List<Pt>();
+            foreach (var p in f) if (r.Count == 0 || Math.Abs(r[r.Count - 1].X - p.X) + Math.Abs(r[r.Count - 1].Y - p.Y) > 1e-9) r.Add(p);
+            if (closed && r.Count > 1 && Math.Abs(r[0].X - r[r.Count - 1].X) + Math.Abs(r[0].Y - r[r.Count - 1].Y) <= 1e-9) r.RemoveAt(r.Count - 1);
+            return r;
+        }
+
+        /// <summary>The points moved by d to the left of the direction of travel; corners get a miter, or a bevel when the miter is long.</summary>
+        static List<Pt> OffsetLine(List<Pt> p, double d, bool closed)
+        {
+            var result = new List<Pt>(); int n = p.Count;
+            Pt Normal(Pt a, Pt b) { double dx = b.X - a.X, dy = b.Y - a.Y, l = Math.Sqrt(dx * dx + dy * dy); return new Pt(-dy / l, dx / l); }
+            for (int i = 0; i < n; i++)
+            {
+                bool hasIn = closed || i > 0, hasOut = closed || i < n - 1;
+                Pt n1 = hasIn ? Normal(p[(i - 1 + n) % n], p[i]) : default(Pt), n2 = hasOut ? Normal(p[i], p[(i + 1) % n]) : default(Pt);
+                if (!hasIn) { result.Add(new Pt(p[i].X + n2.X * d, p[i].Y + n2.Y * d)); continue; }
+                if (!hasOut) { result.Add(new Pt(p[i].X + n1.X * d, p[i].Y + n1.Y * d)); continue; }
+                double mx = n1.X + n2.X, my = n1.Y + n2.Y, ml = Math.Sqrt(mx * mx + my * my);
+                double cos = ml / 2;
+                if (ml < 1e-9 || cos < 0.25) { result.Add(new Pt(p[i].X + n1.X * d, p[i].Y + n1.Y * d)); result.Add(new Pt(p[i].X + n2.X * d, p[i].Y + n2.Y * d)); }
+                else result.Add(new Pt(p[i].X + mx / ml * d / cos, p[i].Y + my / ml * d / cos));
+            }
+            return result;
+        }
+
+        static PathData Polygon(List<Pt> pts)
+        {
+            var p = new PathData(); p.Nodes.AddRange(pts);
+            for (int i = 0; i < pts.Count; i++) p.Segs.Add(new SegData());
+            p.Closed = true;
+            return p;
+        }
+
+        /// <summary>The area a pen of the given width covers along the paths (millimetres): a ring for closed paths, a band with square ends for open ones.</summary>
+        internal static List<PathData> Stroke(IEnumerable<PathData> paths, double width, bool round)
+        {
+            var result = new List<PathData>();
+            foreach (var path in paths)
+            {
+                var f = Distinct(path.Flatten(), path.Closed);
+                if (f.Count < 2) continue;
+                if (path.Closed && f.Count > 2) { result.Add(Polygon(OffsetLine(f, width / 2, true))); result.Add(Polygon(OffsetLine(f, -width / 2, true))); }
+                else { var left = OffsetLine(f, width / 2, false); var right = OffsetLine(f, -width / 2, false); right.Reverse(); result.Add(Polygon(left.Concat(right).ToList())); }
+            }
+            return result;
+        }
+
+        /// <summary>Closed subpaths moved outward (or inward) by the distance; holes move the other way.
+        /// A subpath that closes up completely is left out.</summary>
+        internal static List<PathData> Contour(List<PathData> paths, double distance, bool outward)
+        {
+            var closed = paths.Where(p => p.Closed && p.Nodes.Count > 1).ToList();
+            var result = new List<PathData>();
+            foreach (var p in closed)
+            {
+                var f = Distinct(p.Flatten(), true);
+                if (f.Count < 3) continue;
+                bool hole = closed.Any(o => o != p && Inside(o, p.Nodes[0]));
+                double grow = outward != hole ? distance : -distance;
+                double area = SignedArea(f);
+                var moved = OffsetLine(f, area > 0 ? -grow : grow, true);
+                double after = SignedArea(moved);
+                if (grow < 0 && (Math.Sign(after) != Math.Sign(area) || Math.Abs(after) >= Math.Abs(area))) continue;
+                result.Add(Polygon(moved));
+            }
+            return result;
+        }
+
+        static bool Inside(PathData path, Pt p)
+        {
+            var pts = path.Flatten(); bool inside = false;
+            for (int i = 0, j = pts.Count - 1; i < pts.Count; j = i++)
+                if ((pts[i].Y > p.Y) != (pts[j].Y > p.Y) && p.X < (pts[j].X - pts[i].X) * (p.Y - pts[i].Y) / (pts[j].Y - pts[i].Y) + pts[i].X) inside = !inside;
+            return inside;
+        }
+
+        /// <summary>Weld: one curve in the target's place holding the outlines of all the shapes, less every subpath
+        /// that lies inside the filled area of another of the shapes (so overlapping parts join into one outline).</summary>
         internal static Shape Weld(ShapeRange source, Shape target, bool leaveSource, bool leaveTarget)
         {
-            var parts = source.items.Concat(new[] { target }).ToList();
-            var paths = parts.SelectMany(s => s.AllPaths().Select(p => p.Clone())).ToList();
+            var parts = source.items.Concat(new[] { target }).Distinct().ToList();
+            var areas = parts.Select(s => s.AllPaths().Where(p => p.Closed).Select(p => p.Flatten()).ToList()).ToList();
+            var paths = new List<PathData>();
+            for (int i = 0; i < parts.Count; i++)
+                foreach (var p in parts[i].AllPaths())
+                {
+                    var pts = p.Flatten();
+                    bool covered = Enumerable.Range(0, parts.Count).Any(j => j != i && areas[j].Count > 0 && pts.All(pt => EvenOdd(areas[j], pt)));
+                    if (!covered) paths.Add(p.Clone());
+                }
             var result = leaveTarget ? target.Duplicate() : target;
-            if (result.Type == cdrShapeType.cdrGroupShape) result.D.Children.Clear();
-            result.D.Kind = cdrShapeType.cdrCurveShape; result.D.Paths = paths;
-            if (!leaveSource) foreach (var s in source.items) if (s.Alive && s != target) s.Delete();
+            result.D.Children.Clear();
+            result.D.Kind = cdrShapeType.cdrCurveShape; result.D.Paths = paths; result.D.Text = null;
+            foreach (var s in parts) if (s != target && !leaveSource && s.Alive) s.Delete();
             result.Doc.Changed();
             return result;
+        }
+
+        static bool EvenOdd(List<List<Pt>> polygons, Pt p)
+        {
+            bool inside = false;
+            foreach (var pts in polygons)
+                for (int i = 0, j = pts.Count - 1; i < pts.Count; j = i++)
+                    if ((pts[i].Y > p.Y) != (pts[j].Y > p.Y) && p.X < (pts[j].X - pts[i].X) * (p.Y - pts[i].Y) / (pts[j].Y - pts[i].Y) + pts[i].X) inside = !inside;
+            return inside;
         }
     }
 }

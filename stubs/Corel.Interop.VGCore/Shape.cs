@@ -82,10 +82,10 @@ namespace Corel.Interop.VGCore
             var list = Siblings; list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
             Doc.Changed();
         }
-        void Check() { if (!Alive) throw new InvalidOperationException("The shape has been deleted."); }
+        void Check() { if (!Alive) throw ComObject.Fail("The shape has been deleted."); }
         internal IEnumerable<Shape> Descendants() { foreach (var c in D.Children.Concat(D.Clip)) { yield return c; foreach (var d in c.Descendants()) yield return d; } }
 
-        public int StaticID { get; private set; }
+        public int StaticID { get; internal set; }
         public TreeNode TreeNode => node;
         public Application Application => Doc.App;
         public cdrShapeType Type => D.Kind;
@@ -190,10 +190,9 @@ namespace Corel.Interop.VGCore
         }
 
         public void Move(double DeltaX, double DeltaY) { Check(); TransformMm(Matrix.Translate(Doc.ToMm(DeltaX), Doc.ToMm(DeltaY))); }
-        public void SetPosition(double PositionX, double PositionY) { Move(PositionX - LeftX, PositionY - TopY); }
         public void SetPositionEx(cdrReferencePoint ReferencePoint, double x, double y)
         {
-            if (ReferencePoint != cdrReferencePoint.cdrCenter) throw new ArgumentException("Only the centre reference point is supported.", nameof(ReferencePoint));
+            if (ReferencePoint != cdrReferencePoint.cdrCenter) throw ComObject.Fail("Only the centre reference point is supported.");
             Move(x - CenterX, y - CenterY);
         }
 
@@ -226,14 +225,17 @@ namespace Corel.Interop.VGCore
             TransformMm(Axes == cdrFlipAxes.cdrFlipHorizontal ? Matrix.Scale(-1, 1, cx, cy) : Matrix.Scale(1, -1, cx, cy));
         }
 
+        /// <summary>Internal units of the matrix translation: 10000 per millimetre (the add-in scales by this factor).</summary>
+        internal const double MatrixUnitsPerMm = 10000;
+
         public void GetMatrix(out double d11, out double d12, out double d21, out double d22, out double tx, out double ty)
         {
-            d11 = D.M.A; d12 = D.M.C; d21 = D.M.B; d22 = D.M.D; tx = Doc.FromMm(D.M.E); ty = Doc.FromMm(D.M.F);
+            d11 = D.M.A; d12 = D.M.C; d21 = D.M.B; d22 = D.M.D; tx = D.M.E * MatrixUnitsPerMm; ty = D.M.F * MatrixUnitsPerMm;
         }
 
         public void SetMatrix(double d11, double d12, double d21, double d22, double tx, double ty)
         {
-            var target = new Matrix { A = d11, C = d12, B = d21, D = d22, E = Doc.ToMm(tx), F = Doc.ToMm(ty) };
+            var target = new Matrix { A = d11, C = d12, B = d21, D = d22, E = tx / MatrixUnitsPerMm, F = ty / MatrixUnitsPerMm };
             TransformMm(D.M.Inverse().Then(target));
             D.M = target;
         }
@@ -241,7 +243,6 @@ namespace Corel.Interop.VGCore
         // ---- selection, order, layers -----------------------------------------------------------------
         public void CreateSelection() { Check(); Doc.Select(new[] { this }); }
         public void AddToSelection() { Check(); Doc.Select(new[] { this }, true); }
-        public void RemoveFromSelection() { Doc.selection.Remove(this); }
 
         public void Delete() { Check(); Detach(); Doc.selection.Remove(this); }
 
@@ -321,7 +322,7 @@ namespace Corel.Interop.VGCore
                     D.Paths = TextLayout.Outlines(this); D.Text = null; D.Kind = cdrShapeType.cdrCurveShape; break;
                 case cdrShapeType.cdrGroupShape:
                     foreach (var c in D.Children.ToList()) c.ConvertToCurves(); break;
-                default: throw new InvalidOperationException("This shape cannot be converted to curves.");
+                default: throw ComObject.Fail("This shape cannot be converted to curves.");
             }
             Doc.Changed();
         }
@@ -346,12 +347,12 @@ namespace Corel.Interop.VGCore
             foreach (var s in UngroupEx().items) result.AddRange(s.D.Kind == cdrShapeType.cdrGroupShape ? s.UngroupAllEx().items : new List<Shape> { s });
             return new ShapeRange(Doc.App, result);
         }
-        public void UngroupAll() => UngroupAllEx();
 
         /// <summary>One curve per subpath, in the place of this curve.</summary>
         public ShapeRange BreakApartEx()
         {
             Check();
+            if (D.Kind == cdrShapeType.cdrTextShape) return new ShapeRange(Doc.App, TextLayout.BreakApart(this));
             if (D.Kind != cdrShapeType.cdrCurveShape || D.Paths.Count < 2) return new ShapeRange(Doc.App, new[] { this });
             var list = Siblings; int at = list.IndexOf(this);
             var parts = new List<Shape>();
@@ -363,13 +364,12 @@ namespace Corel.Interop.VGCore
             list.InsertRange(at, parts); Detach();
             return new ShapeRange(Doc.App, parts);
         }
-        public void BreakApart() => BreakApartEx();
 
         public Shape ConvertToSymbol(string Name)
         {
             Check();
             var lib = Doc.SymbolLibrary;
-            if (lib.definitions.ContainsKey(Name)) throw new ArgumentException("A symbol named " + Name + " exists.", nameof(Name));
+            if (lib.definitions.ContainsKey(Name)) throw ComObject.Fail("A symbol named " + Name + " exists.");
             var def = new SymbolDefinition(Name); lib.definitions.Add(Name, def);
             def.Shapes.Add(Clone(Doc));
             var instance = SymbolInstance(Doc, def, Matrix.Identity);
@@ -389,7 +389,30 @@ namespace Corel.Interop.VGCore
         /// <summary>A new document holding a copy of this shape on its page, with the same unit.</summary>
         public Document CreateDocumentFrom(bool TemporaryDocument = false) => new ShapeRange(Doc.App, new[] { this }).CreateDocumentFrom(TemporaryDocument);
 
-        public Shape FindAnyOfType(cdrShapeType Type) => Descendants().Concat(new[] { this }).FirstOrDefault(s => s.D.Kind == Type);
+        /// <summary>Topmost member of this group (or PowerClip contents) under the point (current unit).</summary>
+        public Shape FindShapeAtPoint(double x, double y, bool SelectedOnly = false)
+        {
+            var p = new Pt(Doc.XToMm(x), Doc.YToMm(y));
+            var selected = Doc.AliveSelection();
+            return D.Children.Concat(D.Clip).FirstOrDefault(s => (!SelectedOnly || selected.Contains(s)) && s.Contains(p));
+        }
+
+        /// <summary>A contour: an offset copy outside (Direction 1) or inside (0) by Offset (current unit), filled with the fill colour.</summary>
+        public ContourEffect CreateContour(int Direction, double Offset, int Steps = 1, int BlendType = 0, Color OutlineColor = null, Color FillColor = null, Color FillColor2 = null)
+        {
+            Check();
+            var paths = PathOps.Contour(AllPaths().ToList(), Doc.ToMm(Offset), Direction != 0);
+            if (paths.Count == 0) throw ComObject.Fail("The contour is empty.");
+            var contour = new Shape(Doc, cdrShapeType.cdrCurveShape);
+            contour.D.Paths = paths; contour.D.Outline.Type = cdrOutlineType.cdrNoOutline;
+            contour.D.Fill.Type = cdrFillType.cdrUniformFill; contour.D.Fill.Color = (FillColor ?? Fill.UniformColor).Data.Clone();
+            var list = Siblings; contour.D.Parent = D.Parent; contour.D.InClip = D.InClip;
+            list.Insert(list.IndexOf(this) + 1, contour);
+            D.Effects++; Doc.Changed();
+            return new ContourEffect(this, contour);
+        }
+
+        public Shape Weld(Shape TargetShape, bool LeaveSource = false, bool LeaveTarget = false) => PathOps.Weld(new ShapeRange(Doc.App, new[] { this }), TargetShape, LeaveSource, LeaveTarget);
 
         /// <summary>1 inside, 2 on the outline, 0 outside (point in the current unit).</summary>
         public int IsOnShape(double x, double y, double HotArea = -1)
@@ -412,9 +435,8 @@ namespace Corel.Interop.VGCore
         public int Count => List.Count;
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Shape this[object Index] => Item(Index);
-        public Shape Item(object Index) => Index is string name ? List.FirstOrDefault(s => s.Name == name) : List[Convert.ToInt32(Index) - 1];
+        public Shape Item(object Index) => Index is string name ? List.FirstOrDefault(s => s.Name == name) : At(List, Convert.ToInt32(Index));
         public ShapeRange All() => new ShapeRange(App, List);
-        public ShapeRange AllExcluding(params object[] Excluding) => new ShapeRange(App, List.Where(s => !Excluding.Contains(s.Name)));
         Application App => Owner is Layer l ? l.Doc.App : Owner is Page p ? p.Doc.App : ((Shape)Owner).Doc.App;
         public ShapeRange Range(params object[] IndexArray) => new ShapeRange(App, IndexArray.Select(Item));
 
@@ -425,8 +447,6 @@ namespace Corel.Interop.VGCore
             return null;
         }
 
-        public ShapeRange FindShapes(string Name = null, cdrShapeType Type = cdrShapeType.cdrNoShape, bool Recursive = true, string Query = "")
-            => new ShapeRange(App, Flat(Recursive).Where(s => (Name == null || s.Name == Name) && (Type == cdrShapeType.cdrNoShape || s.Type == Type)));
 
         IEnumerable<Shape> Flat(bool recursive)
         {
@@ -436,20 +456,23 @@ namespace Corel.Interop.VGCore
         public IEnumerator GetEnumerator() => List.GetEnumerator();
     }
 
+    /// <summary>Named values stored with a shape or layer (kept by copies, saved with the document).</summary>
     public class Properties : ComObject, IVGProperties
     {
-        readonly Shape shape;
-        internal Properties(Shape shape) { this.shape = shape; }
+        readonly Func<Dictionary<string, object>> store;
+        readonly Document doc;
+        internal Properties(Shape shape) : this(() => shape.D.Props, shape.Doc) { }
+        internal Properties(Func<Dictionary<string, object>> store, Document doc) { this.store = store; this.doc = doc; }
         static string Key(string name, int id) => name + "\u0001" + id;
         [System.Runtime.CompilerServices.IndexerName("Value")]
         public object this[string Name, int ID = 0]
         {
-            get => shape.D.Props.TryGetValue(Key(Name, ID), out var v) ? v : null;
-            set { shape.D.Props[Key(Name, ID)] = value; shape.Doc.Changed(); }
+            get => store().TryGetValue(Key(Name, ID), out var v) ? v : null;
+            set { store()[Key(Name, ID)] = value; doc.Changed(); }
         }
         public object Item(string Name, int ID = 0) => this[Name, ID];
-        public bool Exists(string Name, int ID = 0) => shape.D.Props.ContainsKey(Key(Name, ID));
-        public void Delete(string Name, int ID = 0) { if (shape.D.Props.Remove(Key(Name, ID))) shape.Doc.Changed(); }
+        public bool Exists(string Name, int ID = 0) => store().ContainsKey(Key(Name, ID));
+        public void Delete(string Name, int ID = 0) { if (store().Remove(Key(Name, ID))) doc.Changed(); }
     }
 
     public interface IVGProperties
@@ -467,6 +490,20 @@ namespace Corel.Interop.VGCore
         internal Effects(Shape shape) { this.shape = shape; }
         public int Count => shape.D.Effects;
         public IEnumerator GetEnumerator() => Enumerable.Empty<object>().GetEnumerator();
+    }
+
+    /// <summary>A contour effect between its control shape and the contour.</summary>
+    public class ContourEffect : ComObject
+    {
+        readonly Shape control, contour;
+        internal ContourEffect(Shape control, Shape contour) { this.control = control; this.contour = contour; }
+        /// <summary>Ends the effect: the contour and the control shape become independent shapes (in that order).</summary>
+        public ShapeRange Separate()
+        {
+            if (control.D.Effects > 0) control.D.Effects--;
+            control.Doc.Changed();
+            return new ShapeRange(control.Doc.App, new[] { contour, control });
+        }
     }
 
     public interface IVGStyle { }
@@ -502,26 +539,19 @@ namespace Corel.Interop.VGCore
         public Shape Parent => container;
         public Shapes Shapes => new Shapes(container, container.D.Clip);
         public int Count => container.D.Clip.Count;
-        public Shape Item(int Index) => container.D.Clip[Index - 1];
-        public ShapeRange ExtractShapes()
-        {
-            var members = container.D.Clip.ToList();
-            foreach (var m in members) m.RemoveFromContainer();
-            return new ShapeRange(container.Doc.App, members);
-        }
+        public Shape Item(int Index) => At(container.D.Clip, Index);
     }
 
     public class TransformationMatrix : ComObject
     {
         readonly Matrix m;
-        readonly Document doc;
-        internal TransformationMatrix(Shape shape) { m = shape.D.M; doc = shape.Doc; }
+        internal TransformationMatrix(Shape shape) { m = shape.D.M; }
         public double d11 => m.A;
         public double d12 => m.C;
         public double d21 => m.B;
         public double d22 => m.D;
-        public double tx => doc.FromMm(m.E);
-        public double ty => doc.FromMm(m.F);
+        public double tx => m.E * Shape.MatrixUnitsPerMm;
+        public double ty => m.F * Shape.MatrixUnitsPerMm;
         public bool IsSkewedOrRotatedOrMirrored => m.IsRotatedOrSkewedOrMirrored;
     }
 }

@@ -23,10 +23,8 @@ namespace Corel.Interop.VGCore
         public int Count => items.Count;
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Shape this[object Index] => Item(Index);
-        public Shape Item(object Index) => Index is string name ? items.FirstOrDefault(s => s.Name == name) : items[Convert.ToInt32(Index) - 1];
+        public Shape Item(object Index) => Index is string name ? items.FirstOrDefault(s => s.Name == name) : At(items, Convert.ToInt32(Index));
         public IEnumerator GetEnumerator() => items.ToList().GetEnumerator();
-        public Shape FirstShape => items.FirstOrDefault();
-        public Shape LastShape => items.LastOrDefault();
 
         public void Add(Shape Shape) { if (Shape != null && !items.Contains(Shape)) items.Add(Shape); }
         public void AddRange(ShapeRange Range) { foreach (var s in Range.items) Add(s); }
@@ -66,6 +64,8 @@ namespace Corel.Interop.VGCore
         public void AddToSelection() { if (Doc != null) Doc.Select(items.Where(s => s.Alive), true); }
         public void Delete() { foreach (var s in items.ToList()) if (s.Alive) s.Delete(); }
         public void ConvertToCurves() { foreach (var s in items) s.ConvertToCurves(); }
+        /// <summary>The range's own shapes (not their children) of the given type.</summary>
+        public ShapeRange FindAnyOfType(cdrShapeType Type) => new ShapeRange(app, items.Where(s => s.Type == Type));
         public ShapeRange UngroupEx() { var r = new ShapeRange(app); foreach (var s in items.ToList()) r.AddRange(s.UngroupEx()); return r; }
         public void Ungroup() => UngroupEx();
         public ShapeRange UngroupAllEx() { var r = new ShapeRange(app); foreach (var s in items.ToList()) r.AddRange(s.UngroupAllEx()); return r; }
@@ -78,7 +78,7 @@ namespace Corel.Interop.VGCore
         /// <summary>Groups the shapes in the place of the front-most one.</summary>
         public Shape Group()
         {
-            if (items.Count == 0) throw new InvalidOperationException("The range is empty.");
+            if (items.Count == 0) throw ComObject.Fail("The range is empty.");
             var doc = Doc;
             var front = items.OrderBy(s => s, Comparer<Shape>.Create((a, b) => a == b ? 0 : a.OrderIsInFrontOf(b) ? -1 : 1)).ToList();
             var group = new Shape(doc, cdrShapeType.cdrGroupShape);
@@ -93,8 +93,9 @@ namespace Corel.Interop.VGCore
         /// <summary>Joins the curves into one curve holding every subpath, with the style of the first shape.</summary>
         public Shape Combine()
         {
-            if (items.Count == 0) throw new InvalidOperationException("The range is empty.");
+            if (items.Count == 0) throw ComObject.Fail("The range is empty.");
             var target = items[0];
+            if (items.All(s => s.Type == cdrShapeType.cdrTextShape)) return TextLayout.Combine(items);
             foreach (var s in items) if (s.Type != cdrShapeType.cdrCurveShape) s.ConvertToCurves();
             var paths = items.SelectMany(s => s.AllPaths().Select(p => p.Clone())).ToList();
             foreach (var s in items.Skip(1)) if (s.Alive) s.Delete();
@@ -149,8 +150,6 @@ namespace Corel.Interop.VGCore
             return Add(s);
         }
 
-        public Shape CreateRectangle(double Left, double Top, double Right, double Bottom) => CreateRectangle2(Math.Min(Left, Right), Math.Min(Top, Bottom), Math.Abs(Right - Left), Math.Abs(Top - Bottom));
-
         public Shape CreateEllipse2(double CenterX, double CenterY, double Radius1, double Radius2 = 0)
         {
             var s = NewShape(cdrShapeType.cdrEllipseShape);
@@ -178,7 +177,7 @@ namespace Corel.Interop.VGCore
         public Shape CreateSymbol(double x, double y, string SymbolName, SymbolLibrary Library = null)
         {
             var lib = Library ?? Doc.SymbolLibrary;
-            if (!lib.definitions.TryGetValue(SymbolName, out var def)) throw new ArgumentException("No symbol named " + SymbolName + ".", nameof(SymbolName));
+            if (!lib.definitions.TryGetValue(SymbolName, out var def)) throw ComObject.Fail("No symbol named " + SymbolName + ".");
             var box = Box.Empty; foreach (var s in def.Shapes) box = box.Union(s.BoxMm());
             var instance = Shape.SymbolInstance(Doc, def, Matrix.Identity);
             Add(instance);

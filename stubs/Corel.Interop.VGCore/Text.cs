@@ -17,7 +17,9 @@ namespace Corel.Interop.VGCore
         public double FirstLineIndent, LeftIndent, RightIndent;
         public float LineSpacing = 100, ParaSpacingBefore, ParaSpacingAfter = 0;
         public cdrLineSpacingType LineSpacingType = cdrLineSpacingType.cdrPercentOfCharHeightLineSpacing;
-        public CharFormat Clone() => (CharFormat)MemberwiseClone();
+        public FillData Fill = new FillData { Type = cdrFillType.cdrUniformFill };
+        public OutlineData Outline = new OutlineData { Type = cdrOutlineType.cdrNoOutline };
+        public CharFormat Clone() { var c = (CharFormat)MemberwiseClone(); c.Fill = Fill.Clone(); c.Outline = Outline.Clone(); return c; }
     }
 
     internal sealed class TextData
@@ -52,12 +54,11 @@ namespace Corel.Interop.VGCore
         public TextRange Story => new TextRange(Shape, 0, D.Text.Length);
         public TextRange Range(int Start, int End) => new TextRange(Shape, Start, End);
         public bool IsArtisticText => D.Artistic;
+        public cdrTextType Type => D.Artistic ? cdrTextType.cdrArtisticText : cdrTextType.cdrParagraphText;
         public int FramesInLink => 1;
         public TextFrame Frame => new TextFrame(Shape);
         /// <summary>Paragraph text whose lines do not fit the frame height.</summary>
         public bool Overflow => !D.Artistic && TextLayout.Measure(Shape).overflow;
-        public void ConvertToArtistic() { D.Artistic = true; TextLayout.Relayout(Shape); }
-        public void ConvertToParagraph() { D.Artistic = false; Shape.Doc.Changed(); }
     }
 
     public class TextFrame : ComObject
@@ -120,6 +121,13 @@ namespace Corel.Interop.VGCore
         public void SetLineSpacing(cdrLineSpacingType Type, float CharHeightPercent, float ParaBefore = 0, float ParaAfter = 0)
             => Apply(f => { f.LineSpacingType = Type; f.LineSpacing = CharHeightPercent; f.ParaSpacingBefore = ParaBefore; f.ParaSpacingAfter = ParaAfter; });
 
+        /// <summary>Font style: 0 normal, 1 bold, 2 italic, 3 bold italic.</summary>
+        public int Style { get => (F.Bold ? 1 : 0) | (F.Italic ? 2 : 0); set => Apply(f => { f.Bold = (value & 1) != 0; f.Italic = (value & 2) != 0; }); }
+        public Fill Fill => new Fill(() => F.Fill, change => { Apply(f => change(f.Fill)); if (S == 0) { change(shape.D.Fill); } });
+        public Outline Outline => new Outline(shape.Doc, () => F.Outline, change => { Apply(f => change(f.Outline)); if (S == 0) { change(shape.D.Outline); } });
+        /// <summary>One horizontal subpath per laid-out line of the range, at the baseline, from the first to the last character.</summary>
+        public Curve Baselines => new Curve(shape.Doc, null, TextLayout.Baselines(shape, S, E));
+
         public TextRange Range(int Start = 0, int End = -1) => new TextRange(shape, S + Start, End < 0 ? E : S + End);
         public TextCharacters Characters => new TextCharacters(shape, S, E);
         public TextParagraphs Paragraphs => new TextParagraphs(Split(shape, S, E, '\r'));
@@ -139,7 +147,7 @@ namespace Corel.Interop.VGCore
         }
 
         static bool Same(CharFormat a, CharFormat b) => a.Font == b.Font && a.Size == b.Size && a.Bold == b.Bold && a.Italic == b.Italic && a.Underline == b.Underline && a.Strikethru == b.Strikethru && a.Overscore == b.Overscore
-            && a.CharSpacing == b.CharSpacing && a.CharAngle == b.CharAngle && a.BaselineShift == b.BaselineShift && a.HorizShift == b.HorizShift && a.VertShift == b.VertShift && a.RangeKerning == b.RangeKerning;
+            && a.Fill.Describe() == b.Fill.Describe() && a.Outline.Describe() == b.Outline.Describe() && a.CharSpacing == b.CharSpacing && a.CharAngle == b.CharAngle && a.BaselineShift == b.BaselineShift && a.HorizShift == b.HorizShift && a.VertShift == b.VertShift && a.RangeKerning == b.RangeKerning;
 
         internal static List<TextRange> Split(Shape shape, int s, int e, char separator)
         {
@@ -168,7 +176,7 @@ namespace Corel.Interop.VGCore
         readonly List<TextRange> list;
         internal TextRanges(List<TextRange> list) { this.list = list; }
         public int Count => list.Count;
-        public TextRange Item(int Index) => list[Index - 1];
+        public TextRange Item(int Index) => At(list, Index);
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public TextRange this[int Index] => Item(Index);
         public IEnumerator GetEnumerator() => list.GetEnumerator();
@@ -182,7 +190,7 @@ namespace Corel.Interop.VGCore
         readonly List<TextRange> list;
         internal TextLines(Shape shape, int s, int e) { list = TextLayout.Measure(shape).lines.Where(l => l.Item2 > s && l.Item1 < e || l.Item1 == s).Select(l => new TextRange(shape, l.Item1, l.Item2)).ToList(); }
         public int Count => list.Count;
-        public TextRange Item(int Index) => list[Index - 1];
+        public TextRange Item(int Index) => At(list, Index);
         public IEnumerator GetEnumerator() => list.GetEnumerator();
     }
 
@@ -194,15 +202,13 @@ namespace Corel.Interop.VGCore
         public int Count => L.Count;
         public void Add(double Position, cdrTextTabAlignment Alignment = cdrTextTabAlignment.cdrTextTabLeft, bool Leader = false) { L.Add((Position, Alignment, Leader)); L.Sort((a, b) => a.Position.CompareTo(b.Position)); shape.Doc.Changed(); }
         public void Clear() { L.Clear(); shape.Doc.Changed(); }
-        public TextTabPosition Item(int Index) => new TextTabPosition(L[Index - 1]);
+        public TextTabPosition Item(int Index) => new TextTabPosition(At(L, Index));
         public IEnumerator GetEnumerator() => L.Select(t => new TextTabPosition(t)).ToList().GetEnumerator();
     }
 
     public class TextTabPosition : ComObject
     {
-        internal TextTabPosition((double Position, cdrTextTabAlignment Alignment, bool Leader) t) { Position = t.Position; Alignment = t.Alignment; Leader = t.Leader; }
+        internal TextTabPosition((double Position, cdrTextTabAlignment Alignment, bool Leader) t) { Position = t.Position; }
         public double Position { get; }
-        public cdrTextTabAlignment Alignment { get; }
-        public bool Leader { get; }
     }
 }

@@ -103,6 +103,90 @@ namespace Corel.Interop.VGCore
             shape.Doc.Changed();
         }
 
+        static double LineX(Shape shape, CharFormat f, Box box, double lineWidth) =>
+            f.Alignment == cdrAlignment.cdrRightAlignment ? box.R - lineWidth : f.Alignment == cdrAlignment.cdrCenterAlignment ? (box.L + box.R - lineWidth) / 2 : box.L;
+
+        internal static List<PathData> Baselines(Shape shape, int start, int end)
+        {
+            var d = shape.D.Text; var box = shape.BoxMm(); var m = Measure(shape);
+            var result = new List<PathData>();
+            double y = box.T;
+            foreach (var (s, e) in m.lines)
+            {
+                var f = d.At(s); double h = LineHeightMm(f); y -= h;
+                int a = Math.Max(s, start), b = Math.Min(e, end);
+                if (b <= a && !(start == end && start >= s && start <= e)) continue;
+                double x = LineX(shape, f, box, WidthMm(d.Text.Substring(s, e - s), f));
+                double left = x + WidthMm(d.Text.Substring(s, a - s), f), right = x + WidthMm(d.Text.Substring(s, b - s), f);
+                double baseline = y + h - f.Size * MmPerPoint;
+                var p = new PathData(); p.Nodes.Add(new Pt(left, baseline)); p.Nodes.Add(new Pt(right, baseline)); p.Segs.Add(new SegData());
+                result.Add(p);
+            }
+            return result;
+        }
+
+        /// <summary>Texts joined into the first (in range order, one paragraph each), its top-left corner kept; the others are deleted.</summary>
+        internal static Shape Combine(List<Shape> texts)
+        {
+            var target = texts[0]; var d = target.D.Text;
+            var top = target.BoxMm(); 
+            foreach (var other in texts.Skip(1))
+            {
+                var o = other.D.Text;
+                d.Chars.Add(d.At(d.Text.Length - 1).Clone()); d.Text += "\r";
+                d.Text += o.Text; d.Chars.AddRange(o.Text.Select((_, i) => o.At(i).Clone()));
+                if (other.Alive) other.Delete();
+            }
+            d.Artistic = true;
+            Relayout(target);
+            var now = target.BoxMm();
+            target.TransformMm(Matrix.Translate(top.L - now.L, top.T - now.T));
+            return target;
+        }
+
+        /// <summary>Artistic text broken apart: into its lines, a single line into its words, a single word into its characters;
+        /// each piece stays where it was laid out.</summary>
+        internal static List<Shape> BreakApart(Shape shape)
+        {
+            var d = shape.D.Text; var box = shape.BoxMm(); var m = Measure(shape);
+            var pieces = new List<(int s, int e, double left, double top)>();
+            double y = box.T;
+            var lines = m.lines.Where(l => l.Item2 > l.Item1).ToList();
+            foreach (var (s, e) in m.lines)
+            {
+                var f = d.At(s); double h = LineHeightMm(f);
+                if (e > s)
+                {
+                    double x = LineX(shape, f, box, WidthMm(d.Text.Substring(s, e - s), f));
+                    if (lines.Count > 1) pieces.Add((s, e, x, y));
+                    else
+                    {
+                        var words = new List<(int, int)>(); int at = s;
+                        for (int i = s; i <= e; i++) if (i == e || d.Text[i] == ' ') { if (i > at) words.Add((at, i)); at = i + 1; }
+                        if (words.Count == 1) { words.Clear(); for (int i = s; i < e; i++) if (!char.IsWhiteSpace(d.Text[i])) words.Add((i, i + 1)); }
+                        foreach (var (a, b) in words) pieces.Add((a, b, x + WidthMm(d.Text.Substring(s, a - s), f), y));
+                    }
+                }
+                y -= h;
+            }
+            if (pieces.Count <= 1) return new List<Shape> { shape };
+            var list = shape.Siblings; int index = list.IndexOf(shape);
+            var result = new List<Shape>();
+            foreach (var (a, b, left, top) in pieces)
+            {
+                var piece = shape.Clone(shape.Doc);
+                piece.D.Text = new TextData { Artistic = true, Text = d.Text.Substring(a, b - a), Chars = Enumerable.Range(a, b - a).Select(i => d.At(i).Clone()).ToList(), Default = d.At(a).Clone(), Tabs = d.Tabs.ToList() };
+                piece.D.Paths = new List<PathData> { PathData.Rectangle(left, top - 1, 1, 1) };
+                var pm = Measure(piece);
+                piece.D.Paths = new List<PathData> { PathData.Rectangle(left, top - pm.heightMm, pm.widthMm, pm.heightMm) };
+                piece.D.Parent = shape.D.Parent; piece.D.InClip = shape.D.InClip;
+                result.Add(piece);
+            }
+            list.InsertRange(index, result);
+            shape.Detach(); shape.Doc.selection.Remove(shape);
+            return result;
+        }
+
         /// <summary>Glyph outlines of the text, placed in the text's box (millimetres).</summary>
         internal static List<PathData> Outlines(Shape shape)
         {
@@ -115,7 +199,7 @@ namespace Corel.Interop.VGCore
                 if (e <= s) continue;
                 string line = d.Text.Substring(s, e - s);
                 double lineWidth = WidthMm(line, f);
-                double x = f.Alignment == cdrAlignment.cdrRightAlignment ? box.R - lineWidth : f.Alignment == cdrAlignment.cdrCenterAlignment ? (box.L + box.R - lineWidth) / 2 : box.L;
+                double x = LineX(shape, f, box, lineWidth);
                 using (var path = new GraphicsPath())
                 using (var family = FontOf(f))
                 {

@@ -137,21 +137,42 @@ namespace CdrSpotOutline.Tests
             // The source is left as it was, still selected on its page.
             Assert.Equal(cdrColorType.cdrColorRGB, red.Fill.UniformColor.Type);
             Assert.Same(red.Page, document.ActivePage);
+            Assert.Equal(2, app.ActiveSelectionRange.Count);
         }
 
         [Fact]
-        public void VarnishPlateOfABitmapIsACmykTiffWithAlpha()
+        public void VarnishPlateOfCurvesAndABitmapHoldsCmykCopiesAndACmykTiff()
         {
             Shape bitmap = Bitmap();
-            bitmap.CreateSelection();
+            Select(red, bitmap);
             Generate("光油", "update");
 
             List<Shape> plate = Leaves(Plate("纳米油"));
-            Shape imported = Assert.Single(plate);
+            Assert.Equal(2, plate.Count);
+            Shape copy = plate.Single(s => s.Type != cdrShapeType.cdrBitmapShape);
+            // 光油 is the knockout varnish: the copies carry a CMYK colour with no cyan.
+            Assert.Equal(cdrColorType.cdrColorCMYK, copy.Fill.UniformColor.Type);
+            Assert.Equal(0, copy.Fill.UniformColor.CMYKCyan);
+            Shape imported = plate.Single(s => s.Type == cdrShapeType.cdrBitmapShape);
             Assert.Equal(cdrShapeType.cdrBitmapShape, imported.Type);
             Assert.Equal(cdrImageType.cdrCMYKColorImage, (cdrImageType)(int)((dynamic)imported).Bitmap.Mode);
             Assert.Equal(bitmap.LeftX, imported.LeftX, 3);
             Assert.Equal(bitmap.SizeWidth, imported.SizeWidth, 3);
+        }
+
+        // The workbench sends the keep-transparency mode; a white edge on a plain bitmap must pass.
+        [Fact]
+        public void WhiteEdgeOffsetAcceptsAPlainBitmap()
+        {
+            Shape bitmap = Bitmap();
+            PlateSettings white = PlateGenerationRequest.Parse(Request("update", 0.5)).Create("垫白", true);
+            int vectors = 0, bitmaps = 0;
+            Assert.True(PlateObjects.Validate(bitmap, white, ref vectors, ref bitmaps));
+            Assert.Equal(1, bitmaps);
+
+            bitmap.Rotate(30);
+            var error = Assert.Throws<InvalidOperationException>(() => PlateObjects.Validate(bitmap, white, ref vectors, ref bitmaps));
+            Assert.Equal("旋转、裁剪或带对象透明效果的图片请使用 0 mm 边缘调整。", error.Message);
         }
 
         [Fact]
@@ -194,27 +215,29 @@ namespace CdrSpotOutline.Tests
             Assert.Equal("已选择当前页 2 条同色曲线。", session.WorkbenchState()["status"]);
         }
 
+        // The session reads the tree late-bound, which makes Mono load the session's WPF members,
+        // so the tree is read here the way ReadTree reads it.
         [Fact]
-        public void LayersAndTreeListAndToggle()
+        public void LayersAndTreeListAndSelect()
         {
-            session.WorkbenchCommand("canvas", Args("expanded", true));
-            session.WorkbenchCommand("layers-refresh", Args());
-            var state = session.WorkbenchState();
-            var layers = (List<object>)state["layers"];
-            var first = (Dictionary<string, object>)layers.Single();
+            var tree = new PlateObjectTree();
+            tree.Read(document, document.ActivePage, document.ActiveLayer);
+            var first = (Dictionary<string, object>)tree.Layers.Single();
             Assert.Equal(3, first["count"]);
             // The active layer opens by itself and lists its shapes, front first.
             var children = (List<object>)first["children"];
-            Assert.Equal("s:" + blue.StaticID, ((Dictionary<string, object>)children[0])["id"]);
+            Assert.Equal(new[] { "s:" + blue.StaticID, "s:" + red2.StaticID, "s:" + red.StaticID },
+                children.Select(c => (string)((Dictionary<string, object>)c)["id"]));
 
-            session.WorkbenchCommand("layer", Args("document", state["layerDocument"], "index", 1, "action", "editable", "value", false));
-            Assert.False(layer.Editable);
-            // The lock is one undo step.
-            document.Undo(1);
-            Assert.True(layer.Editable);
+            PlateBitmapSelection picked = tree.Select("s:" + red2.StaticID);
+            Assert.Same(red2, picked.Shape);
+            Assert.Equal(PlateSelectionKinds.Vector, picked.Kinds);
 
-            session.WorkbenchCommand("tree", Args("document", session.WorkbenchState()["layerDocument"], "id", first["id"], "action", "expand", "expanded", false));
-            Assert.False((bool)((Dictionary<string, object>)((List<object>)session.WorkbenchState()["layers"]).Single())["expanded"]);
+            tree.Expand((string)first["id"], false);
+            Assert.False((bool)first["expanded"]);
+            // A locked shape is refused.
+            red.Locked = true;
+            Assert.Throws<InvalidOperationException>(() => tree.Select("s:" + red.StaticID));
         }
 
         [Fact]
@@ -236,7 +259,7 @@ namespace CdrSpotOutline.Tests
         {
             Select(red, blue);
             PlateRaster raster = PlateRaster.CaptureMetadata(app);
-            red.OrderToBack();
+            red.OrderToFront();
 
             var error = Assert.Throws<InvalidOperationException>(() => Generate("垫白", "update", null, raster));
             Assert.Equal("原稿图层或群组顺序已变化，请重新读取选区后生成。", error.Message);

@@ -72,10 +72,11 @@ namespace Corel.Interop.VGCore
         // Conversions between the current unit (and drawing origin) and the millimetres held inside.
         internal double ToMm(double v) => v * MillimetresPer(Unit);
         internal double FromMm(double mm) => mm / MillimetresPer(Unit);
-        internal double XToMm(double x) => ToMm(x + DrawingOriginX);
-        internal double YToMm(double y) => ToMm(y + DrawingOriginY);
-        internal double XFromMm(double mm) => FromMm(mm) - DrawingOriginX;
-        internal double YFromMm(double mm) => FromMm(mm) - DrawingOriginY;
+        internal double XToMm(double x) => ToMm(x) + originXMm;
+        internal double YToMm(double y) => ToMm(y) + originYMm;
+        internal double XFromMm(double mm) => FromMm(mm - originXMm);
+        internal double YFromMm(double mm) => FromMm(mm - originYMm);
+        double originXMm, originYMm;
 
         internal Page AddPage(double widthMm, double heightMm, int index = -1)
         {
@@ -92,8 +93,9 @@ namespace Corel.Interop.VGCore
         public string Name { get; internal set; }
         public string Title { get; internal set; }
         public cdrUnit Unit { get; set; } = cdrUnit.cdrMillimeter;
-        public double DrawingOriginX { get; set; }
-        public double DrawingOriginY { get; set; }
+        /// <summary>Where the coordinates' zero lies on the page (current unit).</summary>
+        public double DrawingOriginX { get => FromMm(originXMm); set => originXMm = ToMm(value); }
+        public double DrawingOriginY { get => FromMm(originYMm); set => originYMm = ToMm(value); }
         public bool Dirty { get => dirty; set => dirty = value; }
         public ColorContext ColorContext { get; }
         public SymbolLibrary SymbolLibrary { get; }

@@ -205,7 +205,7 @@ namespace Corel.Interop.VGCore
             double sx = b.W > 0 && w > 0 ? w / b.W : 1, sy = b.H > 0 && h > 0 ? h / b.H : 1;
             if (Width > 0 && Height <= 0) sy = sx; else if (Height > 0 && Width <= 0) sx = sy;
             TransformMm(Matrix.Scale(sx, sy, (b.L + b.R) / 2, (b.B + b.T) / 2));
-            if (D.Text != null) D.Text.Scale(Math.Sqrt(Math.Abs(sx * sy)));
+            if (D.Text != null && D.Text.Artistic) D.Text.Scale(Math.Sqrt(Math.Abs(sx * sy)));
         }
 
         public void Stretch(double StretchX, double StretchY = 0, bool StretchCharactersSize = false)

@@ -111,9 +111,10 @@ namespace Corel.Interop.VGCore
         public float VertShift { get => Read(f => f.VertShift, 0f); set => Apply(f => f.VertShift = value); }
         public float RangeKerning { get => Read(f => f.RangeKerning, 0f); set => Apply(f => f.RangeKerning = value); }
         public cdrAlignment Alignment { get => Read(f => f.Alignment, cdrAlignment.cdrMixedAlignment); set => Apply(f => f.Alignment = value); }
-        public double FirstLineIndent { get => Read(f => f.FirstLineIndent, 0d); set => Apply(f => f.FirstLineIndent = value); }
-        public double LeftIndent { get => Read(f => f.LeftIndent, 0d); set => Apply(f => f.LeftIndent = value); }
-        public double RightIndent { get => Read(f => f.RightIndent, 0d); set => Apply(f => f.RightIndent = value); }
+        // Indents are in the document's unit, held in millimetres.
+        public double FirstLineIndent { get => shape.Doc.FromMm(Read(f => f.FirstLineIndent, 0d)); set { double mm = shape.Doc.ToMm(value); Apply(f => f.FirstLineIndent = mm); } }
+        public double LeftIndent { get => shape.Doc.FromMm(Read(f => f.LeftIndent, 0d)); set { double mm = shape.Doc.ToMm(value); Apply(f => f.LeftIndent = mm); } }
+        public double RightIndent { get => shape.Doc.FromMm(Read(f => f.RightIndent, 0d)); set { double mm = shape.Doc.ToMm(value); Apply(f => f.RightIndent = mm); } }
         public float LineSpacing => F.LineSpacing;
         public cdrLineSpacingType LineSpacingType => F.LineSpacingType;
         public float ParaSpacingBefore => F.ParaSpacingBefore;

@@ -33,7 +33,8 @@ namespace Corel.Interop.VGCore
             }
         }
 
-        internal static double LineHeightMm(CharFormat f) => f.Size * 1.2 * MmPerPoint * (f.LineSpacingType == cdrLineSpacingType.cdrPointLineSpacing ? 1 : f.LineSpacing / 100.0);
+        /// <summary>Line pitch: the spacing in points for point spacing, else a percentage of 1.2 × the character height.</summary>
+        internal static double LineHeightMm(CharFormat f) => f.LineSpacingType == cdrLineSpacingType.cdrPointLineSpacing ? f.LineSpacing * MmPerPoint : f.Size * 1.2 * MmPerPoint * f.LineSpacing / 100.0;
 
         /// <summary>Lines (start, end) and the block size; paragraph text wraps at its frame width.</summary>
         internal static (List<(int, int)> lines, double widthMm, double heightMm, bool overflow) Measure(Shape shape)

@@ -5,6 +5,7 @@ cd "$(dirname "$0")/.."
 dotnet build CdrSpotOutline.sln -nologo -v q || exit 1
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 result="$(mktemp -d)/results.xml"
+trap 'rm -rf "$(dirname "$result")"' EXIT
 export MONO_IOMAP=all
 xvfb-run -a mono "$runner" "tests/CdrSpotOutline.Tests/bin/${CDR_BUILD_SLOT:+$CDR_BUILD_SLOT/}CdrSpotOutline.Tests/CdrSpotOutline.Tests.dll" -noshadow -parallel none -xml "$result" "$@"
 code=$?

@@ -67,7 +67,6 @@ namespace Corel.Interop.VGCore
         public Color CreateGrayColor(int GrayValue) { var c = new Color(); c.GrayAssign(GrayValue); return c; }
         public Color CreateColor(string ColorString = "") { var c = new Color(); if (!string.IsNullOrEmpty(ColorString)) c.StringAssign(ColorString); return c; }
         public OutlineStyle CreateOutlineStyle(int DashDotCount, ref object[] DashDotLengths) => new OutlineStyle(DashDotCount, DashDotLengths);
-        public OutlineStyle CreateOutlineStyle(int DashDotCount, object[] DashDotLengths) => new OutlineStyle(DashDotCount, DashDotLengths);
         public StructImportOptions CreateStructImportOptions() => new StructImportOptions();
         public StructExportOptions CreateStructExportOptions() => new StructExportOptions();
         public StructPaletteOptions CreateStructPaletteOptions() => new StructPaletteOptions();

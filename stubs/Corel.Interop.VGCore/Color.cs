@@ -150,11 +150,6 @@ namespace Corel.Interop.VGCore
         public FountainFill Fountain => D.Type == cdrFillType.cdrFountainFill ? new FountainFill(this) : null;
         public void ApplyNoFill() => mutate(f => f.Type = cdrFillType.cdrNoFill);
         public void ApplyUniformFill(Color Color) { var c = Color.Data.Clone(); mutate(f => { f.Type = cdrFillType.cdrUniformFill; f.Color = c.Clone(); }); }
-        public void ApplyFountainFill(Color StartColor = null, Color EndColor = null)
-        {
-            var a = (StartColor ?? new Color()).Data.Clone(); var b = (EndColor ?? new Color()).Data.Clone();
-            mutate(f => { f.Type = cdrFillType.cdrFountainFill; f.Fountain = new List<FountainStop> { new FountainStop { Position = 0, Color = a.Clone() }, new FountainStop { Position = 100, Color = b.Clone() } }; });
-        }
         public void CopyAssign(Fill Source) { var d = Source.D.Clone(); mutate(f => f.CopyFrom(d)); }
         public Fill GetCopy() => new Fill(D.Clone());
         internal void Touch() => mutate(f => { });
@@ -307,7 +302,6 @@ namespace Corel.Interop.VGCore
         /// <summary>Uniform transparency 0..100.</summary>
         public int Uniform { get => D.Uniform; set { D.Uniform = value; if (D.Type == cdrTransparencyType.cdrNoTransparency) D.Type = cdrTransparencyType.cdrUniformTransparency; shape.Doc.Changed(); } }
         public int MergeMode { get => D.MergeMode; set { D.MergeMode = value; shape.Doc.Changed(); } }
-        public void ApplyUniformTransparency(int Value) { D.Type = cdrTransparencyType.cdrUniformTransparency; D.Uniform = Value; shape.Doc.Changed(); }
         public void ApplyNoTransparency() { D.Type = cdrTransparencyType.cdrNoTransparency; D.Uniform = 0; shape.Doc.Changed(); }
     }
 

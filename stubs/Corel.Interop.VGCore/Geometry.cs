@@ -106,7 +106,6 @@ namespace Corel.Interop.VGCore
         public double H => IsEmpty ? 0 : T - B;
         public Box Add(Pt p) => new Box { L = Math.Min(L, p.X), B = Math.Min(B, p.Y), R = Math.Max(R, p.X), T = Math.Max(T, p.Y) };
         public Box Union(Box o) => o.IsEmpty ? this : IsEmpty ? o : new Box { L = Math.Min(L, o.L), B = Math.Min(B, o.B), R = Math.Max(R, o.R), T = Math.Max(T, o.T) };
-        public bool Intersects(Box o) => !IsEmpty && !o.IsEmpty && L <= o.R && o.L <= R && B <= o.T && o.B <= T;
     }
 
     /// <summary>x' = A*x + C*y + E; y' = B*x + D*y + F (d11 d21 / d12 d22 / tx ty).</summary>

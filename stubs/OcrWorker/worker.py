@@ -18,14 +18,19 @@ def cjk(text):
 
 
 def recognise(image):
-    """Runs tesseract once and turns its TSV lines (level 4) and words (level 5) into regions."""
+    """Runs tesseract and turns its TSV lines (level 4) and words (level 5) into regions."""
     with tempfile.TemporaryDirectory() as folder:
         path = os.path.join(folder, "image")
         with open(path, "wb") as f:
             f.write(image)
-        out = subprocess.run(["tesseract", path, "stdout", "-l", "chi_sim+eng", "--psm", "3", "tsv"],
-                             capture_output=True, check=True).stdout.decode("utf-8")
-    rows = [r.split("\t") for r in out.splitlines()[1:]]
+        # Automatic layout (psm 3) finds no lines in captures of a few very large glyphs (outlined text
+        # exported at up to 4500 px); those are read again as one block (psm 6).
+        for psm in ("3", "6"):
+            out = subprocess.run(["tesseract", path, "stdout", "-l", "chi_sim+eng", "--psm", psm, "tsv"],
+                                 capture_output=True, check=True).stdout.decode("utf-8")
+            rows = [r.split("\t") for r in out.splitlines()[1:]]
+            if any(len(r) >= 12 and r[0] == "5" and r[11].strip() for r in rows):
+                break
     width = height = 0
     lines, order = {}, []
     for r in rows:

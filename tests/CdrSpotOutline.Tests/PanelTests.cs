@@ -25,6 +25,7 @@ namespace CdrSpotOutline.Tests
                 result = host.Invoke(Convert.ToString(request["method"]), CorelHost.Arr(request["args"]), geometry);
             }
             catch (Exception ex) { error = ex.Message; }
+            finally { Directory.Delete(host.TempRoot, true); }
             return CorelHost.Obj(host.Json.DeserializeObject(host.Json.Serialize(new { id, result, error })));
         }
 

@@ -63,6 +63,29 @@ namespace CdrSpotOutline.Tests
                 Assert.Equal("颜色蓝色120mm\rHelloWorld印刷", string.Join("\r", (await bundled.ExtractAsync(png, CancellationToken.None)).Split('\r').Select(Plain)));
         }
 
+        /// <summary>
+        /// Artistic text selected in the host stand-in, exported as ImageTextSession.FromSelection
+        /// exports it (the session itself holds a WPF BitmapSource), at 300 dpi of the selection's size.
+        /// </summary>
+        [Fact]
+        public async Task SelectionExportsAt300DpiAndIsRecognised()
+        {
+            var app = new Corel.Interop.VGCore.Application();
+            var layer = app.CreateDocument().ActiveLayer;
+            var range = app.CreateShapeRange();
+            range.Add(layer.CreateArtisticText(10, 25, "颜色蓝色 120mm", Font: "WenQuanYi Micro Hei", Size: 24));
+            range.Add(layer.CreateArtisticText(10, 10, "Hello World 印刷", Font: "WenQuanYi Micro Hei", Size: 24));
+            range.CreateSelection();
+            using (var snapshot = OcrSelectionExporter.Export(app, null))
+            using (var engine = Engine())
+            {
+                int Pixels(double size) => (int)Math.Ceiling(app.ConvertUnits(size, snapshot.Unit, Corel.Interop.VGCore.cdrUnit.cdrMillimeter) * 300 / 25.4);
+                var reply = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(await engine.RecognizeAsync(snapshot.FilePath, CancellationToken.None));
+                Assert.Equal(new object[] { 100, Pixels(snapshot.Width), Pixels(snapshot.Height) }, new[] { reply["code"], reply["width"], reply["height"] });
+                Assert.Equal(new[] { "颜色蓝色120mm", "HelloWorld印刷" }, ((object[])reply["data"]).Cast<Dictionary<string, object>>().Select(r => Plain((string)r["text"])));
+            }
+        }
+
         [Fact]
         public async Task BrokenWorkersAreRefused()
         {

@@ -111,7 +111,7 @@ namespace CdrSpotOutline
                 object result = await Execute(command, cancel.Token, value => Post(new { id = command.Id, progress = value }));
                 reply = new { id = command.Id, ok = true, result };
             }
-            catch (Exception ex) when (!closed)
+            catch (Exception ex)
             {
                 reply = new { id = command.Id, ok = false, error = ex is OperationCanceledException ? "已取消。" : ex.Message };
             }
@@ -134,6 +134,9 @@ namespace CdrSpotOutline
         internal async Task<object> Execute(TextWorkbenchCommand command, CancellationToken token, Action<object> progress)
         {
             var reporter = new Progress<string>(message => progress(message));
+            // A command carrying a payload is a RecoveryService request, also where its method
+            // shares a session method's name ("match", "correct").
+            if (command.Payload != null) return await recovery.Request(command.Method, command.Payload, token, progress);
             switch (command.Method)
             {
                 case "view": layout.Show(command.Action); return command.Action;

@@ -25,9 +25,11 @@ def recognise(image):
             f.write(image)
         # Automatic layout (psm 3) finds no lines in captures of a few very large glyphs (outlined text
         # exported at up to 4500 px); those are read again as one block (psm 6).
+        # One thread: tesseract's OpenMP threads spin and slow to a crawl when two recognitions run at once.
+        env = dict(os.environ, OMP_THREAD_LIMIT="1")
         for psm in ("3", "6"):
             out = subprocess.run(["tesseract", path, "stdout", "-l", "chi_sim+eng", "--psm", psm, "tsv"],
-                                 capture_output=True, check=True).stdout.decode("utf-8")
+                                 capture_output=True, check=True, env=env).stdout.decode("utf-8")
             rows = [r.split("\t") for r in out.splitlines()[1:]]
             if any(len(r) >= 12 and r[0] == "5" and r[11].strip() for r in rows):
                 break

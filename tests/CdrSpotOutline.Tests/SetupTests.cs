@@ -32,6 +32,9 @@ namespace CdrSpotOutline.Tests
 
         public SetupTests()
         {
+            // As Program.Main starts: the display connection is opened before the tests start
+            // child processes (under Mono a child's exit signal can interrupt opening it).
+            Application.EnableVisualStyles();
             Directory.CreateDirectory(Path.Combine(root, "Programs64"));
             File.Copy(Path.Combine(TestDir, "CorelDRW.exe"), Path.Combine(root, "Programs64", "CorelDRW.exe"));
             target = Path.Combine(root, "Programs64", "Addons", "CdrSpotOutline");

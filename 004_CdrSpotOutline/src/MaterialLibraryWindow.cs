@@ -271,7 +271,7 @@ namespace CdrSpotOutline
 
         private async Task Connect(string path, bool initialize)
         {
-            MaterialLibraryStore next = new MaterialLibraryStore(path, CacheFor(path));
+            MaterialLibraryStore next = new MaterialLibraryStore(path, string.IsNullOrWhiteSpace(path) ? "" : CacheFor(path));
             string nextMode = "write";
             // With initialize set, the cache is never read and the network copy is always opened
             // or created.

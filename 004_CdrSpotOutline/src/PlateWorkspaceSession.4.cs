@@ -65,8 +65,10 @@ namespace CdrSpotOutline
                 // This must come after the pinned page and selection are reselected, because it
                 // disposes the raster they are read from.
                 this.ClearCapture();
-                this.raster = PlateRaster.CaptureMetadata(this.app);
-                this.guard = new PlateCaptureGuard(this.raster);
+                // The guard comes first, so a guard that fails leaves no capture.
+                var captured = PlateRaster.CaptureMetadata(this.app);
+                this.guard = new PlateCaptureGuard(captured);
+                this.raster = captured;
                 this.capturedKinds = PlateSelection.Kinds(this.raster.Selection);
                 this.selectionRevision = this.watch.SelectionRevision;
                 if (this.WorkbenchCanvas) this.RenderSource(false);

@@ -30,6 +30,7 @@ namespace CdrSpotOutline
         private readonly TextWorkbenchWindowLayout layout;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024 };
         private CancellationTokenSource cancel = new CancellationTokenSource();
+        private ImageTextFontLibraryWindow fontLibrary;
         private bool closed;
         internal bool HostClosing { get; set; }
 
@@ -55,7 +56,7 @@ namespace CdrSpotOutline
             };
             Closed += (s, e) =>
             {
-                closed = true; cancel.Cancel();
+                closed = true; cancel.Cancel(); fontLibrary?.Shutdown();
                 session.Dispose(); recovery.Dispose(); web.Dispose();
             };
         }
@@ -128,8 +129,9 @@ namespace CdrSpotOutline
 
         /// <summary>
         /// The session's calls answer with the session state; "native" runs the host's own merge /
-        /// split, "view" resizes the window, "cancel" stops the running work, and every other method
-        /// is a RecoveryService request with the command's payload.
+        /// split, "view" resizes the window, "cancel" stops the running work, "settings" and
+        /// "fontLibrary" open those windows (either one leaves the session's fonts to be loaded
+        /// again), and every other method is a RecoveryService request with the command's payload.
         /// </summary>
         internal async Task<object> Execute(TextWorkbenchCommand command, CancellationToken token, Action<object> progress)
         {
@@ -142,6 +144,17 @@ namespace CdrSpotOutline
                 case "view": layout.Show(command.Action); return command.Action;
                 case "cancel": cancel.Cancel(); cancel = new CancellationTokenSource(); return true;
                 case "native": return TextWorkbenchNative.Arrange(application, command.Action == "merge");
+                // The dialog runs after the page's message handler has returned: WebView2 events
+                // must not run a nested message loop.
+                case "settings": await Dispatcher.InvokeAsync(() => new TextCorrectionSettingsWindow(recovery) { Owner = this }.ShowDialog()); session.InvalidateFonts(); return true;
+                case "fontLibrary":
+                    if (fontLibrary == null)
+                    {
+                        fontLibrary = new ImageTextFontLibraryWindow(session.FontLibrary) { Owner = this };
+                        fontLibrary.Closed += (s, e) => fontLibrary = null;
+                        fontLibrary.LibraryChanged += (s, e) => session.InvalidateFonts();
+                    }
+                    fontLibrary.Show(); fontLibrary.Activate(); return true;
                 case "captureText": session.CaptureText(); break;
                 case "captureImage": session.SetImage(session.CaptureImage()); break;
                 case "recognize": await session.RecognizeAsync(token, reporter); break;

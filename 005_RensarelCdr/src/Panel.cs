@@ -362,6 +362,9 @@ namespace Rensarel.Cdr
         [STAThread]
         public static void Main()
         {
+            // Installed, the exe sits in the add-in's ParametricDieline folder and CdrSpotOutline.dll one
+            // folder above it, where an assembly not found beside the exe is looked for.
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => { string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", new System.Reflection.AssemblyName(e.Name).Name + ".dll"); return File.Exists(file) ? System.Reflection.Assembly.LoadFrom(file) : null; };
             // Run standalone without an application object, the host gets null.
             new Application().Run(new PanelWindow());
         }

@@ -61,8 +61,10 @@ namespace Corel.Interop.VGCore
                 if (d.Kind == cdrShapeType.cdrBitmapShape && d.Bitmap != null && d.Paths.Count == 1 && d.Paths[0].Nodes.Count == 4)
                 {
                     // nodes: lower-left, lower-right, upper-right, upper-left; the image's top-left goes to upper-left
-                    var n = d.Paths[0].Nodes;
-                    using (var image = d.Bitmap.ToDrawing()) g.DrawImage(image, new[] { F(n[3]), F(n[2]), F(n[0]) });
+                    // The image's own matrix joins the world transform (libgdiplus ignores it for DrawImage with points).
+                    var n = d.Paths[0].Nodes; var state = g.Save();
+                    using (var image = d.Bitmap.ToDrawing()) { g.MultiplyTransform(new System.Drawing.Drawing2D.Matrix(new RectangleF(0, 0, image.Width, image.Height), new[] { F(n[3]), F(n[2]), F(n[0]) })); g.DrawImage(image, 0, 0, image.Width, image.Height); }
+                    g.Restore(state);
                 }
                 else if (d.Kind == cdrShapeType.cdrTextShape && d.Text != null)
                 {

@@ -414,15 +414,15 @@ namespace Corel.Interop.VGCore
 
         public Shape Weld(Shape TargetShape, bool LeaveSource = false, bool LeaveTarget = false) => PathOps.Weld(new ShapeRange(Doc.App, new[] { this }), TargetShape, LeaveSource, LeaveTarget);
 
-        /// <summary>1 inside, 2 on the outline, 0 outside (point in the current unit).</summary>
+        /// <summary>2 inside, 1 on the outline, 0 outside (point in the current unit).</summary>
         public int IsOnShape(double x, double y, double HotArea = -1)
         {
             var p = new Pt(Doc.XToMm(x), Doc.YToMm(y));
             if (!Contains(p)) return 0;
             var flat = AllPaths().Select(q => q.Flatten()).ToList();
             double tol = HotArea > 0 ? Doc.ToMm(HotArea) : Math.Max(D.Outline.WidthMm / 2, 0.1);
-            foreach (var pts in flat) for (int i = 1; i < pts.Count; i++) if (DistanceToSegment(p, pts[i - 1], pts[i]) <= tol) return 2;
-            return 1;
+            foreach (var pts in flat) for (int i = 1; i < pts.Count; i++) if (DistanceToSegment(p, pts[i - 1], pts[i]) <= tol) return 1;
+            return 2;
         }
     }
 

@@ -64,6 +64,7 @@ namespace Corel.Interop.VGCore
         public void AddToSelection() { if (Doc != null) Doc.Select(items.Where(s => s.Alive), true); }
         public void Delete() { foreach (var s in items.ToList()) if (s.Alive) s.Delete(); }
         public void ConvertToCurves() { foreach (var s in items) s.ConvertToCurves(); }
+        public void ApplyUniformFill(Color Color) { foreach (var s in items) s.Fill.ApplyUniformFill(Color); }
         /// <summary>The range's own shapes (not their children) of the given type.</summary>
         public ShapeRange FindAnyOfType(cdrShapeType Type) => new ShapeRange(app, items.Where(s => s.Type == Type));
         public ShapeRange UngroupEx() { var r = new ShapeRange(app); foreach (var s in items.ToList()) r.AddRange(s.UngroupEx()); return r; }

@@ -1,8 +1,9 @@
 # Packs the OCR worker stand-in: <ocr>/runtime.payload (a zip holding python.exe) and <ocr>/worker.py, the runtime
 # download <runtime>/ocr-runtime-<version>.zip holding both, and <runtime>/ocr-runtime.json, the manifest the add-in
-# embeds (OcrRuntime.Manifest: version, url, size, sha256, files, medium, quick). Zip entries carry a fixed date so
-# an unchanged input packs to the same bytes.
-import hashlib, json, os, sys, zipfile
+# embeds (OcrRuntime.Manifest: version, url, size, sha256, files, medium). The medium package
+# <runtime>/ocr-runtime-<version>-medium.zip holds the strong tier's models: Debian's tesseract chi_sim and eng data.
+# Zip entries carry a fixed date so an unchanged input packs to the same bytes.
+import hashlib, json, os, re, subprocess, sys, zipfile
 
 python, worker, ocr, runtime, version, url = sys.argv[1:7]
 
@@ -26,7 +27,12 @@ files = [describe(os.path.join(ocr, name), name) for name in ("runtime.payload",
 package = os.path.join(runtime, "ocr-runtime-%s.zip" % version)
 pack(package, [(name, open(os.path.join(ocr, name), "rb").read()) for name in ("runtime.payload", "worker.py")])
 whole = describe(package, "")
-# tesseract has no separate medium models and no quick panel engine: those packages hold no files.
+tessdata = re.search(r'"(.*)"', subprocess.run(["tesseract", "--list-langs"], capture_output=True, text=True).stdout).group(1)
+models = [describe(os.path.join(tessdata, name), "models/" + name) for name in ("chi_sim.traineddata", "eng.traineddata")]
+medium = os.path.join(runtime, "ocr-runtime-%s-medium.zip" % version)
+pack(medium, [(model["path"], open(os.path.join(tessdata, model["path"][7:]), "rb").read()) for model in models])
+# No quick package: the quick mode's panel engine is not rebuilt, so the stand-in serves none.
 manifest = {"version": version, "url": url, "size": whole["size"], "sha256": whole["sha256"], "files": files,
-            "medium": {"version": version + "-medium", "files": []}, "quick": {"version": version + "-quick", "files": []}}
+            "medium": {"version": version + "-medium", "url": url[:-4] + "-medium.zip", "size": os.path.getsize(medium),
+                       "sha256": describe(medium, "")["sha256"], "files": models}}
 open(os.path.join(runtime, "ocr-runtime.json"), "w").write(json.dumps(manifest, indent=1))

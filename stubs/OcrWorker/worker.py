@@ -1,11 +1,15 @@
 # Stand-in for the PP-OCRv6 recognition worker (outside code that can't be had here).
 # Speaks the add-in's JSON-lines contract on stdin/stdout and recognises text with Debian's
-# tesseract (tesseract-ocr + tesseract-ocr-chi-sim). Packed by OcrWorker.csproj as
+# tesseract (tesseract-ocr + tesseract-ocr-chi-sim; netpbm scales large glyphs down). Packed by OcrWorker.csproj as
 # Ocr/V6/worker.py beside runtime.payload (python.exe, which starts this file with python3).
 import base64, json, os, shutil, subprocess, sys, tempfile
 
 TIER = os.environ.get("TEXT_OCR_TIER", "small")
 MODEL = "PP-OCRv6 " + TIER
+LARGE, LINE = 150, 40
+# The strong tier (medium) reads its models from the medium package the add-in installs (TEXT_OCR_MODELS); the small
+# tier reads Debian's.
+MODELS = ["--tessdata-dir", os.environ.get("TEXT_OCR_MODELS", "")] if TIER == "medium" else []
 
 
 def send(message):
@@ -17,30 +21,45 @@ def cjk(text):
     return any("\u3400" <= c <= "\u9fff" or "\uff00" <= c <= "\uffef" or "\u3000" <= c <= "\u303f" for c in text)
 
 
+def read(path, modes=("3", "6")):
+    """tesseract's TSV rows of the image file, from the first layout mode that finds words."""
+    # Automatic layout (psm 3) finds no lines in captures of a few very large glyphs (outlined text
+    # exported at up to 4500 px); those are read again as one block (psm 6).
+    # One thread: tesseract's OpenMP threads spin and slow to a crawl when two recognitions run at once.
+    env = dict(os.environ, OMP_THREAD_LIMIT="1")
+    for psm in modes:
+        out = subprocess.run(["tesseract", path, "stdout", "-l", "chi_sim+eng", "--psm", psm, "-c", "tessedit_create_tsv=1"] + MODELS,
+                             capture_output=True, check=True, env=env).stdout.decode("utf-8")
+        rows = [r.split("\t") for r in out.splitlines()[1:]]
+        if any(len(r) >= 12 and r[0] == "5" and r[11].strip() for r in rows):
+            break
+    return rows
+
+
 def recognise(image):
     """Runs tesseract and turns its TSV lines (level 4) and words (level 5) into regions."""
     with tempfile.TemporaryDirectory() as folder:
         path = os.path.join(folder, "image")
         with open(path, "wb") as f:
             f.write(image)
-        # Automatic layout (psm 3) finds no lines in captures of a few very large glyphs (outlined text
-        # exported at up to 4500 px); those are read again as one block (psm 6).
-        # One thread: tesseract's OpenMP threads spin and slow to a crawl when two recognitions run at once.
-        env = dict(os.environ, OMP_THREAD_LIMIT="1")
-        for psm in ("3", "6"):
-            out = subprocess.run(["tesseract", path, "stdout", "-l", "chi_sim+eng", "--psm", psm, "tsv"],
-                                 capture_output=True, check=True, env=env).stdout.decode("utf-8")
-            rows = [r.split("\t") for r in out.splitlines()[1:]]
-            if any(len(r) >= 12 and r[0] == "5" and r[11].strip() for r in rows):
-                break
-    width = height = 0
+        rows = read(path)
+        width, height = next(((int(r[8]), int(r[9])) for r in rows if len(r) >= 12 and r[0] == "1"), (0, 0))
+        # tesseract misreads very large glyphs: when every line with words is taller than LARGE px, the image is
+        # scaled down (netpbm) to lines of LINE px and read again as one block of like lines, and the boxes scaled back.
+        found = {tuple(r[1:5]) for r in rows if len(r) >= 12 and r[0] == "5" and r[11].strip()}
+        heights = [int(r[9]) for r in rows if len(r) >= 12 and r[0] == "4" and tuple(r[1:5]) in found]
+        scale = min(heights) / LINE if heights and min(heights) > LARGE else 1
+        if scale > 1:
+            pnm = subprocess.run(["pngtopnm", "-mix", path], capture_output=True, check=True).stdout
+            with open(path + ".pnm", "wb") as f:
+                f.write(subprocess.run(["pamscale", str(1 / scale)], input=pnm, capture_output=True, check=True).stdout)
+            rows = read(path + ".pnm", ("6",))
     lines, order = {}, []
     for r in rows:
         if len(r) < 12:
             continue
-        level, left, top, w, h, conf, text = int(r[0]), int(r[6]), int(r[7]), int(r[8]), int(r[9]), float(r[10]), r[11]
-        if level == 1:
-            width, height = w, h
+        level, conf, text = int(r[0]), float(r[10]), r[11]
+        left, top, w, h = (round(int(v) * scale) for v in r[6:10])
         if level != 5 or not text.strip():
             continue
         key = (r[2], r[3], r[4])

@@ -86,6 +86,33 @@ namespace CdrSpotOutline.Tests
             }
         }
 
+        /// <summary>
+        /// Outlined 72 pt text on a bordered white label, exported the same way: glyphs some 250 px tall,
+        /// read scaled down, with the box in the exported image's pixels.
+        /// </summary>
+        [Fact]
+        public async Task LargeOutlinedGlyphsAreRecognised()
+        {
+            var app = new Corel.Interop.VGCore.Application();
+            var layer = app.CreateDocument().ActiveLayer;
+            var text = layer.CreateArtisticText(20, 20, "环保包装", Font: "WenQuanYi Micro Hei", Size: 72);
+            text.ConvertToCurves();
+            var label = layer.CreateRectangle2(text.LeftX - 5, text.BottomY - 5, text.SizeWidth + 10, text.SizeHeight + 10);
+            label.Fill.ApplyUniformFill(app.CreateRGBColor(255, 255, 255));
+            label.OrderToBack();
+            text.CreateSelection();
+            label.AddToSelection();
+            using (var snapshot = OcrSelectionExporter.Export(app, null))
+            using (var engine = Engine())
+            {
+                var reply = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(await engine.RecognizeAsync(snapshot.FilePath, CancellationToken.None));
+                var line = ((object[])reply["data"]).Cast<Dictionary<string, object>>().Single();
+                Assert.Equal("环保包装", line["text"]);
+                var box = ((object[])line["box"]).Cast<object[]>().Select(p => p.Select(Convert.ToInt32).ToArray()).ToArray();
+                Assert.InRange(box[2][1] - box[0][1], 200, (int)reply["height"]);
+            }
+        }
+
         [Fact]
         public async Task BrokenWorkersAreRefused()
         {

@@ -140,6 +140,33 @@ namespace CdrSpotOutline.Tests
             Assert.Equal(2, app.ActiveSelectionRange.Count);
         }
 
+        // Shapes with a fill and no outline take the ink in one call on the whole range.
+        [Fact]
+        public void WhiteInkPlateOfFillOnlyShapes()
+        {
+            red.Outline.SetNoOutline();
+            red.CreateSelection();
+            Generate("垫白", "update");
+
+            HostColor ink = Leaves(Plate("白墨")).Single().Fill.UniformColor;
+            Assert.Equal(new[] { 0, 80, 0, 0 }, new[] { ink.CMYKCyan, ink.CMYKMagenta, ink.CMYKYellow, ink.CMYKBlack });
+        }
+
+        // The white ink of a picture follows its alpha: the opaque left half only.
+        [Fact]
+        public void WhiteInkPlateOfABitmapCoversItsOpaquePart()
+        {
+            Shape bitmap = Bitmap();
+            bitmap.CreateSelection();
+            Generate("垫白", "update");
+
+            Shape plate = Leaves(Plate("白墨")).Single();
+            Assert.Equal(bitmap.LeftX, plate.LeftX, 3);
+            Assert.Equal(bitmap.SizeWidth, plate.SizeWidth, 3);
+            byte[] alpha = NativeBitmapMask.ReadAlpha(((dynamic)plate).Bitmap.ImageAlpha.GetCopy());
+            Assert.Equal(Enumerable.Range(0, 200).Select(i => (byte)(i % 20 < 10 ? 255 : 0)), alpha);
+        }
+
         [Fact]
         public void VarnishPlateOfCurvesAndABitmapHoldsCmykCopiesAndACmykTiff()
         {
@@ -215,6 +242,18 @@ namespace CdrSpotOutline.Tests
             Assert.Equal("已选择当前页 2 条同色曲线。", session.WorkbenchState()["status"]);
         }
 
+        // A click inside a red rectangle with a black outline picks red, as Pick in the session does.
+        [Fact]
+        public void ColourPickInsideAShapeMarksItsFillColour()
+        {
+            Select(red, red2, blue);
+            var picker = new PlatePreviewPicker(PlateRaster.CaptureMetadata(app).Selection);
+            picker.Pick(red.CenterX, red.CenterY, out _, out PlateColorSample sample);
+
+            Assert.True((bool)((dynamic)sample.Color).IsSame(red.Fill.UniformColor));
+            Assert.Equal(2, picker.MatchingBounds(sample).Count);
+        }
+
         // The session reads the tree late-bound, which makes Mono load the session's WPF members,
         // so the tree is read here the way ReadTree reads it.
         [Fact]
@@ -252,6 +291,16 @@ namespace CdrSpotOutline.Tests
             var generate = Assert.Throws<InvalidOperationException>(() => session.WorkbenchCommand("generate", Args("category", "垫白", "ink", 100, "minimum", 0, "bitmapMode", 0, "gradientMode", 0, "offset", 0, "write", "update")));
             Assert.Equal("请在原稿页选择对象，或重新读取选区。", generate.Message);
             Assert.Equal(1, document.Pages.Count);
+        }
+
+        // Mono has no ComEventsHelper.Combine, so the capture guard throws: the read fails and holds nothing.
+        [Fact]
+        public void FailedReadLeavesNoCapture()
+        {
+            red.CreateSelection();
+            var error = Assert.Throws<InvalidOperationException>(() => session.WorkbenchCommand("read", Args()));
+            Assert.Equal("无法监听原稿变化，请重新打开分版窗口后读取选区。", error.Message);
+            Assert.False((bool)session.WorkbenchState()["captured"]);
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 # Packs the OCR worker stand-in: <ocr>/runtime.payload (a zip holding python.exe) and <ocr>/worker.py, the runtime
 # download <runtime>/ocr-runtime-<version>.zip holding both, and <runtime>/ocr-runtime.json, the manifest the add-in
-# embeds (OcrRuntime.Manifest: version, url, size, sha256, files, medium). The medium package
+# embeds (OcrRuntime.Manifest: version, url, size, sha256, files, medium, quick). The medium package
 # <runtime>/ocr-runtime-<version>-medium.zip holds the strong tier's models: Debian's tesseract chi_sim and eng data.
+# The quick package has its own version and no files: the quick mode's panel engine is not rebuilt.
 # Zip entries carry a fixed date so an unchanged input packs to the same bytes.
 import hashlib, json, os, re, subprocess, sys, zipfile
 
@@ -31,8 +32,8 @@ tessdata = re.search(r'"(.*)"', subprocess.run(["tesseract", "--list-langs"], ca
 models = [describe(os.path.join(tessdata, name), "models/" + name) for name in ("chi_sim.traineddata", "eng.traineddata")]
 medium = os.path.join(runtime, "ocr-runtime-%s-medium.zip" % version)
 pack(medium, [(model["path"], open(os.path.join(tessdata, model["path"][7:]), "rb").read()) for model in models])
-# No quick package: the quick mode's panel engine is not rebuilt, so the stand-in serves none.
 manifest = {"version": version, "url": url, "size": whole["size"], "sha256": whole["sha256"], "files": files,
             "medium": {"version": version + "-medium", "url": url[:-4] + "-medium.zip", "size": os.path.getsize(medium),
-                       "sha256": describe(medium, "")["sha256"], "files": models}}
+                       "sha256": describe(medium, "")["sha256"], "files": models},
+            "quick": {"version": version + "-quick", "files": []}}
 open(os.path.join(runtime, "ocr-runtime.json"), "w").write(json.dumps(manifest, indent=1))

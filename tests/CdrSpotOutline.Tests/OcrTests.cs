@@ -143,6 +143,7 @@ namespace CdrSpotOutline.Tests
             var manifest = (OcrRuntime.Manifest)typeof(OcrRuntime).GetMethod("ReadManifest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
             var served = new Served { Bytes = corrupt };
             var runtime = new OcrRuntime(manifest, Path.Combine(root, "web"), new HttpClient(served));
+            Assert.True(await runtime.CheckAsync("quick", CancellationToken.None));
             Assert.Contains("校验失败", (await Assert.ThrowsAsync<InvalidDataException>(() => runtime.EnsureAsync("standard", CancellationToken.None, _ => { }))).Message);
             served.Bytes = package;
             Assert.Equal("ocr/" + runtime.Version, await runtime.EnsureAsync("standard", CancellationToken.None, _ => { }));

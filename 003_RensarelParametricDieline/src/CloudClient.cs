@@ -184,7 +184,7 @@ namespace Rensarel.ParametricDieline {
                         linked.Token.ThrowIfCancellationRequested();
                         if(!response.IsSuccessStatusCode) {
                             string error="云服务请求失败（"+(int)response.StatusCode+"）。", code="", objectId="";
-                            try { var parsed=Map(Json.DeserializeObject(Encoding.UTF8.GetString(output.ToArray()))); if(Text(parsed,"error")!="")error=Text(parsed,"error"); code=Text(parsed,"code"); object diagnostics; if(parsed.TryGetValue("diagnostics",out diagnostics)) { var values=diagnostics as object[]; if(values!=null && values.Length>0) objectId=Text(Map(values[0]),"objectId"); } } catch (ArgumentException) {}
+                            try { var parsed=Map(Json.DeserializeObject(Encoding.UTF8.GetString(output.ToArray())))??new Dictionary<string,object>(); if(Text(parsed,"error")!="")error=Text(parsed,"error"); code=Text(parsed,"code"); object diagnostics; if(parsed.TryGetValue("diagnostics",out diagnostics)) { var values=diagnostics as object[]; if(values!=null && values.Length>0) objectId=Text(Map(values[0]),"objectId"); } } catch (ArgumentException) {}
                             // Login, register and password are left out because a failure there is
                             // a credential error, not a revoked session. On other routes, 401, 428
                             // and most 403s set accountCode, which makes Lease refuse until a

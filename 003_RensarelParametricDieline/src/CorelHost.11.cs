@@ -33,6 +33,8 @@ var t2=Obj(Json.DeserializeObject(json));
 TemplateEngine.ValidateTemplate(t2);
 var id=S(t2,"id","");
 Need(id==expectedId,"下载的盒型编号与预期不符，请重试。");
+Directory.CreateDirectory(TemplatesRoot);
+using(new FileStream(Path.Combine(TemplatesRoot,"library.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
 Need(!File.Exists(DeletedTemplatePath(id)),"该盒型已移入回收站，请先恢复后再更新。");
 t2["bundled"]=true;
 Directory.CreateDirectory(TemplatesRoot);
@@ -49,7 +51,7 @@ try{
 File.WriteAllText(tmp,Json.Serialize(t2),new UTF8Encoding(false));
 if(File.Exists(file))File.Replace(tmp,file,null);else File.Move(tmp,file);
 }finally{InvalidateTemplateFile(file);if(File.Exists(tmp))File.Delete(tmp);}
-return t2;
+return t2;}
 }
 object ImportTemplateDetail(){
 var paths=Arr(ImportMasterSelection()["paths"]).Select(Obj).ToArray();

@@ -250,7 +250,7 @@ namespace Rensarel.ParametricDieline
                 // The group is closed before the rollback, so the undo covers the edits as one
                 // step.
                 if (group) doc.EndCommandGroup();
-                if (changed && !committed) doc.Undo(0);
+                if (changed && !committed) doc.Undo(1);
                 doc.Unit = oldUnit;
             }
         }

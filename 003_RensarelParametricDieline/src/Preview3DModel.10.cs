@@ -223,7 +223,9 @@ namespace Rensarel.ParametricDieline
                     // 0–300 with bottom 80 and rim 280 becomes part1 0–80, part2 80–280 and part3
                     // 280–300. Distinct compares exact values, so a level equal to an end adds no
                     // empty piece.
-                    var levels = new[] { points[0][1], points[1][1], bottom, rim }.Distinct().OrderBy(y => y).ToArray();
+                    var levels = new[] { points[0][1], points[1][1], bottom, rim }.Distinct()
+                        .Where(y => y >= Math.Min(points[0][1], points[1][1]) && y <= Math.Max(points[0][1], points[1][1]))
+                        .OrderBy(y => y).ToArray();
                     for (int index = 1; index < levels.Length; index++) {
                         repaired.Add(new Dictionary<string, object>(crease) {
                             ["id"] = S(crease, "id") + "/part" + index,

@@ -108,11 +108,11 @@ public sealed class TextWorkbenchSession:IDisposable{
     public ImageTextSession CaptureImage(){return ImageTextSession.FromSelection(application);} 
     private void BindBlocks(){Entries.Clear();Entries.AddRange(Image.Blocks.Select(delegate (ImageTextBlock b,int i){return new TextCorrectionEntry{ImageBlock=b,Original=b.Original,Edits=TextCorrectionDiff.Build(b.Original,b.Text),Label="段落 "+(i+1),Status=b.Included?"可编辑":"识别待复核"};}));}
     public async Task RecognizeAsync(CancellationToken token,IProgress<string> progress){
-        string raw=await engine.RecognizeAsync(Image.FilePath,token,progress);
+        var image=Image;string raw=await engine.RecognizeAsync(image.FilePath,token,progress);
         // The image is held in a local so that the results are written to the image that was
         // recognized. Ink bounds are measured inside each region and are shifted by the region's
         // top-left corner into image coordinates.
-        var image=Image;var result=await Task.Run(delegate{var regions=ImageTextSession.Parse(raw,image.Image.PixelWidth,image.Image.PixelHeight);foreach(var r in regions){token.ThrowIfCancellationRequested();var raster=LocalFontMatcher.Rasterize(image.Image,r.Bounds);r.ColorHex=raster.ColorHex;r.BackgroundHex=raster.BackgroundHex;r.InkBounds=new Rect(r.Bounds.Left+raster.InkLeft,r.Bounds.Top+raster.InkTop,raster.InkWidth,raster.InkHeight);}var blocks=ImageTextBlocks.Build(regions);return new{regions,blocks};},token);
+        var result=await Task.Run(delegate{var regions=ImageTextSession.Parse(raw,image.Image.PixelWidth,image.Image.PixelHeight);foreach(var r in regions){token.ThrowIfCancellationRequested();var raster=LocalFontMatcher.Rasterize(image.Image,r.Bounds);r.ColorHex=raster.ColorHex;r.BackgroundHex=raster.BackgroundHex;r.InkBounds=new Rect(r.Bounds.Left+raster.InkLeft,r.Bounds.Top+raster.InkTop,raster.InkWidth,raster.InkHeight);}var blocks=ImageTextBlocks.Build(regions);return new{regions,blocks};},token);
         // The history is cleared because the entries are rebuilt from the new blocks, and older
         // snapshots would refer to blocks that no longer exist.
         token.ThrowIfCancellationRequested();image.Regions=result.regions;image.Blocks=result.blocks;history.Clear();BindBlocks();

@@ -83,7 +83,7 @@ namespace CdrSpotOutline
                     // they overlap by at least 60% of the narrower width, and both either contain
                     // or lack U+3400–U+9FFF ideographs. Among the matching groups, the one with
                     // the smallest gap wins.
-                    return !nextHorizontal.Vertical && !g[0].Vertical && !Note.IsMatch(nextHorizontal.Original) && Math.Abs(nextHorizontal.Angle - g[0].Angle) < 3 && Math.Abs(nextHorizontal.Angle) < 8
+                    return !nextHorizontal.Vertical && !g[0].Vertical && !Note.IsMatch(nextHorizontal.Original ?? "") && Math.Abs(nextHorizontal.Angle - g[0].Angle) < 3 && Math.Abs(nextHorizontal.Angle) < 8
                         && !compactProperLabel
                         && gap >= -height * 0.2 && gap <= height * 1.25
                         && Math.Max(nextHeight, height) <= Math.Min(nextHeight, height) * 1.55 && overlap >= Math.Min(nextBounds.Width, bounds.Width) * 0.6

@@ -95,7 +95,7 @@ namespace CdrSpotOutline
                             throw new InvalidDataException();
                     }
             }
-            catch (Exception error) when (CacheError(error)) { page.Values.Clear(); }
+            catch (Exception error) when (CacheError(error) || error is InvalidDataException) { page.Values.Clear(); }
             // The page is cached even when loading failed, so a bad file is not reread on every
             // lookup.
             pages[text] = page;

@@ -553,7 +553,7 @@ namespace CdrSpotOutline
             float spacing = CalibrateSpacing(session, block, layer, font, size, unitsPerPixel);
             string[] paragraphs = block.Text.Split('\r');
             double padding = style.FontPixels * unitsPerPixel;
-            double maxAdvance = paragraphs.Max(text => MeasureLine(layer, text, style.FontFamily, font, size, style.Bold, style.Italic, spacing, true).Width);
+            double maxAdvance = paragraphs.Where(text => !string.IsNullOrWhiteSpace(text)).Max(text => MeasureLine(layer, text, style.FontFamily, font, size, style.Bold, style.Italic, spacing, true).Width);
             CorelDRAW.Shape shape = null;
             // On any failure, the half-built shape is deleted before rethrowing.
             try

@@ -131,7 +131,7 @@ namespace CdrSpotOutline
 
         private static Sample Capture(ImageTextSession session, ImageTextRegion region)
         {
-            var text = region.Original;
+            var text = region.Original ?? region.Text;
             var bounds = region.Bounds;
             var words = region.Words;
             var wordBounds = region.WordBounds;

@@ -536,7 +536,8 @@ namespace CdrSpotOutline.Materials
             {
                 var folder=stack.Pop();
                 // Skips the library's own folder and reparse points, so the walk cannot loop.
-                foreach(var dir in Directory.EnumerateDirectories(folder))if(Path.GetFileName(dir)!=".cdr-material-library"&&(File.GetAttributes(dir)&FileAttributes.ReparsePoint)==0)stack.Push(dir);
+                try{foreach(var dir in Directory.EnumerateDirectories(folder))if(Path.GetFileName(dir)!=".cdr-material-library"&&(File.GetAttributes(dir)&FileAttributes.ReparsePoint)==0)stack.Push(dir);}
+                catch(UnauthorizedAccessException){continue;}
                 foreach(var file in Directory.EnumerateFiles(folder,"*.cdr"))if((File.GetAttributes(file)&FileAttributes.ReparsePoint)==0&&!known.Contains(Path.GetFullPath(file)))yield return file;
             }
         }

@@ -842,7 +842,7 @@ namespace CdrSpotOutline
             }
             catch (Exception ex)
             {
-                if (!closed)
+                if (!closed && web.CoreWebView2 != null)
                 {
                     web.CoreWebView2.PostWebMessageAsJson(json.Serialize(
                         new Dictionary<string, object>

@@ -76,7 +76,7 @@ namespace CdrSpotOutline {
             var strongRuns = new List<Run>();
             // Sorting by Lo lets each run extend the first matching merged run. Fixed is compared
             // with that run's original Fixed, so collinear drift cannot accumulate.
-            foreach (var run in runs.OrderBy(r => r.Axis).ThenBy(r => r.Fixed).ThenBy(r => r.Lo)) {
+            foreach (var run in runs.OrderBy(r => r.Axis).ThenBy(r => r.Lo).ThenBy(r => r.Fixed)) {
                 var same = strongRuns.FirstOrDefault(r => r.Axis == run.Axis && Math.Abs(r.Fixed - run.Fixed) < 0.04 && run.Lo <= r.Hi + 0.7 && run.Hi >= r.Lo - 0.7);
                 if (same == null) {
                     // Copied so that UnionWith on the merged run leaves the source run's Members

@@ -211,7 +211,8 @@ namespace CdrSpotOutline
             TextBox editor = inlineEditor;
             TextCorrectionEntry entry = inlineEntry;
             inlineEditor = null; inlineEntry = null;
-            inlineCaret = editor.CaretIndex;
+            inlineCaret = ImageTextBlock.Normalize(editor.Text.Substring(0,
+                Math.Min(editor.CaretIndex, editor.Text.Length))).Length;
             string replacement = ImageTextBlock.Normalize(editor.Text);
             // Both sides are normalized before comparing, so an edit that only changes line
             // endings or similar form adds no undo snapshot and no status change.
@@ -1228,8 +1229,8 @@ namespace CdrSpotOutline
         {
             TextCorrectionEntry entry = Current;
             if (entry?.ImageBlock == null) return;
-            int caret = inlineEditor?.CaretIndex ?? inlineCaret;
             FinishInlineEdit();
+            int caret = inlineCaret;
             string text = result.Text.Substring(0, Math.Min(caret, result.Text.Length));
             DrawImageBlocks();
             var parts = ImageTextBlocks.Split(entry.ImageBlock,

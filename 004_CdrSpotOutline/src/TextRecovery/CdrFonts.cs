@@ -209,12 +209,12 @@ namespace CdrSpotOutline.TextRecovery
             {
                 // Flag 0x1 makes GDI write 0xFFFF for a missing glyph. Glyph 0 is also treated as
                 // missing.
-                ushort[] glyph = new ushort[1];
+                ushort[] glyph = new ushort[2];
                 // Throws for surrogate values or anything above 0x10FFFF, and the catch turns that
                 // into false.
                 string text = char.ConvertFromUtf32(codepoint);
                 if (GetGlyphIndicesW(hdc, text, text.Length, glyph, 0x1) == 0xFFFFFFFF) { return false; }
-                return glyph[0] != 0xFFFF && glyph[0] != 0;
+                return glyph.Take(text.Length).All(g => g != 0xFFFF && g != 0);
             }
             catch (Exception) { return false; }
         }

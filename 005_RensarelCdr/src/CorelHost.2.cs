@@ -309,7 +309,7 @@ namespace Rensarel.Cdr
                 // On failure after the group opened, the group is undone. Undo errors are
                 // swallowed so the original exception propagates.
                 if(!completed&&grouped)
-                { try{ doc.Undo(0); }catch{} }
+                { try{ doc.Undo(1); }catch{} }
                 doc.Unit = oldUnit; App.Refresh();
             }
         }

@@ -114,7 +114,7 @@ namespace Rensarel.ParametricDieline
                 // Close CorelDRAW's undo group before rollback.
                 if(startedGroup)doc.EndCommandGroup();
                 // Publish only valid output. Any exit before success rolls back the group.
-                if(!success&&startedGroup)try{doc.Undo(0);}catch{}
+                if(!success&&startedGroup)try{doc.Undo(1);}catch{}
                 doc.Unit=originalUnit;
                 App.Refresh();
             }
@@ -164,7 +164,7 @@ namespace Rensarel.ParametricDieline
             {
                 if(startedGroup)doc.EndCommandGroup();
                 // On failure the previous selection is restored along with the undo.
-                if(!success&&startedGroup){try{doc.Undo(0);}catch{}selected=previousSelected;selectedDoc=previousDocument;}
+                if(!success&&startedGroup){try{doc.Undo(1);}catch{}selected=previousSelected;selectedDoc=previousDocument;}
                 doc.Unit=originalUnit;App.Optimization=originalOptimization;App.Refresh();
             }
         }
@@ -270,7 +270,7 @@ namespace Rensarel.ParametricDieline
                     foreach(Shape child in root.Shapes)if(child.Name.Contains("DIELINE_HEADER")&&child.Type==cdrShapeType.cdrGroupShape)foreach(Shape field in child.Shapes)if(field.Name=="字段_1")RefreshDimensionLabel(field,Obj(state["geometry"]));
                     success=true;
                 }
-                finally{try{if(startedGroup)doc.EndCommandGroup();if(!success&&startedGroup)try{doc.Undo(0);}catch{}}finally{doc.Unit=originalUnit;}}
+                finally{try{if(startedGroup)doc.EndCommandGroup();if(!success&&startedGroup)try{doc.Undo(1);}catch{}}finally{doc.Unit=originalUnit;}}
             }
             return "OK|"+Enc(Key(root));
         }

@@ -137,7 +137,7 @@ namespace Rensarel.ParametricDieline
                 if (undoOpen) document.EndCommandGroup();
                 // commandGroupOpen becomes true only after FinishArtwork returns. A throw inside
                 // it therefore undoes the partial command group.
-                if (undoOpen && !commandGroupOpen) document.Undo(0);
+                if (undoOpen && !commandGroupOpen) document.Undo(1);
                 document.Unit = originalUnit;
                 App.Optimization = originalOptimization;
                 App.Refresh();
@@ -377,7 +377,7 @@ namespace Rensarel.ParametricDieline
                 {
                     // Errors from the undo are swallowed, so the exception that caused the
                     // rollback is the one that propagates.
-                    try { document.Undo(0); } catch { }
+                    try { document.Undo(1); } catch { }
                     // A failed run restores the previous selection along with the drawing.
                     selectedDoc = beforeDocument; selected = beforeSelected;
                 }

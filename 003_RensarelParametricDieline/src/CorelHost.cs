@@ -408,7 +408,7 @@ namespace Rensarel.ParametricDieline
                 if (changed && !complete)
                 {
                     // Undo errors are swallowed so that the original exception propagates.
-                    try { doc.Undo(0); } catch { }
+                    try { doc.Undo(1); } catch { }
                     selectedDoc = originalDocument; selected = originalSelection;
                 }
                 // Units and optimization are restored on every path.

@@ -227,6 +227,24 @@ namespace CdrSpotOutline.Tests
         }
 
         [Fact]
+        public void AGenerationThatFailsAfterTheCutIsDrawnIsUndone()
+        {
+            var geometry = new Dictionary<string, object>
+            {
+                ["type"] = "doubleTuck",
+                ["dimensions"] = new Dictionary<string, object> { ["length"] = 100.0, ["width"] = 50.0, ["height"] = 50.0, ["thickness"] = 0.5 },
+                ["cut"] = new object[] { new Dictionary<string, object> { ["closed"] = true, ["points"] = new object[] { new[] { 0.0, 0 }, new[] { 10.0, 0 }, new[] { 10.0, 10 } } } },
+                // A one-point crease draws nothing, which fails after the cut is on the page.
+                ["crease"] = new object[] { new Dictionary<string, object> { ["points"] = new object[] { new[] { 5.0, 5 } } } },
+                ["bleed"] = new object[0]
+            };
+            var generate = typeof(CorelHost).GetMethod("Generate", BindingFlags.Instance | BindingFlags.NonPublic);
+            var error = Assert.Throws<TargetInvocationException>(() => generate.Invoke(host, new object[] { geometry, false }));
+            Assert.Equal("刀版加工线为空，请检查盒型参数。", error.InnerException.Message);
+            Assert.Equal(0, app.ActiveDocument.ActivePage.Shapes.Count);
+        }
+
+        [Fact]
         public void AnUnknownMethodIsRefused()
         {
             Generated();

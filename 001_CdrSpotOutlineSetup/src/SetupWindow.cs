@@ -438,7 +438,7 @@ namespace CdrSpotOutlineSetup
                 : "WebView2 已就绪 · " + installed;
             runtimeStatus.ForeColor = String.IsNullOrEmpty(installed)
                 ? Color.Firebrick
-                : Color.FromArgb(30, 121, 90);
+                : InstallerVisuals.Accent;
         }
 
         void OpenRuntimeDownload()
@@ -501,7 +501,7 @@ namespace CdrSpotOutlineSetup
                     ? "等待 CorelDRAW 退出"
                     : result.Remaining == 0 && result.Errors.Count == 0 ? "CDR 进程已检查" : "请检查 CDR 进程";
                 status.ForeColor = result.Remaining == 0 && result.Errors.Count == 0
-                    ? Color.FromArgb(30, 121, 90)
+                    ? InstallerVisuals.Accent
                     : Color.Firebrick;
             }
             catch (Exception ex)
@@ -655,7 +655,7 @@ namespace CdrSpotOutlineSetup
                     : uninstall
                         ? "已卸载包装工具。已安装的 OCR 与字体识别组件已保留。"
                         : "安装完成。启动 " + label + "，使用“包装工具”工具栏。图片识别需安装 OCR 与字体识别组件。";
-                status.ForeColor = Color.FromArgb(30, 121, 90);
+                status.ForeColor = InstallerVisuals.Accent;
             }
             catch (Exception ex)
             {

@@ -148,7 +148,7 @@ namespace Rensarel.ParametricDieline
         internal static object[] A(object x)
         {
             if (x is object[]) return (object[])x;
-            if (x is Array) return ((IEnumerable)(Array)x).Cast<object>().ToArray();
+            if (x is Array) return ((Array)x).Cast<object>().ToArray();
             return ((ArrayList)x).ToArray();
         }
         internal static string S(Dictionary<string, object> d, string key, string fallback = "")

@@ -30,7 +30,7 @@ public static partial class TemplateEngine{
   // The side's outer edge x = 360 mirrors to 0, and its fold x = 300 mirrors to 60, where the
   // shifted leading panel now starts.
   var rule=O(template["seamLayout"]);if(!A(rule["modes"]).Select(Convert.ToString).Contains(S(template,"activeMode",""),StringComparer.Ordinal)||(rule.ContainsKey("sideParameter")&&parameters.Choice(S(rule,"sideParameter",""))!="right"))return false;var sideF=frames[S(rule,"side","")];var glueF=frames[S(rule,"glue","")];var leading=frames[S(rule,"leading","")];var trailing=frames[S(rule,"trailing","")];double shift=sideF.W-glueF.W,extent=sideF.Origin.X+sideF.W,reflection=extent+glueF.Origin.X;
-  Func<Frame,bool> box=f=>Near(f.U,new V2(1,0),1e-6)&&Near(f.V,new V2(0,1),1e-6);Need(new[]{sideF,glueF,leading,trailing}.All(box)&&Math.Abs(glueF.Origin.X+glueF.W-leading.Origin.X)<.001&&Math.Abs(trailing.Origin.X+trailing.W-sideF.Origin.X)<.001,"seamLayout","geometry","接缝换位要求粘口与侧面分别连接两端大面。");
+  Func<Frame,bool> unrotated=f=>Near(f.U,new V2(1,0),1e-6)&&Near(f.V,new V2(0,1),1e-6);Need(new[]{sideF,glueF,leading,trailing}.All(unrotated)&&Math.Abs(glueF.Origin.X+glueF.W-leading.Origin.X)<.001&&Math.Abs(trailing.Origin.X+trailing.W-sideF.Origin.X)<.001,"seamLayout","geometry","接缝换位要求粘口与侧面分别连接两端大面。");
   Func<Frame,double,Edge> pivot=(f,x)=>{var found=edges.Where(e=>e.Owner==f.Id&&e.Role=="crease"&&!e.Curve&&Math.Abs(e.A.X-x)<.001&&Math.Abs(e.B.X-x)<.001).ToArray();Need(found.Length==1,"seamLayout","fold","接缝换位需要两端大面连续的竖向压线。");return found[0];};var innerFold=pivot(leading,leading.Origin.X);var outerFold=pivot(trailing,sideF.Origin.X);
   // Walks the parent chain. The seen set stops the walk on a cycle.
   Func<string,string,bool>belongs=(owner,root)=>{var seen=new HashSet<string>();while(frames.ContainsKey(owner)&&seen.Add(owner)){if(owner==root)return true;owner=S(frames[owner].Def,"parent","");}return false;};var sideOwners=new HashSet<string>(frames.Keys.Where(o=>belongs(o,sideF.Id)));var glueOwners=new HashSet<string>(frames.Keys.Where(o=>belongs(o,glueF.Id)));
@@ -88,9 +88,9 @@ public static partial class TemplateEngine{
   // Each cut starts with a slope that begins rise inside the strip and reaches the row line. The
   // lower row starts at y + rise and the upper row at y − rise.
   for(int side=0;side<2;side++)for(int i=0;i<count;i++){double x=start+i*pitch;double y=side==0?upper-width:upper;double direction=side==0?1:-1;string id="tear-strip-"+side+"-"+i;generated.Add(new Edge(id+"-slope",owner,new V2(x,y+direction*rise),new V2(x+run,y)){Open=true});generated.Add(new Edge(id+"-cut",owner,new V2(x+run,y),new V2(x+run+cut,y)){Open=true});}
-  // Twa is the parameter along the generated segment and segment the parameter along the existing
-  // one. Overlap on both, within 1e-6, rejects the size. Parallel pairs are skipped.
-  foreach(var e in edges){var points=new List<V2>{e.A};Flat(e,points,0,.002);for(int p=1;p<points.Count;p++)foreach(var g in generated){V2 a=g.A,b=g.B,u=points[p-1],v=points[p];double den=Cross(b-a,v-u);if(Math.Abs(den)<1e-9)continue;double twa=Cross(u-a,v-u)/den,segment=Cross(u-a,b-a)/den;Need(twa<-1e-6||twa>1+1e-6||segment<-1e-6||segment>1+1e-6,"tearWidth","fit","撕条切缝与邻近加工线相交，请减小撕条宽度或调整封口尺寸。");}}
+  // alongGenerated is the parameter along the generated segment and alongExisting the parameter
+  // along the existing one. Overlap on both, within 1e-6, rejects the size. Parallel pairs are skipped.
+  foreach(var e in edges){var points=new List<V2>{e.A};Flat(e,points,0,.002);for(int p=1;p<points.Count;p++)foreach(var g in generated){V2 a=g.A,b=g.B,u=points[p-1],v=points[p];double den=Cross(b-a,v-u);if(Math.Abs(den)<1e-9)continue;double alongGenerated=Cross(u-a,v-u)/den,alongExisting=Cross(u-a,b-a)/den;Need(alongGenerated<-1e-6||alongGenerated>1+1e-6||alongExisting<-1e-6||alongExisting>1+1e-6,"tearWidth","fit","撕条切缝与邻近加工线相交，请减小撕条宽度或调整封口尺寸。");}}
   edges.AddRange(generated);
  }
 }

@@ -18,10 +18,10 @@ namespace Rensarel.ParametricDieline {
                 // d) divisions below.
                 for (var i = 1; i < p.Count; i++) if (!Near(p[i - 1], p[i], 1e-6)) split.Add(new Edge(e.Id, "", p[i - 1], p[i]));
             }
-            var recongapsDict = new List<Dictionary<string, object>>();
-            var recongaps = new List<Edge>();
-            foreach (var e in atomic) foreach (var ok in new[] { true, false }) {
-                    var a = ok ? e.A : e.B; var d = a - (ok ? e.B : e.A); d *= 1.0 / d.Length;
+            var referenceConnections = new List<Dictionary<string, object>>();
+            var bridges = new List<Edge>();
+            foreach (var e in atomic) foreach (var atStart in new[] { true, false }) {
+                    var a = atStart ? e.A : e.B; var d = a - (atStart ? e.B : e.A); d *= 1.0 / d.Length;
                     // Only a free endpoint, one no other curve's piece touches, is extended along
                     // its own direction to look for a nearby curve.
                     if (split.Any(f => f.Id != e.Id && (SamePoint(f.A, a) || SamePoint(f.B, a)))) continue;
@@ -37,13 +37,13 @@ namespace Rensarel.ParametricDieline {
                     var b = a + d * best;
                     // A gap seen from both of its ends would be found twice. Any bridge sharing an
                     // end with an existing one is skipped.
-                    if (recongaps.Any(g => SamePoint(g.A, a) || SamePoint(g.B, a) || SamePoint(g.A, b) || SamePoint(g.B, b))) continue;
+                    if (bridges.Any(g => SamePoint(g.A, a) || SamePoint(g.B, a) || SamePoint(g.A, b) || SamePoint(g.B, b))) continue;
                     // The "@" prefix keeps bridges in a face's Boundary but out of Edges, so they
                     // never count toward curve membership.
-                    var gapId = "@reference" + (recongaps.Count + 1); recongaps.Add(new Edge(gapId, "", a, b));
-                    recongapsDict.Add(M("id", gapId, "source", e.Id, "target", target, "a", a.Array(), "b", b.Array(), "gap", best));
+                    var gapId = "@reference" + (bridges.Count + 1); bridges.Add(new Edge(gapId, "", a, b));
+                    referenceConnections.Add(M("id", gapId, "source", e.Id, "target", target, "a", a.Array(), "b", b.Array(), "gap", best));
                 }
-            split.AddRange(recongaps);
+            split.AddRange(bridges);
             Need(split.Count <= 8000, "source", "limit", "曲线过于复杂，请分次选择单个刀版进行识别（离散线段超过 8000）。");
             var marks = split.Select(_ => new List<double> { 0, 1 }).ToArray();
             int crossingCount = 0;
@@ -132,7 +132,7 @@ namespace Rensarel.ParametricDieline {
             faces = faces.OrderByDescending(f => f.Area).ThenBy(f => f.Bounds[1]).ThenBy(f => f.Bounds[0]).ToList();
             Need(faces.Count <= 100, "source", "limit", "识别到超过 100 个封闭区域，请只选择一个完整刀版，排除图稿和文字。");
             for (int i = 0; i < faces.Count; i++) faces[i].Id = "autoFace" + (i + 1);
-            var recfaces = new List<Dictionary<string, object>>();
+            var faceRecords = new List<Dictionary<string, object>>();
             var detailParents = new Dictionary<string, string>();
             foreach (var f in faces) {
                 var b = f.Bounds;
@@ -141,8 +141,8 @@ namespace Rensarel.ParametricDieline {
                 var parent = faces.Where(o => o != f && o.Bounds[0] < b[0] && o.Bounds[1] < b[1] && o.Bounds[2] > b[2] && o.Bounds[3] > b[3])
                     .OrderBy(o => o.Area).FirstOrDefault();
                 if (parent != null) detailParents[f.Id] = parent.Id;
-                recfaces.Add(M("id", f.Id, "name", (parent == null ? "部位 " : "孔／内部细节 ") + (recfaces.Count + 1), "kind", parent == null ? "face" : "detail", "bounds", b, "polygon", f.Polygon.Select(p => new[] { p.X, p.Y }).ToArray(), "edges", f.Edges.OrderBy(s => s).ToArray(), "area", f.Area, "parent", parent == null ? "" : parent.Id, "attachment", "position", "width", RecognitionDimension(b[2] - b[0], template), "height", RecognitionDimension(b[3] - b[1], template), "preserveCurves", true, "reviewed", false, "confidence", "待确认", "reason", parent == null ? "由闭合边界识别；名称、尺寸来源与加工用途需确认。" : "位于另一封闭区域内部，建议固定形状，随所属面定位。"));
-                if (parent != null) { recfaces[recfaces.Count - 1]["width"] = Lit(b[2] - b[0]); recfaces[recfaces.Count - 1]["height"] = Lit(b[3] - b[1]); }
+                faceRecords.Add(M("id", f.Id, "name", (parent == null ? "部位 " : "孔／内部细节 ") + (faceRecords.Count + 1), "kind", parent == null ? "face" : "detail", "bounds", b, "polygon", f.Polygon.Select(p => new[] { p.X, p.Y }).ToArray(), "edges", f.Edges.OrderBy(s => s).ToArray(), "area", f.Area, "parent", parent == null ? "" : parent.Id, "attachment", "position", "width", RecognitionDimension(b[2] - b[0], template), "height", RecognitionDimension(b[3] - b[1], template), "preserveCurves", true, "reviewed", false, "confidence", "待确认", "reason", parent == null ? "由闭合边界识别；名称、尺寸来源与加工用途需确认。" : "位于另一封闭区域内部，建议固定形状，随所属面定位。"));
+                if (parent != null) { faceRecords[faceRecords.Count - 1]["width"] = Lit(b[2] - b[0]); faceRecords[faceRecords.Count - 1]["height"] = Lit(b[3] - b[1]); }
             }
             var attached = new HashSet<string>();
             // Seeds are faces whose max X and max Y both exceed 1000/72, about 13.89. A seed
@@ -160,7 +160,7 @@ namespace Rensarel.ParametricDieline {
                         // Right is tested first.
                         string attach = Math.Abs(cb[0] - pb[2]) < .01 ? "right" : Math.Abs(cb[2] - pb[0]) < .01 ? "left" : Math.Abs(cb[1] - pb[3]) < .75 ? "top" : Math.Abs(cb[3] - pb[1]) < .75 ? "bottom" : "";
                         if (attach == "") continue;
-                        var face = recfaces.First(q => q["id"].ToString() == child.Id);
+                        var face = faceRecords.First(q => q["id"].ToString() == child.Id);
                         face["parent"] = current.Id; face["attachment"] = attach; face["reason"] = "与相邻部位共用边界，已建议连接位置；请确认部位和尺寸规则。";
                         attached.Add(child.Id); queue.Enqueue(child);
                     }
@@ -168,7 +168,7 @@ namespace Rensarel.ParametricDieline {
             }
             var decls = A(template["parameters"]).Select(O).ToDictionary(Id);
             int sideCount = 0, faceCount = 0;
-            foreach (var entry in recfaces.Where(o => S(o, "kind", "") == "face")) {
+            foreach (var entry in faceRecords.Where(o => S(o, "kind", "") == "face")) {
                 var b = A(entry["bounds"]).Select(Convert.ToDouble).ToArray();
                 double w = b[2] - b[0], h = b[3] - b[1];
                 double L = N(decls["L"], "value", 0), W = N(decls["W"], "value", 0), H = N(decls["H"], "value", 0);
@@ -191,12 +191,12 @@ namespace Rensarel.ParametricDieline {
                 curves.Add(M("id", e.Id, "candidates", members, "needsSplit", spansParts, "role", curveRole, "originalRole", e.Role, "reason", spansParts ? "同一曲线跨越多个部位，需在分界节点断开后归属" : e.Role != "unassigned" ? "保留原图加工用途" : members.Length == 2 ? "两个区域的共用边，建议压痕" : members.Length == 1 ? "区域边界，建议刀线" : "未形成明确区域，请手动归属并确认用途"));
             }
             var diagnostics = new List<object>();
-            if (recongapsDict.Count > 0) diagnostics.Add(M("code", "referenceConnections", "message", recongapsDict.Count + " 处短距离参考连接辅助划分部位（最大 0.5 mm）。请核对紫色标记；参考连接仅用于分面，原始加工线和避让保持原图。"));
+            if (referenceConnections.Count > 0) diagnostics.Add(M("code", "referenceConnections", "message", referenceConnections.Count + " 处短距离参考连接辅助划分部位（最大 0.5 mm）。请核对紫色标记；参考连接仅用于分面，原始加工线和避让保持原图。"));
             if (crossingCount > 0) diagnostics.Add(M("code", "crossings", "message", crossingCount + " 处线段在内部相交，请确认交叉线与区域划分。"));
             if (overlapCount > 0) diagnostics.Add(M("code", "overlaps", "message", "检测到重叠线段；识别图已合并显示，源曲线保留，生成前需处理重复加工线。"));
             int open = membership.Count(o => o.Value.Length == 0); if (open > 0) diagnostics.Add(M("code", "open", "message", open + " 段曲线尚未形成封闭区域，将保留为待归属曲线。"));
             diagnostics.Add(M("code", "intent", "message", "单张原图能测量尺寸，不能确定材料补偿和尺寸联动意图。尺寸差值按固定偏移建议，确认后才能用于变尺寸。"));
-            return M("schema", 1, "kind", "importRecognition", "referenceConnections", recongapsDict.ToArray(), "faces", recfaces.ToArray(), "curves", curves.ToArray(), "diagnostics", diagnostics.ToArray(), "entities", AnalyzeSelection(O(template["source"]))["entities"]);
+            return M("schema", 1, "kind", "importRecognition", "referenceConnections", referenceConnections.ToArray(), "faces", faceRecords.ToArray(), "curves", curves.ToArray(), "diagnostics", diagnostics.ToArray(), "entities", AnalyzeSelection(O(template["source"]))["entities"]);
         }
         /// <summary>
         /// The offset is centered when that fits, else measured from the nearer side. Parent 100,

@@ -82,10 +82,10 @@ namespace Rensarel.ParametricDieline
                 if(parent!=""){
                     var b=A(candidates[parent]["bounds"]).Select(Convert.ToDouble).ToArray();
                     var attachment=S(part,"attachment");
-                    var dl=bounds[0]-b[0];var dt=bounds[1]-b[1];var right=bounds[2]-bounds[0];var bottom=bounds[3]-bounds[1];
+                    var dl=bounds[0]-b[0];var dt=bounds[1]-b[1];var width=bounds[2]-bounds[0];var height=bounds[3]-bounds[1];
                     var pW=b[2]-b[0];var pH=b[3]-b[1];
-                    part["x"]=attachment=="left"?Lit(bounds[2]-b[0]):attachment=="right"?Lit(bounds[0]-b[2]):RecognitionOffset(dl,right,pW,widthExpression,"w");
-                    part["y"]=attachment=="top"?Lit(bounds[1]-b[3]):attachment=="bottom"?Lit(bounds[3]-b[1]):RecognitionOffset(dt,bottom,pH,heightExpression,"h");
+                    part["x"]=attachment=="left"?Lit(bounds[2]-b[0]):attachment=="right"?Lit(bounds[0]-b[2]):RecognitionOffset(dl,width,pW,widthExpression,"w");
+                    part["y"]=attachment=="top"?Lit(bounds[1]-b[3]):attachment=="bottom"?Lit(bounds[3]-b[1]):RecognitionOffset(dt,height,pH,heightExpression,"h");
                 }
                 parts.Add(part);
             }
@@ -96,10 +96,10 @@ namespace Rensarel.ParametricDieline
             // Every source rule needs exactly one role review.
             Need(curveReviews.Length==rules.Count && curveReviews.Select(Id).Distinct().Count()==rules.Count && curveReviews.All(item=>rules.ContainsKey(Id(item))),"recognition","role","请确认完整的加工用途列表。");
             foreach(var item in curveReviews){Need(new[]{"cut","crease","aux","unassigned"}.Contains(S(item,"role")),Id(item),"role","加工用途无效。");rules[Id(item)]["role"]=S(item,"role");}
-            var kept2=new HashSet<string>(kept.Select(Id));
+            var keptIds=new HashSet<string>(kept.Select(Id));
             var owners=new Dictionary<string,Dictionary<string,object>>();
             foreach(var rule in rules.Values){
-                var touching=A(curves[Id(rule)]["candidates"]).Select(Convert.ToString).Where(kept2.Contains).ToArray();
+                var touching=A(curves[Id(rule)]["candidates"]).Select(Convert.ToString).Where(keptIds.Contains).ToArray();
                 // These lines stay ownerless; only aux lines are also fixed globally.
                 if(touching.Length==0 || B(curves[Id(rule)],"needsSplit",false)){if(S(rule,"role")=="aux")rule["globalFixed"]=true;continue;}
                 // Among the touching kept faces, the one with the largest bounds sum owns the
@@ -107,15 +107,15 @@ namespace Rensarel.ParametricDieline
                 string owner=touching.OrderByDescending(id=>A(candidates[id]["bounds"]).Select(Convert.ToDouble).Sum()).ThenBy(x=>x).First();
                 rule["owner"]=owner;owners[Id(rule)]=parts.First(part=>S(part,"id")==owner);
             }
-            var transforms=SourceEdges(result);var processed=new HashSet<string>();
-            foreach(var edge in transforms.Where(e=>owners.ContainsKey(e.Id) && e.Curve)){
+            var sourceEdges=SourceEdges(result);var processed=new HashSet<string>();
+            foreach(var edge in sourceEdges.Where(e=>owners.ContainsKey(e.Id) && e.Curve)){
                 if(processed.Contains(edge.Id))continue;
                 var owner=kept.First(part=>Id(part)==S(rules[edge.Id],"owner"));
                 if(!B(owner,"preserveCurves",true))continue;
                 var group=new List<Edge>{edge};processed.Add(edge.Id);
                 // The group grows transitively: any unprocessed edge whose A end is near any
                 // member's A end joins it.
-                for(int i=0;i<group.Count;i++) foreach(var other in transforms.Where(e=>!processed.Contains(e.Id) && e.Id!=group[i].Id && Near(e.A,group[i].A))){processed.Add(other.Id);group.Add(other);}
+                for(int i=0;i<group.Count;i++) foreach(var other in sourceEdges.Where(e=>!processed.Contains(e.Id) && e.Id!=group[i].Id && Near(e.A,group[i].A))){processed.Add(other.Id);group.Add(other);}
                 var b=ExactBounds(group);var ob=A(owners[edge.Id]["sourceBounds"]).Select(Convert.ToDouble).ToArray();
                 for(int axis=0;axis<2;axis++){var bc=(b[axis]+b[axis+2])/2;var oc=(ob[axis]+ob[axis+2])/2;
                     // Within 0.01 of the owner's centre counts as centred.
@@ -127,11 +127,11 @@ namespace Rensarel.ParametricDieline
             // Cut edges come first, then creases, then ordinal id. Each node is bound only once,
             // so the first edge to reach a shared node decides its formula. Edges in preserved
             // curve groups get no point bindings and rely on their modeX/modeY.
-            foreach(var edge in transforms.Where(e=>owners.ContainsKey(e.Id) && !processed.Contains(e.Id)).OrderByDescending(e=>S(rules[e.Id],"role")=="cut").ThenByDescending(e=>S(rules[e.Id],"role")=="crease").ThenBy(e=>e.Id,StringComparer.Ordinal)){
+            foreach(var edge in sourceEdges.Where(e=>owners.ContainsKey(e.Id) && !processed.Contains(e.Id)).OrderByDescending(e=>S(rules[e.Id],"role")=="cut").ThenByDescending(e=>S(rules[e.Id],"role")=="crease").ThenBy(e=>e.Id,StringComparer.Ordinal)){
                 var b=A(owners[edge.Id]["sourceBounds"]).Select(Convert.ToDouble).ToArray();var rule=rules[edge.Id];
-                foreach(var end in new[]{true,false}){
-                    var node=end?edge.NodeA:edge.NodeB;if(!registered.Add(node))continue;
-                    var p=end?edge.A:edge.B;
+                foreach(var first in new[]{true,false}){
+                    var node=first?edge.NodeA:edge.NodeB;if(!registered.Add(node))continue;
+                    var p=first?edge.A:edge.B;
                     for(int axis=0;axis<2;axis++){
                         var distance=(axis==0?p.X:p.Y)-b[axis];
                         // Curves outside a preserved group always scale, so 30 in an owner 120
@@ -139,7 +139,7 @@ namespace Rensarel.ParametricDieline
                         // default "stretch" falls through to snapping.
                         var expression=edge.Curve && !processed.Contains(edge.Id)?(axis==0?"w":"h")+" * "+Lit(distance/(b[axis+2]-b[axis])):
                             RecognitionCoordinate(distance,b[axis+2]-b[axis],axis==0?"w":"h",S(rule,axis==0?"modeX":"modeY"));
-                        bindings.Add(M("objectId",edge.Id,"point",end?"a":"b","axis",axis==0?"x":"y","formula",expression));
+                        bindings.Add(M("objectId",edge.Id,"point",first?"a":"b","axis",axis==0?"x":"y","formula",expression));
                     }
                 }
             }

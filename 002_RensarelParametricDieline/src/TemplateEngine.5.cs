@@ -60,13 +60,13 @@ namespace Rensarel.ParametricDieline
                     // A part that belongs to a detail pair waits for the pair's reference frame.
                     // It also waits for the member's own reference, which defaults to the pair's
                     // reference.
-                    var needsParent = pairs.Any(q => A(q["members"]).Select(O).Any(m => S(m, "part", "")
+                    var waitsForReference = pairs.Any(q => A(q["members"]).Select(O).Any(m => S(m, "part", "")
                         == Id(d))
                         && (!frames.ContainsKey(S(q, "reference", ""))
                         || A(q["members"]).Select(O).Any(m => S(m, "part", "")
                         == Id(d)
                         && !frames.ContainsKey(S(m, "reference", S(q, "reference", ""))))));
-                    if (needsParent)
+                    if (waitsForReference)
                     {
                         continue;
                     }
@@ -137,8 +137,8 @@ namespace Rensarel.ParametricDieline
                     continue;
                 }
                 var ownerId = S(r, "owner", "");
-                Frame f1;
-                var assigned = frames.TryGetValue(ownerId, out f1);
+                Frame ownerFrame;
+                var assigned = frames.TryGetValue(ownerId, out ownerFrame);
                 Dictionary<string, object> d;
                 if (assigned)
                 {
@@ -150,20 +150,20 @@ namespace Rensarel.ParametricDieline
                     // frame the size of the source, with bounds floored at .01 so no axis span is
                     // zero.
                     Need(ownerId == string.Empty, s.Id, "owner", "曲线所属面不存在。");
-                    f1 = new Frame { Id = "source", W = sourceBounds[2] - sourceBounds[0], H = sourceBounds[3] - sourceBounds[1] };
-                    d = M("sourceBounds", new double[] { 0.0, 0.0, Math.Max(.01, f1.W), Math.Max(.01, f1.H) });
+                    ownerFrame = new Frame { Id = "source", W = sourceBounds[2] - sourceBounds[0], H = sourceBounds[3] - sourceBounds[1] };
+                    d = M("sourceBounds", new double[] { 0.0, 0.0, Math.Max(.01, ownerFrame.W), Math.Max(.01, ownerFrame.H) });
                 }
                 check(assigned || B(r, "globalFixed"), s.Id, "owner", "曲线 " + s.Id + " 尚未归属面；请选择所属面，或明确设为全局固定曲线。");
                 check(S(r, "role", "") != "unassigned", s.Id, "role", "曲线 " + s.Id + " 的刀线／压痕用途待确认。");
                 var b = A(d["sourceBounds"]).Select(Convert.ToDouble).ToArray();
-                var locals = ImportedLocals(f1, d);
+                var locals = ImportedLocals(ownerFrame, d);
                 var dx = p.Eval(S(r, "offsetX", "0"), s.Id, "length", locals);
                 var dy = p.Eval(S(r, "offsetY", "0"), s.Id, "length", locals);
                 // Assigned edges are rescaled per axis from the part's source bounds into the part
                 // frame. Unassigned edges keep drawing coordinates and are only offset.
                 Func<V2, V2> map = v => assigned
-                    ? f1.At(AxisMap(v.X - b[0], b[2] - b[0], f1.W, S(r, "modeX", "")) + dx,
-                    AxisMap(v.Y - b[1], b[3] - b[1], f1.H, S(r, "modeY", "")) + dy)
+                    ? ownerFrame.At(AxisMap(v.X - b[0], b[2] - b[0], ownerFrame.W, S(r, "modeX", "")) + dx,
+                    AxisMap(v.Y - b[1], b[3] - b[1], ownerFrame.H, S(r, "modeY", "")) + dy)
                     : v + new V2(dx, dy);
                 var e = new Edge(s.Id, assigned ? ownerId : "source", map(s.A), map(s.B))
                 {
@@ -176,7 +176,7 @@ namespace Rensarel.ParametricDieline
                     NodeB = s.NodeB
                 };
                 edges.Add(e);
-                ownerByEdge[e.Id] = f1;
+                ownerByEdge[e.Id] = ownerFrame;
             }
             var edgesById = edges.ToDictionary(e => e.Id);
             var sharedPoints = new Dictionary<string, V2>();

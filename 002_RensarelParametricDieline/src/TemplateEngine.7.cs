@@ -80,7 +80,7 @@ namespace Rensarel.ParametricDieline {
             cartonInput=new Dictionary<string,object>(cartonInput??new Dictionary<string,object>()); insertInput=new Dictionary<string,object>(insertInput??new Dictionary<string,object>());
             // This snapshot is taken before the fitted sizes are written. The assembly record
             // stores it as baseInput.
-            Dictionary<string,object> lidInput=new Dictionary<string,object>(insertInput);
+            Dictionary<string,object> requestedInsertInput=new Dictionary<string,object>(insertInput);
             Parameters cartonSource=new Parameters(cartonTemplate,cartonInput);
             // The carton is the outer part, so it takes the outer size with no thickness
             // deduction.
@@ -93,8 +93,8 @@ namespace Rensarel.ParametricDieline {
             double cartonT=cartonParameters.Number("t"), insertT=insertParameters.Number("t");
             Need(cartonT>0&&insertT>0,"t","fit","外盒与内托纸厚必须为正数。");
             // A value in options overrides the carton's allowance expression.
-            Func<string,double> rule_=key=>AssemblyNumber(options,key,cartonParameters.Eval(S(rule,key,""),key,"length"),true);
-            double lengthAllowance=rule_("lengthAllowance"),widthAllowance=rule_("widthAllowance"),topAllowance=rule_("topAllowance"),bottomAllowance=rule_("bottomAllowance");
+            Func<string,double> allowanceOf=key=>AssemblyNumber(options,key,cartonParameters.Eval(S(rule,key,""),key,"length"),true);
+            double lengthAllowance=allowanceOf("lengthAllowance"),widthAllowance=allowanceOf("widthAllowance"),topAllowance=allowanceOf("topAllowance"),bottomAllowance=allowanceOf("bottomAllowance");
             double clearance=AssemblyNumber(options,"clearance",N(rule,"clearance",.5),true), heightClearance=AssemblyNumber(options,"heightClearance",.5,true), spacing=AssemblyNumber(options,"spacing",30,false);
             double cavityL=N(cartonInput,"L",0)-lengthAllowance,cavityW=N(cartonInput,"W",0)-widthAllowance,cavityH=N(cartonInput,"H",0)-topAllowance-bottomAllowance;
             bool hasHeightDeduction=innerInsert.ContainsKey("heightDeduction");
@@ -147,7 +147,7 @@ namespace Rensarel.ParametricDieline {
             // was generated.
             if(accountForTopDrop) used["paddingHeight"]=directPadding?N(insertInput,"topDrop",0):N(insertInput,"H",0)-N(insertInput,"topDrop",0);
             if(hasHeightDeduction) used["heightDeduction"]=N(innerInsert,"heightDeduction",0);
-            Dictionary<string,object> assembly=M("version",2,"kind","cartonInsert","outer",M("L",N(cartonInput,"L",0),"W",N(cartonInput,"W",0),"H",N(cartonInput,"H",0)),"lidTemplate",cartonTemplate,"baseTemplate",insertTemplate,"lidInput",cartonInput,"baseInput",lidInput,"options",new Dictionary<string,object>(options));
+            Dictionary<string,object> assembly=M("version",2,"kind","cartonInsert","outer",M("L",N(cartonInput,"L",0),"W",N(cartonInput,"W",0),"H",N(cartonInput,"H",0)),"lidTemplate",cartonTemplate,"baseTemplate",insertTemplate,"lidInput",cartonInput,"baseInput",requestedInsertInput,"options",new Dictionary<string,object>(options));
             foreach(Dictionary<string,object> part in new[]{carton,insert}){part["pairRole"]=ReferenceEquals(part,carton)?"外盒":"内托";part["boxAssembly"]=assembly;}
             double[] insertBounds=A(insert["bounds"]).Select(Convert.ToDouble).ToArray(), cartonBounds=A(carton["bounds"]).Select(Convert.ToDouble).ToArray();
             double offsetX=insertBounds[2]+spacing-cartonBounds[0], offsetY=insertBounds[1]-cartonBounds[1];

@@ -92,7 +92,7 @@ namespace Rensarel.ParametricDieline
             oy += ay == "center" ? (f.H - height) / 2 : ay == "end" ? f.H - height : 0;
             // Mirroring happens inside the scaled box: x becomes width - x*sx. The detail
             // therefore stays in the same place after anchoring.
-            Func<V2, V2> M = v => f.At(ox + (B(feature, "mirrorX", false) ? width - v.X * sx : v.X * sx), oy + (B(feature, "mirrorY", false) ? height - v.Y * sy : v.Y * sy));
+            Func<V2, V2> map = v => f.At(ox + (B(feature, "mirrorX", false) ? width - v.X * sx : v.X * sx), oy + (B(feature, "mirrorY", false) ? height - v.Y * sy : v.Y * sy));
             var imported = new List<Edge>(); int segments = 0;
             foreach (var value in paths)
             {
@@ -111,7 +111,7 @@ namespace Rensarel.ParametricDieline
                     // A confirmed circle replaces the path's nodes with an arc. The radius is kept
                     // only for uniform scaling; otherwise it is 0 because the shape is no longer
                     // circular.
-                    int arcIndex = 0; foreach (var e in arc) { e.Id = id + "/" + Id(path) + "/arc/" + (arcIndex++); e.A = M(e.A); e.B = M(e.B); e.C1 = M(e.C1); e.C2 = M(e.C2); e.ArcCenter = M(c0); e.Radius = Math.Abs(sx - sy) < 1e-9 ? rr * sx : 0; e.Open = !closed; e.Role = role; imported.Add(e); }
+                    int arcIndex = 0; foreach (var e in arc) { e.Id = id + "/" + Id(path) + "/arc/" + (arcIndex++); e.A = map(e.A); e.B = map(e.B); e.C1 = map(e.C1); e.C2 = map(e.C2); e.ArcCenter = map(c0); e.Radius = Math.Abs(sx - sy) < 1e-9 ? rr * sx : 0; e.Open = !closed; e.Role = role; imported.Add(e); }
                 }
                 else for (int i = 1; i < nodes.Length + (closed ? 1 : 0); i++)
                 {
@@ -120,7 +120,7 @@ namespace Rensarel.ParametricDieline
                     V2 c1 = Vec(q["r"]), c2 = Vec(r["l"]);
                     // The segment runs from the previous node's "r" handle to this node's "l"
                     // handle. It is straight only when both handles sit on their anchors.
-                    imported.Add(new Edge(id + "/" + Id(path) + "/" + (i - 1), f.Id, M(a), M(b)) { C1 = M(c1), C2 = M(c2), Curve = !Near(a, c1, 1e-6) || !Near(b, c2, 1e-6), Open = !closed, Role = role });
+                    imported.Add(new Edge(id + "/" + Id(path) + "/" + (i - 1), f.Id, map(a), map(b)) { C1 = map(c1), C2 = map(c2), Curve = !Near(a, c1, 1e-6) || !Near(b, c2, 1e-6), Open = !closed, Role = role });
                 }
             }
             if (S(feature, "operation", "add") == "replace")
@@ -178,7 +178,7 @@ namespace Rensarel.ParametricDieline
                 double start = Math.Atan2(p0.Y - center.Y, p0.X - center.X), previous = start, sweep = 0;
                 // Each angle step is wrapped into (-π, π] before it is summed, so the sweep keeps
                 // its sign and can reach a full turn.
-                foreach (var v in samples.Skip(1)) { double a = Math.Atan2(v.Y - center.Y, v.X - center.X), d2 = a - previous; while (d2 > Math.PI) d2 -= 2 * Math.PI; while (d2 < -Math.PI) d2 += 2 * Math.PI; sweep += d2; previous = a; }
+                foreach (var v in samples.Skip(1)) { double a = Math.Atan2(v.Y - center.Y, v.X - center.X), step = a - previous; while (step > Math.PI) step -= 2 * Math.PI; while (step < -Math.PI) step += 2 * Math.PI; sweep += step; previous = a; }
                 if (Math.Abs(sweep) < .001 || Math.Abs(sweep) > 2 * Math.PI + 1e-6) continue;
                 // The fitted radius becomes a formula string in invariant culture, so a user can
                 // later change it to a rule.
@@ -196,11 +196,11 @@ namespace Rensarel.ParametricDieline
                 Need(byId.ContainsKey(id), id, "binding", "绑定的曲线已不存在，请重新绑定。"); Need(new[] { "a", "b", "c1", "c2" }.Contains(point) && new[] { "x", "y" }.Contains(axis), id, "binding", "曲线绑定位置无效。"); Need(set.Add(id + ":" + point + ":" + axis), id, "driver", "一个属性只能设置一个驱动规则。");
                 var e = byId[id]; var frame = frames[e.Owner]; V2 original = point == "a" ? e.A : point == "b" ? e.B : point == "c1" ? e.C1 : e.C2;
                 V2 localOriginal = frame.Local(original); var locals = frame.Locals(); locals["x"] = localOriginal.X; locals["y"] = localOriginal.Y;
-                double value2 = p.Eval(S(b, "formula", ""), id, "length", locals); string key = id + ":" + point;
+                double evaluated = p.Eval(S(b, "formula", ""), id, "length", locals); string key = id + ":" + point;
                 // An axis with no driver keeps its original local coordinate. For example, a
                 // driver on only x of point a leaves y unchanged.
                 if (!controlValues.TryGetValue(key, out var control)) controlValues[key] = control = M("x", localOriginal.X, "y", localOriginal.Y, "original", original.Array());
-                control[axis] = value2;
+                control[axis] = evaluated;
             }
             foreach (var item in controlValues)
             {

@@ -248,7 +248,7 @@ namespace Rensarel.Cdr
                 App.Optimization=true;
                 // By default the layout is centred on the page.
                 double[] b = Bounds(g); double xoff = doc.ActivePage.CenterX - (b[0] + b[2]) / 2, yoff = doc.ActivePage.CenterY - (b[1] + b[3]) / 2;
-                string oldName=""; string source=null;
+                string groupName=""; string source=null;
                 if (update)
                 {
                     previous = Current(doc);
@@ -257,7 +257,7 @@ namespace Rensarel.Cdr
                     var prevB = Bounds(prevGeom); var prevCut = previous.Shapes.Cast<Shape>().First(s => s.Name.Contains("DIE_CUT"));
 					if(S(prevGeom,"type","")=="parametricMaster"||S(g,"type","")=="parametricMaster"){Need(S(prevGeom,"type","")==S(g,"type","")&&S(Obj(prevGeom["rule"]),"id","")==S(Obj(g["rule"]),"id",""),"请选择同一盒型进行更新。");CheckParametricGeometry(previous,prevGeom);}else CheckUpdateGeometry(prevCut, prevGeom);
                     // An update keeps the previous position, name, layer and source identity.
-                    xoff = prevCut.LeftX - prevB[0]; yoff = prevCut.BottomY - prevB[1]; oldName = previous.Name; layer = previous.Layer; source=SourceIdentity(previous);
+                    xoff = prevCut.LeftX - prevB[0]; yoff = prevCut.BottomY - prevB[1]; groupName = previous.Name; layer = previous.Layer; source=SourceIdentity(previous);
                 }
                 else
                 {
@@ -265,7 +265,7 @@ namespace Rensarel.Cdr
                     // A new layout goes 30 mm right of the rightmost dieline: RightX 400 with b[0]
                     // 0 gives xoff 430.
                     if (all.Count > 0) xoff = all.Max(s => s.RightX) + 30 - b[0];
-                    layer = Layer(doc, "新运刀版_TALBERO"); oldName = S(g,"type","")=="customMaster" ? S(g,"title","") + " · 母版副本" : S(g,"title","") + " " + F(Num(Obj(g["dimensions"]), "length")) + "×" + F(Num(Obj(g["dimensions"]), "width")) + "×" + F(Num(Obj(g["dimensions"]), "height"));
+                    layer = Layer(doc, "新运刀版_TALBERO"); groupName = S(g,"type","")=="customMaster" ? S(g,"title","") + " · 母版副本" : S(g,"title","") + " " + F(Num(Obj(g["dimensions"]), "length")) + "×" + F(Num(Obj(g["dimensions"]), "width")) + "×" + F(Num(Obj(g["dimensions"]), "height"));
                 }
                 // The command group opens before the first shape is created, so the whole
                 // generation is one undo step.
@@ -288,8 +288,8 @@ namespace Rensarel.Cdr
                 }
                 group = createdParts.Group();
 				// Master-rule layouts are renamed with size, rule revision and fit status.
-				if(S(g,"type","")=="parametricMaster")oldName=S(g,"title","")+" "+F(Num(Obj(g["dimensions"]),"length"))+"×"+F(Num(Obj(g["dimensions"]),"width"))+"×"+F(Num(Obj(g["dimensions"]),"height"))+" · R"+S(Obj(g["rule"]),"revision","")+(S(g,"fitStatus","")=="trial"?" · 试算待打样":" · 已记录打样");
-                group.Name = oldName;LinkIdentity(group,source);
+				if(S(g,"type","")=="parametricMaster")groupName=S(g,"title","")+" "+F(Num(Obj(g["dimensions"]),"length"))+"×"+F(Num(Obj(g["dimensions"]),"width"))+"×"+F(Num(Obj(g["dimensions"]),"height"))+" · R"+S(Obj(g["rule"]),"revision","")+(S(g,"fitStatus","")=="trial"?" · 试算待打样":" · 已记录打样");
+                group.Name = groupName;LinkIdentity(group,source);
                 // Each generation writes a fresh token, so keys read before an update stop
                 // matching.
                 var record = new Dictionary<string, object> { { "geometry", g }, { "instanceToken", Guid.NewGuid().ToString("N") }, { "originX", xoff }, { "originY", yoff }, { "baseCutWidth", cut.SizeWidth }, { "baseCutHeight", cut.SizeHeight }, { "created", DateTime.UtcNow.ToString("o") } };

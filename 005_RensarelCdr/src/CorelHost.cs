@@ -51,10 +51,10 @@ namespace Rensarel.Cdr
                     // With no document open this replies with an empty selection and an empty list
                     // instead of letting Doc(false) throw.
                     if (App.Documents.Count == 0) return "OK||";
-                    Document emptyListCheckDoc = Doc(false); var list = Roots(emptyListCheckDoc);
+                    Document activeDoc = Doc(false); var list = Roots(activeDoc);
                     // Switching documents clears the remembered key, so a key from another
                     // document is never reused.
-                    if (!ReferenceEquals(selectedDoc, emptyListCheckDoc)) { selectedDoc = emptyListCheckDoc; selected = ""; }
+                    if (!ReferenceEquals(selectedDoc, activeDoc)) { selectedDoc = activeDoc; selected = ""; }
                     if (!list.Any(s => Key(s) == selected)) selected = list.Count > 0 ? Key(list[0]) : "";
                     // Reply is "OK|selected|key|key…". Each key is URI-escaped so a "|" in a shape
                     // name cannot split fields.
@@ -414,25 +414,25 @@ namespace Rensarel.Cdr
             if (helper == null) continue;
             var paths = helper.Curve.SubPaths.Cast<SubPath>().ToArray(); var expected = Arr(geometry[kind]);
             Need(paths.Length == expected.Length, "刀版路径已被编辑，请重新导入或新建。");
-            var actual = new List<double[]>(); int closed = 0;
+            var remaining = new List<double[]>(); int closed = 0;
             foreach (var item in expected) { var p = Obj(item); var pts = Arr(p["points"]); bool c = Convert.ToBoolean(p["closed"]); if (c) closed++;
                 // Each segment is 8 numbers: start anchor, start out-handle, end in-handle, end
                 // anchor. Closed paths add the segment back to the first point, so 4 points give 4
                 // segments closed or 3 open.
-                for (int i = 1; i < pts.Length + (c ? 1 : 0); i++) { var prev = pts[(i - 1) % pts.Length]; var cur = pts[i % pts.Length]; actual.Add(Point(prev, "a").Concat(Point(prev, "r")).Concat(Point(cur, "l")).Concat(Point(cur, "a")).ToArray()); } }
+                for (int i = 1; i < pts.Length + (c ? 1 : 0); i++) { var prev = pts[(i - 1) % pts.Length]; var cur = pts[i % pts.Length]; remaining.Add(Point(prev, "a").Concat(Point(prev, "r")).Concat(Point(cur, "l")).Concat(Point(cur, "a")).ToArray()); } }
             Need(paths.Count(p => p.Closed) == closed, "刀版闭合状态已变化。");
             foreach (var sp in paths) foreach (Segment seg in sp.Segments) {
-                var a = new[] { seg.StartNode.PositionX - ox, seg.StartNode.PositionY - oy }; var b2 = new[] { seg.EndNode.PositionX - ox, seg.EndNode.PositionY - oy };
+                var a = new[] { seg.StartNode.PositionX - ox, seg.StartNode.PositionY - oy }; var end = new[] { seg.EndNode.PositionX - ox, seg.EndNode.PositionY - oy };
                 // Straight segments use their anchors as handles, matching how straight segments
                 // are stored.
                 var c = seg.Type == cdrSegmentType.cdrCurveSegment ? new[] { seg.StartingControlPointX - ox, seg.StartingControlPointY - oy } : a;
-                var d = seg.Type == cdrSegmentType.cdrCurveSegment ? new[] { seg.EndingControlPointX - ox, seg.EndingControlPointY - oy } : b2;
+                var d = seg.Type == cdrSegmentType.cdrCurveSegment ? new[] { seg.EndingControlPointX - ox, seg.EndingControlPointY - oy } : end;
                 // Order does not matter. Each match is removed, so duplicated segments must appear
                 // as often as expected.
-                var got = a.Concat(c).Concat(d).Concat(b2).ToArray(); int index = actual.FindIndex(e => e.Zip(got, (x, y) => Math.Abs(x - y)).All(v => v < 0.001));
-                Need(index >= 0, "刀版已旋转、缩放或编辑节点／控制柄，请从画布重新导入或按参数新建副本。"); actual.RemoveAt(index); }
+                var got = a.Concat(c).Concat(d).Concat(end).ToArray(); int index = remaining.FindIndex(e => e.Zip(got, (x, y) => Math.Abs(x - y)).All(v => v < 0.001));
+                Need(index >= 0, "刀版已旋转、缩放或编辑节点／控制柄，请从画布重新导入或按参数新建副本。"); remaining.RemoveAt(index); }
             // Expected segments left over mean the canvas has fewer segments than stored.
-            Need(actual.Count == 0, "刀版线段数量已变化。");
+            Need(remaining.Count == 0, "刀版线段数量已变化。");
             }
         }
         private static readonly string[] RegionRoles = { "front", "back", "side", "glue", "top", "bottom", "flap" };

@@ -99,9 +99,8 @@ namespace Rensarel.Cdr
                     };
                 }
                 IntPtr hwnd = new WindowInteropHelper(Window.GetWindow(this)).Handle;
-                var serializer = host.Json;
                 var response = await CallHost(host.Json.Serialize(new { id = 0, method = "registerPanel", args = new object[] { hwnd.ToInt64() }, geometry = (object)null }));
-                var reply = CorelHost.Obj(serializer.DeserializeObject(response));
+                var reply = CorelHost.Obj(host.Json.DeserializeObject(response));
                 if (reply["error"] != null) throw new InvalidOperationException(Convert.ToString(reply["error"]));
                 // Navigation starts only after the host has accepted registration.
                 web.Source = new Uri("https://rensarel.local/client/index.html");

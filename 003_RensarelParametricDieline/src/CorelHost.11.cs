@@ -29,14 +29,14 @@ return new{updates=updates,catalogRevision=(int)Num(catalog,"version",0)};
 public Dictionary<string,object> ImportRemoteTemplate(string templateUrl,string expectedId){
 Need(!string.IsNullOrEmpty(templateUrl)&&templateUrl.StartsWith("https://",StringComparison.OrdinalIgnoreCase),"下载地址必须为 HTTPS。");
 string json;using(var http=new HttpClient{Timeout=TimeSpan.FromSeconds(30)}){var t=http.GetStringAsync(templateUrl);t.Wait();json=t.Result;}
-var t2=Obj(Json.DeserializeObject(json));
-TemplateEngine.ValidateTemplate(t2);
-var id=S(t2,"id","");
+var template=Obj(Json.DeserializeObject(json));
+TemplateEngine.ValidateTemplate(template);
+var id=S(template,"id","");
 Need(id==expectedId,"下载的盒型编号与预期不符，请重试。");
 Directory.CreateDirectory(TemplatesRoot);
 using(new FileStream(Path.Combine(TemplatesRoot,"library.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
 Need(!File.Exists(DeletedTemplatePath(id)),"该盒型已移入回收站，请先恢复后再更新。");
-t2["bundled"]=true;
+template["bundled"]=true;
 Directory.CreateDirectory(TemplatesRoot);
 var file=TemplatePath(id);
 if(File.Exists(file)){
@@ -48,10 +48,10 @@ if(!File.Exists(Path.Combine(versionsDir,"r"+oldRev+".json")))File.Copy(file,Pat
 }
 var tmp=file+"."+Guid.NewGuid().ToString("N")+".tmp";
 try{
-File.WriteAllText(tmp,Json.Serialize(t2),new UTF8Encoding(false));
+File.WriteAllText(tmp,Json.Serialize(template),new UTF8Encoding(false));
 if(File.Exists(file))File.Replace(tmp,file,null);else File.Move(tmp,file);
 }finally{InvalidateTemplateFile(file);if(File.Exists(tmp))File.Delete(tmp);}
-return t2;}
+return template;}
 }
 object ImportTemplateDetail(){
 var paths=Arr(ImportMasterSelection()["paths"]).Select(Obj).ToArray();
@@ -59,7 +59,7 @@ var points=paths.SelectMany(path=>Arr(path["points"])).SelectMany(point=>new[]{P
 double minX=points.Min(p=>p[0]),minY=points.Min(p=>p[1]),maxX=points.Max(p=>p[0]),maxY=points.Max(p=>p[1]);
 foreach(var path in paths){if(S(path,"role","")=="unassigned")path["role"]="cut";
 foreach(var raw in Arr(path["points"])){var point=Obj(raw);foreach(var key in new[]{"a","l","r"}){var p=Point(point,key);point[key]=new[]{p[0]-minX,p[1]-minY};}}}
-return new{paths=paths,baseWidth=maxX-minX,baseHeight=maxY-minY,circles=(object[])TemplateEngine.RecognizeTemplateCircles(paths)};}
+return new{paths=paths,baseWidth=maxX-minX,baseHeight=maxY-minY,circles=TemplateEngine.RecognizeTemplateCircles(paths)};}
 public object ListTemplates(){
 if(!RulesClient.CloudRules)return ListLocalTemplates();
 return ListRoutedTemplates(false);}
@@ -67,10 +67,10 @@ object ListLocalTemplates(){Directory.CreateDirectory(TemplatesRoot);if(!RulesCl
 var items=new List<object>();var warnings=new List<string>();
 foreach(var file in Directory.GetFiles(TemplatesRoot,"*.json")){
 try{var id=Path.GetFileNameWithoutExtension(file);if(RetiredTemplateIds.Contains(id))continue;if(File.Exists(DeletedTemplatePath(id)))continue;
-var template=ReadTemplate(id);
-var t=template.Template;
+var entry=ReadTemplate(id);
+var t=entry.Template;
 if(t.ContainsKey("libraryHidden")&&Convert.ToBoolean(t["libraryHidden"]))continue;
-items.Add(new{id=S(t,"id",""),name=S(t,"name",""),revision=Num(t,"revision",0),state=S(t,"state",""),updated=S(t,"updated",""),supportsBoxAssembly=TemplateEngine.SupportsBoxAssembly(t),supportsDrawerSleeve=TemplateEngine.SupportsDrawerSleeve(t),supportsCartonInsert=TemplateEngine.SupportsCartonInsert(t),isInnerInsert=TemplateEngine.IsInnerInsert(t),supports3DPreview=S(t,"state","")=="ready"&&Preview3DModel.SupportsTemplate(S(t,"id",""),Convert.ToInt32(t["revision"]))&&OfficialTemplateIdentity.Matches(t),cacheStamp=template.Fingerprint.ToString()});
+items.Add(new{id=S(t,"id",""),name=S(t,"name",""),revision=Num(t,"revision",0),state=S(t,"state",""),updated=S(t,"updated",""),supportsBoxAssembly=TemplateEngine.SupportsBoxAssembly(t),supportsDrawerSleeve=TemplateEngine.SupportsDrawerSleeve(t),supportsCartonInsert=TemplateEngine.SupportsCartonInsert(t),isInnerInsert=TemplateEngine.IsInnerInsert(t),supports3DPreview=S(t,"state","")=="ready"&&Preview3DModel.SupportsTemplate(S(t,"id",""),Convert.ToInt32(t["revision"]))&&OfficialTemplateIdentity.Matches(t),cacheStamp=entry.Fingerprint.ToString()});
 }catch(Exception ex){warnings.Add(Path.GetFileName(file)+"："+ex.Message);}}
 return new{items=items,errors=warnings};}
 void SeedBundledTemplates(){var bdir=Path.Combine(Path.GetDirectoryName(typeof(CorelHost).Assembly.Location),"BundledTemplates");if(!Directory.Exists(bdir))return;Directory.CreateDirectory(TemplatesRoot);

@@ -50,17 +50,17 @@ public sealed partial class CorelHost : IPreparedDocumentHost
         if(method=="deleteParametricTemplate") return DeleteTemplate(Convert.ToString(args[0]),Convert.ToInt32(args[1]));
         if(method=="listDeletedParametricTemplates") return ListDeletedTemplates();
         if(method=="restoreParametricTemplate") return RestoreTemplate(Convert.ToString(args[0]),Convert.ToString(args[1]));
-        if(method=="newParametricTemplate") return (Dictionary<string,object>)TemplateEngine.NewTemplate();
+        if(method=="newParametricTemplate") return TemplateEngine.NewTemplate();
         if(method=="listParametricTemplates") return ListTemplates();
         // The revision argument is optional and becomes 0 when omitted.
         if(method=="loadParametricTemplate") return LoadTemplate(Convert.ToString(args[0]),args.Length>1?Convert.ToInt32(args[1]):0);
         if(method=="getParametricThumbnail") return GetParametricThumbnail(Convert.ToString(args[0]),args.Length>1?Convert.ToInt32(args[1]):0);
         if(method=="saveParametricTemplate") return SaveTemplate(Obj(args[0]),Convert.ToBoolean(args[1]));
-        if(method=="previewParametricTemplate") return (Dictionary<string,object>)TemplateEngine.PreviewTemplate(Obj(args[0]),Obj(args[1]));
-        if(method=="previewLidBase") return (Dictionary<string,object>)TemplateEngine.PreviewLidBase(Obj(args[0]),Obj(args[1]),Obj(args[2]));
+        if(method=="previewParametricTemplate") return TemplateEngine.PreviewTemplate(Obj(args[0]),Obj(args[1]));
+        if(method=="previewLidBase") return TemplateEngine.PreviewLidBase(Obj(args[0]),Obj(args[1]),Obj(args[2]));
         if(method=="previewBoxAssembly") {
             var request=Obj(args[0]);
-            return (Dictionary<string,object>)TemplateEngine.PreviewBoxAssembly(Obj(request["lidTemplate"]),Obj(request["baseTemplate"]),Obj(request["outer"]),Obj(request["lidInput"]),Obj(request["baseInput"]),Obj(request["options"]));
+            return TemplateEngine.PreviewBoxAssembly(Obj(request["lidTemplate"]),Obj(request["baseTemplate"]),Obj(request["outer"]),Obj(request["lidInput"]),Obj(request["baseInput"]),Obj(request["options"]));
         }
         if(method=="generateBoxAssembly") {
             var request=Obj(args[0]);
@@ -80,7 +80,7 @@ public sealed partial class CorelHost : IPreparedDocumentHost
             var chain=Convert.ToBoolean(args[1]);
             var lidTemplate=AssemblyTemplate(Obj(request["lidTemplate"]),lastLid,chain);
             var baseTemplate=AssemblyTemplate(Obj(request["baseTemplate"]),lastBase,chain);
-            return GenerateLidBasePair(WithDielineOutput((Dictionary<string,object>)TemplateEngine.GenerateBoxAssembly(lidTemplate,baseTemplate,Obj(request["outer"]),Obj(request["lidInput"]),Obj(request["baseInput"]),Obj(request["options"])),DielineOutputOptions(args)));
+            return GenerateLidBasePair(WithDielineOutput(TemplateEngine.GenerateBoxAssembly(lidTemplate,baseTemplate,Obj(request["outer"]),Obj(request["lidInput"]),Obj(request["baseInput"]),Obj(request["options"])),DielineOutputOptions(args)));
         }
         if(method=="generateLidBase") {
             Dictionary<string,object> model;
@@ -99,9 +99,9 @@ public sealed partial class CorelHost : IPreparedDocumentHost
             // Generation needs a ready template. Unless the material is sampled, args[4] must
             // confirm a trial dieline.
             Need(S(model,"state","")=="ready","请先验证并保存为可生成母版。"); Need(S(Obj(model["material"]),"status","")=="sampled" || Convert.ToBoolean(args[4]),"请确认生成试算刀版，并按实际材料打样。");
-            return GenerateLidBasePair(WithDielineOutput((Dictionary<string,object>)TemplateEngine.GenerateLidBase(model,Obj(args[2]),Obj(args[3])),DielineOutputOptions(args)));
+            return GenerateLidBasePair(WithDielineOutput(TemplateEngine.GenerateLidBase(model,Obj(args[2]),Obj(args[3])),DielineOutputOptions(args)));
         }
-        if(method=="verifyParametricTemplate") return (Dictionary<string,object>)TemplateEngine.VerifyTemplate(Obj(args[0]));
+        if(method=="verifyParametricTemplate") return TemplateEngine.VerifyTemplate(Obj(args[0]));
         if(method=="importParametricDetail") return ImportTemplateDetail();
         if(method=="fetchRemoteTemplateLibrary") return FetchRemoteLibrary(Convert.ToString(args[0]));
         if(method=="importRemoteTemplate") return ImportRemoteTemplate(Convert.ToString(args[0]),Convert.ToString(args[1]));
@@ -145,7 +145,7 @@ public sealed partial class CorelHost : IPreparedDocumentHost
                 Need(S(oldGeom,"type","")=="parametricTemplate" && S(Obj(oldGeom["template"]),"id","")==S(loaded,"id",""),"更新需要同一母版，其他母版请生成副本。");
                 Need(Num(Obj(oldGeom["template"]),"revision",0)==Num(loaded,"revision",0) || upgrade,"请确认将刀版升级到当前母版版本。");
             }
-            return Generate(WithDielineOutput((Dictionary<string,object>)TemplateEngine.GenerateTemplate(loaded,edited),DielineOutputOptions(args)),isUpdate);
+            return Generate(WithDielineOutput(TemplateEngine.GenerateTemplate(loaded,edited),DielineOutputOptions(args)),isUpdate);
         }
         throw new InvalidOperationException("未知参数化母版操作。");
     }
@@ -183,7 +183,7 @@ public sealed partial class CorelHost : IPreparedDocumentHost
     static readonly string[] RegionRoles={"front","back","side","glue","top","bottom","flap"};
     static readonly HashSet<string> RetiredTemplateIds=new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
-        // These are the historical pre-release REC-1 fixtures.  REC-3 mints
+        // These are the historical pre-release fixtures. Templates now get
         // new random ids, so retiring these explicit ids prevents legacy
         // demo fixtures from reappearing without touching real user templates.
         "f23b7ed223cc5b34a0fe879c81d598c8",

@@ -52,12 +52,12 @@ public sealed partial class CorelHost : global::ParametricDieline.IPreparedDocum
   /// </summary>
   static Dictionary<string,object?>WindowModelCopy(Dictionary<string,object?>model)=>new(model){["faces"]=Arr(model["faces"]).Select(f=>new Dictionary<string,object?>(Obj(f))).ToArray()};
   Dictionary<string,object?>ApplyDocumentWindows(Shape root,Dictionary<string,object?>source,Preview3DPlacement placement){
-    var seeds=new Dictionary<string,object?>();var model=WindowModelCopy(source);
+    var windows=new Dictionary<string,object?>();var model=WindowModelCopy(source);
     foreach(var shape in WindowShapes(root)){var saved=WindowRecord(shape);if(S(saved,"piece","")!=S(model,"sourcePiece",""))continue;
       var path=ReadWindowPath(shape,placement);Preview3DModel.AddWindowRing(model,S(saved,"face",""),Preview3DModel.WindowRing(path));
-      seeds[shape.StaticID.ToString()]=new Dictionary<string,object?>{["face"]=saved["face"],["path"]=path};
+      windows[shape.StaticID.ToString()]=new Dictionary<string,object?>{["face"]=saved["face"],["path"]=path};
     }
-    if(seeds.Count>0)model["windowHash"]=Preview3DModel.Fingerprint(seeds);
+    if(windows.Count>0)model["windowHash"]=Preview3DModel.Fingerprint(windows);
     return model;
   }
   static Dictionary<string,object?>[]WindowModels(Dictionary<string,object?>geometry)=>geometry.ContainsKey("rigidBox")||geometry.ContainsKey("displayPieces")?
@@ -84,8 +84,8 @@ public sealed partial class CorelHost : global::ParametricDieline.IPreparedDocum
       // For example, 100 becoming 150 gives 1.5, so a point 20 past the old minimum maps to 30
       // past the new one.
       double Scale(int axis,string name)=>b[axis+2]==b[axis]?1:(a[axis+2]-a[axis])/(b[axis+2]-b[axis]);
-      double dx=Scale(0,"horizontal"),dy=Scale(1,"vertical");
-      double[]Map(double wx,double wy)=>new[]{a[0]+(wx-b[0])*dx,a[1]+(wy-b[1])*dy};
+      double scaleX=Scale(0,"horizontal"),scaleY=Scale(1,"vertical");
+      double[]Map(double wx,double wy)=>new[]{a[0]+(wx-b[0])*scaleX,a[1]+(wy-b[1])*scaleY};
       var mapped=Preview3DModel.MapWindow(ReadWindowPath(shape,placement),Map);Preview3DModel.AddWindowRing(after,id,Preview3DModel.WindowRing(mapped));
       var rebuilt=Curves(doc,layer,new(){["cut"]=new[]{mapped}},"cut",x,y,Spot("CutContour"));
       rebuilt.Name=shape.Name;rebuilt.Properties["Rensarel.Helper",0]="window";rebuilt.Properties[WindowProperty,0]=Json.Serialize(saved);

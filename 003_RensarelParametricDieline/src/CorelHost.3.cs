@@ -497,14 +497,14 @@ namespace Rensarel.ParametricDieline
             // equals the new sourceRevision, and process is always built on refresh.
             if (allowUnchanged && refresh && args.Length > 5)
             {
-                var process3 = Obj(process);
-                if (Convert.ToString(args[5]) == Convert.ToString(process3["sourceRevision"]))
+                var processRecord = Obj(process);
+                if (Convert.ToString(args[5]) == Convert.ToString(processRecord["sourceRevision"]))
                     return new Dictionary<string, object> {
                         { "requestId", requestId }, { "unchanged", true },
-                        { "snapshotId", process3["snapshotId"] }, { "pages", process3["pages"] }, { "capture", capture }
+                        { "snapshotId", processRecord["snapshotId"] }, { "pages", processRecord["pages"] }, { "capture", capture }
                     };
             }
-            var name = ((CdrShape)root).Name + (model.ContainsKey("sourceCopies") ? " · 同稿双片组装" : "");
+            var name = root.Name + (model.ContainsKey("sourceCopies") ? " · 同稿双片组装" : "");
             return new Dictionary<string, object>
             {
                 { "requestId", requestId }, { "instanceToken", instanceToken }, { "name", name },

@@ -47,7 +47,7 @@ namespace Rensarel.ParametricDieline
             Need(bases.Length == 1 && lids.Length == 1, "盖底配对角色重复，请检查当前页面的刀版。");
             var pair = Preview3DModel.BuildTrayPair(
                 Obj(Read(bases[0])["geometry"]), Obj(Read(lids[0])["geometry"]), identity);
-            PreviewPlateContext oldLid = previewPlateContext;
+            PreviewPlateContext originalContext = previewPlateContext;
             Dictionary<string, PreviewPlateContext> contexts =
                 new Dictionary<string, PreviewPlateContext>();
             var captures = new List<Dictionary<string, object>>();
@@ -136,7 +136,7 @@ namespace Rensarel.ParametricDieline
             {
                 // On failure, only the single-plate context is restored. previewPairId and
                 // previewPairContexts keep their earlier values.
-                previewPlateContext = oldLid;
+                previewPlateContext = originalContext;
                 throw;
             }
         }

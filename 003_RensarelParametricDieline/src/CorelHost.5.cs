@@ -157,7 +157,7 @@ namespace Rensarel.ParametricDieline
                             "刀版定位记录与生成来源不一致，请重新生成。");
                         // COM collections are 1-based, so this is the first node of the first
                         // subpath. It is paired with the recorded model start point.
-                        var node = ((Curve)child.Curve).SubPaths[1].Nodes[1];
+                        var node = child.Curve.SubPaths[1].Nodes[1];
                         modelAnchors.Add(anchor);
                         documentAnchors.Add(new[] { node.PositionX, node.PositionY });
                     }

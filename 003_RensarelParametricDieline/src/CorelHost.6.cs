@@ -36,7 +36,7 @@ static IEnumerable<Shape>CurveShapes(Shape shape){if(shape.Type==cdrShapeType.cd
 /// geometry start. For example, a start of (10,20) drawn at (110,220) gives (100,200). Other output
 /// uses the shape's left and bottom minus the cut bounds minimum. VGCore indexes are 1-based.
 /// </summary>
-double[]ProcessOrigin(Shape shape,double[]bounds){if(shape.Properties.Exists("Rensarel.Dieline.Segments")){var member=CurveShapes(shape).First();Need(member.Properties.Exists("Rensarel.Dieline.Start"),"刀线定位记录不完整，请按参数生成副本。");var start=Arr(Json.DeserializeObject(Convert.ToString(member.Properties["Rensarel.Dieline.Start"]))).Select(N).ToArray();var end=member.Curve.SubPaths[1].Nodes[1];return new double[]{end.PositionX-start[0],end.PositionY-start[1]};}return new double[]{shape.LeftX-bounds[0],shape.BottomY-bounds[1]};}
+double[]ProcessOrigin(Shape shape,double[]bounds){if(shape.Properties.Exists("Rensarel.Dieline.Segments")){var member=CurveShapes(shape).First();Need(member.Properties.Exists("Rensarel.Dieline.Start"),"刀线定位记录不完整，请按参数生成副本。");var start=Arr(Json.DeserializeObject(Convert.ToString(member.Properties["Rensarel.Dieline.Start"]))).Select(N).ToArray();var firstNode=member.Curve.SubPaths[1].Nodes[1];return new double[]{firstNode.PositionX-start[0],firstNode.PositionY-start[1]};}return new double[]{shape.LeftX-bounds[0],shape.BottomY-bounds[1]};}
 /// <summary>
 /// Each drawn segment must match a distinct expected entry to within 0.001 in all eight coordinates
 /// (start, two controls, end), in any order. Matched entries are removed, so duplicates count once

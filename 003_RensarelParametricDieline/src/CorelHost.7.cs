@@ -217,8 +217,8 @@ namespace Rensarel.ParametricDieline
             // Panel widths come from the gaps between the four fold columns. For x = 0, 80, 130,
             // 210, the gaps are 80, 50 and 80. For panel1 order that gives length 80 (the mean of
             // the outer gaps) and width 50. For panel2 order the middle gap is the length.
-            bool panel2=S(d,"panelOrder","")=="panel2";var left=c[1][0]-c[0][0];var gluePanel=c[2][0]-c[1][0];var panel1=c[3][0]-c[2][0];
-            double length=Tidy(panel2?gluePanel:(left+panel1)/2),gluePanelWidth=Tidy(panel2?panel1:gluePanel);
+            bool panel2=S(d,"panelOrder","")=="panel2";var leftGap=c[1][0]-c[0][0];var middleGap=c[2][0]-c[1][0];var rightGap=c[3][0]-c[2][0];
+            double length=Tidy(panel2?middleGap:(leftGap+rightGap)/2),width=Tidy(panel2?rightGap:middleGap);
             double bottom=Math.Min(c[0][1],Math.Min(c[1][1],Math.Min(c[2][1],c[3][1])));
             double top=Math.Max(c[0][2],Math.Max(c[1][2],Math.Max(c[2][2],c[3][2])));
             // The dust flap keeps its stored proportion of the length. The 0.001 floor avoids
@@ -228,9 +228,9 @@ namespace Rensarel.ParametricDieline
             // at least 1 mm.
             return new Dictionary<string,object>{
                 {"x0",c[0][0]},{"x1",c[1][0]},{"x2",c[2][0]},{"x3",c[3][0]},
-                {"x4",c[3][0]+(panel2?gluePanel:Math.Max(1,gluePanel-(type=="doubleTuck"?Num(d,"thickness",0):0)))},
+                {"x4",c[3][0]+(panel2?middleGap:Math.Max(1,middleGap-(type=="doubleTuck"?Num(d,"thickness",0):0)))},
                 {"yBottom",bottom},{"yTop",top},
-                {"length",length},{"width",gluePanelWidth},{"height",Tidy(top-bottom)},
+                {"length",length},{"width",width},{"height",Tidy(top-bottom)},
                 {"dustFlapHeight",Tidy(length*(ratio>0?ratio:0.4))},{"panelOrder",S(d,"panelOrder","panel1")}
             };
         }

@@ -99,8 +99,8 @@ namespace Rensarel.ParametricDieline
         // its owning dieline, then walked up its parent groups.
         if(App.ActiveSelectionRange.Count==1)
         {
-          var rule=ArtworkRoot(doc,doc.ActiveShape);
-          if(rule!=null&&S(Obj(Read(rule)["geometry"]),"type")=="parametricTemplate")return new Dictionary<string,object>{{"kind","templateSnapshot"},{"record",PreviewRecord(doc,rule)}};
+          var root=ArtworkRoot(doc,doc.ActiveShape);
+          if(root!=null&&S(Obj(Read(root)["geometry"]),"type")=="parametricTemplate")return new Dictionary<string,object>{{"kind","templateSnapshot"},{"record",PreviewRecord(doc,root)}};
         }
         if(App.ActiveSelectionRange.Count==1)
           for(Shape current=doc.ActiveShape;current!=null;current=current.ParentGroup)
@@ -144,20 +144,20 @@ namespace Rensarel.ParametricDieline
       }
       // Every remaining method, including unknown ones, needs an open document and a current
       // shape.
-      var trueDoc=Doc();var shape=Current(trueDoc);
-      if(method=="selectDieline"){selected=Dec(Convert.ToString(args[0]));shape=Roots(trueDoc).FirstOrDefault(s=>Key(s)==selected);if(shape==null)throw new InvalidOperationException("目标刀模已删除");shape.CreateSelection();return "OK|"+Enc(selected);}
+      var currentDocument=Doc();var shape=Current(currentDocument);
+      if(method=="selectDieline"){selected=Dec(Convert.ToString(args[0]));shape=Roots(currentDocument).FirstOrDefault(s=>Key(s)==selected);if(shape==null)throw new InvalidOperationException("目标刀模已删除");shape.CreateSelection();return "OK|"+Enc(selected);}
       if(method=="getCurrentDielineParameters")return Parameters(shape);
-      if(method=="getCurrentDielineData")return Json.Serialize(PreviewRecord(trueDoc,shape));
+      if(method=="getCurrentDielineData")return Json.Serialize(PreviewRecord(currentDocument,shape));
       if(method=="renameCurrentDieline")
       {
         // Pipes are refused because they would split the list reply.
         var name=Dec(Convert.ToString(args[0])).Trim();if(name.Length==0||name.Length>60||name.Contains("|"))throw new ArgumentException("刀模名称应为 1–60 字，不能含竖线");
         // The rename is one undo step; the key is re-read so later selection by key still finds
         // it.
-        trueDoc.BeginCommandGroup("重命名新运刀版生成");try{shape.Name=name;selected=Key(shape);}finally{trueDoc.EndCommandGroup();}
+        currentDocument.BeginCommandGroup("重命名新运刀版生成");try{shape.Name=name;selected=Key(shape);}finally{currentDocument.EndCommandGroup();}
         return "OK|"+Enc(selected);
       }
-      if(method=="syncCurrentDielineMeasuredMetadata")return SyncMeasured(trueDoc,shape);
+      if(method=="syncCurrentDielineMeasuredMetadata")return SyncMeasured(currentDocument,shape);
       if(method=="exportPreview")return Export(geometry,args.Length>0&&N(args[0])==4,null);
       if(method=="keepDielinesOnTop"){shape.OrderToFront();return "OK";}
       throw new InvalidOperationException("未知 CDR 操作："+method);
@@ -217,10 +217,10 @@ namespace Rensarel.ParametricDieline
     }
     Shape TemplateTarget(Document document,string token)
     {
-      var rule=ArtworkRoot(document,document.ActiveShape);
+      var root=ArtworkRoot(document,document.ActiveShape);
       // The token must still describe the selected dieline; otherwise exactly one template with
       // artwork must carry it.
-      if(rule!=null){Need(InstanceKey(rule,Read(rule))==token,"选中刀版已变化，请重新读取。");return rule;}
+      if(root!=null){Need(InstanceKey(root,Read(root))==token,"选中刀版已变化，请重新读取。");return root;}
       var matches=Roots(document).Where(shape=>{var data=Read(shape);return data.ContainsKey("artwork")&&S(Obj(data["geometry"]),"type")=="parametricTemplate"&&InstanceKey(shape,data)==token;}).ToArray();
       Need(matches.Length==1,"请重新读取要更新的刀版。");
       return matches[0];
@@ -238,9 +238,9 @@ namespace Rensarel.ParametricDieline
     {
       if(geometry.ContainsKey("rigidBox"))return BookOrigin(root,geometry);
       // Throws when the dieline has no child named DIE_CUT.
-      var page=root.Shapes.Cast<Shape>().First(shape=>shape.Name.Contains("DIE_CUT"));
+      var cutShape=root.Shapes.Cast<Shape>().First(shape=>shape.Name.Contains("DIE_CUT"));
       var cut=Bounds(geometry,"cut");
-      return ProcessOrigin(page,cut);
+      return ProcessOrigin(cutShape,cut);
     }
     string ArtworkFingerprint(Shape shape,double originX,double originY)
     {

@@ -110,7 +110,7 @@ namespace Rensarel.ParametricDieline
             Need(root != null, "请选中刀版或对应的盒面底色。");
             cdrUnit originalUnit = document.Unit;
             bool originalOptimization = App.Optimization;
-            bool undoOpen = false, commandGroupOpen = false;
+            bool undoOpen = false, completed = false;
             try
             {
                 document.Unit = cdrUnit.cdrMillimeter;
@@ -128,16 +128,16 @@ namespace Rensarel.ParametricDieline
                 DefaultDielineLayer(document);
                 document.BeginCommandGroup("创建独立盒面底色"); undoOpen = true;
                 FinishArtwork(document, root, geometry, origin[0], origin[1], prior, true);
-                commandGroupOpen = true;
+                completed = true;
                 selectedDoc = document; selected = Key(root);
                 return Obj(Read(root)["artwork"]);
             }
             finally
             {
                 if (undoOpen) document.EndCommandGroup();
-                // commandGroupOpen becomes true only after FinishArtwork returns. A throw inside
+                // completed becomes true only after FinishArtwork returns. A throw inside
                 // it therefore undoes the partial command group.
-                if (undoOpen && !commandGroupOpen) document.Undo(1);
+                if (undoOpen && !completed) document.Undo(1);
                 document.Unit = originalUnit;
                 App.Optimization = originalOptimization;
                 App.Refresh();
@@ -295,7 +295,7 @@ namespace Rensarel.ParametricDieline
                 bool tags = IncludeOutputDimensions(geometry);
                 foreach (Dictionary<string, object> part in pieces)
                 {
-                    ShapeRange layers = App.CreateShapeRange();
+                    ShapeRange pieceShapes = App.CreateShapeRange();
                     foreach (string role in new[] { "cut", "vGroove", "reference" })
                     {
                         if (Arr(part[role]).Length == 0) continue;
@@ -306,7 +306,7 @@ namespace Rensarel.ParametricDieline
                             role == "vGroove" ? "V槽开槽_V_GROOVE" : "裱贴定位_PAPER_REFERENCE";
                         drawing.Properties["Pinban.Dieline.Role", 0] = role;
                         LinkIdentity(drawing, null);
-                        layers.Add(drawing);
+                        pieceShapes.Add(drawing);
                     }
                     double[] b = Arr(part["bounds"]).Select(N).ToArray();
                     if (tags)
@@ -315,9 +315,9 @@ namespace Rensarel.ParametricDieline
                         // The label sits 8 mm above the piece's top edge.
                         Shape tag = DielineCurveLabel(dielineLayer, originX + b[0], originY + b[3] + 8,
                             note, "分片名称_RIGID_LABEL", 10f, double.PositiveInfinity);
-                        layers.Add(tag);
+                        pieceShapes.Add(tag);
                     }
-                    Shape piece = layers.Group();
+                    Shape piece = pieceShapes.Group();
                     piece.Name = S(part, "name");
                     piece.Properties[PieceIdentity, 0] = S(part, "id");
                     piece.Properties["Rensarel.Helper", 0] = "rigid-piece";
@@ -329,22 +329,22 @@ namespace Rensarel.ParametricDieline
                     RegenerateWindows(document, root, geometry, dielineLayer, originX, originY, body);
                     // The old root is dissolved. Helper shapes are deleted, and user-added shapes,
                     // including untagged members of old pieces, move into the new group.
-                    foreach (Shape layer in root.UngroupEx())
+                    foreach (Shape child in root.UngroupEx())
                     {
-                        if (layer.Properties.Exists(PieceIdentity))
+                        if (child.Properties.Exists(PieceIdentity))
                         {
-                            foreach (Shape member in layer.UngroupEx())
+                            foreach (Shape member in child.UngroupEx())
                             {
                                 if (member.Properties.Exists("Rensarel.Helper")) { member.Delete(); } else { body.Add(member); }
                             }
                         }
-                        else if (layer.Properties.Exists("Rensarel.Helper"))
+                        else if (child.Properties.Exists("Rensarel.Helper"))
                         {
-                            layer.Delete();
+                            child.Delete();
                         }
                         else
                         {
-                            body.Add(layer);
+                            body.Add(child);
                         }
                     }
                 }

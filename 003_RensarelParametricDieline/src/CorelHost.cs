@@ -298,8 +298,8 @@ namespace Rensarel.ParametricDieline
                 Layer layer = DefaultDielineLayer(doc);
                 // Bounds are read as x0, y0, x1, y1, and the offset centers the cut on the page.
                 // For example, a cut spanning x 0..200 on a page centered at 150 gives dx = 50.
-                double[] old = Bounds(geometry, "cut"); double dx = doc.ActivePage.CenterX - (old[0] + old[2]) / 2.0;
-                double dy = doc.ActivePage.CenterY - (old[1] + old[3]) / 2.0;
+                double[] cutBounds = Bounds(geometry, "cut"); double dx = doc.ActivePage.CenterX - (cutBounds[0] + cutBounds[2]) / 2.0;
+                double dy = doc.ActivePage.CenterY - (cutBounds[1] + cutBounds[3]) / 2.0;
                 var existing = new Dictionary<string, Shape>();
                 var origins = new Dictionary<string, double[]>();
                 var artwork = new Dictionary<string, ArtworkState>();
@@ -323,7 +323,7 @@ namespace Rensarel.ParametricDieline
                     // A new layout is placed 30 mm to the right of the rightmost existing layout.
                     // For example, a rightmost edge at 400 with a cut starting at 0 gives dx =
                     // 430.
-                    if (existingRoots.Count > 0) dx = existingRoots.Max(shape => shape.RightX) + 30 - old[0];
+                    if (existingRoots.Count > 0) dx = existingRoots.Max(shape => shape.RightX) + 30 - cutBounds[0];
                 }
                 // A fresh assemblyId is issued even on update, so the regenerated components form
                 // a new set.

@@ -88,16 +88,16 @@ namespace Rensarel.ParametricDieline {
                         var layer = page.CreateLayer("Preview " + first.Key);
                         // The container carries CMYK 0,0,0,0 and no outline, so empty parts of the
                         // window export as zero coverage.
-                        var window_shape = layer.CreateRectangle2(originX, originY, width, height, 0, 0, 0, 0); window_shape.Fill.ApplyUniformFill(App.CreateCMYKColor(0, 0, 0, 0)); window_shape.Outline.SetNoOutline();
+                        var windowShape = layer.CreateRectangle2(originX, originY, width, height, 0, 0, 0, 0); windowShape.Fill.ApplyUniformFill(App.CreateCMYKColor(0, 0, 0, 0)); windowShape.Outline.SetNoOutline();
                         var candidates = page.Shapes.Cast<Corel.Interop.VGCore.Shape>().Where(shape => shape.Layer.Name != layer.Name && shape.Visible && shape.Layer.Visible && shape.Type != Corel.Interop.VGCore.cdrShapeType.cdrGuidelineShape && shape.RightX > window[0] && shape.LeftX < window[0] + window[2] && shape.TopY > window[1] && shape.BottomY < window[1] + window[3]).ToArray();
                         reusableCaptureObjects = candidates.Any(shape => shape.Layer.Master);
                         foreach (var artworkShape in candidates.Reverse()) {
                             // Locked shapes or shapes on non-editable layers cannot be moved into
                             // the PowerClip. Helper shapes other than rigid pieces are left out.
                             artworkShape.Layer.Editable = true; artworkShape.Locked = false; if (!PreparePreviewArtwork(artworkShape)) continue;
-                            NormalizePreviewShape(artworkShape, capturePlacement); artworkShape.AddToPowerClip(window_shape, Corel.Interop.VGCore.cdrTriState.cdrFalse);
+                            NormalizePreviewShape(artworkShape, capturePlacement); artworkShape.AddToPowerClip(windowShape, Corel.Interop.VGCore.cdrTriState.cdrFalse);
                         }
-                        window_shape.CreateSelection();
+                        windowShape.CreateSelection();
                         string preview = null;
                         if (includeArtwork) { captureDocument.ExportBitmap(captureArtwork, Corel.Interop.VGCore.cdrFilter.cdrPNG, Corel.Interop.VGCore.cdrExportRange.cdrSelection, Corel.Interop.VGCore.cdrImageType.cdrRGBColorImage, planeWidth, planeHeight, pixels, pixels, Corel.Interop.VGCore.cdrAntiAliasingType.cdrNormalAntiAliasing, false, false, false, false, Corel.Interop.VGCore.cdrCompressionType.cdrCompressionNone, App.CreateStructPaletteOptions(), App.CreateRect(originX, originY, width, height)).Finish(); preview = "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(captureArtwork)); }
                         captureDocument.ExportBitmap(captureTif, Corel.Interop.VGCore.cdrFilter.cdrTIFF, Corel.Interop.VGCore.cdrExportRange.cdrSelection, Corel.Interop.VGCore.cdrImageType.cdrCMYKColorImage, planeWidth, planeHeight, pixels, pixels, Corel.Interop.VGCore.cdrAntiAliasingType.cdrNormalAntiAliasing, false, false, false, false, Corel.Interop.VGCore.cdrCompressionType.cdrCompressionNone, App.CreateStructPaletteOptions(), App.CreateRect(originX, originY, width, height)).Finish();

@@ -6,11 +6,11 @@ namespace Rensarel.ParametricDieline {
     public static partial class Preview3DModel {
         static Dictionary<string,object> BuildRingLockNet(Dictionary<string,object> geometry){
             var topology = PrepareNetTopology(geometry, true);
-            var dims = O(geometry["template"]);
+            var template = O(geometry["template"]);
             var regions = Enumerable.ToList(Enumerable.Select(A(topology["regions"]), O));
             double thickness = Convert.ToDouble(O(geometry["dimensions"])["thickness"]);
             Need(regions.Count==16,"环折锁扣盒需要完整的盒壁、锁片、防尘翼、承托盖和粘口。");
-            var profile=new Profile("1b881ffa176d55d6b0933eb4519486a2",Convert.ToInt32(dims["revision"]),"net-bag",16,"base",new[]{""}) {RootPoint=P(topology["rootPoint"])};
+            var profile=new Profile("1b881ffa176d55d6b0933eb4519486a2",Convert.ToInt32(template["revision"]),"net-bag",16,"base",new[]{""}) {RootPoint=P(topology["rootPoint"])};
             var geometryWithinner=new Dictionary<string,object>(geometry);
             // This is a shallow copy, so replacing "faces" here leaves the caller's geometry and
             // its fingerprint unchanged.

@@ -158,10 +158,10 @@ namespace Rensarel.ParametricDieline
             Need(faces.Count(f => S(f, "role") == "flap") == 4 && faces.Count(f => S(f, "role") == "lid") == 4,
                 "外箱长短摇盖需要与所属盒壁对应。");
             var maxX = faces.Where(f => S(f, "role") == "body").SelectMany(f => A(f["contours"]).SelectMany(A).Select(P)).Max(p => p[0]);
-            var T2 = Convert.ToDouble(model["thickness"]);
+            var T = Convert.ToDouble(model["thickness"]);
             // Seam clearance for the full carton: with L=300, W=200 and thickness 5, the body
             // contour may reach at most x=997. The 1e-4 allows for rounding.
-            Need(2 * (L + W) - maxX >= 0.6 * T2 - 1e-4, "此刀版接缝收位不足以容纳当前纸厚，请使用外箱修订4重新生成。");
+            Need(2 * (L + W) - maxX >= 0.6 * T - 1e-4, "此刀版接缝收位不足以容纳当前纸厚，请使用外箱修订4重新生成。");
             model["foldProfile"] = "net-slotted-carton";
         }
 

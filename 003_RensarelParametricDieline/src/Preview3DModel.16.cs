@@ -94,7 +94,7 @@ namespace Rensarel.ParametricDieline
                 // only.
                 var concrete = new Dictionary<string, object>(geometry) { ["cut"] = piece["cut"], ["crease"] = new object[0] };
                 concrete.Remove("foldJunctions");
-                sourceDomains = A(((Dictionary<string, object>)TemplateEngine.ArtworkRegions(concrete))["regions"]).Select(O).Select(region => A(region["cut"]).Select(O).Select(path => A(path["points"]).Select(P).ToArray()).ToArray()).ToArray();
+                sourceDomains = A(TemplateEngine.ArtworkRegions(concrete)["regions"]).Select(O).Select(region => A(region["cut"]).Select(O).Select(path => A(path["points"]).Select(P).ToArray()).ToArray()).ToArray();
                 // A region is kept when some seed lies inside its outer ring and inside none of
                 // its holes. A single seed can keep more than one region.
                 domains = retainedSeeds == null ? sourceDomains : sourceDomains.Where(domain => retainedSeeds.Any(seed => Contains(domain[0], seed[0], seed[1]) && !domain.Skip(1).Any(hole => Contains(hole, seed[0], seed[1])))).ToArray();

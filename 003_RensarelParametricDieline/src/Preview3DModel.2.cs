@@ -46,7 +46,7 @@ namespace Rensarel.ParametricDieline
             Need(r("widthAllowance") >= (top ? 6 : 4) * t - 1e-5
                 && r("heightAllowance") >= (same ? 6 : top ? 5 : 3) * t + (same ? .2 : .1) - 1e-5,
                 "书型盒的套合余量需容纳面纸、回折包边和内衬纸层，请调整裱贴参数。");
-            var controls = new List<Dictionary<string, object>>();
+            var components = new List<Dictionary<string, object>>();
             // Hinge for opening faces: the spine–cover edge at y = −w/2, z = −h, moved out by one
             // paper thickness. Moving patches turn −110° about x through this point.
             var pivot = new[] { 0.0, -w / 2 - t, -h - t };
@@ -79,7 +79,7 @@ namespace Rensarel.ParametricDieline
                         tr[14] -= g + 2 * t;
                         wrapFace["assembledTransform"] = tr;
                     }
-                    controls.Add(new Dictionary<string, object> {
+                    components.Add(new Dictionary<string, object> {
                         ["role"] = pieceId,
                         ["pieceId"] = pieceId,
                         ["label"] = piece["name"],
@@ -98,7 +98,7 @@ namespace Rensarel.ParametricDieline
                 view.Remove("foldJunctions");
                 // Each domain holds one region's cut rings. Ring 0 is clipped as the outer contour
                 // and the later rings as holes.
-                var domains = A(((Dictionary<string, object>)TemplateEngine.ArtworkRegions(view))["regions"]).Select(O)
+                var domains = A(TemplateEngine.ArtworkRegions(view)["regions"]).Select(O)
                     .Select(region => A(region["cut"])
                         .Select(O).Select(path => A(path["points"]).Select(P).ToArray()).ToArray())
                     .ToArray();
@@ -161,23 +161,23 @@ namespace Rensarel.ParametricDieline
                     // the board. Flat order from the bottom is front (closureH), cover (w), spine
                     // (h), back (w).
                     var inset = grey ? 0.0 : r("caseTurnIn");
-                    var illustratorX = bounds[0] + inset;
-                    var illustratorY = bounds[1] + inset;
+                    var startX = bounds[0] + inset;
+                    var startY = bounds[1] + inset;
                     var glueReserve = grey ? 0.0 : t;
-                    face("back", new[] { illustratorX, illustratorY + closureH + w + h,
-                        illustratorX + l, illustratorY + closureH + 2 * w + h },
+                    face("back", new[] { startX, startY + closureH + w + h,
+                        startX + l, startY + closureH + 2 * w + h },
                         new[] { -l / 2, -w / 2, glueReserve }, x0, y0, false,
                         grey ? new[] { 0.0, g, 0, 0 } : null);
-                    face("spine", new[] { illustratorX, illustratorY + closureH + w,
-                        illustratorX + l, illustratorY + closureH + w + h },
+                    face("spine", new[] { startX, startY + closureH + w,
+                        startX + l, startY + closureH + w + h },
                         new[] { -l / 2, -w / 2 - glueReserve, -h }, x0, z0, false,
                         grey ? new[] { 0.0, g, 0, g } : null);
-                    face("cover", new[] { illustratorX, illustratorY + closureH,
-                        illustratorX + l, illustratorY + closureH + w }, new[] { -l / 2, w / 2, -h - glueReserve },
+                    face("cover", new[] { startX, startY + closureH,
+                        startX + l, startY + closureH + w }, new[] { -l / 2, w / 2, -h - glueReserve },
                         x0, new[] { 0.0, -1, 0 }, true,
                         grey ? new[] { 0.0, g, 0, g } : null);
-                    face("front", new[] { illustratorX, illustratorY,
-                        illustratorX + l, illustratorY + closureH }, new[] { -l / 2, w / 2 + glueReserve, -h + closureH },
+                    face("front", new[] { startX, startY,
+                        startX + l, startY + closureH }, new[] { -l / 2, w / 2 + glueReserve, -h + closureH },
                         x0, new[] { 0.0, 0, -1 }, true,
                         grey ? new[] { 0.0, 0, 0, g } : null);
                     if (!grey && top)
@@ -197,7 +197,7 @@ namespace Rensarel.ParametricDieline
                             if (v1 <= v0) continue;
                             foreach (var side in new[] { -1, 1 })
                             {
-                                var anchor = side < 0 ? illustratorX : illustratorX + l;
+                                var anchor = side < 0 ? startX : startX + l;
                                 var base0 = new[] {
                                     side < 0 ? bounds[0] : anchor, v0,
                                     side < 0 ? anchor : bounds[2], v1 };
@@ -235,9 +235,9 @@ namespace Rensarel.ParametricDieline
                                 Need(l > 2 * endTurn,
                                     "皮壳面纸两侧回折需要保留中间粘接空间，请缩短内折高度。");
                                 var base0 = new[] {
-                                    illustratorX + endTurn,
+                                    startX + endTurn,
                                     side < 0 ? bounds[1] : endAnchor,
-                                    illustratorX + l - endTurn,
+                                    startX + l - endTurn,
                                     side < 0 ? endAnchor : bounds[3] };
                                 var turnFace = new[] { new[] { base0[0], base0[1] },
                                     new[] { base0[2], base0[1] }, new[] { base0[2], base0[3] },
@@ -261,33 +261,33 @@ namespace Rensarel.ParametricDieline
                     // laid out around it.
                     var inset = grey ? trayH : r("wrapMarginX");
                     var insetY = grey ? trayH : r("wrapMarginY");
-                    var illustratorX = bounds[0] + inset;
-                    var illustratorY = bounds[1] + insetY;
+                    var startX = bounds[0] + inset;
+                    var startY = bounds[1] + insetY;
                     // The tray bottom sits below z = 0 by the case board plus one paper layer, or
                     // two layers from revision 9. The walls hang a further trayH below that.
                     var glueReserve = -(g + (top ? 2 : 1) * t);
                     var wrapGlueReserve = grey ? 0.0 : t;
-                    face("bottom", new[] { illustratorX, illustratorY,
-                        illustratorX + baseL, illustratorY + baseW },
+                    face("bottom", new[] { startX, startY,
+                        startX + baseL, startY + baseW },
                         new[] { -baseL / 2, -baseW / 2, glueReserve + wrapGlueReserve },
                         x0, y0, false,
                         grey ? new[] { g, g, g, g } : null);
-                    face("rear", new[] { illustratorX, illustratorY - trayH,
-                        illustratorX + baseL, illustratorY }, new[] { -baseL / 2, -baseW / 2 - wrapGlueReserve, glueReserve - trayH },
+                    face("rear", new[] { startX, startY - trayH,
+                        startX + baseL, startY }, new[] { -baseL / 2, -baseW / 2 - wrapGlueReserve, glueReserve - trayH },
                         x0, z0, false,
                         grey ? new[] { g, 0, g, g } : null);
-                    face("front", new[] { illustratorX, illustratorY + baseW,
-                        illustratorX + baseL, illustratorY + baseW + trayH },
+                    face("front", new[] { startX, startY + baseW,
+                        startX + baseL, startY + baseW + trayH },
                         new[] { -baseL / 2, baseW / 2 + wrapGlueReserve, glueReserve },
                         x0, new[] { 0.0, 0, -1 }, false,
                         grey ? new[] { g, g, g, 0 } : null);
-                    face("left", new[] { illustratorX - trayH, illustratorY,
-                        illustratorX, illustratorY + baseW },
+                    face("left", new[] { startX - trayH, startY,
+                        startX, startY + baseW },
                         new[] { -baseL / 2 - wrapGlueReserve, -baseW / 2, glueReserve - trayH },
                         z0, y0, false,
                         grey ? new[] { 0.0, g, g, g } : null);
-                    face("right", new[] { illustratorX + baseL, illustratorY,
-                        illustratorX + baseL + trayH, illustratorY + baseW },
+                    face("right", new[] { startX + baseL, startY,
+                        startX + baseL + trayH, startY + baseW },
                         new[] { baseL / 2 + wrapGlueReserve, -baseW / 2, glueReserve },
                         new[] { 0.0, 0, -1 }, y0, false,
                         grey ? new[] { g, g, 0, g } : null);
@@ -307,41 +307,41 @@ namespace Rensarel.ParametricDieline
                         // g 2 and t 0.2, endTurn must stay under 37.6.
                         Need(endTurn < Math.Min(baseL, baseW) / 2 - g - 2 * t,
                             "内斗内折延伸到底面后需要保留对边搭接空间，请缩短内折高度。");
-                        face("inside-left", new[] { bounds[0] + endTurn, illustratorY + g + t,
-                            bounds[0] + turnIn, illustratorY + baseW - g - t },
+                        face("inside-left", new[] { bounds[0] + endTurn, startY + g + t,
+                            bounds[0] + turnIn, startY + baseW - g - t },
                             new[] { innerX, innerY, glueReserve - trayH + innerTurn },
                             new[] { 0.0, 0, -1 }, y0, false, null);
-                        face("inside-right", new[] { bounds[2] - turnIn, illustratorY + g + t,
-                            bounds[2] - endTurn, illustratorY + baseW - g - t },
+                        face("inside-right", new[] { bounds[2] - turnIn, startY + g + t,
+                            bounds[2] - endTurn, startY + baseW - g - t },
                             new[] { -innerX, innerY, glueReserve - trayH },
                             z0, y0, false, null);
-                        face("inside-rear", new[] { illustratorX, bounds[1] + endTurn,
-                            illustratorX + baseL - 2 * g, bounds[1] + turnIn },
+                        face("inside-rear", new[] { startX, bounds[1] + endTurn,
+                            startX + baseL - 2 * g, bounds[1] + turnIn },
                             new[] { -baseL / 2 + g, innerY, glueReserve - trayH + innerTurn },
                             x0, new[] { 0.0, 0, -1 }, false, null);
-                        face("inside-front", new[] { illustratorX, bounds[3] - turnIn,
-                            illustratorX + baseL - 2 * g, bounds[3] - endTurn },
+                        face("inside-front", new[] { startX, bounds[3] - turnIn,
+                            startX + baseL - 2 * g, bounds[3] - endTurn },
                             new[] { -baseL / 2 + g, -innerY, glueReserve - trayH },
                             x0, z0, false, null);
                         if (endTurn > 1e-6)
                         {
-                            face("floor-left", new[] { bounds[0], illustratorY + g + t,
-                                bounds[0] + endTurn, illustratorY + baseW - g - t },
+                            face("floor-left", new[] { bounds[0], startY + g + t,
+                                bounds[0] + endTurn, startY + baseW - g - t },
                                 new[] { innerX + endTurn, innerY, innerZ },
                                 new[] { -1.0, 0, 0 }, y0, false, null);
-                            face("floor-right", new[] { bounds[2] - endTurn, illustratorY + g + t,
-                                bounds[2], illustratorY + baseW - g - t },
+                            face("floor-right", new[] { bounds[2] - endTurn, startY + g + t,
+                                bounds[2], startY + baseW - g - t },
                                 new[] { -innerX, innerY, innerZ },
                                 new[] { -1.0, 0, 0 }, y0, false, null);
                             // The rear and front floor flaps are one t shorter and sit one t
                             // further in than innerZ, so at the corners they lie over the left and
                             // right floor flaps.
-                            face("floor-rear", new[] { illustratorX, bounds[1],
-                                illustratorX + baseL - 2 * g - t, bounds[1] + endTurn },
+                            face("floor-rear", new[] { startX, bounds[1],
+                                startX + baseL - 2 * g - t, bounds[1] + endTurn },
                                 new[] { -baseL / 2 + g, innerY + endTurn, innerZ - t },
                                 x0, new[] { 0.0, -1, 0 }, false, null);
-                            face("floor-front", new[] { illustratorX, bounds[3] - endTurn,
-                                illustratorX + baseL - 2 * g - t, bounds[3] },
+                            face("floor-front", new[] { startX, bounds[3] - endTurn,
+                                startX + baseL - 2 * g - t, bounds[3] },
                                 new[] { -baseL / 2 + g, -innerY, innerZ - t },
                                 x0, new[] { 0.0, -1, 0 }, false, null);
                         }
@@ -414,7 +414,7 @@ namespace Rensarel.ParametricDieline
                 }
                 if (pieceId == "trayBoard")
                     model["detachedOffcuts"] = DetachedOffcutRegions(domains, faces);
-                controls.Add(new Dictionary<string, object> {
+                components.Add(new Dictionary<string, object> {
                     ["role"] = pieceId == "trayBoard" ? "base" : pieceId,
                     ["pieceId"] = pieceId,
                     ["label"] = piece["name"],
@@ -426,10 +426,10 @@ namespace Rensarel.ParametricDieline
             if (same)
             {
                 // Single cannot fail here: the five ids were checked, and each piece adds exactly
-                // one control.
-                var caseModel = O(controls.Single(c => S(c, "pieceId") == "caseWrap")["model"]);
-                var trayModel = O(controls.Single(c => S(c, "pieceId") == "trayBoard")["model"]);
-                var trayWrapModel = O(controls.Single(c => S(c, "pieceId") == "trayWrap")["model"]);
+                // one component.
+                var caseModel = O(components.Single(c => S(c, "pieceId") == "caseWrap")["model"]);
+                var trayModel = O(components.Single(c => S(c, "pieceId") == "trayBoard")["model"]);
+                var trayWrapModel = O(components.Single(c => S(c, "pieceId") == "trayWrap")["model"]);
                 // Support faces for the tray paper use each board patch's full rectangle, dropping
                 // clipped holes.
                 var paperFaces = A(trayModel["faces"]).Select(O).Select(face => {
@@ -445,14 +445,14 @@ namespace Rensarel.ParametricDieline
                         ["thickness"] = g, ["faces"] = paperFaces } };
                 trayModel["bookTray"] = new Dictionary<string, object> {
                     ["kind"] = "board", ["paperThickness"] = t };
-                // This stores the same case model object that is already in controls, not a copy.
+                // This stores the same case model object that is already in components, not a copy.
                 // bookLiner exists here because the revision-10 liner branch above has run.
-                O(O(controls.Single(c => S(c, "pieceId") == "liner")["model"])["bookLiner"])["caseSupport"] = caseModel;
+                O(O(components.Single(c => S(c, "pieceId") == "liner")["model"])["bookLiner"])["caseSupport"] = caseModel;
             }
             return new Dictionary<string, object> {
                 ["schema"] = "dieline-preview-3d-pair/1", ["pairId"] = identity,
                 ["sourceMode"] = "single-instance", ["kind"] = "rigid-book", ["label"] = "书型盒",
-                ["units"] = "mm", ["components"] = controls.ToArray() };
+                ["units"] = "mm", ["components"] = components.ToArray() };
         }
 
     }

@@ -29,7 +29,7 @@ namespace Rensarel.ParametricDieline {
 			// −32.4.
 			double closedZ = -b - t - th; var hinge = new[] { 0.0, -tw / 2 - t, closedZ - t };
 			var axisX = new[] { 1.0, 0, 0 }; var axisY = new[] { 0.0, 1, 0 }; var axisZ = new[] { 0.0, 0, 1 };
-			var identityM = new[] { 1.0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+			var identityMatrix = new[] { 1.0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
 			var components = new List<Dictionary<string, object>>();
 			// Order matters: the liner looks up the already-added hingeWrap component, and the
 			// post-loop step needs both case components.
@@ -99,7 +99,7 @@ namespace Rensarel.ParametricDieline {
 				}
 				// Every component keeps the identity root transform; lid motion is carried by the
 				// face openings.
-				components.Add(new Dictionary<string, object> { ["role"] = id == "caseBoard" ? "base" : id, ["pieceId"] = id, ["label"] = parts[id]["name"], ["rootTransform"] = identityM, ["openingVector"] = new[] { 0.0, 0, 0 }, ["model"] = model });
+				components.Add(new Dictionary<string, object> { ["role"] = id == "caseBoard" ? "base" : id, ["pieceId"] = id, ["label"] = parts[id]["name"], ["rootTransform"] = identityMatrix, ["openingVector"] = new[] { 0.0, 0, 0 }, ["model"] = model });
 			}
 			if (turnInTransition) {
 				var caseModel = O(components.Single(c => S(c, "pieceId") == "caseBoard")["model"]);

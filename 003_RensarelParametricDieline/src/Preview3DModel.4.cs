@@ -108,13 +108,13 @@ namespace Rensarel.ParametricDieline
                         // The flat shell runs along X: left door, left wall, hinge gap (paper
                         // only), base, right wall, right door. With x=0, L=100, H=40 and no gap,
                         // the boundaries fall at 50, 90, 190 and 230.
-                        double baseX=x+L/2,baseY=baseX+H+rightCap,leftY=baseY+L,rightY=leftY+H;
-                        p.Patch("base",new[]{baseY,y,baseY+L,y+W},new[]{-L/2,-W/2,offX},xAxis,yAxis,board?new[]{bt,0,bt,0}:null);
-                        p.Patch("left-wall",new[]{baseX,y,baseX+H,y+W},new[]{-L/2-offX,-W/2,-H},zAxis,yAxis,board?new[]{bt,0,bt,0}:null);
-                        p.Patch("right-wall",new[]{leftY,y,rightY,y+W},new[]{L/2+offX,-W/2,0},new[]{0,0,-1.0},yAxis,board?new[]{bt,0,bt,0}:null);
+                        double leftWallStart=x+L/2,baseStart=leftWallStart+H+rightCap,rightWallStart=baseStart+L,rightDoorStart=rightWallStart+H;
+                        p.Patch("base",new[]{baseStart,y,baseStart+L,y+W},new[]{-L/2,-W/2,offX},xAxis,yAxis,board?new[]{bt,0,bt,0}:null);
+                        p.Patch("left-wall",new[]{leftWallStart,y,leftWallStart+H,y+W},new[]{-L/2-offX,-W/2,-H},zAxis,yAxis,board?new[]{bt,0,bt,0}:null);
+                        p.Patch("right-wall",new[]{rightWallStart,y,rightDoorStart,y+W},new[]{L/2+offX,-W/2,0},new[]{0,0,-1.0},yAxis,board?new[]{bt,0,bt,0}:null);
                         // Each door is (L − doorSeam)/2 wide, so closed doors leave the seam
                         // between them.
-                        double hw=d("doorSeam")/2; p.Patch("left-door",new[]{x+hw,y,baseX,y+W},new[]{-hw,-W/2,-H-offX},new[]{-1.0,0,0},yAxis,board?new[]{0,0,bt,0}:null);p.Patch("right-door",new[]{rightY,y,rightY+L/2-hw,y+W},new[]{L/2,-W/2,-H-offX},new[]{-1.0,0,0},yAxis,board?new[]{bt,0,0,0}:null);
+                        double hw=d("doorSeam")/2; p.Patch("left-door",new[]{x+hw,y,leftWallStart,y+W},new[]{-hw,-W/2,-H-offX},new[]{-1.0,0,0},yAxis,board?new[]{0,0,bt,0}:null);p.Patch("right-door",new[]{rightDoorStart,y,rightDoorStart+L/2-hw,y+W},new[]{L/2,-W/2,-H-offX},new[]{-1.0,0,0},yAxis,board?new[]{bt,0,0,0}:null);
                         // The hinges sit at the outer ends, and the opposite angles mirror the
                         // swings.
                         p.Opening("left-door",new[]{-L/2,0,-H-(completeWrap?0:t)},yAxis,110);p.Opening("right-door",new[]{L/2,0,-H-(completeWrap?0:t)},yAxis,-110);
@@ -123,17 +123,17 @@ namespace Rensarel.ParametricDieline
                             double overlap=bt+2*t,outerInset=turn-bt-t-(Math.PI-2)*t*.64;Need(outerInset>.1&&W>2*(outerInset+t),"对开门皮壳面纸需要跨过灰板厚度并保留内折粘接空间。");
                             // Strips are cut back by bt + 2t at each fold so they clear the bends.
                             // The free door ends keep their length.
-                            foreach(var w in new[]{new{Id="left-door",Start=x+hw,End=baseX-overlap},new{Id="left-wall",Start=baseX+overlap,End=baseX+H-overlap},new{Id="base",Start=baseY+overlap,End=baseY+L-overlap},new{Id="right-wall",Start=leftY+overlap,End=rightY-overlap},new{Id="right-door",Start=rightY+overlap,End=rightY+L/2-hw}})foreach(int outer in new[]{-1,1}){
+                            foreach(var w in new[]{new{Id="left-door",Start=x+hw,End=leftWallStart-overlap},new{Id="left-wall",Start=leftWallStart+overlap,End=leftWallStart+H-overlap},new{Id="base",Start=baseStart+overlap,End=baseStart+L-overlap},new{Id="right-wall",Start=rightWallStart+overlap,End=rightDoorStart-overlap},new{Id="right-door",Start=rightDoorStart+overlap,End=rightDoorStart+L/2-hw}})foreach(int outer in new[]{-1,1}){
                                 double outerY=outer<0?y:y+W;double[] span=p.StraightCutSpan(1,outer);
                                 p.EdgeWrap(w.Id+"-turn-"+(outer<0?"front":"rear"),w.Id,new[]{Math.Max(w.Start,span[0]),outer<0?b[1]:outerY,Math.Min(w.End,span[1]),outer<0?outerY:b[3]},1,outer,outerY,bt);
                             }
                             p.EdgeWrap("left-door-turn-end","left-door",new[]{b[0],y+outerInset+t,x+hw,y+W-outerInset-t},0,-1,x+hw,bt);
-                            double rightDoorEnd=rightY+L/2-hw;p.EdgeWrap("right-door-turn-end","right-door",new[]{rightDoorEnd,y+outerInset+t,b[2],y+W-outerInset-t},0,1,rightDoorEnd,bt);
+                            double rightDoorEnd=rightDoorStart+L/2-hw;p.EdgeWrap("right-door-turn-end","right-door",new[]{rightDoorEnd,y+outerInset+t,b[2],y+W-outerInset-t},0,1,rightDoorEnd,bt);
                         }
                     }
                     else{
                         bool left=id=="leftLiner";double turn=d(left?"leftLinerTurnIn":"rightLinerTurnIn");
-                        double routerY=b[1], x0=left?b[0]+turn:b[0], x1=left?b[2]:b[2]-turn;
+                        double bottomY=b[1], x0=left?b[0]+turn:b[0], x1=left?b[2]:b[2]-turn;
                         // Any inset beyond linerSideInset is trimmed from the turn-in side.
                         double y0=bt+(reverseEnd?2:1)*t;
                         double shift=y0-d("linerSideInset");
@@ -141,7 +141,7 @@ namespace Rensarel.ParametricDieline
                         if(left)x0+=shift;else x1-=shift;
                         double z0=-d(left?"leftLinerHeight":"rightLinerHeight")/2;
                         Need(mainWidth>0,"对开门内衬缩边后需要保留有效裱贴区域。");
-                        p.Patch("door-liner",new[]{x0,routerY,x1,b[3]},new[]{left?-L/2+y0:d("doorSeam")/2,z0,-H+y0},xAxis,yAxis);
+                        p.Patch("door-liner",new[]{x0,bottomY,x1,b[3]},new[]{left?-L/2+y0:d("doorSeam")/2,z0,-H+y0},xAxis,yAxis);
                         p.Opening("door-liner",new[]{left?-L/2:L/2,0,-H-(completeWrap?0:t)},yAxis,left?110:-110);
                     }
                     model=p.Model();

@@ -162,12 +162,12 @@ namespace Rensarel.ParametricDieline
                     var length = N("trayL");
                     var width = N("trayW");
                     // The layout holds two strips of equal height stacked in y.
-                    var longenough = (bounds[3] - bounds[1]) / 2;
+                    var stripHeight = (bounds[3] - bounds[1]) / 2;
                     var shortStart = bounds[0] + 20 + length;
                     // Side 1 flips sign, which mirrors both the placement and the first axis about
                     // the tray centre. Each side uses one half of the layout height.
-                    for (int side = 0; side < 2; side++) { var Q = bounds[1] + side * longenough; var sign = side == 0 ? 1d : -1d; piece.Patch($"long-{side}", new[] { bounds[0] + 20, Q, shortStart, Q + longenough }, new[] { -sign * length / 2, sign * (width / 2 + paper), 15 }, new[] { sign, 0, 0 }, negativeZ, null); piece.Patch($"short-{side}", new[] { shortStart, Q, bounds[2] - 20, Q + longenough }, new[] { sign * (length / 2 + paper), sign * width / 2, 15 }, new[] { 0, -sign, 0 }, negativeZ, null); }
-                    var joinCenter = bounds[1] + longenough;
+                    for (int side = 0; side < 2; side++) { var stripY = bounds[1] + side * stripHeight; var sign = side == 0 ? 1d : -1d; piece.Patch($"long-{side}", new[] { bounds[0] + 20, stripY, shortStart, stripY + stripHeight }, new[] { -sign * length / 2, sign * (width / 2 + paper), 15 }, new[] { sign, 0, 0 }, negativeZ, null); piece.Patch($"short-{side}", new[] { shortStart, stripY, bounds[2] - 20, stripY + stripHeight }, new[] { sign * (length / 2 + paper), sign * width / 2, 15 }, new[] { 0, -sign, 0 }, negativeZ, null); }
+                    var joinCenter = bounds[1] + stripHeight;
                     piece.Patch("join-left", new[] { bounds[0], joinCenter, bounds[0] + 20, bounds[3] }, new[] { length / 2 + 2 * paper, -width / 2 + 20, 15 }, negativeY, negativeZ, null);
                     piece.Patch("join-right", new[] { bounds[2] - 20, joinCenter, bounds[2], bounds[3] }, new[] { -length / 2, width / 2 + 2 * paper, 15 }, identityX, negativeZ, null);
                 }
@@ -175,19 +175,19 @@ namespace Rensarel.ParametricDieline
                 {
                     AssembleTray(piece, N("trayL"), N("trayW"), N("trayH"), trayThickness, paper, isBoard ? N("trayH") : N("trayPaperMargin"), isBoard ? 0 : N("trayTurnIn"), isBoard);
                 }
-                var modelDoc = piece.Model();
+                var model = piece.Model();
                 // Detached offcuts are stored only for board pieces and for pieces that have
                 // release points.
                 if (isBoard || wrapReleases != null)
                 {
-                    modelDoc["detachedOffcuts"] = piece.DetachedOffcuts();
+                    model["detachedOffcuts"] = piece.DetachedOffcuts();
                 }
                 // Only the shell board's front and rear faces get the boundary bevel mode.
-                if (id == "shellBoard") foreach (var face in A(modelDoc["faces"]).Select(O).Where(f => S(f, "id").EndsWith("front", StringComparison.Ordinal) || S(f, "id").EndsWith("rear", StringComparison.Ordinal))) face["bevelMode"] = "boundary";
+                if (id == "shellBoard") foreach (var face in A(model["faces"]).Select(O).Where(f => S(f, "id").EndsWith("front", StringComparison.Ordinal) || S(f, "id").EndsWith("rear", StringComparison.Ordinal))) face["bevelMode"] = "boundary";
                 if (openingCrop.Count > 0)
                 {
                     var clippedFaces = new List<IDictionary<string, object>>();
-                    foreach (var face in A(modelDoc["faces"]).Select(O))
+                    foreach (var face in A(model["faces"]).Select(O))
                     {
                         // A face matches a crop when its id equals the key, or starts with the key
                         // followed by "-". This catches sub-faces such as "left-front-…" but not
@@ -204,7 +204,7 @@ namespace Rensarel.ParametricDieline
                         }
                         clippedFaces.Add(face);
                     }
-                    modelDoc["faces"] = clippedFaces.ToArray();
+                    model["faces"] = clippedFaces.ToArray();
                     foreach (var opening in openingCrop)
                     {
                         var frontSide = opening.Key.EndsWith("front", StringComparison.Ordinal);
@@ -212,7 +212,7 @@ namespace Rensarel.ParametricDieline
                         var shell = opening.Value[frontSide ? 1 : 3];
                         // The slope wrap turns in by shellWrapTurnIn + board + 2·paper. For
                         // example, 15 + 2 + 0.4 = 17.4.
-                        AddShellPaperEdge(geometry, pieces[id], modelDoc, opening.Key + "-slope-wrap", opening.Key, shoulder, shell, N("shellWrapTurnIn") + board + 2 * paper, board, wrapReleases);
+                        AddShellPaperEdge(geometry, pieces[id], model, opening.Key + "-slope-wrap", opening.Key, shoulder, shell, N("shellWrapTurnIn") + board + 2 * paper, board, wrapReleases);
                     }
                 }
                 if (id == "trayWrapFull")
@@ -225,11 +225,11 @@ namespace Rensarel.ParametricDieline
                     // This is the paper beyond the tray wall. Margin 55 with height 40 leaves a 15
                     // run for each rim wrap.
                     var trayWrapRun = N("trayPaperMargin") - height;
-                    AddShellPaperEdge(geometry, pieces[id], modelDoc, "rear-rim-wrap", "rear", new[] { x0, y0 - height }, new[] { x0 + length, y0 - height }, trayWrapRun, trayThickness, wrapReleases);
-                    AddShellPaperEdge(geometry, pieces[id], modelDoc, "front-rim-wrap", "front", new[] { x0 + length, y0 + width + height }, new[] { x0, y0 + width + height }, trayWrapRun, trayThickness, wrapReleases);
-                    AddShellPaperEdge(geometry, pieces[id], modelDoc, "left-rim-wrap", "left", new[] { x0 - height, y0 + width }, new[] { x0 - height, y0 }, trayWrapRun, trayThickness, wrapReleases);
-                    AddShellPaperEdge(geometry, pieces[id], modelDoc, "right-rim-wrap", "right", new[] { x0 + length + height, y0 }, new[] { x0 + length + height, y0 + width }, trayWrapRun, trayThickness, wrapReleases);
-                    foreach (var face in A(modelDoc["faces"]).Select(O).Where(f => S(f, "id").Contains("-rim-wrap")))
+                    AddShellPaperEdge(geometry, pieces[id], model, "rear-rim-wrap", "rear", new[] { x0, y0 - height }, new[] { x0 + length, y0 - height }, trayWrapRun, trayThickness, wrapReleases);
+                    AddShellPaperEdge(geometry, pieces[id], model, "front-rim-wrap", "front", new[] { x0 + length, y0 + width + height }, new[] { x0, y0 + width + height }, trayWrapRun, trayThickness, wrapReleases);
+                    AddShellPaperEdge(geometry, pieces[id], model, "left-rim-wrap", "left", new[] { x0 - height, y0 + width }, new[] { x0 - height, y0 }, trayWrapRun, trayThickness, wrapReleases);
+                    AddShellPaperEdge(geometry, pieces[id], model, "right-rim-wrap", "right", new[] { x0 + length + height, y0 }, new[] { x0 + length + height, y0 + width }, trayWrapRun, trayThickness, wrapReleases);
+                    foreach (var face in A(model["faces"]).Select(O).Where(f => S(f, "id").Contains("-rim-wrap")))
                     {
                         var horizontalPaperFace = S(face, "id").StartsWith("front", StringComparison.Ordinal) || S(face, "id").StartsWith("rear", StringComparison.Ordinal);
                         // With height 40, trayThickness 2 and paper 0.2, the left and right
@@ -246,8 +246,8 @@ namespace Rensarel.ParametricDieline
                             var prefix = role + "-" + side + "-corner-turn";
                             // Corner turns get twice the rim run. The left and right corners list
                             // their endpoints in opposite order.
-                            AddShellPaperEdge(geometry, pieces[id], modelDoc, prefix, role, new[] { cornerX, side == "left" ? lateralEnd : lateralStart }, new[] { cornerX, side == "left" ? lateralStart : lateralEnd }, 2 * trayWrapRun, trayThickness, wrapReleases);
-                            foreach (var face in A(modelDoc["faces"]).Select(O).Where(f => S(f, "id").StartsWith(prefix, StringComparison.Ordinal)))
+                            AddShellPaperEdge(geometry, pieces[id], model, prefix, role, new[] { cornerX, side == "left" ? lateralEnd : lateralStart }, new[] { cornerX, side == "left" ? lateralStart : lateralEnd }, 2 * trayWrapRun, trayThickness, wrapReleases);
+                            foreach (var face in A(model["faces"]).Select(O).Where(f => S(f, "id").StartsWith(prefix, StringComparison.Ordinal)))
                             {
                                 var patchBounds = P(face["patchBounds"]);
                                 // A bend radius of 3·paper gives a quarter arc of π·r/2. Paper 0.2
@@ -279,13 +279,13 @@ namespace Rensarel.ParametricDieline
                         var sideStart = side == "left" ? x0 + connectorHeight : side == "base" ? x0 + connectorHeight + connectorLength : x0 + 2 * connectorHeight + connectorLength;
                         // The rear edge lists its endpoints in reverse order compared with the
                         // front edge.
-                        AddShellPaperEdge(geometry, pieces[id], modelDoc, side + "-front-wrap", side, new[] { sideEnd, centerY }, new[] { sideStart, centerY }, turn, board, wrapReleases);
-                        AddShellPaperEdge(geometry, pieces[id], modelDoc, side + "-rear-wrap", side, new[] { sideStart, centerY + connectorWidth }, new[] { sideEnd, centerY + connectorWidth }, turn, board, wrapReleases);
+                        AddShellPaperEdge(geometry, pieces[id], model, side + "-front-wrap", side, new[] { sideEnd, centerY }, new[] { sideStart, centerY }, turn, board, wrapReleases);
+                        AddShellPaperEdge(geometry, pieces[id], model, side + "-rear-wrap", side, new[] { sideStart, centerY + connectorWidth }, new[] { sideEnd, centerY + connectorWidth }, turn, board, wrapReleases);
                     }
-                    AddShellPaperEdge(geometry, pieces[id], modelDoc, "left-top-wrap", "left", new[] { x0, centerY + connectorWidth }, new[] { x0, centerY }, turn, board, wrapReleases);
-                    AddShellPaperEdge(geometry, pieces[id], modelDoc, "right-top-wrap", "right", new[] { x0 + 2 * connectorHeight + connectorLength, centerY }, new[] { x0 + 2 * connectorHeight + connectorLength, centerY + connectorWidth }, turn, board, wrapReleases);
+                    AddShellPaperEdge(geometry, pieces[id], model, "left-top-wrap", "left", new[] { x0, centerY + connectorWidth }, new[] { x0, centerY }, turn, board, wrapReleases);
+                    AddShellPaperEdge(geometry, pieces[id], model, "right-top-wrap", "right", new[] { x0 + 2 * connectorHeight + connectorLength, centerY }, new[] { x0 + 2 * connectorHeight + connectorLength, centerY + connectorWidth }, turn, board, wrapReleases);
                     // Only the top-wrap edges get a paper-thick underlay.
-                    foreach (var face in A(modelDoc["faces"]).Select(O).Where(f => S(f, "id").Contains("-top-wrap"))) O(face["paperEdge"])["underlayThickness"] = paper;
+                    foreach (var face in A(model["faces"]).Select(O).Where(f => S(f, "id").Contains("-top-wrap"))) O(face["paperEdge"])["underlayThickness"] = paper;
                 }
                 if (id == "shellWrap")
                 {
@@ -302,8 +302,8 @@ namespace Rensarel.ParametricDieline
                     var topPlane = sourcePoint("s339p0")[0];
                     // Each end base wrap turns in by the paper left between its end fold and the
                     // outer edge of the layout.
-                    AddShellPaperEdge(geometry, pieces[id], modelDoc, "left-end-base-wrap", "left-end", new[] { lowerStart - outerH, seam + outerW }, new[] { lowerStart - outerH, seam }, lowerStart - outerH - bounds[0], board, wrapReleases);
-                    AddShellPaperEdge(geometry, pieces[id], modelDoc, "right-end-base-wrap", "right-end", new[] { topPlane + outerH, seam }, new[] { topPlane + outerH, seam + outerW }, bounds[2] - topPlane - outerH, board, wrapReleases);
+                    AddShellPaperEdge(geometry, pieces[id], model, "left-end-base-wrap", "left-end", new[] { lowerStart - outerH, seam + outerW }, new[] { lowerStart - outerH, seam }, lowerStart - outerH - bounds[0], board, wrapReleases);
+                    AddShellPaperEdge(geometry, pieces[id], model, "right-end-base-wrap", "right-end", new[] { topPlane + outerH, seam }, new[] { topPlane + outerH, seam + outerW }, bounds[2] - topPlane - outerH, board, wrapReleases);
                     foreach (var side in new[] { "left", "right" })
                     {
                         foreach (var wrapRole in new[] { "front", "rear" })
@@ -312,8 +312,8 @@ namespace Rensarel.ParametricDieline
                             var lateralStart = wrapRole == "front" ? seam - N("shellExtension") : seam + outerW;
                             var lateralEnd = wrapRole == "front" ? seam : seam + outerW + N("shellExtension");
                             var prefix = side + "-" + wrapRole + "-end-turn";
-                            AddShellPaperEdge(geometry, pieces[id], modelDoc, prefix, side + "-" + wrapRole, new[] { sourceX, side == "left" ? lateralEnd : lateralStart }, new[] { sourceX, side == "left" ? lateralStart : lateralEnd }, outerH, board, wrapReleases);
-                            foreach (var face in A(modelDoc["faces"]).Select(O).Where(f => S(f, "id").StartsWith(prefix, StringComparison.Ordinal)))
+                            AddShellPaperEdge(geometry, pieces[id], model, prefix, side + "-" + wrapRole, new[] { sourceX, side == "left" ? lateralEnd : lateralStart }, new[] { sourceX, side == "left" ? lateralStart : lateralEnd }, outerH, board, wrapReleases);
+                            foreach (var face in A(model["faces"]).Select(O).Where(f => S(f, "id").StartsWith(prefix, StringComparison.Ordinal)))
                             {
                                 var patchBounds = P(face["patchBounds"]);
                                 var bendRadius = 3 * paper;
@@ -332,10 +332,10 @@ namespace Rensarel.ParametricDieline
                             var lateralStart = exposedRole == "front" ? seam - slopeNeck : exposedRole == "top" ? seam : seam + outerW;
                             var lateralEnd = exposedRole == "front" ? seam : exposedRole == "top" ? seam + outerW : seam + outerW + slopeNeck;
                             var prefix = side + "-" + exposedRole + "-center-wrap";
-                            AddShellPaperEdge(geometry, pieces[id], modelDoc, prefix, side + "-" + exposedRole, new[] { sourceX, side == "left" ? lateralStart : lateralEnd }, new[] { sourceX, side == "left" ? lateralEnd : lateralStart }, sourceEndTurn, board, wrapReleases);
+                            AddShellPaperEdge(geometry, pieces[id], model, prefix, side + "-" + exposedRole, new[] { sourceX, side == "left" ? lateralStart : lateralEnd }, new[] { sourceX, side == "left" ? lateralEnd : lateralStart }, sourceEndTurn, board, wrapReleases);
                             if (exposedRole != "top")
                             {
-                                foreach (var wrappedFace in A(modelDoc["faces"]).Select(O).Where(f => S(f, "id").StartsWith(side + "-" + exposedRole + "-center-wrap", StringComparison.Ordinal)))
+                                foreach (var wrappedFace in A(model["faces"]).Select(O).Where(f => S(f, "id").StartsWith(side + "-" + exposedRole + "-center-wrap", StringComparison.Ordinal)))
                                     O(wrappedFace["paperEdge"])["underlayThickness"] = paper * 1.2 + 0.02;
                             }
                         }
@@ -350,7 +350,7 @@ namespace Rensarel.ParametricDieline
                     // a quarter turn and a straight. Its length is 2·sideStart + mainLength +
                     // π·radius, which is exactly the bounds width. With connectorL 100, board 2
                     // and paper 0.2, mainLength is 94.744.
-                    foreach (var face in A(modelDoc["faces"]).Select(O)) face["paperProfile"] = new Dictionary<string, object> { ["axis"] = 0, ["sourceStart"] = bounds[0], ["start"] = new[] { bounds[0], sideStart + radius }, ["angle"] = -Math.PI / 2, ["segments"] = new Dictionary<string, object>[] { new Dictionary<string, object> { ["length"] = sideStart, ["turn"] = 0.0 }, new Dictionary<string, object> { ["length"] = Math.PI * radius / 2, ["turn"] = Math.PI / 2 }, new Dictionary<string, object> { ["length"] = mainLength, ["turn"] = 0.0 }, new Dictionary<string, object> { ["length"] = Math.PI * radius / 2, ["turn"] = Math.PI / 2 }, new Dictionary<string, object> { ["length"] = sideStart, ["turn"] = 0.0 } } };
+                    foreach (var face in A(model["faces"]).Select(O)) face["paperProfile"] = new Dictionary<string, object> { ["axis"] = 0, ["sourceStart"] = bounds[0], ["start"] = new[] { bounds[0], sideStart + radius }, ["angle"] = -Math.PI / 2, ["segments"] = new Dictionary<string, object>[] { new Dictionary<string, object> { ["length"] = sideStart, ["turn"] = 0.0 }, new Dictionary<string, object> { ["length"] = Math.PI * radius / 2, ["turn"] = Math.PI / 2 }, new Dictionary<string, object> { ["length"] = mainLength, ["turn"] = 0.0 }, new Dictionary<string, object> { ["length"] = Math.PI * radius / 2, ["turn"] = Math.PI / 2 }, new Dictionary<string, object> { ["length"] = sideStart, ["turn"] = 0.0 } } };
                 }
                 if (id == "trayWrapHalf")
                 {
@@ -358,7 +358,7 @@ namespace Rensarel.ParametricDieline
                     // With trayThickness 2 and paper 0.2, the radius is 0.128 and teaserStart is 2
                     // + 0.2 − 0.256 = 1.944.
                     var teaserStart = trayThickness + paper - 2 * radius;
-                    foreach (var face in A(modelDoc["faces"]).Select(O))
+                    foreach (var face in A(model["faces"]).Select(O))
                     {
                         var sourceStart = P(face["patchBounds"])[1];
                         // Join faces bend with one extra paper thickness of radius. Their return
@@ -389,7 +389,7 @@ namespace Rensarel.ParametricDieline
                 }
                 if (id == "trayBoard" || id == "trayWrapFull" || id == "trayWrapHalf")
                 {
-                    foreach (var face in A(modelDoc["faces"]).Select(O))
+                    foreach (var face in A(model["faces"]).Select(O))
                     {
                         var m = P(face["assembledTransform"]);
                         // Tray board and both tray wraps are lowered by changing entry 14 of the
@@ -403,7 +403,7 @@ namespace Rensarel.ParametricDieline
                 }
                 // The tray board is given the role "base". Every other piece uses its id as its
                 // role.
-                components.Add(new Dictionary<string, object> { ["role"] = id == "trayBoard" ? "base" : id, ["pieceId"] = id, ["label"] = pieces[id]["name"], ["rootTransform"] = identityMatrix, ["openingVector"] = new[] { 0d, 0, 0 }, ["model"] = modelDoc });
+                components.Add(new Dictionary<string, object> { ["role"] = id == "trayBoard" ? "base" : id, ["pieceId"] = id, ["label"] = pieces[id]["name"], ["rootTransform"] = identityMatrix, ["openingVector"] = new[] { 0d, 0, 0 }, ["model"] = model });
             }
             return new Dictionary<string, object> { ["schema"] = "dieline-preview-3d-pair/1", ["pairId"] = identity, ["sourceMode"] = "single-instance", ["kind"] = "rigid-double-shell", ["label"] = rigidBox["name"], ["units"] = "mm", ["components"] = components.ToArray() };
         }

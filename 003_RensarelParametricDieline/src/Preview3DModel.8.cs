@@ -23,17 +23,17 @@ string identity)
     "组合刀版缺少配对标识，请重新生成。");
     // Only boxAssembly pairs can be drawer or carton-insert; lidBase pairs always take the
     // telescopic path.
-    var revision = bottom.ContainsKey("boxAssembly") ? "boxAssembly" : "lidBase";
+    var pairKey = bottom.ContainsKey("boxAssembly") ? "boxAssembly" : "lidBase";
     // The two pieces are compared by their serialized text, so the same values written in a
     // different key order count as a mismatch.
-    Need(bottom.ContainsKey(revision)
-    && top.ContainsKey(revision)
-    && Json.Serialize(bottom[revision]) == Json.Serialize(top[revision]),
+    Need(bottom.ContainsKey(pairKey)
+    && top.ContainsKey(pairKey)
+    && Json.Serialize(bottom[pairKey]) == Json.Serialize(top[pairKey]),
     "两件刀版的组合参数不一致，请读取同一组生成实例。");
 
-    var drawer = revision == "boxAssembly"
-    && S(O(bottom[revision]), "kind") == "drawer";
-    if (revision == "boxAssembly" && S(O(bottom[revision]), "kind") == "cartonInsert")
+    var drawer = pairKey == "boxAssembly"
+    && S(O(bottom[pairKey]), "kind") == "drawer";
+    if (pairKey == "boxAssembly" && S(O(bottom[pairKey]), "kind") == "cartonInsert")
     {
         Need(S(bottom, "pairRole") == "内托" && S(top, "pairRole") == "外盒",
         "请选择同套外盒与内托。");
@@ -44,13 +44,13 @@ string identity)
         var insertTransform = new double[]{1,0,0,0, 0,0,-1,0, 0,1,0,0, 0,0,0,1};
         var cartonTransform = new double[]{1,0,0,0, 0,-1,0,0, 0,0,-1,0, 0,0,0,1};
         var cartonHeight = Convert.ToDouble(O(top["dimensions"])["height"]);
-        var template = O(O(top[revision])["lidTemplate"]);
-        var carton3D = O(template["cartonInsert"]);
-        var options = O(O(top[revision])["options"]);
+        var template = O(O(top[pairKey])["lidTemplate"]);
+        var cartonInsert = O(template["cartonInsert"]);
+        var options = O(O(top[pairKey])["options"]);
         var bottomAllowance = options.ContainsKey("bottomAllowance")
         ? Convert.ToDouble(options["bottomAllowance"])
-        : new TemplateEngine.Parameters(template, O(O(top[revision])["lidInput"]))
-            .Eval(S(carton3D, "bottomAllowance"), "bottomAllowance", "length");
+        : new TemplateEngine.Parameters(template, O(O(top[pairKey])["lidInput"]))
+            .Eval(S(cartonInsert, "bottomAllowance"), "bottomAllowance", "length");
 
 return new Dictionary<string,object>{
             ["schema"]="dieline-preview-3d-pair/1",
@@ -137,7 +137,7 @@ if (drawer)
     var coverDimensions = O(cover["dimensions"]);
     var coverWidth = Convert.ToDouble(coverDimensions["width"]);
     var coverHeight = Convert.ToDouble(coverDimensions["height"]);
-    var drawerOptions = O(bottom[revision]);
+    var drawerOptions = O(bottom[pairKey]);
     double closureUpper = 0;
     double closureLower = 0;
     if (drawerOptions.ContainsKey("closureInsets"))
@@ -173,7 +173,7 @@ if (drawer)
     // The drawer slides out 85% of the sleeve length.
     openingY = Convert.ToDouble(coverDimensions["length"]) * 0.85;
     var closedEnds = Convert.ToDouble(
-    O(O(O(bottom[revision])["lidTemplate"])["drawerSleeve"])["closedEnds"]);
+    O(O(O(bottom[pairKey])["lidTemplate"])["drawerSleeve"])["closedEnds"]);
     // Sleeves with one or two closed ends need closure insets, or the tongues would be left out of
     // the fit.
     Need(closedEnds == 0 || drawerOptions.ContainsKey("closureInsets"),
@@ -250,7 +250,7 @@ return new Dictionary<string,object>{
             Need(frames.Count == 13 && Joints.All(j => frames.ContainsKey(j.Id)),
                  "刀版面片结构与已适配模板不一致，请重新生成标准双插盒。");
 
-            var regions = A(((Dictionary<string, object>)TemplateEngine.ArtworkRegions(g))["regions"])
+            var regions = A(TemplateEngine.ArtworkRegions(g)["regions"])
                 .Cast<object>().Select(O).ToList();
             Need(regions.Count == 13, "刀版闭合分区与已适配结构不一致，请检查刀版参数。");
             var creases = A(g["crease"]).Cast<object>().Select(O).ToDictionary(c => S(c, "id"));

@@ -27,7 +27,7 @@ namespace Rensarel.ParametricDieline
 			}
 			// A supplied list is used as is and then consumed in place: regions are removed from
 			// it as they are set aside or claimed by panels.
-			List<Dictionary<string, object>> artwork = suppliedRegions ?? A(((Dictionary<string, object>)TemplateEngine.ArtworkRegions(foldGeometry))["regions"]).Select(O).ToList();
+			List<Dictionary<string, object>> artwork = suppliedRegions ?? A(TemplateEngine.ArtworkRegions(foldGeometry)["regions"]).Select(O).ToList();
 			var regions = artwork;
 			var outsideCutRegions = new List<Dictionary<string, object>>();
 			var displayPartitions = new List<Dictionary<string, object>>();
@@ -50,7 +50,7 @@ namespace Rensarel.ParametricDieline
 					["crease"] = new object[0]
 				};
 				boundaryGeometry.Remove("foldJunctions");
-				var domains = A(((Dictionary<string, object>)TemplateEngine.ArtworkRegions(boundaryGeometry))["regions"]).Select(O)
+				var domains = A(TemplateEngine.ArtworkRegions(boundaryGeometry)["regions"]).Select(O)
 					.Select(region => A(region["cut"]).Select(O).Select(contour => A(contour["points"]).Select(P).ToArray()).ToArray()).ToArray();
 				Need(domains.Length == 1, "盒体需要完整的单片材料边界。");
 				// Iterates over a copy because matching regions are removed from the list inside

@@ -97,8 +97,8 @@ namespace Rensarel.ParametricDieline {
             // Any other rigidBox kind, including a missing one, falls through to the tray
             // assembly.
             if(geometry.ContainsKey("rigidBox")){var rk=S(O(geometry["rigidBox"]),"kind");return rk=="doubleDoor"?BuildRigidDoubleShellAssembly(geometry,identity):rk=="book"?BuildRigidBookAssembly(geometry,identity):rk=="doubleDoorSimple"?BuildRigidDoorAssembly(geometry,identity):rk=="hinged"?BuildRigidHingedAssembly(geometry,identity):rk=="collar"?BuildRigidCollarAssembly(geometry,identity):BuildRigidTrayAssembly(geometry,identity);}
-            var ty=O(geometry["template"]);
-            string tid=S(ty,"id").Replace("local:",""); int rev=Convert.ToInt32(ty["revision"]);
+            var template=O(geometry["template"]);
+            string tid=S(template,"id").Replace("local:",""); int rev=Convert.ToInt32(template["revision"]);
             Need(tid=="085b0a4ef8c955eaae84acc3c8e9a48c"&&(new[]{2,3}.Contains(rev))&&geometry.ContainsKey("displayPieces"),"此多片结构的装配规则正在适配中。");
             var pieces=A(geometry["displayPieces"]).Select(O).ToArray();
             // Sorting and comparing rejects duplicates and other ids, so the Single lookup below
@@ -121,11 +121,11 @@ namespace Rensarel.ParametricDieline {
                 foreach(var k in new[]{"cut","crease"})localGeom[k]=A(geometry[k]).Select(O).Where(path=>A(path["points"]).Select(n=>P(n is Dictionary<string,object>?O(n)["a"]:n)).All(p=>p[0]>=b[0]-.001&&p[0]<=b[2]+.001&&p[1]>=b[1]-.001&&p[1]<=b[3]+.001)).ToArray();
                 localGeom["entities"]=A(geometry["entities"]).Select(O).Where(e=>S(e,"owner")==pieceId).ToArray();localGeom["faces"]=A(geometry["faces"]).Select(O).Where(f=>S(f,"id")==pieceId).ToArray();
                 localGeom["bounds"]=b;localGeom["dimensions"]=new Dictionary<string,object>{["length"]=pl,["width"]=pw,["height"]=ph,["thickness"]=t};
-                var regions=A(((Dictionary<string,object>)TemplateEngine.ArtworkRegions(localGeom))["regions"]).Select(O).ToList();
+                var regions=A(TemplateEngine.ArtworkRegions(localGeom)["regions"]).Select(O).ToList();
                 // Emptying the creases gives regions bounded by cut lines alone, which serve as
                 // domains for the filter below.
                 var outerGeom=new Dictionary<string,object>(localGeom){["crease"]=new object[0]};
-                var domains=A(((Dictionary<string,object>)TemplateEngine.ArtworkRegions(outerGeom))["regions"]).Select(O).Select(r=>A(O(A(r["cut"])[0])["points"]).Select(P).ToArray()).ToArray();
+                var domains=A(TemplateEngine.ArtworkRegions(outerGeom)["regions"]).Select(O).Select(r=>A(O(A(r["cut"])[0])["points"]).Select(P).ToArray()).ToArray();
                 // Only a single-cut region with a three-point ring is dropped, and only when its
                 // centroid lies outside every cut-only domain.
                 regions=regions.Where(r=>{var wc=A(r["cut"]).Select(O).ToArray();var ring=A(wc[0]["points"]).Select(P).ToArray();return wc.Length!=1||ring.Length!=3||domains.Any(domain=>Contains(domain,ring.Average(p=>p[0]),ring.Average(p=>p[1])));}).ToList();

@@ -90,8 +90,8 @@ public sealed partial class CorelHost : global::ParametricDieline.IPreparedDocum
     var template=Obj(Json.DeserializeObject(Encoding.UTF8.GetString(bytes)));
     TemplateEngine.ValidateTemplate(template);
     Need(S(template,"state","")=="ready","更新必须是可生成刀版。");
-    Need(Convert.ToBoolean(((Dictionary<string,object>)TemplateEngine.PreviewTemplate(
-      template,new Dictionary<string,object>()))["ok"]),"更新刀版的默认参数验证失败。");
+    Need(Convert.ToBoolean(TemplateEngine.PreviewTemplate(
+      template,new Dictionary<string,object>())["ok"]),"更新刀版的默认参数验证失败。");
     var id=S(template,"id",""); var final=TemplatePath(id); int revision=(int)Num(template,"revision",0);
     Directory.CreateDirectory(TemplatesRoot); using(new FileStream(Path.Combine(TemplatesRoot,"library.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)) {
       Need(!File.Exists(DeletedTemplatePath(id)),"此刀版在回收站中，请先恢复后更新。");
@@ -310,10 +310,10 @@ public sealed partial class CorelHost : global::ParametricDieline.IPreparedDocum
       invocation.PriorJson=Json.Serialize(current["geometry"]);
       if(invocation.Update) CheckParametricGeometry(source,invocation.Prior);
       if(invocation.Snapshot&&invocation.Assembly==null) {
-        var book=Obj(invocation.Prior["template"]);
-        if(invocation.Model!=null) Need(SameTemplate(invocation.Model,book)
-          && Num(invocation.Model,"revision",0)==Num(book,"revision",0),"请重新读取当前盒型。");
-        invocation.Model=book;
+        var priorTemplate=Obj(invocation.Prior["template"]);
+        if(invocation.Model!=null) Need(SameTemplate(invocation.Model,priorTemplate)
+          && Num(invocation.Model,"revision",0)==Num(priorTemplate,"revision",0),"请重新读取当前盒型。");
+        invocation.Model=priorTemplate;
       }
     }
     return invocation;

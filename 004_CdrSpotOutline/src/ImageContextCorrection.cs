@@ -193,9 +193,9 @@ namespace CdrSpotOutline
             Dictionary<string, ImageCorrectionInput> byId = input.ToDictionary(r => r.Id, r => r);
             var seen = new HashSet<string>();
             var result = new List<ImageCorrectionSuggestion>();
-            foreach (object raw_item in array)
+            foreach (object rawItem in array)
             {
-                var item = raw_item as Dictionary<string, object>;
+                var item = rawItem as Dictionary<string, object>;
                 object idValue;
                 ImageCorrectionInput source;
                 if (item == null || !item.TryGetValue("id", out idValue) || !(idValue is string id) ||

@@ -62,7 +62,7 @@ namespace CdrSpotOutline
             var groups = new List<List<ImageTextRegion>>();
             foreach (var lines in paragraphs)
             {
-                var nextHorizontal = lines[0];
+                var nextFirstLine = lines[0];
                 var nextBounds = Union(lines);
                 var nextHeight = Height(lines);
                 var group = groups.Where(g =>
@@ -71,7 +71,7 @@ namespace CdrSpotOutline
                     var height = Height(g);
                     var gap = nextBounds.Top - bounds.Bottom;
                     var overlap = Math.Min(nextBounds.Right, bounds.Right) - Math.Max(nextBounds.Left, bounds.Left);
-                    var nextProperCjk = (nextHorizontal.Original ?? "").Any(c => c >= 0x3400 && c <= 0x9FFF);
+                    var nextProperCjk = (nextFirstLine.Original ?? "").Any(c => c >= 0x3400 && c <= 0x9FFF);
                     var groupProperCjk = (g[0].Original ?? "").Any(c => c >= 0x3400 && c <= 0x9FFF);
                     // A single short line much narrower than the incoming paragraph stays on its
                     // own, unless it starts with 【.
@@ -83,7 +83,7 @@ namespace CdrSpotOutline
                     // they overlap by at least 60% of the narrower width, and both either contain
                     // or lack U+3400–U+9FFF ideographs. Among the matching groups, the one with
                     // the smallest gap wins.
-                    return !nextHorizontal.Vertical && !g[0].Vertical && !Note.IsMatch(nextHorizontal.Original ?? "") && Math.Abs(nextHorizontal.Angle - g[0].Angle) < 3 && Math.Abs(nextHorizontal.Angle) < 8
+                    return !nextFirstLine.Vertical && !g[0].Vertical && !Note.IsMatch(nextFirstLine.Original ?? "") && Math.Abs(nextFirstLine.Angle - g[0].Angle) < 3 && Math.Abs(nextFirstLine.Angle) < 8
                         && !compactProperLabel
                         && gap >= -height * 0.2 && gap <= height * 1.25
                         && Math.Max(nextHeight, height) <= Math.Min(nextHeight, height) * 1.55 && overlap >= Math.Min(nextBounds.Width, bounds.Width) * 0.6

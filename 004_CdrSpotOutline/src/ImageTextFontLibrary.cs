@@ -302,13 +302,13 @@ namespace CdrSpotOutline
                             if (!pathCache.TryGetValue(source, out record))
                             {
                                 var info = new System.IO.FileInfo(source);
-                                ImageTextFontFile old2;
-                                if (old.TryGetValue(source, out old2)
-                                    && old2.Bytes == info.Length
-                                    && old2.Modified
+                                ImageTextFontFile oldRecord;
+                                if (old.TryGetValue(source, out oldRecord)
+                                    && oldRecord.Bytes == info.Length
+                                    && oldRecord.Modified
                                         == info.LastWriteTimeUtc.Ticks)
                                 {
-                                    record = old2;
+                                    record = oldRecord;
                                     catalog.ReusedFiles++;
                                 }
                                 else
@@ -865,12 +865,12 @@ namespace CdrSpotOutline
         void EnsureCached(ImageTextFontFile file, System.Threading.CancellationToken token)
         {
             if (Cached(file)) return;
-            var lazy = CopyFont(new System.IO.FileInfo(file.Path), token, file.Hash);
-            file.LocalFile = lazy.LocalFile;
+            var cachedCopy = CopyFont(new System.IO.FileInfo(file.Path), token, file.Hash);
+            file.LocalFile = cachedCopy.LocalFile;
             foreach (var face in file.Faces)
             {
-                face.File = lazy.LocalFile;
-                face.Source = new System.Uri(lazy.LocalFile).AbsoluteUri + "#" + face.Family;
+                face.File = cachedCopy.LocalFile;
+                face.Source = new System.Uri(cachedCopy.LocalFile).AbsoluteUri + "#" + face.Family;
             }
         }
         static SharedFontIndex ToShared(ImageTextFontLibrarySettings settings,

@@ -679,7 +679,7 @@ namespace CdrSpotOutline
                     throw new InvalidOperationException("字号或宽度比例超出范围。");
                 return new { Region = r, HostFont = hostFont, Color = (Color)ColorConverter.ConvertFromString(r.ColorHex) };
             }).ToArray();
-            bool optimization = app.Optimization, events = app.EventsEnabled, grouped = false, created0 = false;
+            bool optimization = app.Optimization, events = app.EventsEnabled, grouped = false, anyCreated = false;
             Exception error = null;
             CorelDRAW.Shape output = null;
             try
@@ -694,7 +694,7 @@ namespace CdrSpotOutline
                     HashSet<int> before = new HashSet<int>(layer.Shapes.Cast<CorelDRAW.Shape>().Select(s => s.StaticID));
                     CorelDRAW.Shape[] imported;
                     try { layer.Import(session.FilePath, CorelDRAW.cdrFilter.cdrPNG, app.CreateStructImportOptions()); }
-                    finally { imported = layer.Shapes.Cast<CorelDRAW.Shape>().Where(s => !before.Contains(s.StaticID)).ToArray(); created0 |= imported.Length > 0; }
+                    finally { imported = layer.Shapes.Cast<CorelDRAW.Shape>().Where(s => !before.Contains(s.StaticID)).ToArray(); anyCreated |= imported.Length > 0; }
                     CorelDRAW.Shape bitmap = imported.SingleOrDefault(s => s.Type == CorelDRAW.cdrShapeType.cdrBitmapShape);
                     if (bitmap == null || imported.Length != 1) throw new InvalidOperationException("图片导入未完成，请重试生成。");
                     bitmap.SetSize(width, height); bitmap.LeftX = left; bitmap.BottomY = bottom; bitmap.Name = "来源图片"; newShapes.Add(bitmap);
@@ -709,7 +709,7 @@ namespace CdrSpotOutline
                         if (block.Vertical)
                         {
                             CorelDRAW.Shape vertical = CreateVertical(session, block, page.ActiveLayer, item.HostFont, item.Color, left, bottom, width, height);
-                            created0 = true; newShapes.Add(vertical);
+                            anyCreated = true; newShapes.Add(vertical);
                             continue;
                         }
                         // Pixels become document units by the image-to-picture ratio. Example: 200
@@ -719,7 +719,7 @@ namespace CdrSpotOutline
                         float size = (float)app.ConvertUnits(r.FontPixels / session.Image.PixelHeight * height, app.ActiveDocument.Unit, CorelDRAW.cdrUnit.cdrPoint);
                         float calibrated = CalibrateSpacing(session, block, page.ActiveLayer, item.HostFont, size, width / session.Image.PixelWidth);
                         Point anchor = block.Anchor;
-                        double indent = 0, left0 = 0;
+                        double indent = 0, leftIndent = 0;
                         // An unedited single line without label tabs is widened to its measured
                         // ink plus 0.2 em, so it does not wrap.
                         if (block.UseSourceLayout && block.Lines.Count == 1 && block.Text == block.Original)
@@ -743,7 +743,7 @@ namespace CdrSpotOutline
                             lineWidth += r.FontPixels * .12 / session.Image.PixelWidth * width;
                             // A negative indent moves the frame left by that amount and indents
                             // every line by it instead.
-                            if (indent < 0) { left0 = -indent; anchor.X += indent / width * session.Image.PixelWidth; lineWidth -= indent; indent = 0; }
+                            if (indent < 0) { leftIndent = -indent; anchor.X += indent / width * session.Image.PixelWidth; lineWidth -= indent; indent = 0; }
                         }
                         CorelDRAW.Shape shape = page.ActiveLayer.CreateParagraphText(0, frameHeight, lineWidth, 0, block.OutputText,
                             CorelDRAW.cdrTextLanguage.cdrLanguageNone, FontCharset(r.FontFamily, item.HostFont), item.HostFont,
@@ -751,10 +751,10 @@ namespace CdrSpotOutline
                             r.Bold ? CorelDRAW.cdrTriState.cdrTrue : CorelDRAW.cdrTriState.cdrFalse,
                             r.Italic ? CorelDRAW.cdrTriState.cdrTrue : CorelDRAW.cdrTriState.cdrFalse,
                             CorelDRAW.cdrFontLine.cdrMixedFontLine, CorelDRAW.cdrAlignment.cdrMixedAlignment);
-                        created0 = true; newShapes.Add(shape); shape.Name = "图片段落 " + block.Id;
+                        anyCreated = true; newShapes.Add(shape); shape.Name = "图片段落 " + block.Id;
                         CorelDRAW.TextRange range = shape.Text.Story;
                         EnsureFont(range, r.FontFamily, item.HostFont, r.Bold, r.Italic);
-                        range.Size = size; range.Bold = r.Bold; range.Italic = r.Italic; range.RightIndent = 0; range.LeftIndent = left0; range.FirstLineIndent = indent; range.CharSpacing = calibrated; range.WordSpacing = 100;
+                        range.Size = size; range.Bold = r.Bold; range.Italic = r.Italic; range.RightIndent = 0; range.LeftIndent = leftIndent; range.FirstLineIndent = indent; range.CharSpacing = calibrated; range.WordSpacing = 100;
                         range.Alignment = CorelDRAW.cdrAlignment.cdrLeftAlignment;
                         float lineSpacing = (float)app.ConvertUnits(Math.Max(r.FontPixels, block.LineHeight) / session.Image.PixelHeight * height, app.ActiveDocument.Unit, CorelDRAW.cdrUnit.cdrPoint);
                         range.SetLineSpacing(CorelDRAW.cdrLineSpacingType.cdrPointLineSpacing, lineSpacing, 0, lineSpacing);
@@ -800,7 +800,7 @@ namespace CdrSpotOutline
                         r.Bold ? CorelDRAW.cdrTriState.cdrTrue : CorelDRAW.cdrTriState.cdrFalse,
                         r.Italic ? CorelDRAW.cdrTriState.cdrTrue : CorelDRAW.cdrTriState.cdrFalse,
                         CorelDRAW.cdrFontLine.cdrMixedFontLine, CorelDRAW.cdrAlignment.cdrMixedAlignment);
-                    created0 = true; newShapes.Add(artistic); artistic.Name = "图片文字 " + r.Id;
+                    anyCreated = true; newShapes.Add(artistic); artistic.Name = "图片文字 " + r.Id;
                     EnsureFont(artistic.Text.Story, r.FontFamily, item.HostFont, r.Bold, r.Italic);
                     artistic.Fill.ApplyUniformFill(app.CreateRGBColor(item.Color.R, item.Color.G, item.Color.B));
                     artistic.Outline.Type = CorelDRAW.cdrOutlineType.cdrNoOutline;
@@ -830,9 +830,9 @@ namespace CdrSpotOutline
             finally
             {
                 // The command group is closed before undoing, so Undo(1) reverts the whole group
-                // as one step. created0 keeps Undo from reverting some earlier user action when
+                // as one step. anyCreated keeps Undo from reverting some earlier user action when
                 // nothing was added.
-                try { if (grouped) doc.EndCommandGroup(); if (error != null && created0) doc.Undo(1); }
+                try { if (grouped) doc.EndCommandGroup(); if (error != null && anyCreated) doc.Undo(1); }
                 finally
                 {
                     // The nested finally restores Optimization even if restoring events throws.

@@ -92,13 +92,13 @@ namespace CdrSpotOutline
                     double centerX = (b.Bounds.Width + b.Text.Count(c => c == '\r') * b.LineHeight) / 2 -
                         verticalLine * b.LineHeight;
                     double left = ink.IsEmpty ? 0 : ink.Left;
-                    double inkTop = ink.IsEmpty ? font : ink.Height;
+                    double inkHeight = ink.IsEmpty ? font : ink.Height;
                     layout.glyphs.Add(new Glyph {
                         Text = text,
                         Origin = new Point(centerX - (ink.IsEmpty ? advance : ink.Width) * b.Style.WidthScale / 2 - left * b.Style.WidthScale,
                             y - (ink.IsEmpty ? 0 : ink.Top))
                     });
-                    layout.Height = Math.Max(layout.Height, y + inkTop);
+                    layout.Height = Math.Max(layout.Height, y + inkHeight);
                     // A minimum step of 0.2 em stops negative spacing from stacking glyphs.
                     y += Math.Max(font * .2, advance + spacing);
                     continue;

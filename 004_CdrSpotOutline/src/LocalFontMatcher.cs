@@ -358,9 +358,9 @@ namespace CdrSpotOutline
                 // Each probe is re-rendered at its own fitted size, so probes of different heights
                 // are compared fairly.
                 double probeEq = probes.Select((p, i) => { token.ThrowIfCancellationRequested();
-                    var pr = reference(pair.Item1, i);
-                    double pp = Math.Max(4, Math.Min(500, 40 * p.Item2.InkHeight / Math.Max(1, pr.InkHeight)));
-                    return Similarity(p.Item2, RenderFace(pair.Item1, p.Item1, pp)); }).Average();
+                    var probeRaster = reference(pair.Item1, i);
+                    double probePixels = Math.Max(4, Math.Min(500, 40 * p.Item2.InkHeight / Math.Max(1, probeRaster.InkHeight)));
+                    return Similarity(p.Item2, RenderFace(pair.Item1, p.Item1, probePixels)); }).Average();
                 // Whole-sample similarity weighs 0.25 and per-character similarity weighs 0.75.
                 results.Add(new FontMatchCandidate { Family = pair.Item1.Family, FontSource = pair.Item1.FontSource,
                     RequiresInstallation = allowedFamilies != null && !allowedFamilies.Contains(pair.Item1.Family),

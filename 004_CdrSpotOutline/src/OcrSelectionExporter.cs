@@ -40,13 +40,13 @@ namespace CdrSpotOutline
                 double width = Convert.ToDouble(selection.SizeWidth);
                 double height = Convert.ToDouble(selection.SizeHeight);
                 Document doc = app.ActiveDocument;
-                double doubleWidth = app.ConvertUnits(width, doc.Unit, cdrUnit.cdrMillimeter);
-                double doubleHeight = app.ConvertUnits(height, doc.Unit, cdrUnit.cdrMillimeter);
+                double widthMm = app.ConvertUnits(width, doc.Unit, cdrUnit.cdrMillimeter);
+                double heightMm = app.ConvertUnits(height, doc.Unit, cdrUnit.cdrMillimeter);
                 // If either value is NaN or infinite, their sum is too, so one check covers both
                 // sides.
-                if (doubleWidth <= 0 || doubleHeight <= 0 || double.IsNaN(doubleWidth + doubleHeight) || double.IsInfinity(doubleWidth + doubleHeight)) throw new InvalidOperationException("选区尺寸无法用于文字识别。");
+                if (widthMm <= 0 || heightMm <= 0 || double.IsNaN(widthMm + heightMm) || double.IsInfinity(widthMm + heightMm)) throw new InvalidOperationException("选区尺寸无法用于文字识别。");
                 // Millimetres to pixels at 300 dpi, with 25.4 mm per inch.
-                double wantedWidth = doubleWidth * 300 / 25.4, wantedHeight = doubleHeight * 300 / 25.4;
+                double wantedWidth = widthMm * 300 / 25.4, wantedHeight = heightMm * 300 / 25.4;
                 // Never enlarges. It shrinks so the longest side is at most 6000 px and the pixel
                 // count at most 16 million. Example: 1000 × 500 mm is about 11811 × 5906 px. The
                 // pixel cap gives a scale of about 0.479, tighter than the side cap's 0.508, so
@@ -60,10 +60,10 @@ namespace CdrSpotOutline
                 // On any failure the temporary file is deleted and the exception rethrown.
                 try
                 {
-                    dynamic doc2 = doc;
+                    dynamic dynamicDoc = doc;
                     // Exports the selection's bounding rectangle in document units, the same
                     // values stored in the snapshot, so pixels map back to those page coordinates.
-                    doc2.ExportBitmap(path, 802, 2, 4, pixelWidth, pixelHeight, 300, 300, 1, false, false, false, false, 0, app.CreateStructPaletteOptions(), app.CreateRect(left, bottom, width, height)).Finish();
+                    dynamicDoc.ExportBitmap(path, 802, 2, 4, pixelWidth, pixelHeight, 300, 300, 1, false, false, false, false, 0, app.CreateStructPaletteOptions(), app.CreateRect(left, bottom, width, height)).Finish();
                     // A missing file or one under 80 bytes counts as a failed export.
                     if (!File.Exists(path) || new FileInfo(path).Length < 80) throw new InvalidOperationException("无法生成选区图像。");
                     return new OcrSelectionSnapshot { FilePath = path, LeftX = left, BottomY = bottom, Width = width, Height = height, Document = doc, Page = doc.ActivePage, Unit = doc.Unit, SourceIds = ids.ToArray(), Description = "选区识别 · " + ids.Count + " 个对象" };

@@ -58,16 +58,16 @@ namespace CdrSpotOutline.TextRecovery
                 if (record + 12 > table.Length) { break; }
                 if (U16(table, record + 6) != 6) { continue; }           // nameID 6: PostScript name
                 int platform = U16(table, record);
-                int length2 = U16(table, record + 8);
+                int nameLength = U16(table, record + 8);
                 // The offset is relative to the string area. A string that would run past the
                 // table is skipped.
                 int at = strings + U16(table, record + 10);
-                if (at + length2 > table.Length) { continue; }
+                if (at + nameLength > table.Length) { continue; }
                 // Platforms 0 and 3 store UTF-16 big-endian. Any other platform is read as
                 // single-byte ASCII.
                 string value = platform == 0 || platform == 3
-                    ? Encoding.BigEndianUnicode.GetString(table, at, length2)
-                    : Encoding.ASCII.GetString(table, at, length2);
+                    ? Encoding.BigEndianUnicode.GetString(table, at, nameLength)
+                    : Encoding.ASCII.GetString(table, at, nameLength);
                 value = value.TrimEnd('\0');
                 if (value.Length == 0) { continue; }
                 if (platform == 3) { return value; }                     // Windows platform is the real one
@@ -242,7 +242,7 @@ namespace CdrSpotOutline.TextRecovery
             HashSet<string> names = new HashSet<string>(StringComparer.Ordinal);
             // Names starting with '@' are GDI's vertical-writing families. Names of 32 or more
             // characters would not fit lfFaceName.
-            string[] froms = families.Where(f => !string.IsNullOrEmpty(f) && f[0] != '@' && f.Length < 32)
+            string[] familyNames = families.Where(f => !string.IsNullOrEmpty(f) && f[0] != '@' && f.Length < 32)
                                      .Distinct().ToArray();
             int done = 0;
             int reported = Environment.TickCount;
@@ -251,7 +251,7 @@ namespace CdrSpotOutline.TextRecovery
             IntPtr memory = CreateCompatibleDC(IntPtr.Zero);
             try
             {
-                foreach (string family in froms)
+                foreach (string family in familyNames)
                 {
                     // Cancellation is checked once per family. It throws, and the faces gathered
                     // so far are discarded.
@@ -275,7 +275,7 @@ namespace CdrSpotOutline.TextRecovery
                     };
                     // lfCharSet 1 is DEFAULT_CHARSET, which enumerates every character set of this
                     // one family.
-                    LOGFONT key = new LOGFONT { lfCharSet = 1, lfFaceName = family };
+                    LOGFONT key = new LOGFONT { lfCharSet = Config.DefaultCharSet, lfFaceName = family };
                     EnumFontFamiliesExW(memory, ref key, callback, IntPtr.Zero, 0);
                     // Keeps the delegate alive until the native enumeration has returned.
                     GC.KeepAlive(callback);
@@ -311,10 +311,10 @@ namespace CdrSpotOutline.TextRecovery
                     done++;
                     // Report at most every 100 ms, and always after the last family. Unchecked int
                     // subtraction of TickCount stays correct across its wraparound.
-                    if (done == froms.Length || Environment.TickCount - reported >= 100)
+                    if (done == familyNames.Length || Environment.TickCount - reported >= 100)
                     {
                         reported = Environment.TickCount;
-                        if (progress != null) { progress(new { message = "正在采集本机字体…", done = done, total = froms.Length, unit = "种" }); }
+                        if (progress != null) { progress(new { message = "正在采集本机字体…", done = done, total = familyNames.Length, unit = "种" }); }
                     }
                 }
                 return faces;

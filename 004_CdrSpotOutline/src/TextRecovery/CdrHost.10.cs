@@ -7,7 +7,7 @@ namespace CdrSpotOutline.TextRecovery {
     internal sealed partial class CdrHost {
         private object Rebuild(dynamic doc, Dictionary<string, object> p) {
             var token = Json.Str(p, "token");
-            var snap = snapshots.Values.FirstOrDefault(s => (string)s.Token == token);
+            var snap = snapshots.Values.FirstOrDefault(s => s.Token == token);
             if (snap == null || token == null) throw new Exception("识别记录已失效，请重新识别选区。");
             dynamic snapDoc = snap.Doc;
             if ((bool)snapDoc.Active != true || (int)doc.Index != (int)snapDoc.Index) throw new Exception("请回到识别时的原文档。");
@@ -15,7 +15,7 @@ namespace CdrSpotOutline.TextRecovery {
             string current;
             // A signature that can no longer be computed counts as a changed source.
             try { current = Signature(snap); } catch (Exception) { throw new Exception("原对象已发生变化，请重新识别。"); }
-            if (current != (string)snap.Signature) throw new Exception("原对象已发生变化，请重新识别。");
+            if (current != snap.Signature) throw new Exception("原对象已发生变化，请重新识别。");
 
             var rawLines = Json.Array(p, "lines");
             // Both an empty list and more than 500 lines are refused.
@@ -27,7 +27,7 @@ namespace CdrSpotOutline.TextRecovery {
                 Cmyk = p.ContainsKey("cmyk") && p["cmyk"] != null ? Json.Array(p, "cmyk").Select(v => Convert.ToInt32(v, CultureInfo.InvariantCulture)).ToArray() : null
             };
             settings.Validate();
-            var frame = (double[])snap.Frame;
+            var frame = snap.Frame;
             var flags = new List<bool>(); var faces = new List<CdrFace>();
             var runsByLine = new List<List<Tuple<int, int, CdrFace>>>();
             var rects = new List<double[]>(); var lines = new List<string>(); var inks = new List<double[]>();
@@ -106,7 +106,7 @@ namespace CdrSpotOutline.TextRecovery {
             }
 
             // Each source part joins the line whose band holds it; the part nearest the line's centre names the leaf whose fill is copied.
-            var indices = new double[rawLines.Length][];
+            var partBoxes = new double[rawLines.Length][];
             var owners = new CdrHost.Leaf[rawLines.Length];
             var best = Enumerable.Repeat(1e30, rawLines.Length).ToArray();
             if (!snap.Overlay) {
@@ -126,10 +126,10 @@ namespace CdrSpotOutline.TextRecovery {
                             if (d < hitDist) { hitDist = d; hit = k; }
                         }
                         if (hit >= 0) {
-                            var c = indices[hit];
+                            var c = partBoxes[hit];
                             // Boxes are [left, top, right, bottom] with y increasing upward, so
                             // the union takes the min left and bottom and the max top and right.
-                            indices[hit] = c == null ?
+                            partBoxes[hit] = c == null ?
                                 new[] { b[0], b[1], b[2], b[3] } :
                                 new[] { Math.Min(c[0], b[0]), Math.Max(c[1], b[1]), Math.Max(c[2], b[2]), Math.Min(c[3], b[3]) };
                             // The fill owner is the leaf whose part centre is closest, by squared
@@ -151,9 +151,9 @@ namespace CdrSpotOutline.TextRecovery {
             // with no changes made.
             foreach (dynamic layer in snap.SourceLayers) if ((bool)layer.Editable != true)
                 throw new Exception("原对象所在图层已锁定，请解锁后重试。");
-            for (int hit = 0; hit < rawLines.Length; hit++) {
-                sources[hit] = snap.Items[jobSourceIndices[hit]];
-                layers[hit] = snap.SourceLayers[jobSourceIndices[hit]];
+            for (int k = 0; k < rawLines.Length; k++) {
+                sources[k] = snap.Items[jobSourceIndices[k]];
+                layers[k] = snap.SourceLayers[jobSourceIndices[k]];
             }
             bool transactionStarted = false, deleteStarted = false;
             // These are restored in finally whatever the outcome.
@@ -165,7 +165,7 @@ namespace CdrSpotOutline.TextRecovery {
                 dynamic fillColor = settings.Cmyk == null ? null : app.CreateCMYKColor(settings.Cmyk[0], settings.Cmyk[1], settings.Cmyk[2], settings.Cmyk[3]);
                 var shapes = new object[rawLines.Length];
                 var sizes = new double[rawLines.Length];
-                var indexBoxes = new double[rawLines.Length][];
+                var referenceBoxes = new double[rawLines.Length][];
                 for (int k = 0; k < rawLines.Length; k++) {
                     double[] r = rects[k];
                     string text = lines[k];
@@ -181,7 +181,7 @@ namespace CdrSpotOutline.TextRecovery {
                     dynamic story = sh.Text.Story;
                     if (faces[k].CdrStyle >= 0) try { story.Style = faces[k].CdrStyle; } catch (Exception) { }
                     story.WordSpacing = 100f; story.RangeKerning = 0;
-                    if (flags[k]) story.Alignment = 3;
+                    if (flags[k]) story.Alignment = CenterAlign;
                     foreach (var run in runsByLine[k])
                         CdrText.ApplyFace(story.Range(unitMap[run.Item1], unitMap[run.Item1 + run.Item2]), run.Item3);
                     Step("line " + (k + 1) + " fill");
@@ -195,15 +195,15 @@ namespace CdrSpotOutline.TextRecovery {
                         dynamic ownerShape = owner.Shape;
                         // Only a fill of type 1 is copied. Any other type, or a failure, leaves
                         // the line filled black.
-                        if ((int)ownerShape.Fill.Type == 1) { sh.Fill.CopyAssign(ownerShape.Fill); filled = true; }
+                        if ((int)ownerShape.Fill.Type == Config.UniformFill) { sh.Fill.CopyAssign(ownerShape.Fill); filled = true; }
                     } catch (Exception) { }
                     if (!filled) try { sh.Fill.ApplyUniformFill(inkColor); } catch (Exception) { }
                     Step("line " + (k + 1) + " measure");
                     var box = (double[])CdrText.Ink(sh);
                     double iw = box[2] - box[0], ih = box[1] - box[3];
                     if (iw <= 0 || ih <= 0) throw new Exception("第 " + (k + 1) + " 行：字体无法生成可测量字形，请选择支持这些文字的字体。");
-                    var reference = indices[k] ?? (inks[k] == null ? null : new[] { inks[k][0], inks[k][1], inks[k][0] + inks[k][2], inks[k][1] - inks[k][3] });
-                    indexBoxes[k] = reference;
+                    var reference = partBoxes[k] ?? (inks[k] == null ? null : new[] { inks[k][0], inks[k][1], inks[k][0] + inks[k][2], inks[k][1] - inks[k][3] });
+                    referenceBoxes[k] = reference;
                     // Each line was created at size 100, so the size that makes its ink match the
                     // reference is reference/ink × 100. Horizontal lines match height and vertical
                     // lines match width. For example, an ink height of 70 against a reference
@@ -220,8 +220,8 @@ namespace CdrSpotOutline.TextRecovery {
                 if (snap.Overlay && rawLines.Length > 1) {
                     // Array.IndexOf yields the first line that has the same source, so lines
                     // sharing a source and direction form one group.
-                    foreach (var legacyGroup in Enumerable.Range(0, rawLines.Length).GroupBy(k => new { Source = Array.IndexOf(sources, (object)sources[k]), Vertical = flags[k] })) {
-                        var members = legacyGroup.OrderBy(k => rects[k][3]).ToArray();
+                    foreach (var sourceGroup in Enumerable.Range(0, rawLines.Length).GroupBy(k => new { Source = Array.IndexOf(sources, (object)sources[k]), Vertical = flags[k] })) {
+                        var members = sourceGroup.OrderBy(k => rects[k][3]).ToArray();
                         int start = 0;
                         for (int end = 1; end <= members.Length; end++) {
                             // A cluster ends when the next height exceeds 1.22 × the height of the
@@ -244,7 +244,7 @@ namespace CdrSpotOutline.TextRecovery {
                     dynamic sh = shapes[k];
                     dynamic story = sh.Text.Story;
                     double[] r = rects[k];
-                    double[] b = indexBoxes[k];
+                    double[] b = referenceBoxes[k];
                     Step("line " + (k + 1) + " size");
                     // Sizes are rounded to three decimals.
                     story.Size = (float)(Math.Round(sizes[k] * 1000.0) / 1000.0);

@@ -26,7 +26,7 @@ namespace CdrSpotOutline.TextRecovery
                 throw new Exception("选区含隐藏或锁定对象，请先解锁。");
             }
             int type = (int)shape.Type;
-            if (type == 7)
+            if (type == Config.GroupShape)
             {
                 if (shape.PowerClip != null)
                 {
@@ -34,7 +34,7 @@ namespace CdrSpotOutline.TextRecovery
                 }
                 foreach (dynamic child in shape.Shapes) CollectText(child, output);
             }
-            else if (type == 6)
+            else if (type == Config.TextShape)
             {
                 foreach (dynamic result in output)
                 {

@@ -13,7 +13,7 @@ namespace CdrSpotOutline.TextRecovery
         private static double[] Upright(dynamic shape, string verb)
         {
             int type = shape.Text.Type;
-            if (type != 0 && type != 1) throw new Exception(verb + "暂只支持美术字和段落文本，不支持路径文字。");
+            if (type != ArtisticText && type != ParagraphText) throw new Exception(verb + "暂只支持美术字和段落文本，不支持路径文字。");
             double d11, d12, d21, d22, tx, ty;
             shape.GetMatrix(out d11, out d12, out d21, out d22, out tx, out ty);
             // Off-diagonal terms near zero rule out rotation and skew; a non-positive diagonal

@@ -20,7 +20,7 @@ namespace CdrSpotOutline.TextRecovery
             int unit = (int)doc.Unit;
             // Every call switches to unit 14 and restores the previous unit in finally. A failed
             // restore is swallowed so it cannot hide the exception thrown by work.
-            doc.Unit = 14;
+            doc.Unit = Config.UnitPoints;
             try { return work(doc); }
             finally { try { doc.Unit = unit; } catch (Exception) { } }
         }

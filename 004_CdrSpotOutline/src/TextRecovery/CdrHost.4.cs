@@ -55,7 +55,7 @@ namespace CdrSpotOutline.TextRecovery
             try
             {
                 if ((int)shape.Type == 5) return true;
-                if ((int)shape.Type == 7)
+                if ((int)shape.Type == Config.GroupShape)
                     foreach (dynamic c in shape.Shapes)
                         if (HasBitmap(c)) return true;
             }

@@ -13,7 +13,7 @@ namespace CdrSpotOutline.TextRecovery
             {
                 // Type 7 shapes are only walked through their Shapes; the return keeps the
                 // container itself from being recoloured.
-                if ((int)shape.Type == 7) { foreach (object inner in shape.Shapes) { Blacken(inner, black); } return; }
+                if ((int)shape.Type == Config.GroupShape) { foreach (object inner in shape.Shapes) { Blacken(inner, black); } return; }
                 // A zero fill or outline type is left untouched, so no fill or outline gets added.
                 if ((int)shape.Fill.Type != 0) { shape.Fill.ApplyUniformFill(black); }
                 if ((int)shape.Outline.Type != 0) { shape.Outline.Color.CopyAssign(black); }

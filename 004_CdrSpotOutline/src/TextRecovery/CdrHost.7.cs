@@ -11,14 +11,14 @@ namespace CdrSpotOutline.TextRecovery
             try
             {
                 int t = (int)shape.Type;
-                if (t == 7) // cdrGroupShape
+                if (t == Config.GroupShape) // cdrGroupShape
                 {
                     foreach (dynamic c in shape.Shapes)
                         if (!OnlyCurves(c)) return false;
                     // An empty group passes.
                     return true;
                 }
-                if (t == 6) return false; // cdrTextShape
+                if (t == Config.TextShape) return false; // cdrTextShape
                 return Array.IndexOf(Config.PathShapes, t) >= 0;
             }
             catch { return false; }

@@ -53,13 +53,13 @@ internal sealed partial class CdrHost {
     bool optimization = app.Optimization, events = app.EventsEnabled;
     try {
       app.Optimization = true; app.EventsEnabled = false;
-      Step("export:new-doc"); probe = selection.CreateDocumentFrom(true); probe.Unit = 14;
-      if (!overlayMode) { dynamic white = app.CreateRGBColor(0, 0, 0); foreach (dynamic shape in probe.ActivePage.Shapes) Blacken(shape, white); }
+      Step("export:new-doc"); probe = selection.CreateDocumentFrom(true); probe.Unit = Config.UnitPoints;
+      if (!overlayMode) { dynamic black = app.CreateRGBColor(0, 0, 0); foreach (dynamic shape in probe.ActivePage.Shapes) Blacken(shape, black); }
       Step("export:png"); dynamic options = app.CreateStructExportOptions();
-      options.SizeX = pxX; options.SizeY = pxY; options.ResolutionX = res; options.ResolutionY = res; options.AntiAliasingType = 1; options.ImageType = 4;
+      options.SizeX = pxX; options.SizeY = pxY; options.ResolutionX = res; options.ResolutionY = res; options.AntiAliasingType = 1; options.ImageType = Config.RgbImageType;
       options.Transparent = false; options.Overwrite = true; options.MaintainAspect = false;
       options.ExportArea = app.CreateRect(frame[0], frame[3], frame[2] - frame[0], frame[1] - frame[3]);
-      dynamic filter = probe.ExportEx(path, 802, 1, options, app.CreateStructPaletteOptions());
+      dynamic filter = probe.ExportEx(path, Config.PngFilter, 1, options, app.CreateStructPaletteOptions());
       filter.Finish();
     } finally {
       // Dirty is cleared so the temporary document closes without a save prompt. Errors are

@@ -34,23 +34,23 @@ namespace CdrSpotOutline.TextRecovery
                 // match or a line would take another line's position.
                 if (baselines.Count != (int)story.Lines.Count) throw new Exception("无法读取文字的行位置，请检查文本框。");
                 var rows = new List<Tuple<int, string, Baseline, int>>();
-                int seat = 0;
+                int lineIndex = 0;
                 foreach (dynamic ln in story.Lines)
                 {
-                    Baseline baseline = baselines[seat++];
+                    Baseline baseline = baselines[lineIndex++];
                     string body = Regex.Replace(CdrText.Plain((string)ln.Text), @"[\r\s]+$", "");
                     if (body.Trim().Length == 0) continue;   // 空行不生成新文本
-                    int gap = (int)ln.Alignment;
-                    if (gap != (int)cdrAlignment.cdrLeftAlignment
-                        && gap != (int)cdrAlignment.cdrRightAlignment
-                        && gap != (int)cdrAlignment.cdrCenterAlignment)
+                    int alignment = (int)ln.Alignment;
+                    if (alignment != (int)cdrAlignment.cdrLeftAlignment
+                        && alignment != (int)cdrAlignment.cdrRightAlignment
+                        && alignment != (int)cdrAlignment.cdrCenterAlignment)
                     {
                         // Alignments other than left, right and center fall back to left and are
                         // reported as converted; no alignment falls back silently.
-                        if (gap != (int)cdrAlignment.cdrNoAlignment) lossy = true;
-                        gap = (int)cdrAlignment.cdrLeftAlignment;
+                        if (alignment != (int)cdrAlignment.cdrNoAlignment) lossy = true;
+                        alignment = (int)cdrAlignment.cdrLeftAlignment;
                     }
-                    rows.Add(Tuple.Create((int)ln.Start, body, baseline, gap));
+                    rows.Add(Tuple.Create((int)ln.Start, body, baseline, alignment));
                 }
                 if (rows.Count < 2) continue;   // 本来就只有一行，原文本框保留不动
                 totalRows += rows.Count;
@@ -62,11 +62,11 @@ namespace CdrSpotOutline.TextRecovery
             dynamic layer = null;
             var created = new List<object>();
             bool deleteAfter = loadGenerationSettings().DeleteAfterSplit;
-            bool fold = false, committed = false;
+            bool grouped = false, committed = false;
             try
             {
                 doc.BeginCommandGroup("文字工作台 · 拆分文本");
-                fold = true;
+                grouped = true;
                 foreach (var entry in work)
                 {
                     dynamic proto = entry.Item1;
@@ -79,11 +79,11 @@ namespace CdrSpotOutline.TextRecovery
                         // character, but stops at the last character so the range stays inside the
                         // row.
                         while (offset < row.Item2.Length - 1 && Char.IsWhiteSpace(row.Item2[offset])) { offset++; }
-                        dynamic fresh = story.Range(row.Item1 + offset, row.Item1 + offset + 1);
-                        CdrFace theirs = Face((string)fresh.Font);
-                        if (theirs == null) throw new Exception("第 " + (created.Count + 1).ToString() + " 行字体不可用，请刷新字体列表。");
-                        dynamic item = CdrText.CreateArtistic(layer, row.Item3.Left, row.Item3.Y, row.Item2, theirs,
-                            (float)fresh.Size);
+                        dynamic firstChar = story.Range(row.Item1 + offset, row.Item1 + offset + 1);
+                        CdrFace face = Face((string)firstChar.Font);
+                        if (face == null) throw new Exception("第 " + (created.Count + 1).ToString() + " 行字体不可用，请刷新字体列表。");
+                        dynamic item = CdrText.CreateArtistic(layer, row.Item3.Left, row.Item3.Y, row.Item2, face,
+                            (float)firstChar.Size);
                         created.Add(item);
                         dynamic clone = item.Text.Story;
                         // The new text must read exactly like the source line before the
@@ -117,7 +117,7 @@ namespace CdrSpotOutline.TextRecovery
                 {
                     doc.EndCommandGroup();
                     // Cleared so the finally block does not end the command group a second time.
-                    fold = false;
+                    grouped = false;
                     doc.Undo(1);
                 }
                 else
@@ -132,7 +132,7 @@ namespace CdrSpotOutline.TextRecovery
             }
             finally
             {
-                if (fold) { try { doc.EndCommandGroup(); } catch (Exception) { } }
+                if (grouped) { try { doc.EndCommandGroup(); } catch (Exception) { } }
                 try { app.Refresh(); }
                 catch (Exception) { }
             }

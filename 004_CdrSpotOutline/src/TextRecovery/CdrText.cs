@@ -103,11 +103,11 @@ namespace CdrSpotOutline.TextRecovery
         /// <summary>图形墨迹包围盒（左、上、右、下），不含轮廓描边宽度</summary>
         public static double[] Ink(dynamic shape)
         {
-            double l, t, r, b;
-            shape.GetBoundingBox(out l, out t, out r, out b, false);
+            double x, y, w, h;
+            shape.GetBoundingBox(out x, out y, out w, out h, false);
             // The GetBoundingBox outputs are read as origin, width and height with y up, so top is
             // y plus height. Outputs 10, 20, 30, 5 give 10, 25, 40, 20.
-            return new double[] { (double)l, (double)t + (double)b, (double)l + (double)r, (double)t };
+            return new double[] { x, y + h, x + w, y };
         }
 
         public static void Move(dynamic shape, double dx, double dy)
@@ -131,8 +131,8 @@ namespace CdrSpotOutline.TextRecovery
                 map[i] = sb.Length;
                 // A return goes before every character after the first except a low surrogate,
                 // which keeps a surrogate pair on one line.
-                bool pair = i > 0 && !char.IsLowSurrogate(text[i]);
-                if (pair)
+                bool breakBefore = i > 0 && !char.IsLowSurrogate(text[i]);
+                if (breakBefore)
                 {
                     sb.Append('\r');
                 }

@@ -206,9 +206,8 @@ namespace CdrSpotOutline.TextRecovery {
                         candidates = parts[main].Candidates.Select(c => new { name = c.Name, similarity = c.Similarity, preview = c.Preview }).ToArray(),
                         original = parts[main].Original,
                         parts = parts.Select(p => {
-                            string partKind = p.Kind == Segmentation.Kind.Han ? "han" : "latin"; int[][] partRanges = p.Ranges; string partText = p.Text;
-                            var partCandidates = p.Candidates.Select(c => new { name = c.Name, similarity = c.Similarity, preview = c.Preview }).ToArray(); string partOriginal = p.Original;
-                            return new { script = partKind, ranges = partRanges, text = partText, candidates = partCandidates, original = partOriginal,
+                            return new { script = p.Kind == Segmentation.Kind.Han ? "han" : "latin", ranges = p.Ranges, text = p.Text,
+                                candidates = p.Candidates.Select(c => new { name = c.Name, similarity = c.Similarity, preview = c.Preview }).ToArray(), original = p.Original,
                                 main = p.Main, mainSimilarity = p.Main ? (double?)null : p.MainSimilarity };
                         }).ToArray(),
                         compared = parts.Sum(p => p.Candidates.Count),

@@ -138,7 +138,7 @@ namespace CdrSpotOutline.TextRecovery
             // Each output pixel averages the source area it covers, weighted by fractional
             // overlap. For example, a rect 64 wide into w=32 gives scale 2, so output x=1 averages
             // source columns 2 and 3.
-            double scale = (double)rect[2] / w;
+            double scaleX = (double)rect[2] / w;
             double scaleY = (double)rect[3] / h;
             for (int y = 0; y < h; ++y)
             {
@@ -151,8 +151,8 @@ namespace CdrSpotOutline.TextRecovery
                 if (syTo < syFrom) syTo = syFrom;
                 for (int x = 0; x < w; ++x)
                 {
-                    double sx0 = rect[0] + x * scale;
-                    double sx1 = sx0 + scale;
+                    double sx0 = rect[0] + x * scaleX;
+                    double sx1 = sx0 + scaleX;
                     int sxFrom = (int)Math.Floor(sx0);
                     int sxTo = (int)Math.Ceiling(sx1) - 1;
                     if (sxTo < sxFrom) sxTo = sxFrom;

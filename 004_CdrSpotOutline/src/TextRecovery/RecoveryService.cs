@@ -54,14 +54,14 @@ namespace CdrSpotOutline.TextRecovery
                     {
                         // Quick has no native engine. The check above set ready, so this only
                         // resolves the root.
-                        string r=await ocr.EnsureAsync(mode, token, progress);
-                        return new { ready=true, mode=mode, root=r, model="PP-OCRv5" };
+                        string runtimeRoot=await ocr.EnsureAsync(mode, token, progress);
+                        return new { ready=true, mode=mode, root=runtimeRoot, model="PP-OCRv5" };
                     }
-                    Dictionary<string,object> r2=Json.ToDict(await warmEngine.WarmupAsync(token,new Progress<string>(m=>progress(new { message=m }))));
+                    Dictionary<string,object> warmup=Json.ToDict(await warmEngine.WarmupAsync(token,new Progress<string>(m=>progress(new { message=m }))));
                     // The worker signals success with code 100. Anything else becomes an exception
                     // carrying its error text.
-                    if(Json.Num(r2,"code",0)!=100) throw new InvalidOperationException("OCR 预热失败："+Json.Str(r2,"error"));
-                    return new { ready=true, mode=mode, model=Json.Str(r2,"model") };
+                    if(Json.Num(warmup,"code",0)!=100) throw new InvalidOperationException("OCR 预热失败："+Json.Str(warmup,"error"));
+                    return new { ready=true, mode=mode, model=Json.Str(warmup,"model") };
                 }
                 case "ocr":
                 {
@@ -121,8 +121,7 @@ namespace CdrSpotOutline.TextRecovery
                     HasDraft=images.Count>0; return true;
                 case "log":
                 {
-                    string text=Json.Str(payload,"text");
-                    Diag.Log(text); return true;
+                    Diag.Log(Json.Str(payload,"text")); return true;
                 }
             }
             throw new ArgumentException("不支持的文字工作台操作。");

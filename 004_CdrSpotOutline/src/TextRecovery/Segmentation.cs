@@ -61,7 +61,7 @@ internal static class Segmentation {
         if (chars == null || chars.Length < 2) return;
         var ink = new Int32[mask.W];
         // Only pixels darker than 170 count as ink.
-        for (var x = 0; x < mask.W; x++) for (var y = 0; y < mask.H; y++) if (mask.Pixels[y * mask.W + x] < 170) ink[x]++;
+        for (var x = 0; x < mask.W; x++) for (var y = 0; y < mask.H; y++) if (mask.Pixels[y * mask.W + x] < GlyphMask.InkThreshold) ink[x]++;
         // cut[0] stays 0 and the last cut is the mask width, so the rewritten characters tile the
         // whole mask.
         var cut = new Int32[chars.Length + 1];

@@ -52,7 +52,7 @@ namespace CdrSpotOutline
                 for (int index = 0; index < pixels.Length; index++) if (pixels[index] > 0) pixels[index] = 255;
             }
 
-            int originXmovement = 0;
+            int padding = 0;
             int expansion = 0;
             if (offsetMm != 0)
             {
@@ -67,33 +67,33 @@ namespace CdrSpotOutline
                     throw new InvalidOperationException("该图片横纵像素比例不同，请使用 0 mm 边缘调整。");
                 // For example, 0.5 mm over pixels of 0.1 mm gives 5 pixels before rounding.
                 expansion = BitmapSize.Radius(Math.Abs(offsetMm) / pixelWidthMm, MidpointRounding.AwayFromZero);
-                originXmovement = offsetMm > 0 ? expansion : 0;
-                int paddedWidth = BitmapSize.Padded(width, originXmovement);
-                int paddedHeight = BitmapSize.Padded(height, originXmovement);
+                padding = offsetMm > 0 ? expansion : 0;
+                int paddedWidth = BitmapSize.Padded(width, padding);
+                int paddedHeight = BitmapSize.Padded(height, padding);
                 int paddedLength = BitmapSize.BufferLength(paddedWidth, paddedHeight, 1);
                 if (tones != null)
                     for (int index = 0; index < pixels.Length; index++) pixels[index] = (byte)((pixels[index] * tones[index] + 127) / 255);
                 tones = null;
-                if (originXmovement > 0)
+                if (padding > 0)
                 {
                     var padded = new byte[paddedLength];
                     // Each row is shifted down and right by the padding, which leaves a border of
                     // zeros around the image.
-                    for (int row = 0; row < height; row++) Buffer.BlockCopy(pixels, row * width, padded, (row + originXmovement) * paddedWidth + originXmovement, width);
+                    for (int row = 0; row < height; row++) Buffer.BlockCopy(pixels, row * width, padded, (row + padding) * paddedWidth + padding, width);
                     pixels = padded;
                 }
                 pixels = PlateMask.Offset(pixels, paddedWidth, paddedHeight, expansion, offsetMm > 0);
                 // Shrinking can erase every pixel, which would leave an empty plate.
                 if (!Array.Exists(pixels, b => b > 0)) throw new InvalidOperationException("边缘调整后白墨区域为空，请减少内缩量。");
-                if (originXmovement > 0)
+                if (padding > 0)
                 {
                     ReplaceExpanded(application, value, ink, pixels, paddedWidth, paddedHeight);
                     // The size is scaled with the pixel count, so each pixel keeps its physical
                     // size. The origin moves back by the padding so the original pixels stay where
                     // they were.
                     value.SetSize(widthRealUnits * paddedWidth / width, heightRealUnits * paddedHeight / height);
-                    value.LeftX = left - originXmovement * widthRealUnits / width;
-                    value.BottomY = bottom - originXmovement * heightRealUnits / height;
+                    value.LeftX = left - padding * widthRealUnits / width;
+                    value.BottomY = bottom - padding * heightRealUnits / height;
                     return;
                 }
             }

@@ -15,8 +15,7 @@ namespace CdrSpotOutline
 			}
 			if (Convert.ToInt32(obj.Type) == 5)
 			{
-				int num9 = Convert.ToInt32(obj.IsOnShape(x, y, -1));
-				if (num9 == 0)
+				if (Convert.ToInt32(obj.IsOnShape(x, y, -1)) == 0)
 				{
 					return null;
 				}
@@ -27,29 +26,28 @@ namespace CdrSpotOutline
 				}
 				return null;
 			}
-			bool flag = obj.PowerClip != null;
-			if (!flag && Convert.ToInt32(obj.Type) != 7)
+			bool powerClip = obj.PowerClip != null;
+			if (!powerClip && Convert.ToInt32(obj.Type) != 7)
 			{
-				int num10 = Convert.ToInt32(obj.IsOnShape(x, y, -1));
-				hit = num10 != 0;
+				hit = Convert.ToInt32(obj.IsOnShape(x, y, -1)) != 0;
 				if (hit & gradient && Convert.ToInt32(obj.Fill.Type) == 2)
 				{
 					return new PlateBitmapSelection(root, value, route);
 				}
 				return null;
 			}
-			if (flag && Convert.ToInt32(obj.IsOnShape(x, y, -1)) == 0)
+			if (powerClip && Convert.ToInt32(obj.IsOnShape(x, y, -1)) == 0)
 			{
 				return null;
 			}
-			object obj2 = (flag ? obj.PowerClip.Shapes : obj.Shapes);
-			foreach (int item in Ordered(obj2))
+			object children = (powerClip ? obj.PowerClip.Shapes : obj.Shapes);
+			foreach (int item in Ordered(children))
 			{
 				// Each child gets its own copy of the route, so siblings never share appended
 				// steps.
 				List<Tuple<bool, int>> list = new List<Tuple<bool, int>>(route);
-				list.Add(Tuple.Create(flag, item));
-				object child = ((dynamic)obj2).Item(item);
+				list.Add(Tuple.Create(powerClip, item));
+				object child = ((dynamic)children).Item(item);
 				// A hit child ends the search even when it returns null, so a covering shape hides
 				// everything below it.
 				PlateBitmapSelection result = Find(root, child, x, y, list, out hit, gradient);
@@ -60,10 +58,9 @@ namespace CdrSpotOutline
 			}
 			// A clip container with no fill and no outline reports no hit, so siblings beneath it
 			// are still searched.
-			if (flag)
+			if (powerClip)
 			{
-				bool flag2 = Convert.ToInt32(obj.Fill.Type) != 0 || Convert.ToInt32(obj.Outline.Type) != 0;
-				hit = flag2;
+				hit = Convert.ToInt32(obj.Fill.Type) != 0 || Convert.ToInt32(obj.Outline.Type) != 0;
 			}
 			if (hit & gradient && Convert.ToInt32(obj.Fill.Type) == 2)
 			{

@@ -39,11 +39,11 @@ namespace CdrSpotOutline
                 }));
                 Bind(13, new Action<object>(delegate(object layer) { Revision++; }));
                 Bind(14, new Action<int>(delegate(int id) { Revision++; }));
-                Bind(17, new Action<object>(delegate(object p2) { Revision++; }));
+                Bind(17, new Action<object>(delegate(object value) { Revision++; }));
                 foreach (int id in new[] { 21, 23, 24, 25 })
                     Bind(id, new Action<object>(Changed));
                 Bind(26, new Action<object, int>(delegate(object shape, int scope) { Changed(shape); }));
-                Bind(20, new Action<object>(delegate(object p2) { Revision++; if (object.Equals(p2, page)) Stale = true; }));
+                Bind(20, new Action<object>(delegate(object eventPage) { Revision++; if (object.Equals(eventPage, page)) Stale = true; }));
                 Bind(18, new Action<int>(delegate(int id)
                 {
                     Revision++;

@@ -20,35 +20,35 @@ namespace CdrSpotOutline
                     return;
                 }
                 if (type == 5) return;
-                // top holds BottomY and bottom holds TopY, so each pair runs from low to high y;
+                // bottom holds BottomY and top holds TopY, so each pair runs from low to high y;
                 // the clamps and the empty-box test below depend on that order.
-                double left = shape.LeftX, top = shape.BottomY, right = shape.RightX, bottom = shape.TopY;
+                double left = shape.LeftX, bottom = shape.BottomY, right = shape.RightX, top = shape.TopY;
                 if ((int)shape.Outline.Type != 0)
                 {
                     // An outline of width 2 moves every edge out by 1, so the box grows by 2 in
                     // each direction.
-                    double gap = (double)shape.Outline.Width / 2.0;
-                    left -= gap; top -= gap; right += gap; bottom += gap;
+                    double halfWidth = (double)shape.Outline.Width / 2.0;
+                    left -= halfWidth; bottom -= halfWidth; right += halfWidth; top += halfWidth;
                 }
                 if (clipBounds != null)
                 {
                     left = Math.Max(left, clipBounds[0]);
-                    top = Math.Max(top, clipBounds[1]);
+                    bottom = Math.Max(bottom, clipBounds[1]);
                     right = Math.Min(right, clipBounds[2]);
-                    bottom = Math.Min(bottom, clipBounds[3]);
+                    top = Math.Min(top, clipBounds[3]);
                 }
                 bool matched =
                     (int)shape.Fill.Type == 1 && SameColor(shape.Fill.UniformColor, sample) ||
                     (int)shape.Outline.Type != 0 && SameColor(shape.Outline.Color, sample);
                 // Zero-size boxes are kept; boxes inverted by clipping are dropped. Entries are
                 // stored as x, y, width, height.
-                if (matched && right >= left && bottom >= top) matches.Add(new[] { left, top, right - left, bottom - top });
+                if (matched && right >= left && top >= bottom) matches.Add(new[] { left, bottom, right - left, top - bottom });
                 if (shape.PowerClip != null)
                 {
                     // Contents are clipped to this shape's own bounds, without the outline
                     // widening, intersected with any outer clip.
-                    double[] box = { Math.Max(left, (double)shape.LeftX), Math.Max(top, (double)shape.BottomY),
-                        Math.Min(right, (double)shape.RightX), Math.Min(bottom, (double)shape.TopY) };
+                    double[] box = { Math.Max(left, (double)shape.LeftX), Math.Max(bottom, (double)shape.BottomY),
+                        Math.Min(right, (double)shape.RightX), Math.Min(top, (double)shape.TopY) };
                     for (int i = 1; i <= shape.PowerClip.Shapes.Count; i++) visit(shape.PowerClip.Shapes[i], box);
                 }
             };

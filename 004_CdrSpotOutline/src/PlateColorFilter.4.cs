@@ -8,26 +8,25 @@ namespace CdrSpotOutline
     {
         internal static PlateColorSample SampleShape(dynamic value, double x, double y)
         {
-            dynamic fill = null;
+            dynamic picked = null;
             // The stroke is centred on the path, so half its width is the hit tolerance; the
             // outline takes priority over the fill.
             if ((int)value.Outline.Type != 0 && (int)value.IsOnShape(x, y, (double)value.Outline.Width / 2d) == 1)
-                fill = value.Outline.Color.GetCopy();
+                picked = value.Outline.Color.GetCopy();
             else if ((int)value.Fill.Type == 1)
-                fill = value.Fill.UniformColor.GetCopy();
-            if (fill == null)
+                picked = value.Fill.UniformColor.GetCopy();
+            if (picked == null)
                 throw new InvalidOperationException("请点击均匀填充或轮廓取色；渐变对象可按整个对象进行灰度分版。");
             // Only this copy is converted, so the stored Color keeps its original colour model.
-            dynamic color = fill.GetCopy();
-            color.ConvertToRGB();
-            PlateColorSample sample = new PlateColorSample
+            dynamic rgb = picked.GetCopy();
+            rgb.ConvertToRGB();
+            return new PlateColorSample
             {
-                Color = fill,
-                Label = Label(fill),
+                Color = picked,
+                Label = Label(picked),
                 ImageType = -1,
-                Pixel = new byte[] { (byte)color.RGBBlue, (byte)color.RGBGreen, (byte)color.RGBRed }
+                Pixel = new byte[] { (byte)rgb.RGBBlue, (byte)rgb.RGBGreen, (byte)rgb.RGBRed }
             };
-            return sample;
         }
     }
 }

@@ -33,20 +33,20 @@ namespace CdrSpotOutline
                 dynamic imagePoint2 = imageNodes.Item(2);
                 dynamic imagePoint4 = imageNodes.Item(4);
                 double dx = (double)imagePoint2.PositionX - (double)imagePoint1.PositionX;
-                double gap = (double)imagePoint2.PositionY - (double)imagePoint1.PositionY;
+                double dy = (double)imagePoint2.PositionY - (double)imagePoint1.PositionY;
                 double ex = (double)imagePoint4.PositionX - (double)imagePoint1.PositionX;
-                double hy = (double)imagePoint4.PositionY - (double)imagePoint1.PositionY;
-                double edx = x - (double)imagePoint1.PositionX;
-                double ghy = y - (double)imagePoint1.PositionY;
+                double ey = (double)imagePoint4.PositionY - (double)imagePoint1.PositionY;
+                double px = x - (double)imagePoint1.PositionX;
+                double py = y - (double)imagePoint1.PositionY;
                 // Expresses the click in terms of the edges node1→node2 and node1→node4, so
                 // rotated or skewed bitmaps still map correctly. For example, edges (10,0) and
                 // (0,5) with a click at node1+(5,2.5) give a denominator of 50 and imageX = imageY
                 // = 0.5.
-                double denominator = dx * hy - gap * ex;
+                double denominator = dx * ey - dy * ex;
                 if (Math.Abs(denominator) < 0.000000000001)
                     throw new InvalidOperationException("图片尺寸无效。");
-                double imageX = (edx * hy - ghy * ex) / denominator;
-                double imageY = (dx * ghy - gap * edx) / denominator;
+                double imageX = (px * ey - py * ex) / denominator;
+                double imageY = (dx * py - dy * px) / denominator;
                 // The half-open range keeps the pixel index below width and height, and the Min
                 // calls below guard against rounding at the far edge.
                 if (imageX < 0 || imageX >= 1 || imageY < 0 || imageY >= 1)

@@ -52,11 +52,11 @@ namespace CdrSpotOutline
             var clip = node.PowerClip;
             if (clip != null) {
                 // Copied for the same reason as the group children.
-                var changes = new List<dynamic>();
+                var clipChildren = new List<dynamic>();
                 for (var index = 1; index <= (int)clip.Shapes.Count; index++) {
-                    changes.Add(clip.Shapes.Item(index));
+                    clipChildren.Add(clip.Shapes.Item(index));
                 }
-                foreach (var child in changes) {
+                foreach (var child in clipChildren) {
                     if (ApplySelected(application, child, sample, fillPaths)) changed = true;
                 }
             }

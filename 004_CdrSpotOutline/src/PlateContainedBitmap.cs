@@ -95,19 +95,18 @@ namespace CdrSpotOutline
                 return false;
             if (gray)
                 PlateBitmapTone.Normalize(pixels, alpha, mode == PlateMode.InverseGrayscale);
-            // cyan is set from the black value and magenta from the cyan value. type takes black
-            // if present, else cyan if present, else magenta.
-            bool cyan = (int)ink.CMYKBlack > 0;
-            bool magenta = (int)ink.CMYKCyan > 0;
-            int type = !cyan ? (!magenta ? (int)ink.CMYKMagenta : (int)ink.CMYKCyan) : (int)ink.CMYKBlack;
-            string bmp = Path.Combine(Path.GetTempPath(), "CdrPlate-" + Guid.NewGuid().ToString("N") + ".tif");
+            // percent takes black if present, else cyan if present, else magenta.
+            bool black = (int)ink.CMYKBlack > 0;
+            bool cyan = (int)ink.CMYKCyan > 0;
+            int percent = !black ? (!cyan ? (int)ink.CMYKMagenta : (int)ink.CMYKCyan) : (int)ink.CMYKBlack;
+            string tiffPath = Path.Combine(Path.GetTempPath(), "CdrPlate-" + Guid.NewGuid().ToString("N") + ".tif");
             dynamic image = null;
             try
             {
-                PlateRaster.WriteTiff(bmp, width, height, alpha, pixels, magenta, type, 600, cyan, gray ? minimum : 0, gray);
+                PlateRaster.WriteTiff(tiffPath, width, height, alpha, pixels, cyan, percent, 600, black, gray ? minimum : 0, gray);
                 dynamic layer = value.Layer;
                 dynamic options = application.CreateStructImportOptions();
-                layer.Import(bmp, 0, options);
+                layer.Import(tiffPath, 0, options);
                 image = layer.Shapes.Item(1);
                 if ((int)image.Type != 5 || (int)image.Bitmap.Mode != 5)
                     throw new InvalidOperationException("CMYK 分版导入失败。");
@@ -119,7 +118,7 @@ namespace CdrSpotOutline
             finally
             {
                 if (image != null) image.Delete();
-                if (File.Exists(bmp)) File.Delete(bmp);
+                if (File.Exists(tiffPath)) File.Delete(tiffPath);
             }
         }
     }

@@ -26,10 +26,8 @@ namespace CdrSpotOutline
             document = value;
             // Any real switch, including to null, bumps both counters so state cached for the old
             // document goes stale.
-            int localRevision = Revision;
-            Revision = localRevision + 1;
-            localRevision = SelectionRevision;
-            SelectionRevision = localRevision + 1;
+            Revision++;
+            SelectionRevision++;
             if (document == null) return true;
             try
             {

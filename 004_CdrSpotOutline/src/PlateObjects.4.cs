@@ -24,13 +24,13 @@ namespace CdrSpotOutline
             collect = (item) =>
             {
                 var type = (int)item.Type;
-                bool mask =
+                bool plainGroup =
                     (type is 7 &&
                      (int)item.Transparency.Type == 0 &&
                      item.PowerClip == null);
                 // Matching type 7 items are never converted themselves; only their children are
                 // walked.
-                if (mask)
+                if (plainGroup)
                 {
                     checkpoint();
                     item.OverprintFill = false;
@@ -41,7 +41,7 @@ namespace CdrSpotOutline
                 bool zeroOffset = offset == 0;
                 // Needs zero offset, Outline or Solid mode, fill type 1, outline type 0 and no
                 // transparency.
-                bool sampled =
+                bool plainFill =
                     type is 1 or 2 or 3 or 4 &&
                     zeroOffset &&
                     (mode == PlateMode.Outline || mode == PlateMode.Solid) &&
@@ -49,7 +49,7 @@ namespace CdrSpotOutline
                     (int)item.Outline.Type == 0 &&
                     (int)item.Transparency.Type == 0;
                 bool native =
-                    sampled &&
+                    plainFill &&
                     item.PowerClip == null;
                 if (native)
                 {

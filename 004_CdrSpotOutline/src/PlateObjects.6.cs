@@ -40,11 +40,11 @@ namespace CdrSpotOutline
                     bool filled = (sample == null || (fillPaths != null && fillPaths.Contains((int)obj.StaticID))) && CanFillClosedPath(obj);
                     if (filled) { obj.Fill.ApplyUniformFill(ink); obj.Outline.Type = 0; }
                     if (offsetMm != 0 && (int)obj.Outline.Type != 0) {
-                        string oname = obj.Name; long original = obj.StaticID; bool hasFill = (int)obj.Fill.Type != 0;
+                        string shapeName = obj.Name; long original = obj.StaticID; bool hasFill = (int)obj.Fill.Type != 0;
                         dynamic curve = obj.Outline.ConvertToObject();
                         if (hasFill) { obj = curve.Weld(obj, false, false); }
                         else { if ((long)curve.StaticID != original) { obj.Delete(); } obj = curve; }
-                        obj.Name = oname; obj.Outline.Type = 0;
+                        obj.Name = shapeName; obj.Outline.Type = 0;
                         PlateOutputLink.Write(obj, link);
                     }
                     int fillType = (int)obj.Fill.Type;

@@ -36,11 +36,11 @@ namespace CdrSpotOutline
 
                 // A plain group (no transparency, effects or clipping) is replaced by
                 // its members in their own paint order.
-                bool elaborated = (int)s.Type == (int)cdrShapeType.cdrGroupShape &&
+                bool plainGroup = (int)s.Type == (int)cdrShapeType.cdrGroupShape &&
                     (int)s.Transparency.Type == (int)cdrTransparencyType.cdrNoTransparency &&
                     (int)s.Effects.Count == 0;
 
-                if (elaborated && s.PowerClip == null)
+                if (plainGroup && s.PowerClip == null)
                 {
                     // Recursing flattens nested plain groups as well, keeping each member's order.
                     foreach (object e in PaintOrder(s.Shapes.All))

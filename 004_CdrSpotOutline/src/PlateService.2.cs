@@ -56,7 +56,7 @@ namespace CdrSpotOutline
                 settings.Checkpoint(15, "准备原生对象与位图");
                 PlateOperation.Stage(15, "准备原生对象与位图");
 
-                List<PlateFile> whitePlate = null, diePlate = null, processPlate = null;
+                List<PlateFile> whitePlate = null, varnishPlate = null, processPlate = null;
                 var created = new List<PlateFile>();
                 try {
                     if (settings.White) {
@@ -72,7 +72,7 @@ namespace CdrSpotOutline
                         }
                         created.AddRange(whitePlate);
                     }
-                    if (settings.Varnish) { diePlate = Prepare(raster, PlateMode.Opacity, 0, settings.ColorSample, true, settings.VarnishKnockout ? 0 : 100, settings.BitmapSelection, false, 0); created.AddRange(diePlate); }
+                    if (settings.Varnish) { varnishPlate = Prepare(raster, PlateMode.Opacity, 0, settings.ColorSample, true, settings.VarnishKnockout ? 0 : 100, settings.BitmapSelection, false, 0); created.AddRange(varnishPlate); }
                     if (settings.ProcessPlateName != null) { processPlate = Prepare(raster, PlateMode.Opacity, 0, settings.ColorSample, false, 100, settings.BitmapSelection, true, 0); created.AddRange(processPlate); }
                 } catch { foreach (var f in created) { try { File.Delete(f.Path); } catch { } } throw; }
 
@@ -119,7 +119,7 @@ namespace CdrSpotOutline
                         // change for undo.
                         if ((string)oilPage.Name == "逆向油") { oilPage.Name = "纳米油"; mutation.Changed = true; }
                         string content = settings.VarnishKnockout ? "光油" : "过砂";
-                        ImportPlate(dynamicApplication, oilPage, diePlate, "C", content, mutation, settings, stacking);
+                        ImportPlate(dynamicApplication, oilPage, varnishPlate, "C", content, mutation, settings, stacking);
                         labels.Add("纳米油页 · " + content);
                     }
                     if (settings.ProcessPlateName != null) {

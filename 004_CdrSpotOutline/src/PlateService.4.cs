@@ -76,9 +76,9 @@ namespace CdrSpotOutline
                     {
                         if (file.Sample != null)
                         {
-                            int firstCount = 0;
-                            int secondCount = 0;
-                            PlateObjects.Validate(group, new PlateSettings { White = file.Offset != 0d, WhiteOffsetMm = file.Offset, Mode = file.Mode }, ref firstCount, ref secondCount);
+                            int vectors = 0;
+                            int bitmaps = 0;
+                            PlateObjects.Validate(group, new PlateSettings { White = file.Offset != 0d, WhiteOffsetMm = file.Offset, Mode = file.Mode }, ref vectors, ref bitmaps);
                         }
                         dynamic color;
                         if (channel == "K")

@@ -36,8 +36,8 @@ namespace CdrSpotOutline
                     PlateFile f = new PlateFile { Raster = p, VectorRange = p.VectorRange, Mode = mode, Offset = offset, Sample = sample, Percent = percent, BitmapMinimum = bitmapMinimum };
                     if (f.VectorRange != null)
                     {
-                        int closedCount = 0;
-                        int dropped = 0;
+                        int vectors = 0;
+                        int bitmaps = 0;
                         dynamic ranges = f.VectorRange;
                         int count = (int)ranges.Count;
                         PlateSettings candidate = new PlateSettings { White = offset != 0, Varnish = true, WhiteOffsetMm = offset, Mode = mode };
@@ -45,7 +45,7 @@ namespace CdrSpotOutline
                         {
                             bool hasValid = false;
                             for (int j = 1; j <= count; j++)
-                                hasValid = PlateObjects.Validate((object)ranges.Item(j), candidate, ref closedCount, ref dropped) || hasValid;
+                                hasValid = PlateObjects.Validate((object)ranges.Item(j), candidate, ref vectors, ref bitmaps) || hasValid;
                             // A vector part with no closed area is skipped and only recorded, so
                             // the final error can name unclosed paths.
                             if (!hasValid) { noClosedArea = true; continue; }

@@ -8,7 +8,7 @@ namespace CdrSpotOutline
     internal sealed partial class PlateStacking
     {
         /// <summary>
-        /// Returns false unless both are groups or a clip or link is involved.
+        /// Returns false unless both are groups or a clip or saved paint is involved.
         /// </summary>
         private static bool MergeContainer(object source, object destination, bool legacy = false)
         {
@@ -16,12 +16,12 @@ namespace CdrSpotOutline
             dynamic destinationShape = destination;
             bool bothGroups = (int)sourceShape.Type == (int)cdrShapeType.cdrGroupShape &&
             (int)destinationShape.Type == (int)cdrShapeType.cdrGroupShape;
-            string sourceLink = DielineInterop.Property(source, "CdrSpotOutline.Paint.1");
-            bool clipped = !bothGroups && (sourceShape.PowerClip != null || destinationShape.PowerClip != null || sourceLink != null);
+            string sourcePaint = DielineInterop.Property(source, "CdrSpotOutline.Paint.1");
+            bool clipped = !bothGroups && (sourceShape.PowerClip != null || destinationShape.PowerClip != null || sourcePaint != null);
             if (!bothGroups && !clipped) return false;
             // Bit 1 carries the saved fill and bit 2 the outline; legacy mode copies only onto a
             // destination that has none.
-            if (clipped && int.TryParse(sourceLink, out int sourceState))
+            if (clipped && int.TryParse(sourcePaint, out int sourceState))
             {
                 if ((sourceState & 1) != 0)
                 {

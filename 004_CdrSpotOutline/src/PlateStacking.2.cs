@@ -20,9 +20,9 @@ namespace CdrSpotOutline
             {
                 return layer;
             }
-            foreach (object shape in PlateShapeTree.Items(output.Layers))
+            foreach (object existing in PlateShapeTree.Items(output.Layers))
             {
-                if (DielineInterop.Property(shape, OutputLayerKey) == logicalOwner)
+                if (DielineInterop.Property(existing, OutputLayerKey) == logicalOwner)
                 {
                     // A second layer with the same owner tag is an error rather than an arbitrary
                     // pick; the user must tidy the page first.
@@ -30,7 +30,7 @@ namespace CdrSpotOutline
                     {
                         throw new InvalidOperationException("版页存在重复的来源图层关联，请整理后重试。");
                     }
-                    layer = shape;
+                    layer = existing;
                 }
             }
             if (layer == null)

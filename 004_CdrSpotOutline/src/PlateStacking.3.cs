@@ -40,14 +40,14 @@ namespace CdrSpotOutline
                 System.Collections.Generic.List<dynamic> children = new System.Collections.Generic.List<dynamic>(PlateShapeTree.Children((object)result));
                 if ((int)result.Type == 7)
                 {
-                    dynamic pl = dst.CreateRectangle2((double)result.LeftX, (double)result.BottomY, 0.001, 0.001);
-                    pl.Fill.ApplyNoFill();
-                    pl.Outline.Type = 0;
+                    dynamic anchor = dst.CreateRectangle2((double)result.LeftX, (double)result.BottomY, 0.001, 0.001);
+                    anchor.Fill.ApplyNoFill();
+                    anchor.Outline.Type = 0;
                     // The anchor goes before the first child, so the group survives once its
                     // children are deleted; an empty group throws.
-                    if (children.Count == 0 || !(bool)pl.TreeNode.MoveBefore(children[0].TreeNode))
+                    if (children.Count == 0 || !(bool)anchor.TreeNode.MoveBefore(children[0].TreeNode))
                         throw new InvalidOperationException("无法建立原稿对应群组。");
-                    anchors.Add(pl);
+                    anchors.Add(anchor);
                 }
                 else
                 {

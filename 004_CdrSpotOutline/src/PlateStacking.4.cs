@@ -11,11 +11,11 @@ namespace CdrSpotOutline {
             if (currentParent != null && object.Equals(currentParent, parent))
                 return;
             dynamic container = clip ? parent.PowerClip : null;
-            dynamic powerClip = clip ? (container == null ? null : container.Shapes) : parent.Shapes;
-            if (powerClip != null && (int)powerClip.Count > 0) {
+            dynamic shapes = clip ? (container == null ? null : container.Shapes) : parent.Shapes;
+            if (shapes != null && (int)shapes.Count > 0) {
                 // Item is 1-based, so this puts the shape ahead of the container's current first
                 // shape.
-                if (!(bool)value.TreeNode.MoveBefore(powerClip.Item(1).TreeNode))
+                if (!(bool)value.TreeNode.MoveBefore(shapes.Item(1).TreeNode))
                     throw new InvalidOperationException("无法将分版对象放入对应容器。");
                 return;
             }

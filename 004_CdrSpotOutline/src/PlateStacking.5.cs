@@ -122,10 +122,10 @@ namespace CdrSpotOutline
                     // object moves into it. The done set stops a container shared by several
                     // children from moving twice.
                     place(container, (int)((dynamic)sourceParent).StaticID);
-                    object currentParent2;
+                    object currentParent;
                     // MoveInto runs only when the object is not already inside the container, and
                     // the recorded parent is updated so later checks see the move.
-                    if (!currentParents.TryGetValue(uuid, out currentParent2) || !object.Equals(currentParent2, container))
+                    if (!currentParents.TryGetValue(uuid, out currentParent) || !object.Equals(currentParent, container))
                     {
                         MoveInto(value, container, (int)((dynamic)sourceParent).Type != 7); // cdrGroupShape
                         currentParents[uuid] = container;
@@ -142,11 +142,11 @@ namespace CdrSpotOutline
             {
                 ((dynamic)spare).Delete();
             }
-            foreach (object child2 in PlateShapeTree.Items(page.Layers))
+            foreach (object layer in PlateShapeTree.Items(page.Layers))
             {
-                if (DielineInterop.Property(child2, "CdrSpotOutline.OutputLayer.1") == "1")
+                if (DielineInterop.Property(layer, "CdrSpotOutline.OutputLayer.1") == "1")
                 {
-                    Sort(((dynamic)child2).Shapes);
+                    Sort(((dynamic)layer).Shapes);
                 }
             }
 

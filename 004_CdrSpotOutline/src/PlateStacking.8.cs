@@ -27,10 +27,10 @@ namespace CdrSpotOutline
 
         internal void Migrate(object pageObject, string[] categories)
         {
-            dynamic pagesObj = pageObject;
+            dynamic page = pageObject;
             var oldLayers = new System.Collections.Generic.List<object>();
             migrationOrder.Clear();
-            foreach (dynamic layer in PlateShapeTree.Items(pagesObj.Layers))
+            foreach (dynamic layer in PlateShapeTree.Items(page.Layers))
             {
                 bool isCategory = System.Array.IndexOf(categories, (string)layer.Name) >= 0;
                 bool marked = DielineInterop.Property(layer, "CdrSpotOutline.OutputLayer.1") == "1";

@@ -21,8 +21,8 @@ namespace CdrSpotOutline
             List<object> shapes = PlateShapeTree.Items((object)((dynamic)layerObject).Shapes);
             // Shapes with no output link count as manual; each keeps its position in the layer's
             // shape list.
-            var links = shapes.Select((shape, index) => new { shape, index }).Where(v => PlateOutputLink.Read(v.shape) == null).ToList();
-            if (links.Count == 0) return;
+            var unlinked = shapes.Select((shape, index) => new { shape, index }).Where(v => PlateOutputLink.Read(v.shape) == null).ToList();
+            if (unlinked.Count == 0) return;
 
             foreach (var output in shapes.Select((shape, index) => new { shape, index }))
             {
@@ -31,11 +31,11 @@ namespace CdrSpotOutline
                 if (!SourceId(output.shape, out sourceId) || !sources.TryGetValue(sourceId, out source)) continue;
                 // Each manual shape adds one entry per resolved output shape, true when it comes
                 // before that output shape in the list.
-                foreach (var link in links)
+                foreach (var manual in unlinked)
                     migrationOrder.Add(Tuple.Create<object, string, bool>(
                         layerObject,
                         LayerKey((object)((dynamic)source).Layer),
-                        link.index < output.index));
+                        manual.index < output.index));
             }
         }
 

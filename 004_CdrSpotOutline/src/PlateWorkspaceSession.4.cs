@@ -298,10 +298,10 @@ namespace CdrSpotOutline
             PlateColorSample sample = null;
             // Converts back to document units, flipping y because the preview measures from the
             // top and the document from the bottom.
-            double wordX = this.raster.X + x * this.raster.Width;
-            double wordY = this.raster.Y + (1 - y) * this.raster.Height;
-            if (this.pickMode == "group") this.picker.PickGroup(wordX, wordY, out selection);
-            else this.picker.Pick(wordX, wordY, out selection, out sample,
+            double worldX = this.raster.X + x * this.raster.Width;
+            double worldY = this.raster.Y + (1 - y) * this.raster.Height;
+            if (this.pickMode == "group") this.picker.PickGroup(worldX, worldY, out selection);
+            else this.picker.Pick(worldX, worldY, out selection, out sample,
                 this.pickMode == "object");
             if (selection != null)
             {

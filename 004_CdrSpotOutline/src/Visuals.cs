@@ -91,14 +91,14 @@ namespace CdrSpotOutline
             });
             // The 5×5 marker placed at (15,14) reaches (20,19), the page's bottom-right corner.
             // Its white stroke sets it apart from the page outline.
-            System.Windows.Shapes.Rectangle swipe = new System.Windows.Shapes.Rectangle {
+            System.Windows.Shapes.Rectangle marker = new System.Windows.Shapes.Rectangle {
                 Width = 5, Height = 5, RadiusX = 1, RadiusY = 1,
                 Fill = new SolidColorBrush(Color.FromRgb(230, 176, 101)),
                 Stroke = Brushes.White, StrokeThickness = 1,
             };
-            Canvas.SetLeft(swipe, 15); Canvas.SetTop(swipe, 14);
+            Canvas.SetLeft(marker, 15); Canvas.SetTop(marker, 14);
             // Added after the page path so it paints on top.
-            canvas.Children.Add(swipe);
+            canvas.Children.Add(marker);
             return new Viewbox { Width = size, Height = size, Child = canvas };
         }
 

@@ -44,9 +44,9 @@ namespace CdrSpotOutline.Materials
                 // Empty hashes are skipped so assets without one are not all grouped together.
                 // Example: three assets sharing one hash put 3 ids in Duplicates and set
                 // DuplicateCounts for that hash to 3.
-                var clothes=All.Where(a=>a.hash!="").GroupBy(a=>a.hash).Where(g=>g.Count()>1).ToList();
-                Duplicates=new HashSet<string>(clothes.SelectMany(g=>g.Select(a=>a.id)));
-                DuplicateCounts=clothes.ToDictionary(g=>g.Key,g=>g.Count());
+                var duplicateGroups=All.Where(a=>a.hash!="").GroupBy(a=>a.hash).Where(g=>g.Count()>1).ToList();
+                Duplicates=new HashSet<string>(duplicateGroups.SelectMany(g=>g.Select(a=>a.id)));
+                DuplicateCounts=duplicateGroups.ToDictionary(g=>g.Key,g=>g.Count());
                 // Trash is every stored asset minus the live ones.
                 Counts=new Dictionary<string,int>{["all"]=All.Count,["pending"]=All.Count(a=>a.status=="待整理"),["untagged"]=All.Count(a=>a.tags.Count==0),["duplicates"]=Duplicates.Count,["trash"]=state.Assets.Count-All.Count,["unassigned"]=All.Count(a=>a.createdBy==null)};
                 foreach(var c in state.Metadata.categories)

@@ -78,10 +78,10 @@ public static class NodeOptimizerService {
         // Collect runs again so that changes inside groups are caught, such as added, removed or
         // newly locked members.
         if (!currentTargets.Select(s => s.StaticID).OrderBy(id => id).SequenceEqual(snapshot.Shapes.Select(s => s.Shape.StaticID).OrderBy(id => id))) throw new InvalidOperationException("群组内容或可编辑状态已变化，请重新读取选区。");
-        foreach (NodeShape item_ in snapshot.Shapes) {
+        foreach (NodeShape shape in snapshot.Shapes) {
           token.ThrowIfCancellationRequested(); progress?.Invoke($"正在核对选区 {++item} / {snapshot.Shapes.Count}");
           // Every shape is checked before the first edit, so a failure here needs no undo.
-          if (item_.Shape.Locked || !((IVGLayer)item_.Shape.Layer).Editable || ((IVGEffects)item_.Shape.Effects).Count > 0 || item_.Shape.PowerClip != null || ((IVGStyle)item_.Shape.Style).ToString() != item_.Style || !Equal(Read(item_.Shape), item_.Plan.Before)) throw new InvalidOperationException("曲线或样式已变化，请重新读取选区后预览。");
+          if (shape.Shape.Locked || !((IVGLayer)shape.Shape.Layer).Editable || ((IVGEffects)shape.Shape.Effects).Count > 0 || shape.Shape.PowerClip != null || ((IVGStyle)shape.Shape.Style).ToString() != shape.Style || !Equal(Read(shape.Shape), shape.Plan.Before)) throw new InvalidOperationException("曲线或样式已变化，请重新读取选区后预览。");
         }
         ((IVGDocument)document).BeginCommandGroup("节点优化"); group = true;
         ((IVGApplication)app).Optimization = true; ((IVGApplication)app).EventsEnabled = false;

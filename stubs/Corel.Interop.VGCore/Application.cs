@@ -153,7 +153,7 @@ namespace Corel.Interop.VGCore
         public string ID { get; }
     }
 
-    // Named only by unused aliases (003 CorelHost.3.cs).
+    // Named only by unused aliases (003 CorelHost.Preview3D.cs).
     public class Spot : ComObject { }
     public class Frame : ComObject { }
     public class Font : ComObject { }

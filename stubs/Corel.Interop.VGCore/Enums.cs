@@ -27,7 +27,7 @@ namespace Corel.Interop.VGCore
     public enum cdrTextTabAlignment { cdrTextTabLeft = 0 }
     public enum cdrTextType { cdrArtisticText = 0, cdrParagraphText = 1 }
     public enum cdrTransparencyType { cdrNoTransparency = 0, cdrUniformTransparency = 1 }
-    // Named only by unused aliases (003 CorelHost.3.cs); they must exist.
+    // Named only by unused aliases (003 CorelHost.Preview3D.cs); they must exist.
     public enum cdrVertexType { }
     public enum cdrTransformationType { }
     public enum cdrTextSizeUnit { }

@@ -22,5 +22,5 @@ namespace ParametricDieline
     }
 }
 
-// Named by CorelHost.11.cs; nothing is declared in it.
+// Named by CorelHost.TemplateLibrary.cs; nothing is declared in it.
 namespace ParametricDieline.Core { }

@@ -1,6 +1,0 @@
-namespace CdrSpotOutline
-{
-    public sealed partial class PlateBitmapSelection
-    {
-    }
-}

@@ -266,7 +266,7 @@ namespace Rensarel.Cdr
         {
             Title = "智能刀版";
             Width = 378;
-            // With a 1000 px work area the height is 968.
+            // With a 1000 px work area the height is 920.
             Height = Math.Min(920, SystemParameters.WorkArea.Height - 32);
             MinWidth = 360;
             // Keeps the minimum from exceeding the starting height.

@@ -103,7 +103,7 @@ namespace Rensarel.ParametricDieline
                         ? ReadWindowPath(authoredSelection, placement)
                         : Preview3DModel.StandardWindow(kind, Num(req, "width"), Num(req, "height"), Num(req, "radius"));
                     var outer = Preview3DModel.WindowRing(windowModel);
-                    var oppening = Preview3DModel.WindowBounds(outer);
+                    var opening = Preview3DModel.WindowBounds(outer);
                     foreach (var faceModel in Arr(loadedModel["faces"]).Select(Obj))
                     {
                         var faceId = S(faceModel, "id");
@@ -130,7 +130,7 @@ namespace Rensarel.ParametricDieline
                                 // the far edge. For example, face anchor 50, window anchor 20, x =
                                 // 5 gives 35 for "min" and 25 for "max".
                                 delta[axis] = Preview3DModel.WindowAnchor(bounds, axis, anchor)
-                                    - Preview3DModel.WindowAnchor(oppening, axis, anchor)
+                                    - Preview3DModel.WindowAnchor(opening, axis, anchor)
                                     + (anchor == "max" ? -1 : 1) * Num(req, axis == 0 ? "x" : "y");
                             }
                             mapped = Preview3DModel.MapWindow(windowModel,

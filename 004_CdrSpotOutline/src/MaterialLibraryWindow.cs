@@ -530,8 +530,7 @@ namespace CdrSpotOutline
                 {
                     throw new InvalidOperationException("当前操作正在进行，请稍候。");
                 }
-                string requestId = id;
-                DispatchOperation(() => Execute(requestId, command, args));
+                DispatchOperation(() => Execute(id, command, args));
             }
             catch (Exception ex) { Send(new { type = "error", id, message = ex.Message }); }
         }
@@ -701,7 +700,7 @@ namespace CdrSpotOutline
                     || command == "upload-version" || (command == "member" && With("name") != ""))) { await SaveCacheSafely(); }
                 object data = await State(); await SendStateReply(new { type = "complete", id, state = data, result, warning = cacheWarning });
             }
-            catch (MaterialConflictException ex) { string conflictId = id; string m = ex.Message; object latest = await State(); await SendStateReply(new { type = "error", id = conflictId, message = m, state = latest }); }
+            catch (MaterialConflictException ex) { object latest = await State(); await SendStateReply(new { type = "error", id, message = ex.Message, state = latest }); }
             catch (Exception ex) { Send(new { type = "error", id, message = ex.Message }); }
             finally
             {

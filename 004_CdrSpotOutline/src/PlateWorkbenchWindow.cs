@@ -91,11 +91,9 @@ namespace CdrSpotOutline
             double height = Valid(saved.Height) ? saved.Height : fallbackHeight;
             double minimumWidth = expanded ? 820 : 360;
             double minimumHeight = expanded ? 440 : 400;
-            double resolved = Math.Min(Math.Max(1, available.Width - 32),
-                Math.Max(minimumWidth, width));
-            var result = new System.Windows.Size(resolved,
+            return new System.Windows.Size(Math.Min(Math.Max(1, available.Width - 32),
+                Math.Max(minimumWidth, width)),
                 Math.Min(Math.Max(1, available.Height - 32), Math.Max(minimumHeight, height)));
-            return result;
         }
 
         /// <summary>

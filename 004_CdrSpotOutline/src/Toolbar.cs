@@ -104,10 +104,10 @@ namespace CdrSpotOutline
             // Screen reports device pixels. TransformFromDevice turns them into WPF units so they
             // can be compared with Left and Width.
             var screen = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(window).Handle).WorkingArea;
-            var position = source.CompositionTarget.TransformFromDevice;
+            var transform = source.CompositionTarget.TransformFromDevice;
             return new Rect(
-                position.Transform(new Point(screen.Left, screen.Top)),
-                position.Transform(new Point(screen.Right, screen.Bottom)));
+                transform.Transform(new Point(screen.Left, screen.Top)),
+                transform.Transform(new Point(screen.Right, screen.Bottom)));
         }
 
         private void Apply(bool animate)

@@ -116,17 +116,17 @@ internal sealed class NodeOptimizerPreview : FrameworkElement {
         using (var g = result.Open()) {
             foreach (var shape in snapshot.Shapes) {
                 var path = after ? shape.Plan.After : shape.Plan.Before;
-                var first = new Point(); var pending = new Point(); var inPolyline = 0;
+                var first = new Point(); var pending = new Point(); var controlPoints = 0;
                 foreach (var e in path) {
                     var p = new Point(e[0], -e[1]);
                     switch ((Int32)e[2]) {
-                        case 0: g.BeginFigure(p, false, (((Int32)e[4]) & 8) != 0); inPolyline = 0; break;
+                        case 0: g.BeginFigure(p, false, (((Int32)e[4]) & 8) != 0); controlPoints = 0; break;
                         case 1: g.LineTo(p, true, false); break;
                         case 3:
                             // The first control point goes to first and the second to pending. The
                             // counter resets at each figure start and curve end.
-                            if (inPolyline++ == 0) first = p; else pending = p; break;
-                        case 2: g.BezierTo(first, pending, p, true, false); inPolyline = 0; break;
+                            if (controlPoints++ == 0) first = p; else pending = p; break;
+                        case 2: g.BezierTo(first, pending, p, true, false); controlPoints = 0; break;
                     }
                 }
             }

@@ -40,9 +40,9 @@ namespace CdrSpotOutline.Nodes
             // Keyed by StaticID so the final selection can be rebuilt. Entries are swapped
             // whenever a shape is replaced.
             var original = app.ActiveSelectionRange.Cast<Corel.Interop.VGCore.Shape>().ToDictionary(s => s.StaticID);
-            var selectedTotal = snapshot.Shapes.Select(s => s.Shape.StaticID).ToArray();
+            var shapeIds = snapshot.Shapes.Select(s => s.Shape.StaticID).ToArray();
             var originalIds = original.Keys.ToArray();
-            var messages = new List<string>();
+            var symbolNames = new List<string>();
             // Makes the symbol names unique per run. Each definition appends its running count.
             var marker = "节点优化_" + Guid.NewGuid().ToString("N").Substring(0, 10) + "_";
             var started = false;
@@ -59,7 +59,7 @@ namespace CdrSpotOutline.Nodes
                     NodeOptimizerService.Collect(app.ActiveSelectionRange.Cast<Corel.Interop.VGCore.Shape>(), current, new NodeSnapshot { Page = snapshot.Page }, new HashSet<int>(), token, 0, progress);
                     // The set of editable curves must match the snapshot exactly. Order is
                     // ignored.
-                    if (!current.Select(s => s.StaticID).OrderBy(i => i).SequenceEqual(selectedTotal.OrderBy(i => i))) throw new InvalidOperationException("群组内容或可编辑状态已变化，请重新读取选区。");
+                    if (!current.Select(s => s.StaticID).OrderBy(i => i).SequenceEqual(shapeIds.OrderBy(i => i))) throw new InvalidOperationException("群组内容或可编辑状态已变化，请重新读取选区。");
                     for (var i = 0; i < snapshot.Shapes.Count; i++)
                     {
                         token.ThrowIfCancellationRequested();
@@ -112,12 +112,12 @@ namespace CdrSpotOutline.Nodes
                         }
                         // The children are regrouped under the old name so that the compound still
                         // occupies one slot in the selection map.
-                        var group2 = children.Group();
-                        group2.Name = sourceName;
-                        if ((group2.ParentGroup == null ? 0 : group2.ParentGroup.StaticID) != node.ParentId) throw new InvalidOperationException("子路径群组的位置核验未通过。");
-                        if (original.ContainsKey(sourceId)) original[sourceId] = group2;
+                        var regrouped = children.Group();
+                        regrouped.Name = sourceName;
+                        if ((regrouped.ParentGroup == null ? 0 : regrouped.ParentGroup.StaticID) != node.ParentId) throw new InvalidOperationException("子路径群组的位置核验未通过。");
+                        if (original.ContainsKey(sourceId)) original[sourceId] = regrouped;
                     }
-                    var master = app.CreateShapeRange();
+                    var replaced = app.CreateShapeRange();
                     var reused = 0;
                     foreach (var reuse in snapshot.Reuse.Groups.Where(g => g.Pieces.Count > 1))
                     {
@@ -131,15 +131,15 @@ namespace CdrSpotOutline.Nodes
                         var ownerName = ownerMaster.Name;
                         var markerName = marker + reused;
                         // The duplicate marks the curve's stacking slot. The converted symbol is
-                        // ordered in front of it and the marker is then deleted, so the symbol
+                        // ordered in front of it and the placeholder is then deleted, so the symbol
                         // ends up where the curve was, wherever conversion leaves it.
-                        var extraMaster = ownerMaster.Duplicate(0, 0);
+                        var placeholder = ownerMaster.Duplicate(0, 0);
                         mutated = true;
-                        extraMaster.OrderFrontOf(ownerMaster);
+                        placeholder.OrderFrontOf(ownerMaster);
                         var convertedMaster = ownerMaster.ConvertToSymbol(markerName);
-                        messages.Add(markerName);
-                        convertedMaster.OrderFrontOf(extraMaster);
-                        extraMaster.Delete();
+                        symbolNames.Add(markerName);
+                        convertedMaster.OrderFrontOf(placeholder);
+                        placeholder.Delete();
                         convertedMaster.Name = ownerName;
                         if ((convertedMaster.ParentGroup == null ? 0 : convertedMaster.ParentGroup.StaticID) != ownerParent) throw new InvalidOperationException("符号母版的群组核验未通过。");
                         created[ownerPiece] = convertedMaster;
@@ -178,7 +178,7 @@ namespace CdrSpotOutline.Nodes
                             if ((instance.ParentGroup == null ? 0 : instance.ParentGroup.StaticID) != parent || instance.Symbol.Definition.Name != markerName || result.Where((v, j) => Math.Abs(v - basis[j] - (j == 4 ? dx * 10000d : j == 5 ? dy * 10000d : 0)) > (j < 4 ? 1e-10 : 1e-3)).Any()) throw new InvalidOperationException("符号实例的位置核验未通过。");
                             // Replaced curves are collected here and deleted together only after
                             // every instance has been placed in front of them.
-                            master.Add(shape);
+                            replaced.Add(shape);
                             created[piece] = instance;
                             if (original.ContainsKey(staticId)) original[staticId] = instance;
                             if (i % 100 == 0 && progress != null) progress("正在复用图案 " + i + " / " + reuse.Pieces.Count + " · 母版 " + reused);
@@ -186,7 +186,7 @@ namespace CdrSpotOutline.Nodes
                     }
                     token.ThrowIfCancellationRequested();
                     if (progress != null) progress("正在完成批量替换");
-                    master.Delete();
+                    replaced.Delete();
                     var replacement = app.CreateShapeRange();
                     foreach (var shape in original.Values) replacement.Add(shape);
                     replacement.CreateSelection();
@@ -204,11 +204,11 @@ namespace CdrSpotOutline.Nodes
                         if (failure != null && mutated)
                         {
                             document.Undo(1);
-                            for (var i = 0; i < selectedTotal.Length; i++)
+                            for (var i = 0; i < shapeIds.Length; i++)
                             {
                                 // Undo can hand back new shape objects, so each curve is found
                                 // again by StaticID, checked against the snapshot, and rebound.
-                                var shape = document.ActivePage.Shapes.FindShape(StaticID: selectedTotal[i]);
+                                var shape = document.ActivePage.Shapes.FindShape(StaticID: shapeIds[i]);
                                 if (shape == null || shape.Type != Corel.Interop.VGCore.cdrShapeType.cdrCurveShape || shape.Style.ToString() != snapshot.Shapes[i].Style || !NodeOptimizerReuse.SameGeometry(NodeOptimizerService.Read(shape), snapshot.Shapes[i].Plan.Before)) throw new InvalidOperationException("恢复核验未通过。");
                                 snapshot.Shapes[i].Shape = shape;
                             }

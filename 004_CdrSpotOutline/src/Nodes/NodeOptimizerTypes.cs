@@ -117,7 +117,7 @@ namespace CdrSpotOutline.Nodes
 					}
 				}
 				// Unlike Difference, this compares absolute positions with no offset.
-				if (Math.Sqrt(Math.Pow(a[i][0] - b[i][0], 2D) + Math.Pow(a[i][1] - b[i][1], 2D)) > 0.00015D)
+				if (Math.Sqrt(Math.Pow(a[i][0] - b[i][0], 2D) + Math.Pow(a[i][1] - b[i][1], 2D)) > HostPrecision)
 				{
 					return false;
 				}
@@ -280,7 +280,7 @@ namespace CdrSpotOutline.Nodes
 				GetWindowThreadProcessId(new IntPtr(corel.AppWindow.Handle), out process);
 				// The host dispatcher is used only when the host window belongs to this process,
 				// so the object must be built on the host's UI thread.
-				if ((long)process == Process.GetCurrentProcess().Id)
+				if (process == Process.GetCurrentProcess().Id)
 				{
 					host = Dispatcher.CurrentDispatcher;
 				}

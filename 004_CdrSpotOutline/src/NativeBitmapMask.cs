@@ -97,13 +97,13 @@ public static class NativeBitmapMask
             for (int index = 0; index < alpha.Length; index++) alpha[index] = 255;
         }
         var mask = new byte[length];
-        for (int source = 0; source < imageHeight; source++)
+        for (int row = 0; row < imageHeight; row++)
         for (int column = 0; column < imageWidth; column++)
         {
-            byte value = alpha[source * imageWidth + column];
+            byte value = alpha[row * imageWidth + column];
             // Solid mode lifts any nonzero alpha to 255, and zero stays clear. The padding border
             // stays zero.
-            mask[(source + padding) * width + column + padding] =
+            mask[(row + padding) * width + column + padding] =
                 mode == PlateMode.Solid && value > 0 ? (byte)255 : value;
         }
         return mask;

@@ -112,8 +112,7 @@ namespace CdrSpotOutline
                 }
                 catch { context.Add("context-unavailable"); }
             }
-            var serializer = new JavaScriptSerializer();
-            return serializer.Serialize(new {
+            return new JavaScriptSerializer().Serialize(new {
                 utc = DateTime.UtcNow.ToString("O"),
                 version = typeof(PlateService).Assembly.GetName().Version.ToString(),
                 outcome = error == null ? "succeeded" : error is OperationCanceledException ? "cancelled" : "failed",

@@ -199,17 +199,17 @@ namespace CdrSpotOutline
                     Double bottom = value.BottomY;
                     Double right = value.RightX;
                     Double top = value.TopY;
-                    int previewOutline = (int)value.Outline.Type;
-                    int previewFill = (int)value.Fill.Type;
-                    if (previewOutline != 0)
+                    int outlineType = (int)value.Outline.Type;
+                    int fillType = (int)value.Fill.Type;
+                    if (outlineType != 0)
                     {
                         // Half the outline width lies outside the path; a width of 2 grows each
                         // side by 1.
-                        Double width = value.Outline.Width / 2d;
-                        left -= width;
-                        bottom -= width;
-                        right += width;
-                        top += width;
+                        Double halfWidth = value.Outline.Width / 2d;
+                        left -= halfWidth;
+                        bottom -= halfWidth;
+                        right += halfWidth;
+                        top += halfWidth;
                     }
                     if (clipBounds != null)
                     {
@@ -220,12 +220,12 @@ namespace CdrSpotOutline
                     }
                     // An entry is skipped when clipping leaves no area or it has neither a uniform
                     // fill nor an outline.
-                    if ((previewFill == 1 || previewOutline != 0) && right >= left && top >= bottom)
+                    if ((fillType == 1 || outlineType != 0) && right >= left && top >= bottom)
                     {
                         snapshot.Add(new Match
                         {
-                            Fill = previewFill == 1 ? value.Fill.UniformColor.GetCopy() : null,
-                            Outline = previewOutline == 0 ? null : value.Outline.Color.GetCopy(),
+                            Fill = fillType == 1 ? value.Fill.UniformColor.GetCopy() : null,
+                            Outline = outlineType == 0 ? null : value.Outline.Color.GetCopy(),
                             Bounds = new double[] { left, bottom, right - left, top - bottom }
                         });
                     }

@@ -8,9 +8,9 @@ namespace CdrSpotOutline {
         private static dynamic FindBitmaps(dynamic source) {
             dynamic r = source.FindAnyOfType((int)VGCore.cdrShapeType.cdrBitmapShape);
             dynamic groups = source.FindAnyOfType((int)VGCore.cdrShapeType.cdrGroupShape);
-            int ng = (int)groups.Count;                            // COM collection -> int (explicit conversion)
+            int groupCount = (int)groups.Count;                            // COM collection -> int (explicit conversion)
             // COM collection indices start at 1, so Count is inclusive.
-            for (int i = 1; i <= ng; i++) {
+            for (int i = 1; i <= groupCount; i++) {
                 // Pulsing once per group keeps the host responsive.
                 PlateOperation.Pulse(false);
                 // Recursion reaches groups nested inside groups.

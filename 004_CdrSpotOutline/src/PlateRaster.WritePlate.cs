@@ -38,8 +38,7 @@ namespace CdrSpotOutline
                         // shapes had.
                         flushVectors();
                         shape.CreateSelection();
-                        PlateRaster bitmap = Capture(application, vectorDpi, false, false, true);
-                        add(bitmap);
+                        add(Capture(application, vectorDpi, false, false, true));
                     }
                     else vectors.Add(shape);
                 }

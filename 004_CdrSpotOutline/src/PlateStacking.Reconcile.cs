@@ -49,11 +49,11 @@ namespace CdrSpotOutline
                     {
                         index.Add(key, value);
                     }
-                    int channel;
+                    int sourceId;
                     int[] rank;
-                    if (int.TryParse(key.Split(new char[] { '/' })[0], out channel) && paths.TryGetValue(channel, out rank))
+                    if (int.TryParse(key.Split(new char[] { '/' })[0], out sourceId) && paths.TryGetValue(sourceId, out rank))
                     {
-                        linked.Add(Tuple.Create<object, int, int[]>(value, channel, rank));
+                        linked.Add(Tuple.Create<object, int, int[]>(value, sourceId, rank));
                     }
                 }
                 foreach (object child in PlateShapeTree.Children(value))
@@ -78,8 +78,8 @@ namespace CdrSpotOutline
             Action<object, int> place = null;
             place = delegate(object value, int id)
             {
-                int uuid = (int)((dynamic)value).StaticID;
-                if (!done.Add(uuid))
+                int staticId = (int)((dynamic)value).StaticID;
+                if (!done.Add(staticId))
                 {
                     return;
                 }
@@ -95,7 +95,7 @@ namespace CdrSpotOutline
                     object currentParent;
                     // An object already at top level moves only when its layer differs. A nested
                     // one always moves, which also lifts it out of its group.
-                    if (!currentParents.TryGetValue(uuid, out currentParent) || currentParent == null)
+                    if (!currentParents.TryGetValue(staticId, out currentParent) || currentParent == null)
                     {
                         if (!object.Equals(((dynamic)value).Layer, layer))
                         {
@@ -125,10 +125,10 @@ namespace CdrSpotOutline
                     object currentParent;
                     // MoveInto runs only when the object is not already inside the container, and
                     // the recorded parent is updated so later checks see the move.
-                    if (!currentParents.TryGetValue(uuid, out currentParent) || !object.Equals(currentParent, container))
+                    if (!currentParents.TryGetValue(staticId, out currentParent) || !object.Equals(currentParent, container))
                     {
                         MoveInto(value, container, (int)((dynamic)sourceParent).Type != 7); // cdrGroupShape
-                        currentParents[uuid] = container;
+                        currentParents[staticId] = container;
                     }
                 }
             };
@@ -160,7 +160,7 @@ namespace CdrSpotOutline
             {
                 int[] rank = paths[group.First().Key];
                 // Each source layer takes the first two rank entries of its first item's path, so
-                // paths must hold every channel in sourceLayers with at least two entries.
+                // paths must hold every id in sourceLayers with at least two entries.
                 migrated[LayerKey(group.Key)] = new int[] { rank[0], rank[1] };
             }
             for (int i = 0; i < afterReconcile.Count; i++)

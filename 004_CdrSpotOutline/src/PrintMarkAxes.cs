@@ -34,10 +34,10 @@ namespace CdrSpotOutline {
                         // Cells are 1 unit wide and Tolerance is below 1, so any endpoint within
                         // 0.65 lies in the 3×3 block of cells around this key.
                         var key = Tuple.Create((int)Math.Floor(p.X), (int)Math.Floor(p.Y));
-                        for (int dx = key.Item1 - 1; dx <= key.Item1 + 1; dx++) {
-                            for (int dy = key.Item2 - 1; dy <= key.Item2 + 1; dy++) {
+                        for (int cellX = key.Item1 - 1; cellX <= key.Item1 + 1; cellX++) {
+                            for (int cellY = key.Item2 - 1; cellY <= key.Item2 + 1; cellY++) {
                                 List<Tuple<PrintMarkPoint, int>> neighbors;
-                                if (!ends.TryGetValue(Tuple.Create(dx, dy), out neighbors)) {
+                                if (!ends.TryGetValue(Tuple.Create(cellX, cellY), out neighbors)) {
                                     continue;
                                 }
                                 foreach (var other in neighbors) {

@@ -141,8 +141,7 @@ namespace CdrSpotOutline
                 byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(identitySalt));
                 var bytes = new byte[16];
                 Array.Copy(hash, bytes, 16);
-                var guid = new Guid(bytes);
-                identifier = guid.ToString();
+                identifier = new Guid(bytes).ToString();
             }
             dynamic palette = null;
             for (int index = 1; index <= (int)app.Palettes.Count; index++)

@@ -223,13 +223,13 @@ namespace CdrSpotOutline.Materials
             {
                 var path=Path.Combine(Cache,"index.json");
                 if(!File.Exists(path))return false;
-                var snapshot=MaterialJson.Decode<MaterialTransaction>(File.ReadAllText(path));
-                if(snapshot==null||snapshot.metadata==null||snapshot.metadata.schema!=2||string.IsNullOrEmpty(snapshot.metadata.libraryId)||snapshot.sequence<0||snapshot.assets==null)return false;
-                if(snapshot.metadata.members==null||snapshot.metadata.categories==null||snapshot.metadata.tags==null||snapshot.metadata.collections==null||snapshot.metadata.smart==null||snapshot.assets.Any(a=>a==null||string.IsNullOrEmpty(a.id)||a.versions==null||a.activities==null||a.tags==null))return false;
-                var loaded=new Snapshot(snapshot.metadata,snapshot.sequence,snapshot.assets.ToDictionary(a=>a.id));
+                var cached=MaterialJson.Decode<MaterialTransaction>(File.ReadAllText(path));
+                if(cached==null||cached.metadata==null||cached.metadata.schema!=2||string.IsNullOrEmpty(cached.metadata.libraryId)||cached.sequence<0||cached.assets==null)return false;
+                if(cached.metadata.members==null||cached.metadata.categories==null||cached.metadata.tags==null||cached.metadata.collections==null||cached.metadata.smart==null||cached.assets.Any(a=>a==null||string.IsNullOrEmpty(a.id)||a.versions==null||a.activities==null||a.tags==null))return false;
+                var loaded=new Snapshot(cached.metadata,cached.sequence,cached.assets.ToDictionary(a=>a.id));
                 // Taken under cacheGate so SaveCache never sees the new snapshot with stale saved
                 // markers. The loaded state counts as already saved.
-                lock(cacheGate){Volatile.Write(ref this.snapshot,loaded);savedCacheLibrary=snapshot.metadata.libraryId;savedCacheRevision=snapshot.sequence;}
+                lock(cacheGate){Volatile.Write(ref this.snapshot,loaded);savedCacheLibrary=cached.metadata.libraryId;savedCacheRevision=cached.sequence;}
                 return true;
             }
         }
@@ -480,14 +480,14 @@ namespace CdrSpotOutline.Materials
             if(!File.Exists(path)||!string.Equals(Path.GetExtension(path),".cdr",StringComparison.OrdinalIgnoreCase))throw new ArgumentException("请选择有效的 CDR 文件。");
             // Member is checked early to fail before the copy, then checked again after Refresh
             // under the lock.
-            Actor(memberId);name=MaterialJson.Name(name,80);var id=Guid.NewGuid().ToString("N");var relative=id+".cdr";string pr="";
+            Actor(memberId);name=MaterialJson.Name(name,80);var id=Guid.NewGuid().ToString("N");var relative=id+".cdr";string previewName="";
             Directory.CreateDirectory(Path.Combine(directory,"files"));var destination=SafeFile(relative);var committed=false;
             try
             {
             // The file is copied and hashed outside the lock, and the hash is taken from the
             // stored copy.
             File.Copy(path,destination,false);var hash=Hash(destination);
-            if(!string.IsNullOrEmpty(preview)&&File.Exists(preview)){pr=id+".png";File.Copy(preview,SafeFile(pr),false);}
+            if(!string.IsNullOrEmpty(preview)&&File.Exists(preview)){previewName=id+".png";File.Copy(preview,SafeFile(previewName),false);}
             MaterialAsset result;
             lock(syncGate)using(AcquireLock())
             {
@@ -495,14 +495,14 @@ namespace CdrSpotOutline.Materials
                 if(!Metadata.categories.Any(c=>c.id==category))throw new ArgumentException("请选择已有分类。");
                 // A scanned file already in the library removes its copies and returns "" with no
                 // commit.
-                if(scanned&&assets.Values.Any(a=>string.Equals(a.sourcePath,Path.GetFullPath(path),StringComparison.OrdinalIgnoreCase))){File.Delete(destination);if(pr!="")File.Delete(SafeFile(pr));return "";}
+                if(scanned&&assets.Values.Any(a=>string.Equals(a.sourcePath,Path.GetFullPath(path),StringComparison.OrdinalIgnoreCase))){File.Delete(destination);if(previewName!="")File.Delete(SafeFile(previewName));return "";}
                 MaterialAsset asset;
                 // Replacement requires a live asset still at the revision the caller saw.
                 if(replaceId!=""){if(!assets.ContainsKey(replaceId)||assets[replaceId].deleted||assets[replaceId].revision!=expectedAssetRevision)throw new MaterialConflictException("素材版本已变化，请核对最新版本后重新上传。");asset=MaterialJson.Clone(assets[replaceId]);}
                 else asset=new MaterialAsset{id="ML-"+Guid.NewGuid().ToString("N"),name=name,category=category,createdBy=scanned?null:MaterialJson.Clone(actor),createdAt=MaterialJson.Stamp(),sourcePath=scanned?Path.GetFullPath(path):""};
                 // Size is stored in MiB. Example: 5,242,880 bytes gives 5.0.
                 asset.hash=hash;asset.width=width;asset.height=height;asset.size=new FileInfo(destination).Length/1048576.0;
-                asset.versions.Insert(0,new MaterialVersion{number=asset.versions.Count==0?1:asset.versions.Max(v=>v.number)+1,by=MaterialJson.Clone(actor),date=MaterialJson.Stamp(),file=relative,preview=pr,hash=hash,width=width,height=height,size=asset.size,note=replaceId==""?"首次入库":"上传新版本"});
+                asset.versions.Insert(0,new MaterialVersion{number=asset.versions.Count==0?1:asset.versions.Max(v=>v.number)+1,by=MaterialJson.Clone(actor),date=MaterialJson.Stamp(),file=relative,preview=previewName,hash=hash,width=width,height=height,size=asset.size,note=replaceId==""?"首次入库":"上传新版本"});
                 // Set before Commit, so once Commit starts, the cleanup below never removes the
                 // copied files, even if it throws.
                 Record(asset,actor,scanned?"扫描已有文件，入库人待确认":replaceId==""?"添加素材":"上传新版本");committed=true;Commit(Metadata,new[]{asset});result=asset;
@@ -511,7 +511,7 @@ namespace CdrSpotOutline.Materials
             try{CacheFile(result);}catch(IOException){}catch(UnauthorizedAccessException){}
             return result.id;
             }
-            finally{if(!committed)try{if(File.Exists(destination))File.Delete(destination);if(pr!=""&&File.Exists(SafeFile(pr)))File.Delete(SafeFile(pr));}catch(IOException){}catch(UnauthorizedAccessException){}}
+            finally{if(!committed)try{if(File.Exists(destination))File.Delete(destination);if(previewName!=""&&File.Exists(SafeFile(previewName)))File.Delete(SafeFile(previewName));}catch(IOException){}catch(UnauthorizedAccessException){}}
         }
         public string CacheFile(MaterialAsset a)
         {

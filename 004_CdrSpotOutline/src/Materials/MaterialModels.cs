@@ -117,21 +117,20 @@ namespace CdrSpotOutline.Materials {
       }
 
       internal async Task<byte[]> Load(string key, Func<CancellationToken, Task<byte[]>> read) {
-         Work entry;
          Work work;
          lock(gate) {
-            DateTime delay;
+            DateTime retryAt;
             // Returns null without reading when disposed, off-page or still in back-off.
-            if(disposed || pageKeys!=null && !pageKeys.Contains(key) || retryAfter.TryGetValue(key, out delay) && delay>DateTime.UtcNow) return null;
+            if(disposed || pageKeys!=null && !pageKeys.Contains(key) || retryAfter.TryGetValue(key, out retryAt) && retryAt>DateTime.UtcNow) return null;
             // A second request for the same key joins the existing read instead of starting
             // another.
             if(!pending.TryGetValue(key, out work)) {
                if(pending.Count>=128) return null;
                work=new Work{Cancellation=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token)};
-               entry=work; pending[key]=entry;
+               pending[key]=work;
                // The entry is stored before the task starts, so Read always sees its own Work in
                // pending.
-               entry.Task=Task.Run(()=>Read(key, read, entry));
+               work.Task=Task.Run(()=>Read(key, read, work));
             }
          }
          // The caller waits at most 5 s. The read itself keeps running and clears its own pending

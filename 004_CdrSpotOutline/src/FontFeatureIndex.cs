@@ -182,12 +182,12 @@ namespace CdrSpotOutline
             // on white with black text, grey 128 is 220 away out of 441.7, so ink is 0.498 and the
             // output value is 128.
             double range = Math.Max(32, Distance(bg.R, bg.G, bg.B, fg));
-            int raster_w = Math.Max(1, (int)raster.InkWidth), raster_h = Math.Max(1, (int)raster.InkHeight);
+            int inkWidth = Math.Max(1, (int)raster.InkWidth), inkHeight = Math.Max(1, (int)raster.InkHeight);
             // The white canvas keeps the same 6 px border as RenderSample, so query and sample
             // crops line up.
-            byte[] output = Enumerable.Repeat((byte)255, (raster_w + 12) * (raster_h + 12)).ToArray();
-            for (int row = 0; row < raster_h; row++)
-                for (int col = 0; col < raster_w; col++)
+            byte[] output = Enumerable.Repeat((byte)255, (inkWidth + 12) * (inkHeight + 12)).ToArray();
+            for (int row = 0; row < inkHeight; row++)
+                for (int col = 0; col < inkWidth; col++)
                 {
                     int px = (int)raster.InkLeft + col, py = (int)raster.InkTop + row;
                     // Ink coordinates are relative to the crop. Pixels past its edge stay white.
@@ -195,9 +195,9 @@ namespace CdrSpotOutline
                     int o = (py * w + px) * 4;
                     // The pixels are BGRA, so o + 2 is red.
                     double ink = Distance(pixels[o + 2], pixels[o + 1], pixels[o], bg) / range * pixels[o + 3] / 255.0;
-                    output[(row + 6) * (raster_w + 12) + col + 6] = (byte)Math.Round(255 * (1 - Math.Min(1, ink)));
+                    output[(row + 6) * (inkWidth + 12) + col + 6] = (byte)Math.Round(255 * (1 - Math.Min(1, ink)));
                 }
-            return Png(BitmapSource.Create(raster_w + 12, raster_h + 12, 96, 96, PixelFormats.Gray8, null, output, raster_w + 12));
+            return Png(BitmapSource.Create(inkWidth + 12, inkHeight + 12, 96, 96, PixelFormats.Gray8, null, output, inkWidth + 12));
         }
 
         private static double Distance(byte r, byte g, byte b, Color c)

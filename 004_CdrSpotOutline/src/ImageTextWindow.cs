@@ -408,10 +408,10 @@ public sealed class ImageTextWindow : Window
         Named(fontSize, "ImageFontSize", "字号，图像像素");
         Named(widthScale, "ImageTextWidth", "文字宽度百分比");
         Named(color, "ImageTextColor", "文字颜色，十六进制");
-        var position = new StackPanel { Orientation = Orientation.Horizontal };
-        position.Children.Add(bold);
-        position.Children.Add(italic);
-        inspector.Children.Add(position);
+        var boldItalic = new StackPanel { Orientation = Orientation.Horizontal };
+        boldItalic.Children.Add(bold);
+        boldItalic.Children.Add(italic);
+        inspector.Children.Add(boldItalic);
         inspector.Children.Add(Label("文字颜色", 12));
         inspector.Children.Add(color);
         var styleActions = new WrapPanel { Margin = new(0, 8, 0, 4) };
@@ -832,8 +832,8 @@ public sealed class ImageTextWindow : Window
             throw new InvalidOperationException("字号范围 4–500 像素，文字宽度范围 50–200%。");
         // The converter also accepts named colours and alpha forms. Alpha is dropped: "#80FF0000"
         // is stored as "#FF0000". An unparsable value throws here, before any change.
-        var hex = (Color)ColorConverter.ConvertFromString(color.Text);
-        var hexText = "#" + hex.R.ToString("X2") + hex.G.ToString("X2") + hex.B.ToString("X2");
+        var rgb = (Color)ColorConverter.ConvertFromString(color.Text);
+        var hexText = "#" + rgb.R.ToString("X2") + rgb.G.ToString("X2") + rgb.B.ToString("X2");
         Remember();
         var regions = all ? Session!.Regions
             : paragraph ? ImageTextParagraphs.Members(Session!, current)
@@ -1053,9 +1053,9 @@ public sealed class ImageTextWindow : Window
         };
         // The border is found by matching canvas position to the region's first polygon point. If
         // two regions share that point, the first border found is used.
-        var source = overlay.Children.OfType<Border>().FirstOrDefault(b =>
+        var border = overlay.Children.OfType<Border>().FirstOrDefault(b =>
             Canvas.GetLeft(b) == region.Polygon[0].X && Canvas.GetTop(b) == region.Polygon[0].Y);
-        if (source is not null) source.Child.Visibility = Visibility.Hidden;
+        if (border is not null) border.Child.Visibility = Visibility.Hidden;
         Canvas.SetLeft(box, region.Polygon[0].X);
         Canvas.SetTop(box, region.Polygon[0].Y);
         overlay.Children.Add(box);

@@ -254,7 +254,7 @@ namespace CdrSpotOutline
         /// </summary>
         public static void Attach(string original, IList<TextCorrectionEdit> edits, object[] explanations)
         {
-            foreach (TextCorrectionEdit extraction in edits) extraction.Source = "ai";
+            foreach (TextCorrectionEdit edit in edits) edit.Source = "ai";
             if (explanations == null) return;
             foreach (object value in explanations.Take(500))
             {

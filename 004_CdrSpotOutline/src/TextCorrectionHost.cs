@@ -68,7 +68,7 @@ namespace CdrSpotOutline
         {
             if (source == null || string.IsNullOrWhiteSpace(text)) throw new InvalidOperationException("OCR 没有返回可编辑文字。");
             // Same 12000-character ceiling as for stories read from shapes.
-            if (text.Length > 12000) throw new InvalidOperationException("识别文字超过 12000 字符，请分区识别。");
+            if (text.Length > TextCorrectionDiff.MaximumTextLength) throw new InvalidOperationException("识别文字超过 12000 字符，请分区识别。");
             document = source.Document;
             page = source.Page;
             Entries.Clear();
@@ -95,7 +95,7 @@ namespace CdrSpotOutline
             // Duplicates are dropped silently and are not counted as skipped.
             if (!seen.Add(shape.StaticID)) return;
             string story = shape.Text.Story.Text;
-            if (string.IsNullOrWhiteSpace(story) || story.Length > 12000) { Skipped++; return; }
+            if (string.IsNullOrWhiteSpace(story) || story.Length > TextCorrectionDiff.MaximumTextLength) { Skipped++; return; }
             string t = story.Replace('\r', ' ').Replace('\n', ' ');
             if (t.Length > 22) t = t.Substring(0, 22) + "…";
             Entries.Add(new TextCorrectionEntry { Shape = shape, Id = shape.StaticID, Original = story, Label = (Entries.Count + 1) + ". " + t });
@@ -203,7 +203,7 @@ namespace CdrSpotOutline
                         foreach (TextCorrectionEdit edit in entry.Edits.Where(e => e.Accepted))
                             if (entry.Shape.Text.Story.Range(edit.Start, edit.Start + edit.Length).Text != edit.Original) throw new InvalidOperationException("文字范围与原文不一致，请重新读取选区。");
                 }
-                bool changedDocument = false, wrote = false, optimization = app.Optimization, eventsEnabled = app.EventsEnabled;
+                bool groupOpen = false, wrote = false, optimization = app.Optimization, eventsEnabled = app.EventsEnabled;
                 Exception failure = null;
                 var overflow = new List<string>();
                 var created = new Dictionary<TextCorrectionEntry, Shape>();
@@ -214,7 +214,7 @@ namespace CdrSpotOutline
                     // All writes share one command group, so success is a single Ctrl+Z and
                     // failure is a single Undo(1).
                     document.BeginCommandGroup("文字纠错");
-                    changedDocument = true;
+                    groupOpen = true;
                     app.Optimization = true;
                     app.EventsEnabled = false;
                     foreach (TextCorrectionEntry entry in changed)
@@ -279,7 +279,7 @@ namespace CdrSpotOutline
                 {
                     // The group is closed before Undo(1), so the undo reverts everything written
                     // in it. Nothing is undone when nothing was written.
-                    try { if (changedDocument) document.EndCommandGroup(); if (failure != null && wrote) document.Undo(1); }
+                    try { if (groupOpen) document.EndCommandGroup(); if (failure != null && wrote) document.Undo(1); }
                     catch (Exception ex) { failure = new InvalidOperationException("操作收尾失败，请检查文档并使用 Ctrl+Z 撤销本次修改。", ex); }
                     finally { try { app.EventsEnabled = eventsEnabled; } finally { app.Optimization = optimization; } }
                 }

@@ -55,10 +55,10 @@ namespace CdrSpotOutline
             Dictionary<int, Gap> targetBoundaries = targetGaps.ToDictionary(g => g.Offset);
             var inserted = new SortedDictionary<int, string>();
 
-            foreach (Gap source_gap in sourceGaps)
+            foreach (Gap sourceGap in sourceGaps)
             {
                 token.ThrowIfCancellationRequested();
-                bool ok = TryMap(source_gap.Offset, source.Length, target.Length, edits, out int mapped, out int? beforeInsertion);
+                bool ok = TryMap(sourceGap.Offset, source.Length, target.Length, edits, out int mapped, out int? beforeInsertion);
                 // A gap at a pure insertion can land before or after the inserted text. The side
                 // that is a boundary in the target wins; if both or neither are, a layout gap
                 // cannot be placed.
@@ -67,28 +67,28 @@ namespace CdrSpotOutline
                     bool beforeBoundary = targetBoundaries.ContainsKey(beforeInsertion.Value);
                     bool afterBoundary = targetBoundaries.ContainsKey(mapped);
                     if (beforeBoundary != afterBoundary) mapped = beforeBoundary ? beforeInsertion.Value : mapped;
-                    else if (source_gap.IsLayout) ok = false;
+                    else if (sourceGap.IsLayout) ok = false;
                 }
                 if (!ok)
                 {
                     // Lost line breaks would silently change the layout, so only plain spaces may
                     // be dropped.
-                    if (source_gap.IsLayout) throw new InvalidOperationException("文字改动跨越原稿排版边界，无法准确定位，请分区检查；原文已保留。");
+                    if (sourceGap.IsLayout) throw new InvalidOperationException("文字改动跨越原稿排版边界，无法准确定位，请分区检查；原文已保留。");
                     continue;
                 }
                 // Layout gaps are always kept. Original spaces survive only where the corrected
                 // text also has a boundary.
-                if (source_gap.IsLayout || targetBoundaries.ContainsKey(mapped))
+                if (sourceGap.IsLayout || targetBoundaries.ContainsKey(mapped))
                 {
                     inserted.TryGetValue(mapped, out string previous);
-                    inserted[mapped] = previous + source_gap.Text;
+                    inserted[mapped] = previous + sourceGap.Text;
                 }
             }
 
             // The corrected text adds its own spaces where no original gap landed, but never its
             // own line breaks.
-            foreach (Gap target_gap in targetGaps)
-                if (!target_gap.IsLayout && !inserted.ContainsKey(target_gap.Offset)) inserted.Add(target_gap.Offset, target_gap.Text);
+            foreach (Gap targetGap in targetGaps)
+                if (!targetGap.IsLayout && !inserted.ContainsKey(targetGap.Offset)) inserted.Add(targetGap.Offset, targetGap.Text);
 
             var result = new StringBuilder();
             int index = 0;

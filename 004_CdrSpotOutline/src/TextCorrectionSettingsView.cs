@@ -99,11 +99,11 @@ namespace CdrSpotOutline
                 compactField.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(6,3,6,3)));
                 Resources[type] = compactField;
             }
-            var interior = new Style(typeof(TabItem), (Style)Resources["SettingsTab"]);
-            interior.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(4)));
-            interior.Setters.Add(new Setter(Control.FontSizeProperty, 12.0));
+            var tabItemStyle = new Style(typeof(TabItem), (Style)Resources["SettingsTab"]);
+            tabItemStyle.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(4)));
+            tabItemStyle.Setters.Add(new Setter(Control.FontSizeProperty, 12.0));
             var tabStyle = new Style(typeof(TabControl), (Style)Resources["SettingsTabs"]);
-            tabStyle.Setters.Add(new Setter(ItemsControl.ItemContainerStyleProperty, interior));
+            tabStyle.Setters.Add(new Setter(ItemsControl.ItemContainerStyleProperty, tabItemStyle));
             tabStyle.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0,12,0,0)));
             Resources["SettingsTabs"] = tabStyle;
             var switchStyle = new Style(typeof(CheckBox), (Style)Resources["SettingsSwitch"]);

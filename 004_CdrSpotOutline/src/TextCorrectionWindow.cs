@@ -474,9 +474,9 @@ namespace CdrSpotOutline
                 box.Padding = new Thickness(9, 5, 9, 5); box.MinHeight = 34;
             }
             panel.Children.Add(grid);
-            WrapPanel colors = new WrapPanel();
-            colors.Children.Add(blockBold); colors.Children.Add(blockItalic);
-            panel.Children.Add(colors);
+            WrapPanel boldItalic = new WrapPanel();
+            boldItalic.Children.Add(blockBold); boldItalic.Children.Add(blockItalic);
+            panel.Children.Add(boldItalic);
             WrapPanel buttons = new WrapPanel();
             applyBlockStyle = Button("应用段落样式", "BlockApplyStyle", () => Safe(ApplyBlockStyle));
             buttons.Children.Add(applyBlockStyle);
@@ -850,10 +850,10 @@ namespace CdrSpotOutline
                 // Swapping ItemsSource can clear the editable text. The typed text is saved and
                 // put back, and blockLoading is raised, then restored to its earlier value so an
                 // outer load keeps its guard.
-                string text = blockFont.Text; bool loading = blockLoading;
+                string text = blockFont.Text; bool wasLoading = blockLoading;
                 blockLoading = true;
                 try { blockFont.ItemsSource = names; blockFont.Text = text; }
-                finally { blockLoading = loading; }
+                finally { blockLoading = wasLoading; }
                 imageFontCatalog = catalog;
                 imageMatcher?.Dispose();
                 imageMatcher = new LocalFontMatcher(available, catalog);
@@ -1230,8 +1230,7 @@ namespace CdrSpotOutline
             TextCorrectionEntry entry = Current;
             if (entry?.ImageBlock == null) return;
             FinishInlineEdit();
-            int caret = inlineCaret;
-            string text = result.Text.Substring(0, Math.Min(caret, result.Text.Length));
+            string text = result.Text.Substring(0, Math.Min(inlineCaret, result.Text.Length));
             DrawImageBlocks();
             var parts = ImageTextBlocks.Split(entry.ImageBlock,
                 ImageTextBlock.Normalize(text).Length);
@@ -1872,11 +1871,11 @@ namespace CdrSpotOutline
             locate.IsEnabled = !busy && Current != null &&
                 (Current.ImageBlock != null || !Current.IsExtracted ||
                     Current.OcrSource.SourceIds?.Length > 0);
-            bool accepted = acceptanceScope.SelectedIndex == 1;
+            bool allEntries = acceptanceScope.SelectedIndex == 1;
             // With the all-objects scope, a draft in any entry blocks bulk accept or reject. With
             // the current scope, only its own draft does.
-            accept.IsEnabled = reject.IsEnabled = !busy && !(accepted ? anyDraft : hasDraft) &&
-                (accepted ? host.Entries.Any(e => e.Edits.Count > 0)
+            accept.IsEnabled = reject.IsEnabled = !busy && !(allEntries ? anyDraft : hasDraft) &&
+                (allEntries ? host.Entries.Any(e => e.Edits.Count > 0)
                     : Current?.Edits.Count > 0);
             acceptanceScope.IsEnabled = !busy && Current != null; useEdited.IsEnabled = !busy && hasDraft;
             useEdited.Visibility = hasDraft ? Visibility.Visible : Visibility.Collapsed;

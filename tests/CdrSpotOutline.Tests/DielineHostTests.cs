@@ -245,6 +245,24 @@ namespace CdrSpotOutline.Tests
         }
 
         [Fact]
+        public void ADielineWhosePathsLeaveOutClosedIsCheckedAndUpdated()
+        {
+            var geometry = new Dictionary<string, object>
+            {
+                ["type"] = "doubleTuck",
+                ["dimensions"] = new Dictionary<string, object> { ["length"] = 100.0, ["width"] = 50.0, ["height"] = 50.0, ["thickness"] = 0.5 },
+                // Without "closed" the cut is drawn open.
+                ["cut"] = new object[] { new Dictionary<string, object> { ["points"] = new object[] { new[] { 0.0, 0 }, new[] { 10.0, 0 }, new[] { 10.0, 10 } } } },
+                ["crease"] = new object[0],
+                ["bleed"] = new object[0]
+            };
+            var generate = typeof(CorelHost).GetMethod("Generate", BindingFlags.Instance | BindingFlags.NonPublic);
+            generate.Invoke(host, new object[] { geometry, false });
+            Dieline().CreateSelection();
+            Assert.StartsWith("OK|", (string)generate.Invoke(host, new object[] { geometry, true }));
+        }
+
+        [Fact]
         public void AnUnknownMethodIsRefused()
         {
             Generated();

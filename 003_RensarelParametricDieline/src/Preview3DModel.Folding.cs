@@ -444,10 +444,10 @@ namespace Rensarel.ParametricDieline
 						if (childId.StartsWith("hangPanel/", StringComparison.Ordinal)) role = childId.EndsWith("/lip", StringComparison.Ordinal) ? "tongue" : "flap";
 					}
 				if (singlePanelCarrier && parent.EndsWith("Lid", StringComparison.Ordinal)) role = "tongue";
-					if (profile.Family == "net-chopstick") role = edge.Crease == "path3/0" ? "glue" : edge.Crease == "path4/0" ? "lid" : "flap";
 				if (netProfile)
 				{
 						role = parent == profile.Root ? "wall" : "flap";
+					if (profile.Family == "net-chopstick") role = edge.Crease == "path3/0" ? "glue" : edge.Crease == "path4/0" ? "lid" : "flap";
 					if (profile.Family == "net-tissue") role = new[] { "path10/0", "path11/0", "path13/0" }.Contains(edge.Crease) ? "body" : edge.Crease == "path12/0" ? "glue" : "flap";
 					if (profile.Family == "net-insert-ring") role = Math.Abs(axis[0]) < .001 ? "body" : "lid";
 					if (profile.Family == "net-wrap-flaps") role = Math.Abs(axis[0]) < .001 ? edge.Crease == "path10/0" ? "glue" : "body" : new[] { "path6/0", "path7/0" }.Contains(edge.Crease) ? "lid" : "flap";

@@ -193,6 +193,30 @@ namespace CdrSpotOutline.Tests
         }
 
         [Fact]
+        public void AChopstickNetKeepsItsGlueAndLidRoles()
+        {
+            // Base -100..0 × 0..50 with a glue flap left of it, a lid right of it and a flap above.
+            Func<double, double, object> at = (x, y) => new Dictionary<string, object> { ["a"] = new[] { x, y }, ["l"] = new[] { x, y }, ["r"] = new[] { x, y } };
+            Func<string, double, double, double, double, object> crease = (id, x1, y1, x2, y2) => new Dictionary<string, object> { ["id"] = id, ["closed"] = false, ["points"] = new[] { at(x1, y1), at(x2, y2) } };
+            var geometry = new Dictionary<string, object>
+            {
+                ["type"] = "parametricTemplate",
+                ["template"] = new Dictionary<string, object> { ["id"] = "fccda7f38e8a4fa99cc8262fc2af6249", ["revision"] = 2 },
+                ["resolved"] = new Dictionary<string, object> { ["structureMode"] = "" },
+                ["dimensions"] = new Dictionary<string, object> { ["length"] = 100.0, ["width"] = 30.0, ["height"] = 50.0, ["thickness"] = 0.5 },
+                ["bounds"] = new[] { -115.0, 0, 100, 80 },
+                ["faces"] = new object[] { new Dictionary<string, object> { ["id"] = "net" } },
+                ["cut"] = new object[] { new Dictionary<string, object> { ["id"] = "outline", ["closed"] = true, ["points"] = new[] { at(-115, 0), at(100, 0), at(100, 50), at(0, 50), at(0, 80), at(-100, 80), at(-100, 50), at(-115, 50) } } },
+                ["crease"] = new object[] { crease("path3/0", -100, 0, -100, 50), crease("path4/0", 0, 0, 0, 50), crease("path5/0", -100, 50, 0, 50) }
+            };
+            var roles = ((object[])Preview3DModel.Build(geometry)["faces"]).Cast<Dictionary<string, object>>().Where(face => face["hinge"] != null)
+                .ToDictionary(face => (string)((Dictionary<string, object>)face["hinge"])["creaseId"], face => face["role"]);
+            Assert.Equal("glue", roles["path3/0"]);
+            Assert.Equal("lid", roles["path4/0"]);
+            Assert.Equal("flap", roles["path5/0"]);
+        }
+
+        [Fact]
         public void CloudAnswersThatItIsNotConfigured()
         {
             Assert.False((bool)Json(Call("cloudStatus"))["configured"]);

@@ -226,8 +226,8 @@ namespace CdrSpotOutline
             var old = process; process = null;
             if (old == null) return;
             // The process can exit between the check and Kill, which then throws
-            // InvalidOperationException.
-            try { if (!old.HasExited) old.Kill(); } catch (InvalidOperationException) { }
+            // InvalidOperationException, or Win32Exception while it is still exiting.
+            try { if (!old.HasExited) old.Kill(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
             finally { old.Dispose(); }
         }
         public void Dispose()

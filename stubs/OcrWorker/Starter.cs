@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 static class Starter
 {
-    [DllImport("libc", SetLastError = true)]
+    [DllImport("libc")]
     static extern int execvp(string file, string[] argv);
 
     static int Main(string[] args)
